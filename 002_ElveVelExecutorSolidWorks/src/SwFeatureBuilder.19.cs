@@ -1,0 +1,456 @@
+using System;
+using System.Collections.Generic;
+using ElveVel.Executor.Core;
+using SolidWorks.Interop.sldworks;
+using SolidWorks.Interop.swconst;
+
+namespace ElveVel.Executor.SolidWorks
+{
+    public sealed partial class SwFeatureBuilder
+    {
+        private sealed partial class su
+        {
+            internal ModelDoc2 dsm()
+            {
+                // LoadFile4 writes its error code into _loadErrors. A failed load returns null
+                // instead of throwing.
+                return dsl._ctx.Sw.LoadFile4(assetPath, "r", (object)null, ref dsl._loadErrors);
+            }
+            internal void dsn()
+            {
+                dsl._ctx.Sw.CloseDoc((importDoc.GetTitle()));
+            }
+            internal Feature dso()
+            {
+                // The two 1e-6 values are the sewing tolerances passed to the API.
+                return ((IFeatureManager)importDoc.FeatureManager).InsertSewRefSurface((true), (false), (false), (1e-6), (1e-6));
+            }
+            internal void dsp()
+            {
+                dsl._ctx.Sw.CloseDoc((importTitle));
+            }
+            internal void dsq()
+            {
+                // Reactivating the original document must not start a rebuild. The result code is
+                // written to actErr.
+                dsl._ctx.Sw.ActivateDoc3(((string)dsl._ctx.DocTitle), (false), ((int)swRebuildOnActivation_e.swDontRebuildActiveDoc), ref actErr);
+            }
+        }
+
+        private sealed class sv
+        {
+            public IPartDoc part;
+            internal object dsr()
+            {
+                // true limits the result to visible solid bodies.
+                return (part.GetBodies2(((int)swBodyType_e.swSolidBody), (true)));
+            }
+            internal object dss()
+            {
+                // true limits the result to visible sheet bodies.
+                return (part.GetBodies2(((int)swBodyType_e.swSheetBody), (true)));
+            }
+            public sv()
+            {
+            }
+        }
+
+        private sealed class sx
+        {
+            public IBody2 body;
+            public su dst;
+            internal object dsu()
+            {
+                return ((IPartDoc)dst.dsl._ctx.Doc).CreateFeatureFromBody3((object)body, (false), 0);
+            }
+        }
+
+        private sealed class sy
+        {
+            public SwFeatureBuilder dsv;
+            public SimpleFilletFeatureData2 fd;
+            internal object dsw()
+            {
+                return ((IFeatureManager)dsv._ctx.Fm).CreateDefinition(((int)swFeatureNameID_e.swFmFillet));
+            }
+            internal bool dsx()
+            {
+                // The data must be initialized as a constant-radius fillet before CreateFeature
+                // can use it.
+                return ((ISimpleFilletFeatureData2)fd).Initialize(((int)swSimpleFilletType_e.swConstRadiusFillet));
+            }
+            internal Feature dsy()
+            {
+                return ((IFeatureManager)dsv._ctx.Fm).CreateFeature(((object)fd));
+            }
+        }
+
+        private sealed class sz
+        {
+            public SwFeatureBuilder dsz;
+            public double distance;
+            internal Feature dta()
+            {
+                // The same distance goes in as both the width and the other distance, so both
+                // sides of the chamfer are equal.
+                return ((IFeatureManager)dsz._ctx.Fm).InsertFeatureChamfer(0, 18, distance, 0, distance, 0, 0, 0);
+            }
+        }
+
+        private sealed class tb
+        {
+            public SwFeatureBuilder dtd;
+            public int chamferType;
+            public ChamferDefinition def;
+            public double angleRad;
+            public double secondM;
+            internal Feature dte()
+            {
+                // Distance is given in millimetres and converted here. angleRad and secondM must
+                // already be in radians and metres. Distance.Value throws if no distance was set.
+                return ((IFeatureManager)dtd._ctx.Fm).InsertFeatureChamfer(0, ((int)chamferType), ((def.Distance.Value) * SwFeatureBuilder.MmToM), (angleRad), (secondM), 0, 0, 0);
+            }
+        }
+
+        private sealed class tl
+        {
+            public SwFeatureBuilder dty;
+            public SimpleFilletFeatureData2 cfd;
+            internal object dtz()
+            {
+                return ((IFeatureManager)dty._ctx.Fm).CreateDefinition(((int)swFeatureNameID_e.swFmFillet));
+            }
+            internal bool dua()
+            {
+                return ((ISimpleFilletFeatureData2)cfd).Initialize(((int)swSimpleFilletType_e.swConstRadiusFillet));
+            }
+            internal Feature dub()
+            {
+                return ((IFeatureManager)dty._ctx.Fm).CreateFeature(((object)cfd));
+            }
+        }
+
+        private sealed class tq
+        {
+            public Dictionary<string, Driver> drivers;
+            public SwFeatureBuilder dui;
+            public HashSet<string> priorTargets;
+            internal bool duj(NativeHoleTemplateDimension mapping)
+            {
+                // Short-circuiting means drivers is looked up only for angle mappings. An angle
+                // mapping whose Role is missing from drivers throws KeyNotFoundException.
+                return ((mapping.Quantity == "angle") && (drivers[mapping.Role].IsLive));
+            }
+            internal bool duk(int i)
+            {
+                return (!dui._ctx.Eq.get_GlobalVariable(((int)i)));
+            }
+            internal string dul(int i)
+            {
+                // This takes the trimmed text before the first '='. If there is no '=', it is the
+                // whole equation.
+                return (dui._ctx.Eq.get_Equation(((int)i)).Split(new[] { '=' })[0].Trim());
+            }
+            public tq()
+            {
+            }
+        }
+
+        private sealed class tr
+        {
+            public NativeHoleTemplateDimension mapping;
+            public SwFeatureBuilder.tq dum;
+            internal bool dun(int i)
+            {
+                // An equation matches only if it is not global, its target is not already in
+                // priorTargets, and it has exactly one '='. Its right side must also be exactly
+                // the quoted seed global, with nothing else around it.
+                return ((((!dum.dui._ctx.Eq.get_GlobalVariable(((int)i))) && (!dum.priorTargets.Contains(dum.dui._ctx.Eq.get_Equation(((int)i)).Split(new[] { '=' })[0].Trim()))) && (((((dum.dui._ctx.Eq.get_Equation(((int)i)).Split(new[] { '=' })).Length) == 2) && (((dum.dui._ctx.Eq.get_Equation(((int)i)).Split(new[] { '=' }))[1].Trim()) == ("\"" + this.mapping.SeedGlobal + "\""))))));
+            }
+        }
+
+        private sealed class ts
+        {
+            public string @global;
+            public SwFeatureBuilder.tq duo;
+            internal bool dup(int i)
+            {
+                // IndexOf returns -1 when there is no '=', and Substring(0) then searches the
+                // whole text. Any non-global equation whose right side mentions the quoted global
+                // matches, even inside a longer expression.
+                return ((!duo.dui._ctx.Eq.get_GlobalVariable(((int)i))) && ((duo.dui._ctx.Eq.get_Equation(((int)i))).Substring((((duo.dui._ctx.Eq.get_Equation(((int)i))).IndexOf('='))) + 1).Contains("\"" + this.@global + "\"")));
+            }
+            internal bool duq(int i)
+            {
+                // This matches only the global equation that defines this global, by comparing its
+                // trimmed left side with the quoted name.
+                return ((duo.dui._ctx.Eq.get_GlobalVariable(((int)i))) && (((duo.dui._ctx.Eq.get_Equation(((int)i))).Split(new[] { '=' })[0].Trim()) == ("\"" + this.@global + "\"")));
+            }
+        }
+
+        private sealed class tu
+        {
+            public string name;
+            public string quoted;
+            internal bool dus(string text)
+            {
+                // Both tests ignore case. A row matches if it defines the name or refers to the
+                // quoted name after its '='.
+                return ((string.Equals(SwInspector.DefinedName(text), name, StringComparison.OrdinalIgnoreCase)) || ((text.Substring((text.IndexOf('=')) + 1).IndexOf(quoted, StringComparison.OrdinalIgnoreCase)) >= 0));
+            }
+        }
+
+        private sealed class tv
+        {
+            public SwFeatureBuilder dut;
+            public BuiltSketch sourceSketch;
+            public Vec3 firstPoint;
+            public List<Feature> wizards;
+            internal void duu()
+            {
+                dut.SelectNativeWizardHost((sourceSketch), firstPoint, (false), (false));
+            }
+            internal void duv(Feature feature)
+            {
+                if ((((IFeature)feature).GetTypeName2()) == "HoleWzd")
+                {
+                    this.wizards.Add(feature);
+                }
+                // This recurses through every sub-feature level, so hole wizards nested at any
+                // depth are collected, each parent before its children.
+                for (Feature sub = ((IFeature)feature).GetFirstSubFeature() as Feature; sub != null; sub = ((IFeature)sub).GetNextSubFeature() as Feature)
+                    this.duv(sub);
+            }
+        }
+
+        [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
+        private struct ro
+        {
+            public List<Feature> wizards;
+        }
+
+        [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
+        private struct sr
+        {
+            public double[] a;
+        }
+
+        private sealed class uh
+        {
+            public SwFeatureBuilder dvm;
+            public ExtrudeDefinition scope;
+            public PlanStep step;
+            public PlanTolerances tolerances;
+            public List<Feature> producers;
+            public List<IBody2> preFeature;
+            internal List<IBody2> dvn()
+            {
+                return dvm.ResolveExtrudeScopeBodies((scope), (step), tolerances);
+            }
+            internal Feature dvo(PlanBodyRef reference)
+            {
+                Feature producer;
+                dvm._featuresByStep.TryGetValue((reference.SourceStep), out producer);
+                // TryGetValue leaves producer null when the step has no recorded feature, and that
+                // is turned into a step failure.
+                if (producer == null)
+                {
+                    throw new SwStepFailure(("sw_hole_weldment_scope_producer_missing: step " + (reference.SourceStep)));
+                }
+                return producer;
+            }
+            internal List<IBody2> dvp()
+            {
+                List<IBody2> all = this.dvm.AllMemberSolids();
+                List<IBody2> current = new List<IBody2>();
+                foreach (Feature producer in this.producers)
+                {
+                    SwFeatureBuilder.ui env = new SwFeatureBuilder.ui();
+                    env.dvr = this;
+                    env.producer = producer;
+                    SwFeatureBuilder.uj env1 = new SwFeatureBuilder.uj();
+                    env1.dvv = env;
+                    env1.owned = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(all, new Func<IBody2, bool>(env1.dvv.dvt)));
+                    // Each producer must own exactly one solid. Zero or several bodies would make
+                    // the hole scope ambiguous, so the step fails.
+                    if ((env1.owned.Count) != 1)
+                    {
+                        throw new SwStepFailure(("sw_hole_weldment_scope_body_identity_ambiguous: " + (env1.dvv.producer.Name) + " owns " + (env1.owned.Count) + " solid bodies"));
+                    }
+                    // Two producers can resolve to the same weld body, and it is added only once.
+                    // The list keeps the order of the producers.
+                    if (!(System.Linq.Enumerable.Any(current, new Func<IBody2, bool>(env1.dvw))))
+                    {
+                        current.Add(env1.owned[0]);
+                    }
+                }
+                return current;
+            }
+            internal bool dvq(IBody2 body)
+            {
+                SwFeatureBuilder.uk env = new SwFeatureBuilder.uk();
+                env.dvx = this;
+                env.body = body;
+                // This is true only for bodies that did not exist before the feature, that is,
+                // bodies the feature created.
+                return !(System.Linq.Enumerable.Any(preFeature, new Func<IBody2, bool>(env.dvy)));
+            }
+        }
+
+        private sealed class ui
+        {
+            public Feature producer;
+            public SwFeatureBuilder.uh dvr;
+            internal bool dvt(IBody2 body)
+            {
+                return System.Linq.Enumerable.Any(SwCom.Objs(body.GetFeatures()), new Func<object, bool>(dvu));
+            }
+            internal bool dvu(object f)
+            {
+                return this.dvr.dvm.SameWeldObject((f), (producer));
+            }
+            public ui()
+            {
+            }
+        }
+
+        private sealed class uj
+        {
+            public List<IBody2> owned;
+            public SwFeatureBuilder.ui dvv;
+            internal bool dvw(IBody2 held)
+            {
+                return (dvv.dvr.dvm.SameWeldObject((held), (owned[0])));
+            }
+            public uj()
+            {
+            }
+        }
+
+        private sealed class uk
+        {
+            public IBody2 body;
+            public SwFeatureBuilder.uh dvx;
+            internal bool dvy(IBody2 held)
+            {
+                return (dvx.dvm.SameWeldObject((held), (body)));
+            }
+            public uk()
+            {
+            }
+        }
+    }
+
+    internal static class NativeDatumTemplate
+    {
+        internal const string FileName = "DatumSkeleton.v1.sldlfp";
+        internal const string Sha256 = "bc5260220102976da3c45f9a95d17e0b2a944e237acb69210e440ad6ca01c26c";
+        internal static readonly string[] Roles = { "origin_x_positive", "origin_x_negative", "origin_y_positive", "origin_y_negative", "origin_z_positive", "origin_z_negative" };
+
+        /// <summary>
+        /// Only the part before the first '.' is parsed. NumberStyles.None rejects signs and
+        /// spaces. So "34.2" passes, while "33.9", " 34", "-34", an empty string and null all fail.
+        /// </summary>
+        internal static bool SupportsRevision(string revision)
+        {
+            int major;
+            return revision != null &&
+                int.TryParse(revision.Split('.')[0], System.Globalization.NumberStyles.None,
+                    System.Globalization.CultureInfo.InvariantCulture, out major) &&
+                major >= 34;
+        }
+    }
+
+    public sealed partial class SwFeatureBuilder
+    {
+        private sealed class un
+        {
+            public string property;
+            public string name;
+            public string profile;
+            public JsonValue.Object source;
+            public JsonValue.Object sourceElements;
+            public JsonValue.Object proof;
+            public JsonValue.Object sourceDimensions;
+            internal SwStepFailure dwa()
+            {
+                return new SwStepFailure(("sw_advanced_hole_element_causal_proof_unqualified: " + this.property));
+            }
+            internal JsonValue.Object dwb(JsonValue.Object row, string key)
+            {
+                JsonValue value;
+                JsonValue.Object found;
+                if ((row != null) && (row.TryGet(key, out value)) && ((found = value as JsonValue.Object) != null))
+                    return found;
+                // A missing row, a missing key or a value that is not an object all raise the same
+                // proof failure.
+                throw dwa();
+            }
+            internal double dwc(JsonValue.Object row, string key)
+            {
+                JsonValue value;
+                JsonValue.Number number;
+                // NaN and infinities are rejected along with missing or non-numeric values.
+                if ((row != null) && (row.TryGet(key, out value)) && ((number = value as JsonValue.Number) != null) && !double.IsNaN(number.Value) && !double.IsInfinity(number.Value))
+                    return number.Value;
+                throw dwa();
+            }
+            internal string dwd(JsonValue.Object row, string key)
+            {
+                JsonValue value;
+                JsonValue.String text;
+                // Empty strings are rejected like missing ones.
+                if ((row != null) && (row.TryGet(key, out value)) && ((text = value as JsonValue.String) != null) && !string.IsNullOrEmpty(text.Value))
+                    return text.Value;
+                throw dwa();
+            }
+            internal bool dwe(JsonValue.Object row)
+            {
+                // This throws instead of returning false when the row has no dimension_name.
+                return this.dwd(row, "dimension_name") == this.name;
+            }
+            internal void dwf(JsonValue.Object element, JsonValue.Object elements, JsonValue.Object dimensions, JsonValue.Object positions, string reference, double value, double field)
+            {
+                JsonValue.Object contract = new JsonValue.Object();
+                JsonValue.Object window = new JsonValue.Object();
+                window.Add("state", new JsonValue.String("before_feature"));
+                window.Add("access_selections", new JsonValue.Bool(true));
+                window.Add("near", elements.Get("near"));
+                window.Add("far", elements.Get("far"));
+                contract.Add("definition_kind", new JsonValue.String("advanced_hole"));
+                contract.Add("native_properties", elements.Get("native_properties"));
+                contract.Add("native_elements", window);
+                try
+                {
+                    // The element rebuilt from the before-feature window must match the given one.
+                    // A NotSupportedException from the rebuild is reported as the same
+                    // unqualified-proof failure, so callers only ever see one error code.
+                    if (!SwFeatureBuilder.aiv(NativeAdvancedFlatGeometry.Element(contract), element))
+                        throw this.dwa();
+                }
+                catch (NotSupportedException)
+                {
+                    throw this.dwa();
+                }
+                // The edit counts as proven only if exactly one thing changed. The profile must
+                // equal the reference, and the element's property must agree with the field, the
+                // field with the value, and the named dimension with the value. The element must
+                // also keep the same key count as the source, and every other key must match its
+                // source entry. Native properties, the far side, the positions recorded in the
+                // proof and every other dimension must all be unchanged.
+                if (((this.profile != reference) || (!SwFeatureBuilder.aiu(this.dwc(element, this.property), field)) || (!SwFeatureBuilder.aiu(field, value)) || (!SwFeatureBuilder.aiu(this.dwc(dimensions, this.name), value)) || (element.Items.Count != this.source.Items.Count) || (System.Linq.Enumerable.Any(element.Items, delegate (System.Collections.Generic.KeyValuePair<string, JsonValue> pair) { JsonValue s; return pair.Key != this.property && (!this.source.TryGet(pair.Key, out s) || !SwFeatureBuilder.aiv(pair.Value, s)); })) || (!SwFeatureBuilder.aiv((elements.Get("native_properties")), (this.sourceElements.Get("native_properties")))) || (!SwFeatureBuilder.aiv((elements.Get("far")), (this.sourceElements.Get("far")))) || (!SwFeatureBuilder.aiv(positions, proof.Get("source_positions"))) || (dimensions.Items.Count != this.sourceDimensions.Items.Count) || (System.Linq.Enumerable.Any(dimensions.Items, delegate (System.Collections.Generic.KeyValuePair<string, JsonValue> pair) { JsonValue previous; return pair.Key != this.name && (!this.sourceDimensions.TryGet(pair.Key, out previous) || !SwFeatureBuilder.aiv(pair.Value, previous)); }))))
+                    throw dwa();
+            }
+        }
+
+        private sealed class uq
+        {
+            public KeyValuePair<string, JsonValue> pair;
+            public SwFeatureBuilder.un dwj;
+            internal bool dwk(JsonValue.Object row)
+            {
+                return dwj.dwd(row, "dimension_name") == pair.Key;
+            }
+        }
+    }
+}

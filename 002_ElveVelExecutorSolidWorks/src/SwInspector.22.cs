@@ -1,0 +1,6 @@
+namespace ElveVel.Executor.SolidWorks
+{
+	public sealed partial class SwInspector
+	{
+	}
+}
