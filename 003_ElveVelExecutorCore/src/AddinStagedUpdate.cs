@@ -101,7 +101,7 @@ namespace ElveVel.Executor.Core
                 o.Add("from_value", PlanScalarPrecision.StampNumber(variable.FromValue, LoweringVersion));
                 o.Add("to_value", PlanScalarPrecision.StampNumber(variable.ToValue, LoweringVersion));
                 o.Add("block_reason", variable.BlockReason == null
-                    ? (JsonValue.Value)new JsonValue.Null() : new JsonValue.String(variable.BlockReason));
+                    ? (JsonValue)new JsonValue.Null() : new JsonValue.String(variable.BlockReason));
                 changed.Add(o);
             }
             report.Add("changed_variables", changed);
@@ -125,9 +125,9 @@ namespace ElveVel.Executor.Core
             // Null means no error and is emitted as JSON null. An empty string would be emitted as
             // is.
             report.Add("error_kind", ErrorKind == null
-                ? (JsonValue.Value)new JsonValue.Null() : new JsonValue.String(ErrorKind));
+                ? (JsonValue)new JsonValue.Null() : new JsonValue.String(ErrorKind));
             report.Add("error_detail", ErrorDetail == null
-                ? (JsonValue.Value)new JsonValue.Null() : new JsonValue.String(ErrorDetail));
+                ? (JsonValue)new JsonValue.Null() : new JsonValue.String(ErrorDetail));
             JsonValue.Array addIns = new JsonValue.Array();
             // Add-in names are emitted in the order they were added.
             foreach (string name in AddInsLoaded) addIns.Add(new JsonValue.String(name));

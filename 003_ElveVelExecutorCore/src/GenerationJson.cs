@@ -45,6 +45,8 @@ namespace ElveVel.Executor.Core
         /// Equation text gets ten times the general string cap: 2000 versus 200 characters.
         /// </summary>
         public const int MaxString = 200, MaxEquation = 2000;
+        /// <summary>Geometric tolerance, in millimetres, for support points and normals.</summary>
+        public const double Epsilon = 1e-6;
 
         /// <summary>
         /// Reads PartOps and AssemblyOps, so it works only once both are initialized; see Ops.
@@ -323,15 +325,6 @@ namespace ElveVel.Executor.Core
         public Driver Offset;
     }
 
-    public sealed class TrimBoundary
-    {
-        public string Kind;        // datum|face
-        public string DatumNodeId;
-        public MemberBodyRef Body;
-        public Frame? Frame;
-        public FaceProbe FaceProbe;
-    }
-
     public sealed class MemberTrimDefinition
     {
         public MemberBodyRef[] Bodies;
@@ -468,12 +461,6 @@ namespace ElveVel.Executor.Core
         /// </summary>
         public bool MergeResult = true;
         public ExtrudeDraft Draft;
-    }
-
-    public sealed class PlanBodyRef
-    {
-        public int SourceStep;
-        public BodyProbe Probe;
     }
 
     public sealed class AxisRef

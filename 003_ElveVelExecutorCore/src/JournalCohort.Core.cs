@@ -33,7 +33,31 @@ namespace ElveVel.Executor.Core
             return this is Null;
         }
 
-        public sealed class Object : JsonValue
+        public double AsNumber()
+        {
+            var number = this as Number;
+            if (number != null)
+            {
+                return number.Value;
+            }
+
+            throw new JsonError("expected a number");
+        }
+
+        public JsonValueType Type
+        {
+            get
+            {
+                if (this is Object) return JsonValueType.Object;
+                if (this is Array) return JsonValueType.Array;
+                if (this is String) return JsonValueType.String;
+                if (this is Number) return JsonValueType.Number;
+                if (this is Bool) return JsonValueType.Bool;
+                return JsonValueType.Null;
+            }
+        }
+
+        public sealed class Object : JsonValue, IEnumerable<KeyValuePair<string, JsonValue>>
         {
             public readonly List<KeyValuePair<string, JsonValue>> Items =
                 new List<KeyValuePair<string, JsonValue>>();
@@ -114,15 +138,55 @@ namespace ElveVel.Executor.Core
 
                 return value;
             }
+
+            public JsonValue this[string key]
+            {
+                get { return Get(key); }
+                set { Set(key, value); }
+            }
+
+            public bool ContainsKey(string key)
+            {
+                return TryGet(key, out _);
+            }
+
+            public bool Has(string key)
+            {
+                return TryGet(key, out _);
+            }
+
+            public IEnumerator<KeyValuePair<string, JsonValue>> GetEnumerator()
+            {
+                return Items.GetEnumerator();
+            }
+
+            System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
+            {
+                return Items.GetEnumerator();
+            }
         }
 
-        public sealed class Array : JsonValue
+        public sealed class Array : JsonValue, IEnumerable<string>
         {
             public readonly List<JsonValue> Items = new List<JsonValue>();
 
             public void Add(JsonValue v)
             {
                 Items.Add(v);
+            }
+
+            /// <summary>The items read as strings; a non-string item throws JsonError.</summary>
+            public IEnumerator<string> GetEnumerator()
+            {
+                foreach (JsonValue item in Items)
+                {
+                    yield return item.AsString();
+                }
+            }
+
+            System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
+            {
+                return GetEnumerator();
             }
         }
 
@@ -147,6 +211,10 @@ namespace ElveVel.Executor.Core
                 Value = v;
                 IsInteger = isInteger;
                 PreservePrecision = preservePrecision;
+            }
+
+            public Number(double v, bool integer = false) : this(v, integer, false)
+            {
             }
 
             public long AsInt

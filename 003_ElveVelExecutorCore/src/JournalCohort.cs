@@ -29,7 +29,8 @@ namespace ElveVel.Executor.Core
             /// Leave the setting as found. This covers a live or unprovable cohort process, an
             /// unrecognized value, or a matching value whose registry kind differs.
             /// </summary>
-            Refuse
+            Refuse,
+            Restore = RestoreThenFinalize
         }
 
         /// <summary>What a single member does with the current journal setting.</summary>
@@ -41,7 +42,10 @@ namespace ElveVel.Executor.Core
             /// Another member's private journal is still in place, and that member restores it.
             /// </summary>
             LeaveForMember,
-            RefuseUnrecognized
+            RefuseUnrecognized,
+            Restore = RestoreOriginal,
+            NoChange = AlreadyOriginal,
+            LeaveBehind = LeaveForMember
         }
     }
 }

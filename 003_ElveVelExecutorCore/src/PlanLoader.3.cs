@@ -1,5 +1,4 @@
 using System;
-using ElveVel.Executor.Controllers;
 
 namespace ElveVel.Executor.Core
 {

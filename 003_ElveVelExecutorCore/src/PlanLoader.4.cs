@@ -1,6 +1,5 @@
 namespace ElveVel.Executor.Core {
     using System.Linq;
-    using JsonValue = ElveVel.Executor.Core.Json.JsonValue;
 
     public static partial class PlanLoader {
         /// <summary>The v11 part construct a pre-v11 plan carries, if the step does; null when it does not.</summary>

@@ -15,6 +15,10 @@ namespace ElveVel.Executor.Core
       {
         var row = Obj(value, where);
         CheckKeys(row, new HashSet<string> { "positions","owned_positions","owned_positions_3d","general_type","catalog","end_condition","diameter","depth","length","controls","properties","profile_dimensions","thread_class","reverse_direction","feature_scope","auto_select","assembly_feature_scope","auto_select_components","propagate_feature_to_parts","witness","legacy_type","expected_hole_type","near_side_countersink","far_side_countersink","under_head_countersink","end_reference","bodies" }, where);
+        // Absent or null optional fields read as null: a driver, bounded text, a tri-state flag.
+        Driver nr(string key) => row.TryGet(key, out var v) && !v.IsNull() ? LoadDriver(v, where + "." + key) : null;
+        string ns(string key) => LoadOptStr(row, key, where, 200);
+        bool? nt(string key) => row.TryGet(key, out var v) && !v.IsNull() ? LoadBool(row, key, where) : (bool?)null;
         var definition = new SwWizardHoleDefinition {
           Positions = row.TryGet("positions", out var positions) && !positions.IsNull() ? LoadProfileRef(positions, where + ".positions") : null,
           OwnedPositions = row.TryGet("owned_positions", out var owned) && !owned.IsNull() ? LoadSwOwnedHolePositions(owned, where + ".owned_positions") : null,

@@ -192,7 +192,7 @@ public static partial class PlanLoader
             {
                 Path = path,
                 Sha256 = LoadDigest(assetObject, "sha256", where + ".asset"),
-                Bytes = LoadInt(assetObject, "bytes", where + ".asset", 0),
+                Bytes = LoadInt(assetObject, "bytes", where + ".asset", 0, null),
             });
         }
 

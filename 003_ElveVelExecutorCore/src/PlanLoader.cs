@@ -83,9 +83,9 @@ namespace ElveVel.Executor.Core
                 {
                     SolidCount = (int)LoadInt(ex, "solid_count", w, 1, 100000),
                     VolumeMm3 = vol,
-                    Centroid = LoadVec3(ex, "centroid", w, allowNull: false),
-                    BboxMin = LoadVec3(ex, "bbox_min", w, allowNull: false),
-                    BboxMax = LoadVec3(ex, "bbox_max", w, allowNull: false)
+                    Centroid = LoadVec3(ex, "centroid", w),
+                    BboxMin = LoadVec3(ex, "bbox_min", w),
+                    BboxMax = LoadVec3(ex, "bbox_max", w)
                 };
             }
             return link;
@@ -246,7 +246,7 @@ namespace ElveVel.Executor.Core
             RequireOverride(element.DiameterOverride, element.Diameter, "diameter");
             // A relational pattern never matches null, so only values that are present must be
             // positive. An absent diameter or depth passes here.
-            if (element.Diameter is <= 0 || element.BlindDepth is <= 0)
+            if (element.Diameter?.Value is <= 0 || element.BlindDepth?.Value is <= 0)
                 throw new PlanSchemaError(where + ": diameter and blind depth must be positive");
             if (element is SwAdvancedCountersinkElement countersink)
             {
@@ -317,6 +317,14 @@ namespace ElveVel.Executor.Core
                     throw new PlanSchemaError(where + ": automatic tap equation cannot have numeric depth");
             }
             return element;
+
+            // An override flag is on exactly when its value is given.
+            void RequireOverride(bool flag, object given, string name)
+            {
+                if (flag != (given != null))
+                    throw new PlanSchemaError(where + ": " + name + (flag ? " override requires a value" : " value requires its override"));
+            }
+            void RequirePositive(Driver driver) => PlanLoader.RequirePositive(driver, where);
         }
 
         private static SwAdvancedHoleDefinition LoadSwAdvancedHoleDefinition(JsonValue value, string where)
@@ -364,6 +372,21 @@ namespace ElveVel.Executor.Core
             if (expectTipArgument != result.IsDepthUptoTip.HasValue)
                 throw new PlanSchemaError(where + ": native shoulder/tip argument applicability mismatch");
             return result;
+
+            // Near elements are required and non-empty; absent or null far elements read as none.
+            SwAdvancedHoleElement[] LoadElements(string key, bool required)
+            {
+                if (!row.TryGet(key, out var list) || list.IsNull())
+                {
+                    if (required) throw new PlanSchemaError(where + "." + key + " is required");
+                    return new SwAdvancedHoleElement[0];
+                }
+                if (!(list is JsonValue.Array items)) throw new PlanSchemaError(where + "." + key + " must be an array");
+                if (required && items.Items.Count == 0) throw new PlanSchemaError(where + "." + key + " must not be empty");
+                return items.Items
+                    .Select((item, i) => LoadSwAdvancedHoleElement(item, where + "." + key + "[" + i + "]", baseline, callout))
+                    .ToArray();
+            }
         }
 
         /// <summary>

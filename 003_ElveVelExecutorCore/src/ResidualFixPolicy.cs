@@ -53,7 +53,7 @@ namespace ElveVel.Executor.Core
         /// <summary>True when the pin's removal deleted it or released it to driven.</summary>
         public static bool MayDropPinBinding(PinRemoval outcome)
         {
-            return outcome == PinRemoval.Deleted || outcome == PinRemoval.ReleasedToDriven;
+            return outcome == PinRemoval.Removed || outcome == PinRemoval.Driven;
         }
 
         /// <summary>True when the constrained status after a release is 2 or 3.</summary>
