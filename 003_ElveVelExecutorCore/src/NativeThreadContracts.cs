@@ -26,7 +26,7 @@ namespace ElveVel.Executor.Core
         {
             // domain names a top-level entry of the document. A missing entry, an entry that is
             // not an object, or a null name all raise PlanSchemaError.
-            if (!(Document.Get(domain) is JsonValue.Object table) || name == null
+            if (!Document.TryGet(domain, out JsonValue entry) || !(entry is JsonValue.Object table) || name == null
                 || !table.TryGet(name, out JsonValue value))
                 throw new PlanSchemaError("unknown native Thread " + domain + " name: " + name);
             return (int)((JsonValue.Number)value).AsInt;
