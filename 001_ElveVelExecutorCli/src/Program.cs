@@ -733,7 +733,7 @@ namespace ElveVel.Executor.Cli
                 {
                     throw outcome.Failure();
                 }
-                if (!Core.NxCapture.Stopped(outcome.Result, ref stopped))
+                if (!Core.NxCapture.Stopped(outcome.Result, out stopped))
                 {
                     return Core.NxCapture.Result(launch, sessions, seconds,
                         Core.NxExport.LicenseSessionNotice(syslogs.ToString()));
@@ -1371,7 +1371,7 @@ namespace ElveVel.Executor.Cli
             string reportPath = Path.Combine(runDir, "report.json");
             File.WriteAllLines(logPath, new[] { "drawing.start bundle=" + bundleDir + " save="
                 + Path.GetFullPath(savePath) + " model=" + modelPath });
-            Core.JsonValue.Object json = BuildDrawing(bundleDir, saveDir, drawingName, runDir, modelPath,
+            Core.JsonValue.Object json = (Core.JsonValue.Object)BuildDrawing(bundleDir, saveDir, drawingName, runDir, modelPath,
                 Str(parameters, "solidworksExe", DefaultSolidWorksExe),
                 message =>
                 {

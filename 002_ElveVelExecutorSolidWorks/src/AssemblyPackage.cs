@@ -27,7 +27,7 @@ namespace ElveVel.Executor.SolidWorks
             // same part's rows again.
             AnyRuntimeBake = partReport.AnyRuntimeBake;
             partReport.CountStepOutcomes(
-                ref StepNativeCount, ref StepBakedCount, ref StepDegradedCount, ref StepFailedCount);
+                out StepNativeCount, out StepBakedCount, out StepDegradedCount, out StepFailedCount);
             foreach (var s in partReport.Steps) StepRows.Add(ExportReport.CompactStepJson(s));
             foreach (var diagnostic in partReport.FinalCheckpointDiagnostics)
                 FinalCheckpointDiagnostics.Add(diagnostic.ToJson());
@@ -275,6 +275,16 @@ namespace ElveVel.Executor.SolidWorks
 
     public static class SwCom
     {
+        // The fixture probes' short forms (SwFixture.2.cs, .3.cs, .11.cs): a retried call whose busy
+        // retries go to stderr, a string read, a variant as text, and a late-bound Parameter lookup.
+        public static T Call<T>(Func<T> f, string what) => Call(f, what, Console.Error.WriteLine);
+        public static void Call(Action f, string what) => Call(f, what, Console.Error.WriteLine);
+        public static string Str(string what, Func<string> f) => Call(f, what, Console.Error.WriteLine);
+        public static string String(object variant) =>
+            variant == null ? null : variant as string ?? Convert.ToString(variant, System.Globalization.CultureInfo.InvariantCulture);
+        public static object Param(object owner, string name) =>
+            owner.GetType().InvokeMember("Parameter", System.Reflection.BindingFlags.InvokeMethod, null, owner, new object[] { name });
+
         // SolidWorks rejects calls (RPC_E_CALL_REJECTED / RPC_E_SERVERCALL_RETRYLATER) while a modal
         // or focus window stalls it; those are transient, so retry with backoff.
         public static T Call<T>(Func<T> f, string what, Action<string> log, int tries = 6)
@@ -357,6 +367,9 @@ namespace ElveVel.Executor.SolidWorks
         // of whichever failure the unwinding executor happens to surface.
         public static WatchdogKill Fired { get; private set; }
         internal static void ClearFired() { Fired = null; }
+
+        // A kill with no failure of the caller's own to account for (a success path that must not stand).
+        public static SwExportFailure FailureAfterKill() { return FailureAfterKill(null); }
 
         // Once a kill has landed, the failure is named for the watchdog: a failure that already carries
         // the kill's kind passes through unchanged, any other is wrapped with the kill's report detail

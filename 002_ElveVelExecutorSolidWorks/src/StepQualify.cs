@@ -98,7 +98,7 @@ namespace ElveVel.Executor.SolidWorks
                     throw new SwExportFailure("document_open", "thread profile/configuration unavailable");
                 var result = new JsonValue.Object { { "schema", new JsonValue.String("solidworks_thread_profile_capture.v1") }, { "source_sha256", new JsonValue.String(sha) },
                     { "solidworks_revision", new JsonValue.String(sw.RevisionNumber()) } };
-                var names = new JsonValue.Array(); foreach (var item in SwCom.Objs(opened.GetConfigurationNames())) names.Add(new JsonValue.String(item));
+                var names = new JsonValue.Array(); foreach (string item in SwCom.Objs(opened.GetConfigurationNames())) names.Add(new JsonValue.String(item));
                 result.Add("configurations", names); result.Add("configuration", new JsonValue.String(opened.ConfigurationManager.ActiveConfiguration.Name));
                 IFeature profileSketch = null;
                 // Only sub-features of top-level LibraryFeature features are searched. Exactly one

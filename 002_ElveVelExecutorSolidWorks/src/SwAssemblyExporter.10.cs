@@ -70,7 +70,7 @@ namespace ElveVel.Executor.SolidWorks
                 // Example: a cone radius of 10 mm at the native origin with a 45° semi-angle puts
                 // the apex 10 mm along the axis.
                 var apex = Add3(origin, Scale3(apexDistance, axis));
-                var frame = PlannedMateFrame(plan, ent, beforeTransform: true)
+                var frame = PlannedMateFrame(plan, ent, leafOnly: true)
                     ?? throw new SwExportFailure("bundle_invalid", $"tangent entity {ent.Interface}@{ent.Occurrence} has no part frame");
                 // Measured in the part frame before any component transform, so the offset stays
                 // fixed whatever pose the component takes.
@@ -273,7 +273,7 @@ namespace ElveVel.Executor.SolidWorks
                 worldFrame16 = ent.Datum.Frame;
                 return true;
             }
-            var frame = PlannedMateFrame(plan, ent, beforeTransform: true);
+            var frame = PlannedMateFrame(plan, ent, leafOnly: true);
             if (frame == null || !MateComponent(components, ent, out var comp, out _))
             {
                 return false;

@@ -53,7 +53,7 @@ public sealed partial class SwAssemblyExporter
         var mate = SwCom.Call(() => (Mate2?)asm.AddMate5(MateTypeOf(feature.Type), alignment, flip,
                 distance, distanceUpper, distanceLower, 1.0, 1.0, angle, angleUpper, angleLower,
                 false, false, 0, out status),
-            $"AddMate5({feature.Type})", _log, retries: 6);
+            $"AddMate5({feature.Type})", _log, tries: 6);
         // New mates are found by diffing names against the earlier snapshot. Any count other than
         // exactly one is treated as failure, and every new subfeature is deleted so no stray mate
         // remains.
@@ -163,28 +163,28 @@ public sealed partial class SwAssemblyExporter
                 // GetCorresponding maps the part-space entity into the assembly context. If it
                 // returns null, the part entity itself is used.
                 resolved.Add(SwCom.Call(() => comp!.GetCorresponding(edge),
-                    $"GetCorresponding(edge {ent.Interface})", _log, retries: 6) ?? edge);
+                    $"GetCorresponding(edge {ent.Interface})", _log, tries: 6) ?? edge);
             }
             else if (ent.Face is not null) {
                 var face = PartFaceOf(comp!, ent, out failure);
                 if (face is null) return false;
                 resolved.Add(SwCom.Call(() => comp!.GetCorresponding(face),
-                    $"GetCorresponding(face {ent.Interface})", _log, retries: 6) ?? face);
+                    $"GetCorresponding(face {ent.Interface})", _log, tries: 6) ?? face);
             }
             else if (ent.Vertex is not null) {
                 var vertex = PartVertexOf(comp!, ent, out failure);
                 if (vertex is null) return false;
                 resolved.Add(SwCom.Call(() => comp!.GetCorresponding(vertex),
-                    $"GetCorresponding(vertex {ent.Interface})", _log, retries: 6) ?? vertex);
+                    $"GetCorresponding(vertex {ent.Interface})", _log, tries: 6) ?? vertex);
             } else if (ent.Sketch is not null) {
                 object? sketchEntity = PartSketchEntityOf(comp!, ent, out failure);
                 if (sketchEntity is null) return false;
                 resolved.Add(SwCom.Call(() => comp!.GetCorresponding(sketchEntity),
-                    $"GetCorresponding(sketch {ent.Interface})", _log, retries: 6) ?? sketchEntity);
+                    $"GetCorresponding(sketch {ent.Interface})", _log, tries: 6) ?? sketchEntity);
             }
             else {
                 var feat = SwCom.Call(() => comp!.FeatureByName(ent.Feature!),
-                    $"FeatureByName({ent.Feature})", _log, retries: 6);
+                    $"FeatureByName({ent.Feature})", _log, tries: 6);
                 if (feat is null) {
                     failure = $"reference geometry feature not found: {ent.Feature}@{ent.Occurrence}";
                     return false;
@@ -195,7 +195,7 @@ public sealed partial class SwAssemblyExporter
                     return false;
                 }
                 resolved.Add(SwCom.Call(() => comp!.GetCorresponding(source),
-                    $"GetCorresponding({ent.Feature})", _log, retries: 6) ?? source);
+                    $"GetCorresponding({ent.Feature})", _log, tries: 6) ?? source);
             }
         }
         entities = resolved.ToArray();
@@ -374,7 +374,7 @@ public sealed partial class SwAssemblyExporter
         doc.ClearSelection2(true);
         var skm = doc.SketchManager;
         try {
-            SwCom.Call(() => skm.Insert3DSketch(false), $"Insert3DSketch(assembly datum {ent.Interface})", _log, retries: 6);
+            SwCom.Call(() => skm.Insert3DSketch(false), $"Insert3DSketch(assembly datum {ent.Interface})", _log, tries: 6);
             // AddToDB places the entity at the exact coordinates without sketch inferencing. It is
             // turned off again immediately so later sketching behaves normally.
             skm.AddToDB = true;
@@ -382,7 +382,7 @@ public sealed partial class SwAssemblyExporter
             var line = SwCom.Call(() => skm.CreateLine(
                 origin[0], origin[1], origin[2],
                 origin[0] + 0.1 * z[0], origin[1] + 0.1 * z[1], origin[2] + 0.1 * z[2]),
-                $"CreateLine(assembly datum {ent.Interface})", _log, retries: 6);
+                $"CreateLine(assembly datum {ent.Interface})", _log, tries: 6);
             skm.AddToDB = false;
             if (line is null) {
                 failure = $"assembly datum {ent.Interface}: the axis line was not created";
@@ -390,7 +390,7 @@ public sealed partial class SwAssemblyExporter
             }
             MarkConstruction(line);
             // The sketch must be closed before GetLastFeatureAdded returns its 3DProfileFeature.
-            SwCom.Call(() => skm.Insert3DSketch(true), $"close 3D sketch(assembly datum {ent.Interface})", _log, retries: 6);
+            SwCom.Call(() => skm.Insert3DSketch(true), $"close 3D sketch(assembly datum {ent.Interface})", _log, tries: 6);
             var extension = (IModelDocExtension)doc.Extension;
             var sketchFeature = extension.GetLastFeatureAdded() as IFeature;
             if (sketchFeature is null || sketchFeature.GetTypeName2() != "3DProfileFeature") {
@@ -399,7 +399,7 @@ public sealed partial class SwAssemblyExporter
             }
             SafeRenameFeature(sketchFeature, SafeName(ent.Interface));
             SwCom.Call(() => sketchFeature.SetUIState((int)swUIStates_e.swIsHidden, true),
-                $"SetUIState(hide assembly datum {ent.Interface})", _log, retries: 6);
+                $"SetUIState(hide assembly datum {ent.Interface})", _log, tries: 6);
             if (!VerifyDatumLine(sketchFeature, ent)) {
                 failure = $"assembly datum {ent.Interface}: the drawn axis does not match its frame";
                 TryDeleteFeature(doc, sketchFeature, $"assembly datum {ent.Interface} axis sketch");
@@ -418,7 +418,7 @@ public sealed partial class SwAssemblyExporter
             try {
                 if (skm.ActiveSketch is not null) {
                     doc.ClearSelection2(true);
-                    SwCom.Call(() => skm.Insert3DSketch(true), "close failed assembly datum sketch", _log, retries: 6);
+                    SwCom.Call(() => skm.Insert3DSketch(true), "close failed assembly datum sketch", _log, tries: 6);
                 }
             } catch { }
             failure = $"assembly datum {ent.Interface}: axis creation failed ({ex.Message})";
@@ -434,16 +434,16 @@ public sealed partial class SwAssemblyExporter
         doc.ClearSelection2(true);
         var skm = doc.SketchManager;
         try {
-            SwCom.Call(() => skm.Insert3DSketch(false), $"Insert3DSketch(assembly datum {ent.Interface})", _log, retries: 6);
+            SwCom.Call(() => skm.Insert3DSketch(false), $"Insert3DSketch(assembly datum {ent.Interface})", _log, tries: 6);
             skm.AddToDB = true;
             var point = SwCom.Call(() => skm.CreatePoint(origin[0], origin[1], origin[2]),
-                $"CreatePoint(assembly datum {ent.Interface})", _log, retries: 6);
+                $"CreatePoint(assembly datum {ent.Interface})", _log, tries: 6);
             skm.AddToDB = false;
             if (point is null) {
                 failure = $"assembly datum {ent.Interface}: the point was not created";
                 return null;
             }
-            SwCom.Call(() => skm.Insert3DSketch(true), $"close 3D sketch(assembly datum {ent.Interface})", _log, retries: 6);
+            SwCom.Call(() => skm.Insert3DSketch(true), $"close 3D sketch(assembly datum {ent.Interface})", _log, tries: 6);
             var extension = (IModelDocExtension)doc.Extension;
             var sketchFeature = extension.GetLastFeatureAdded() as IFeature;
             if (sketchFeature is null || sketchFeature.GetTypeName2() != "3DProfileFeature") {
@@ -452,7 +452,7 @@ public sealed partial class SwAssemblyExporter
             }
             SafeRenameFeature(sketchFeature, SafeName(ent.Interface));
             SwCom.Call(() => sketchFeature.SetUIState((int)swUIStates_e.swIsHidden, true),
-                $"SetUIState(hide assembly datum {ent.Interface})", _log, retries: 6);
+                $"SetUIState(hide assembly datum {ent.Interface})", _log, tries: 6);
             // Sketch point coordinates are in metres; the mismatch is measured in millimetres
             // against a 0.01 mm tolerance.
             if (1000.0 * Math.Sqrt(Math.Pow(point.X - origin[0], 2) +
@@ -469,7 +469,7 @@ public sealed partial class SwAssemblyExporter
             try {
                 if (skm.ActiveSketch is not null) {
                     doc.ClearSelection2(true);
-                    SwCom.Call(() => skm.Insert3DSketch(true), "close failed assembly datum sketch", _log, retries: 6);
+                    SwCom.Call(() => skm.Insert3DSketch(true), "close failed assembly datum sketch", _log, tries: 6);
                 }
             } catch { }
             failure = $"assembly datum {ent.Interface}: point creation failed ({ex.Message})";

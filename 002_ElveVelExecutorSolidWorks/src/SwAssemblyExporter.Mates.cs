@@ -584,7 +584,7 @@ public sealed partial class SwAssemblyExporter
         for (var pass = 0; ; pass++)
         {
             var outcome = ProbeCouplingMotion(plan, asm, feature, components, out var evidence);
-            if (outcome == CouplingProbeOutcome.Confirmed)
+            if (outcome == CouplingProbeOutcome.Keep)
             {
                 _log("mate " + step.Name + ": the motion probe confirms the coupling law (" + evidence + ")");
                 return FinishProbe(plan, doc, asm, state.Group, components, transforms);

@@ -542,7 +542,7 @@ namespace ElveVel.Executor.SolidWorks
                 {
                     consecutiveNull = 0;
                     var jv = new J.Array();
-                    foreach (var v in a) jv.Add(new J.Number(v, isInteger: false, roundTrip: true));
+                    foreach (var v in a) jv.Add(new J.Number(v, isInteger: false, preservePrecision: true));
                     o.Add("transform_mm", jv);
                 }
                 arr.Add(o);
@@ -665,7 +665,7 @@ namespace ElveVel.Executor.SolidWorks
         {
             var arr = new J.Array();
             foreach (var v in values)
-                arr.Add(new J.Number(v * scale, isInteger: false, roundTrip: true));
+                arr.Add(new J.Number(v * scale, isInteger: false, preservePrecision: true));
             return arr;
         }
 
@@ -1019,7 +1019,7 @@ namespace ElveVel.Executor.SolidWorks
             result.Add("point_mm", MateNumbers(pos, 1000d));
             result.Add("center_mm", MateNumbers(p.Take(3), 1000d));
             result.Add("axis_direction", MateNumbers(p.Skip(3).Take(3)));
-            result.Add("radius_mm", new J.Number(p[6] * 1000, isInteger: false, roundTrip: true));
+            result.Add("radius_mm", new J.Number(p[6] * 1000, isInteger: false, preservePrecision: true));
             return result;
         }
 
@@ -1043,7 +1043,7 @@ namespace ElveVel.Executor.SolidWorks
             result.Add("point_mm", MateNumbers(inside.Take(3), 1000d));
             result.Add("axis_point_mm", MateNumbers(p.Take(3), 1000d));
             result.Add("axis_direction", MateNumbers(p.Skip(3).Take(3)));
-            result.Add("radius_mm", new J.Number(p[6] * 1000, isInteger: false, roundTrip: true));
+            result.Add("radius_mm", new J.Number(p[6] * 1000, isInteger: false, preservePrecision: true));
             // whether the face's outward normal at its interior point points
             // away from the axis
             ReadInspectionField(result, "outward_from_axis", () =>
@@ -1437,13 +1437,13 @@ namespace ElveVel.Executor.SolidWorks
                     if (data == null)
                         throw new NotSupportedException("distance mate definition is unavailable");
                     var definition = new J.Object();
-                    definition.Add("distance_mm", new J.Number(data.Distance * 1000, isInteger: false, roundTrip: true));
+                    definition.Add("distance_mm", new J.Number(data.Distance * 1000, isInteger: false, preservePrecision: true));
                     definition.Add("is_advanced", new J.Bool(data.IsAdvancedMate));
                     definition.Add("flip_dimension", new J.Bool(data.FlipDimension));
                     if (data.IsAdvancedMate)
                     {
-                        definition.Add("minimum_mm", new J.Number(data.MinimumDistance * 1000, isInteger: false, roundTrip: true));
-                        definition.Add("maximum_mm", new J.Number(data.MaximumDistance * 1000, isInteger: false, roundTrip: true));
+                        definition.Add("minimum_mm", new J.Number(data.MinimumDistance * 1000, isInteger: false, preservePrecision: true));
+                        definition.Add("maximum_mm", new J.Number(data.MaximumDistance * 1000, isInteger: false, preservePrecision: true));
                     }
                     return definition;
                 });
@@ -1458,7 +1458,7 @@ namespace ElveVel.Executor.SolidWorks
                                 "angle mate definition is unavailable");
                         var definition = new J.Object();
                         definition.Add("angle_radians", new J.Number(
-                            data.Angle, isInteger: false, roundTrip: true));
+                            data.Angle, isInteger: false, preservePrecision: true));
                         definition.Add("is_advanced", new J.Bool(data.IsAdvancedMate));
                         definition.Add("flip_dimension", new J.Bool(data.FlipDimension));
                         definition.Add("has_reference_entity", new J.Bool(
@@ -1466,9 +1466,9 @@ namespace ElveVel.Executor.SolidWorks
                         if (data.IsAdvancedMate)
                         {
                             definition.Add("minimum_rad", new J.Number(
-                                data.MinimumAngle, isInteger: false, roundTrip: true));
+                                data.MinimumAngle, isInteger: false, preservePrecision: true));
                             definition.Add("maximum_rad", new J.Number(
-                                data.MaximumAngle, isInteger: false, roundTrip: true));
+                                data.MaximumAngle, isInteger: false, preservePrecision: true));
                         }
                         return definition;
                     });
@@ -1491,8 +1491,8 @@ namespace ElveVel.Executor.SolidWorks
                         if (data == null)
                             throw new NotSupportedException("gear mate definition is unavailable");
                         var gear = new J.Object();
-                        gear.Add("ratio_numerator", new J.Number(data.GearRatioNumerator, isInteger: false, roundTrip: true));
-                        gear.Add("ratio_denominator", new J.Number(data.GearRatioDenominator, isInteger: false, roundTrip: true));
+                        gear.Add("ratio_numerator", new J.Number(data.GearRatioNumerator, isInteger: false, preservePrecision: true));
+                        gear.Add("ratio_denominator", new J.Number(data.GearRatioDenominator, isInteger: false, preservePrecision: true));
                         gear.Add("reverse", new J.Bool(data.Reverse));
                         return gear;
                     });
@@ -1504,7 +1504,7 @@ namespace ElveVel.Executor.SolidWorks
                             throw new NotSupportedException("rack-pinion mate definition is unavailable");
                         var rp = new J.Object();
                         rp.Add("diameter_type", new J.Number((int)data.DiameterType, isInteger: true));
-                        rp.Add("diameter_value_mm", new J.Number(data.DiameterVal * 1000, isInteger: false, roundTrip: true));
+                        rp.Add("diameter_value_mm", new J.Number(data.DiameterVal * 1000, isInteger: false, preservePrecision: true));
                         rp.Add("reverse", new J.Bool(data.Reverse));
                         rp.Add("rack_entity_index", RackEntityIndexOf(mateFeature, data, doc));
                         return rp;
@@ -1523,9 +1523,9 @@ namespace ElveVel.Executor.SolidWorks
                             data.ConstraintType, isInteger: true));
                         width.Add("flip_dimension", new J.Bool(data.FlipDimension));
                         width.Add("distance_from_end_mm", new J.Number(
-                            data.DistanceFromEnd * 1000, isInteger: false, roundTrip: true));
+                            data.DistanceFromEnd * 1000, isInteger: false, preservePrecision: true));
                         width.Add("percent_from_end", new J.Number(
-                            data.PercentDistanceFromEnd, isInteger: false, roundTrip: true));
+                            data.PercentDistanceFromEnd, isInteger: false, preservePrecision: true));
                         return width;
                     });
                 else if (mate.Type == (int)SwConst.swMateType_e.swMateCONCENTRIC)
@@ -1651,7 +1651,7 @@ namespace ElveVel.Executor.SolidWorks
                 return null;
             }
             var result = new J.Array();
-            foreach (var d in t) result.Add(new J.Number(d, isInteger: false, roundTrip: true));
+            foreach (var d in t) result.Add(new J.Number(d, isInteger: false, preservePrecision: true));
             return result;
         }
 

@@ -28,6 +28,8 @@ public sealed class SwDocContext
     public string DocTitle;
     public SwMeasure Measure;
     public SwExporter Exporter;
+    /// <summary>The solid bodies each feature of this document owns, read when asked.</summary>
+    public SwOwnedBodies Owned => new SwOwnedBodies(this);
 
     public SwDocContext()
     {

@@ -24,7 +24,7 @@ namespace ElveVel.Executor.SolidWorks
                     Frame = def.Meridian.Frame,
                     Host = def.Meridian.Host,
                     Entities = def.Meridian.Entities.Where(e => e.Type == "point").ToArray(),
-                    Relations = new SketchRelation[0],
+                    Relations = new Core.SketchRelation[0],
                     Dimensions = new SketchDimension[0]
                 };
                 // The control sketch keeps only the meridian's points, with no relations or
@@ -286,6 +286,9 @@ namespace ElveVel.Executor.SolidWorks
             var proof = ObjectEntry(binding, "evidence");
             var source = ObjectEntry(proof, "source_native_properties");
             var restored = ObjectEntry(proof, "restored_native_properties");
+            // Each captured property snapshot must be the remove-thread state of its own values.
+            void RequireNativePropertyMatch(JsonValue.Object properties, JsonValue.Object values, double retainedSi, double totalSi, double fieldValue)
+                => new RemoveThreadClosure { total = total, retained = retained, source = source, proof = proof }.Validate(properties, values, retainedSi, totalSi, fieldValue);
             double field = NumberEntry(proof, "source_value_si");
             double totalDepth = NumberEntry(proof, "source_total_depth_si");
             double sourceField = NumberEntry(proof, "source_field_value");

@@ -47,9 +47,9 @@ namespace ElveVel.Executor.SolidWorks
                     Offset = origin[originIndex],
                 },
                 null);
-            string u = dpb(frame.X), v = dpb(frame.Y);
+            var shift = new SketchOffsetClosure { origin = origin }; shift.u = shift.Project(frame.X); shift.v = shift.Project(frame.Y);
 
-            var entities = original.Definition.Entities.Select(dpc).ToArray();
+            var entities = original.Definition.Entities.Select(shift.Shift).ToArray();
             var dimensions = original.Definition.Dimensions.ToList();
             // Only circles without a radius dimension get one. Existing radius dimensions are kept
             // as they are.

@@ -6,6 +6,7 @@ using System.Runtime.InteropServices;
 using ElveVel.Executor.Core;
 using SolidWorks.Interop.sldworks;
 using SolidWorks.Interop.swconst;
+using SketchFrame = ElveVel.Executor.Core.Frame;
 
 namespace ElveVel.Executor.SolidWorks
 {

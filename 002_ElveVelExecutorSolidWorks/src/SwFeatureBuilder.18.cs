@@ -577,9 +577,9 @@ namespace ElveVel.Executor.SolidWorks
             }
         }
 
-        private sealed partial class AssetImportClosure
+        private sealed partial class su
         {
-            public SwFeatureBuilder owner;
+            public SwFeatureBuilder dsl;
             public string assetPath;
             public IModelDoc2 importDoc;
             public string importTitle;

@@ -224,15 +224,15 @@ namespace ElveVel.Executor.SolidWorks
         }
 
         [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
-        private struct ro
+        private struct FeatureTreeRollup
         {
             public List<Feature> wizards;
         }
 
         [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
-        private struct sr
+        private struct MathMatrix
         {
-            public double[] a;
+            public double[] A;
         }
 
         private sealed class uh

@@ -167,7 +167,7 @@ public sealed partial class SwFeatureBuilder
         var requiresCreator = NativeWizardRequiresCreator(definition, nativeSlot);
         // The host is selected first, and the end reference is then appended with mark 2.
         // Select4/Select2 with append true keep the host selection in place.
-        SelectNativeWizardHost(sketch, world[0], requiresCreator, hasEndReference: false);
+        SelectNativeWizardHost(sketch, world[0], requiresCreator, preferCoincidentFace: false);
         _ctx.Log(string.Format(CultureInfo.InvariantCulture,
             "native Wizard placement: authored normal=({0:R},{1:R},{2:R}), " +
             "native sketch normal=({3:R},{4:R},{5:R}), " +
@@ -371,13 +371,13 @@ public sealed partial class SwFeatureBuilder
         }
 
         var producers = scope.FeatureBodies
-            .Select(reference => _featuresByStep[reference.StepIndex])
+            .Select(reference => _featuresByStep[reference.SourceStep])
             .ToList();
         Func<List<IBody2>> producerBodies = () => producers.SelectMany(_ctx.Owned.Snapshot).ToList();
         var snapshot = producerBodies();
         if (snapshot.Count != preFeature.Count ||
             Enumerable.Any(snapshot,
-                body => !Enumerable.Any(preFeature, pre => SwCom.Equal(pre, body))))
+                body => !Enumerable.Any(preFeature, pre => SameWeldObject(pre, body))))
         {
             throw new SwStepFailure(
                 "sw_hole_weldment_scope_body_identity_ambiguous: the producers' bodies are not the probed scope");

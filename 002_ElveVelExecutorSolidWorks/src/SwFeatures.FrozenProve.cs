@@ -14,7 +14,7 @@ namespace ElveVel.Executor.SolidWorks
             var targets = definition.Bodies.Select(b => ResolveMemberBody(b, tolerances)).ToList();
             // Bounds are captured before the trim exists, because the same bodies are reshaped by
             // it and the surplus check needs their original extents.
-            var before = targets.Select(b => MeasureMemberBody(b, requireCap: false)).ToList();
+            var before = targets.Select(b => MeasureMemberBody(b, includeMass: false)).ToList();
             var trimmer = definition.Boundary.Select(b =>
             {
                 if (b.Kind == "body") return (object)ResolveMemberBody(b.Body, tolerances);
@@ -53,7 +53,7 @@ namespace ElveVel.Executor.SolidWorks
                 // Surplus pieces may be deleted only while they are trimmer
                 // volume that vanished from every original body. Any extra that
                 // escapes an original body would be newly authored geometry.
-                if (discard.Any(b => !before.Any(original => WithinBounds(MeasureMemberBody(b, requireCap: false), original, tolerance))))
+                if (discard.Any(b => !before.Any(original => WithinBounds(MeasureMemberBody(b, includeMass: false), original, tolerance))))
                     throw new SwStepFailure("surplus trim piece lies outside every trimmed body's original bounds");
                 // InsertDeleteBody2 acts on the current selection, so the selection is cleared and
                 // then rebuilt from the surplus pieces only.
@@ -295,12 +295,6 @@ namespace ElveVel.Executor.SolidWorks
             public Driver PlanDriver;
             public bool Angular;
             public bool NativeDirectionOne;
-        }
-
-        private sealed class CountersinkNativeDriver
-        {
-            public double ValueSi;
-            public string Equation;
         }
 
         private sealed class TreeEntry

@@ -94,6 +94,27 @@ namespace ElveVel.Executor.SolidWorks
                 try { result.Add(name, getter()); }
                 catch (Exception error) { failures.Add(name, new String(error.GetType().Name + ": " + error.Message)); }
             }
+            // A selection read while access is held: its kind (1 face, 8 vertex, 0 other) against
+            // the expected kind, and its persistent reference.
+            JsonValue SelectionRow(object entity, uint expected)
+            {
+                Object row = new Object();
+                row.Add("expected_kind", new Number(expected, true, false));
+                row.Add("available", new Bool(entity != null));
+                if (entity == null) return row;
+                uint kind = entity is IFace2 ? 1u : entity is IVertex ? 8u : 0u;
+                row.Add("kind", new Number(kind, true, false));
+                row.Add("matches_expected", new Bool(kind == expected));
+                row.Add("persistent_reference", InspectionEvidence.PersistentReference(doc.Extension.GetPersistReference3(entity)));
+                return row;
+            }
+            JsonValue DirectionRow(object direction)
+            {
+                Object row = new Object();
+                row.Add("kind", new String(NativeFeatureGeometryProbe.ObjectValue(direction)));
+                row.Add("persistent_reference", InspectionEvidence.PersistentReference(doc.Extension.GetPersistReference3(direction)));
+                return row;
+            }
         }
         private static Object SimpleRegisteredTypeInfo(object carrier)
         {

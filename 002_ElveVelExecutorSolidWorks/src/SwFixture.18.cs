@@ -205,6 +205,16 @@ namespace ElveVel.Executor.SolidWorks
                     WriteResult(); if (!shaUnchanged || finalCount != previousCount || !toggleRestored) throw new SwExportFailure("source_mismatch", "multi-thread source/document preservation guards failed");
                 }
             }
+            // The closure the calls above name: each call builds the multi-thread run over this
+            // probe's own locals (SwFixture.23.cs, SwFixture.MultiThreadDepth.Execution.cs).
+            MultiThreadProbe MultiThreadRun() => new MultiThreadProbe { output = output, result = result, doc = doc, parentReference = parentReference, log = log, sw = previous, phases = phases, baseline = baseline, targets = targets, allRestored = allRestored };
+            void MultiThreadLog(string text) => new MultiThreadProbe { output = output }.Log(text);
+            Object CapturePhase(string label) => MultiThreadRun().Snapshot(label);
+            List<IFeature> DirectCosmeticChildren() => MultiThreadRun().CosmeticChildren();
+            string FeatureReference(IFeature feature) => MultiThreadRun().PersistentIdentity(feature);
+            void SetChildDepth(MultiThreadDepthTarget target, double value, string stage) => MultiThreadRun().SetDepth(target, value, stage);
+            void RestoreChildDepth(string stage) => MultiThreadRun().Restore(stage);
+            void WriteResult() => MultiThreadRun().WriteResult();
         }
 
         private static Array MultiThreadNumbers(double[] values)

@@ -7,7 +7,6 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using System.Windows.Automation;
-using ElveVel.Executor.Cad;
 using ElveVel.Executor.Core;
 using SolidWorks.Interop.sldworks;
 using SolidWorks.Interop.swconst;

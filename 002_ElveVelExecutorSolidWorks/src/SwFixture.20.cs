@@ -69,6 +69,7 @@ namespace ElveVel.Executor.SolidWorks
 			var baselineCount = sw.GetDocumentCount();
 			var activeBaselineTitle = (sw.ActiveDoc as IModelDoc2)?.GetTitle();
 			IModelDoc2 doc = null; bool? originalTrace = null; double? originalDepth = null; bool restoredBeforePersistedSave = false; JO originalProperties = null; string ownedReference = null; string linearName = null; JA originalState = null;
+			MultiThreadDepthHarness harness = null; ThreadDepthProbe depth = null;
 			fixture.Add("baseline_document_count", new JN(baselineCount, isInteger: true));
 			using (SwSession.BorrowForFixture(sw, output, log))
 			{
@@ -172,6 +173,41 @@ namespace ElveVel.Executor.SolidWorks
 			 }
 			}
 			}
+			// The thread-depth closure over this probe's own locals: the harness (SwFixture.23.cs)
+			// opens, snapshots and saves the owned copy; the intervention probe (SwFixture.24.cs) edits
+			// the parent depth and the owned child's linear dimension and restores them.
+			void Log(string text) => new MultiThreadDepthHarness { output = output }.Log(text);
+			MultiThreadDepthHarness Harness()
+			{
+				harness ??= new MultiThreadDepthHarness { output = output, result = fixture, sw = sw, working = working, configuration = config, parentReference = parentReference, log = log, phases = phases };
+				harness.doc = doc;
+				harness.originalDepth = originalDepth;
+				return harness;
+			}
+			ThreadDepthProbe Depth() => depth ??= new ThreadDepthProbe { harness = Harness() };
+			void Open() { var h = Harness(); h.Open(); doc = h.doc; }
+			JO PartSnapshot(string label) => Harness().Snapshot(label);
+			void SetDisplay(bool value) => Harness().SetDimensionDisplay(value);
+			// The parent/child/dimension state the restoration is checked against, with the
+			// document's equations at that moment.
+			JA EquationState(string label)
+			{
+				var state = Depth().Snapshot(label);
+				Harness().originalState = state;
+				var equations = DefaultCarrierEquations(doc);
+				state.Add("equations", equations);
+				return equations;
+			}
+			void set_parent_depth(double metres, string label) => Depth().SetParentDepth(metres, label);
+			void set_linear_global(double metres, string label) => Depth().SetDimension(metres, label);
+			// A full inspection snapshot; the "restored" snapshot first puts the parent depth and the
+			// owned dimension back to their original state.
+			void full_snapshot(string label)
+			{
+				if (label == "restored") Depth().Restore(label);
+				Harness().Snapshot(label);
+			}
+			void WriteDiagnostic() => Harness().Save();
 		}
 
 		static JA WizardThreadDepthCensus(IModelDoc2 doc, IFeature parent)

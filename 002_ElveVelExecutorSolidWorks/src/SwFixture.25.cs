@@ -385,7 +385,7 @@ public static partial class SwFixture
         internal JsonValue ReadDraftOutward() => new JsonValue.Bool(hole.extrude.GetDraftOutward(forward));
         internal JsonValue ReadDraftAngle() => SwFixture.ali(hole.extrude.GetDraftAngle(forward));
     }
-    private sealed partial class aby
+    private sealed partial class DisplayProbeContext
     {
         public ElveVel.Executor.Core.JsonValue.Array rows;
         public string observedFullName;

@@ -27,7 +27,7 @@ public static partial class SwFixture
         drawingPath = Path.GetFullPath(drawingPath).Replace('/', Path.DirectorySeparatorChar);
         assemblyPath = Path.GetFullPath(assemblyPath).Replace('/', Path.DirectorySeparatorChar);
         Directory.CreateDirectory(runDir);
-        using SwSession session = new(runDir, exePath);
+        using SwSession session = new(runDir, exePath, Console.Error.WriteLine);
         session.Start();
         ISldWorks sw = session.Sw;
         var result = new J.Object();
@@ -200,7 +200,7 @@ public static partial class SwFixture
         drawingPath = Path.GetFullPath(drawingPath).Replace('/', Path.DirectorySeparatorChar);
         assemblyPath = Path.GetFullPath(assemblyPath).Replace('/', Path.DirectorySeparatorChar);
         Directory.CreateDirectory(runDir);
-        using SwSession session = new(runDir, exePath);
+        using SwSession session = new(runDir, exePath, Console.Error.WriteLine);
         session.Start();
         ISldWorks sw = session.Sw;
         var result = new J.Object();
@@ -342,7 +342,7 @@ public static partial class SwFixture
     {
         partPath = Path.GetFullPath(partPath).Replace('/', Path.DirectorySeparatorChar);
         Directory.CreateDirectory(runDir);
-        using SwSession session = new(runDir, exePath);
+        using SwSession session = new(runDir, exePath, Console.Error.WriteLine);
         session.Start();
         ISldWorks sw = session.Sw;
         int err = 0, warn = 0;
@@ -408,7 +408,7 @@ public static partial class SwFixture
     {
         partPath = Path.GetFullPath(partPath).Replace('/', Path.DirectorySeparatorChar);
         Directory.CreateDirectory(runDir);
-        using SwSession session = new(runDir, exePath);
+        using SwSession session = new(runDir, exePath, Console.Error.WriteLine);
         session.Start();
         ISldWorks sw = session.Sw;
         int err = 0, warn = 0;
@@ -498,7 +498,7 @@ public static partial class SwFixture
     {
         partPath = Path.GetFullPath(partPath).Replace('/', Path.DirectorySeparatorChar);
         Directory.CreateDirectory(runDir);
-        using SwSession session = new(runDir, exePath);
+        using SwSession session = new(runDir, exePath, Console.Error.WriteLine);
         session.Start();
         ISldWorks sw = session.Sw;
         int err = 0, warn = 0;

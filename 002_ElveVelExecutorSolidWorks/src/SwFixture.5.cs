@@ -322,6 +322,56 @@ namespace ElveVel.Executor.SolidWorks
                 }
             }
             }
+            // The global-chain closure (GlobalChainProbe, SwFixture.24.cs) over this probe's own locals.
+            GlobalChainProbe Chain() => new GlobalChainProbe { definition = definition, output = output, result = result, sw = sw, working = working,
+                errors = errors, warnings = warnings, doc = doc, ownerRef = ownerRef, log = log, phases = phases,
+                boreName = boreName, boreIdentity = boreIdentity, farName = farName, farIdentity = farIdentity };
+            void Record(JsonValue.Object record) =>
+                File.WriteAllText(Path.Combine(output, "result.json"), Json.Write(record), new UTF8Encoding(false));
+            // Opens the owned working copy independently, activates it without a rebuild and keeps
+            // its inspection as the stage's evidence.
+            IModelDoc2 Inspect(string label, JsonValue.Object record, JsonValue.Array rows)
+            {
+                IModelDoc2 opened = Chain().Open();
+                int activation = 0;
+                sw.ActivateDoc3(opened.GetTitle(), false, (int)swRebuildOnActivation_e.swDontRebuildActiveDoc, ref activation);
+                JsonValue.Object inspection = new SwInspector(sw, log).InspectOpen(opened);
+                File.WriteAllText(Path.Combine(output, label + ".inspection.json"), Json.Write(inspection), new UTF8Encoding(false));
+                var row = new JsonValue.Object();
+                rows.Add(row);
+                row.Add("stage", new JsonValue.String(label));
+                row.Add("activate_error", new JsonValue.Number(activation, true, false));
+                row.Add("whats_wrong_count", inspection.Get("whats_wrong_count"));
+                Record(record);
+                return opened;
+            }
+            IDimension DimensionValue(string name, JsonValue.Object identity) => Chain().ResolveDimension(name, identity);
+            // Evaluates and rebuilds the owned copy while it is still open; a closed copy is only
+            // recorded as such.
+            void Rebuild(string label, JsonValue.Object record, JsonValue.Array rows)
+            {
+                var row = new JsonValue.Object();
+                rows.Add(row);
+                row.Add("stage", new JsonValue.String(label));
+                bool open = doc != null && sw.GetOpenDocumentByName(working) != null;
+                row.Add("document_open", new JsonValue.Bool(open));
+                if (open)
+                {
+                    row.Add("evaluate_all", new JsonValue.Number(doc.GetEquationMgr().EvaluateAll(), true, false));
+                    row.Add("rebuild", new JsonValue.Bool(doc.ForceRebuild3(false)));
+                }
+                Record(record);
+            }
+            // Checks the chain at the expected bore, saves, reopens and checks again; the reopened
+            // document replaces the caller's.
+            void Capture(string label, double expectedBore, ref IModelDoc2 current)
+            {
+                GlobalChainProbe chain = Chain();
+                chain.doc = current;
+                var scope = new ChainScope();
+                chain.SaveAndReopen(label, expectedBore, ref scope);
+                current = chain.doc;
+            }
         }
 
         public static JsonValue.Object PerturbHoleInExistingInstance(int pid, string source, string variable, double value, string output)

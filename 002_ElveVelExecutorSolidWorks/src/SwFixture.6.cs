@@ -302,7 +302,7 @@ namespace ElveVel.Executor.SolidWorks
                 // run still writes report.json.
                 if (report.ErrorKind == null && captureInspection)
                 {
-                    JsonValue.Object inspection = new SwInspector(application, log).Inspect(saveAs, report.FeatureIdentities);
+                    JsonValue.Object inspection = new SwInspector(application, log).Inspect(saveAs);
                     File.WriteAllText(Path.Combine(output, "inspection.json"), Json.Write(inspection), new UTF8Encoding(false));
                 }
                 return report.ToJson();

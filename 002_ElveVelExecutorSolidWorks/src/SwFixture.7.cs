@@ -174,7 +174,7 @@ namespace ElveVel.Executor.SolidWorks
                             wantedType == drilledHole ? 2.0594885173533086
                                 : wantedType == counterboredHole ? .010 : -1,
                             wantedType == counterboredHole ? .003 : -1,
-                            -1, -1, -1, -1, -1, -1, -1, -1, -1, -1, "", false, false,
+                            -1, -1, -1, -1, -1, -1, -1, -1, -1, "", false, false,
                             false, false, true, false);
                         if (seedWizard == null)
                         {
@@ -563,6 +563,18 @@ namespace ElveVel.Executor.SolidWorks
                                 "library CreateFeature returned null");
                         }
                         var createdWizards = new List<SwSld.IFeature>();
+                        // Collects the Wizard features the inserted library brought in, walking its
+                        // sub-features depth first.
+                        void visit(SwSld.IFeature feature)
+                        {
+                            int children = 0;
+                            for (var child = feature.GetFirstSubFeature() as SwSld.IFeature; child != null; child = child.GetNextSubFeature() as SwSld.IFeature)
+                            {
+                                if (++children > 256) throw new SwExportFailure("native_step", "library sub-feature census exceeds bound");
+                                if (child.GetTypeName2() == "HoleWzd") createdWizards.Add(child);
+                                visit(child);
+                            }
+                        }
                         visit(dim);
                         // Single throws unless visit collected exactly one feature, so a library
                         // holding no Wizard or several is rejected here.
@@ -1948,6 +1960,30 @@ namespace ElveVel.Executor.SolidWorks
                             "source_mismatch", "template original changed");
                     }
                 }
+            }
+            // The proof's progress: each phase's elapsed time, each named stage's inspection (its
+            // time counted as diagnostics) and the result so far.
+            void timingUntil(string phase, Stopwatch watch)
+            {
+                var timing = new JsonValue.Object();
+                timing.Add("phase", new JsonValue.String(phase));
+                timing.Add("elapsed_ms", new JsonValue.Number(watch.Elapsed.TotalMilliseconds, false, true));
+                timings.Add(timing);
+            }
+            void artifactProgress()
+            {
+                var watch = Stopwatch.StartNew();
+                File.WriteAllText(Path.Combine(output, "result.json"), Json.Write(result), new System.Text.UTF8Encoding(false));
+                diagnosticMilliseconds += watch.Elapsed.TotalMilliseconds;
+            }
+            void mark(string stage)
+            {
+                var watch = Stopwatch.StartNew();
+                log(stage);
+                File.WriteAllText(Path.Combine(output, "stage-" + stage + ".inspection.json"),
+                    Json.Write(new SwInspector(sw, log).InspectOpen(doc)), new System.Text.UTF8Encoding(false));
+                diagnosticMilliseconds += watch.Elapsed.TotalMilliseconds;
+                artifactProgress();
             }
         }
     }

@@ -455,6 +455,75 @@ namespace ElveVel.Executor.SolidWorks
             // returned to the caller.
             if (failure != null) ExceptionDispatchInfo.Capture(failure).Throw();
             return result;
+
+            // The default-carrier closure (WizardCarrierSession, SwFixture.25.cs) over this probe's
+            // own locals; each call sees their current values.
+            WizardCarrierSession Session() => new WizardCarrierSession { recipe = recipe, output = output, result = result, clock = clock,
+                access = access, stages = stages, doc = doc, heldOwner = heldOwner, original = original, sw = sw,
+                retainedCarriers = retainedCarriers, pid = pid, working = working, inspector = inspector };
+            // Marks the stage, then opens its row with the elapsed time and the access state.
+            JsonValue.Object DefaultCarrierStage(JsonValue.Array rows, Stopwatch watch, Action<string> marker, string label)
+            {
+                marker(label);
+                WizardCarrierSession session = Session();
+                session.stages = rows;
+                session.clock = watch;
+                return session.BeginStage(label);
+            }
+            // Acquires a definition carrier from the verified source owner as its own stage; the
+            // first verified owner is handed back through held.
+            IWizardHoleFeatureData2 DiagnosticGetDefinitionSnapshot(IModelDoc2 owned, ISldWorks application, JsonValue.Object pinned,
+                string label, JsonValue.Array rows, Stopwatch watch, List<IWizardHoleFeatureData2> retained, ref IFeature held)
+            {
+                WizardCarrierSession session = Session();
+                session.doc = owned;
+                session.sw = application;
+                session.recipe = pinned;
+                session.stages = rows;
+                session.clock = watch;
+                session.retainedCarriers = retained;
+                session.heldOwner = held;
+                IWizardHoleFeatureData2 carrier = session.AcquireCarrier(label);
+                held = session.heldOwner;
+                return carrier;
+            }
+            // Reads the carrier's SDK properties around the owned dimension census as its own stage.
+            JsonValue.Object DiagnosticRawDefinitionSnapshot(IModelDoc2 owned, IWizardHoleFeatureData2 carrier, string label,
+                bool dimensionsToo, JsonValue.Array rows, Stopwatch watch)
+            {
+                WizardCarrierSession session = Session();
+                session.doc = owned;
+                session.stages = rows;
+                session.clock = watch;
+                return session.CaptureStage(label, carrier, dimensionsToo);
+            }
+            // Records the native command state and the document count after an action, and writes
+            // result.json; a detached instance or document is recorded rather than thrown.
+            void RecordDefaultDiagnostic(JsonValue.Array rows, ISldWorks application, IModelDoc2 owned,
+                IWizardHoleFeatureData2 carrier, Stopwatch watch)
+            {
+                WizardCarrierSession session = Session();
+                session.stages = rows;
+                session.clock = watch;
+                session.sw = application;
+                session.doc = owned;
+                var row = new JsonValue.Object();
+                row.Add("stage", new JsonValue.String("native_diagnostic"));
+                row.Add("elapsed_ms", ala(watch.Elapsed.TotalMilliseconds));
+                row.Add("access_held", new JsonValue.Bool(access));
+                row.Add("carrier_held", new JsonValue.Bool(carrier != null));
+                rows.Add(row);
+                try
+                {
+                    row.Add("command_state", SimplePmpCommandState(application, owned));
+                    row.Add("document_count", new JsonValue.Number(SwCom.Objs((object)application.GetDocuments()).Length, true));
+                }
+                catch (Exception unavailable) when (unavailable is COMException || unavailable is InvalidComObjectException)
+                {
+                    row.Add("diagnostic_unavailable", new JsonValue.String(unavailable.GetType().FullName + ": " + unavailable.Message));
+                }
+                session.WriteResult();
+            }
         }
 
         /// <summary>

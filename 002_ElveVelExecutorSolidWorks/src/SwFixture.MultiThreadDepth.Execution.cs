@@ -11,7 +11,7 @@ namespace ElveVel.Executor.SolidWorks
 {
     public static partial class SwFixture
     {
-        private sealed partial class MultiThreadDepthRun
+        private sealed partial class MultiThreadProbe
         {
             public string output;
             public JsonValue.Object result;

@@ -18,7 +18,7 @@ public sealed partial class SwInspector
     var seen = new Dictionary<string, Feature>(StringComparer.Ordinal);
     JsonValue.Object? Visit(Feature feature)
     {
-      var jsonFeature = Write(feature, null);
+      var jsonFeature = Write(doc, feature, null, features);
       if (jsonFeature is null) return null;
       string publicId = jsonFeature.String("id");
       // A repeated public id is fatal. The message tells apart one native object reached twice
@@ -43,17 +43,17 @@ public sealed partial class SwInspector
   {
     if (sk is null) throw new NotSupportedException("sketch object unavailable");
     var o = new JsonValue.Object();
-    o.Add("constrained_status", new JsonValue.Number(sk.GetConstrainedStatus(), integral: true));
+    o.Add("constrained_status", new JsonValue.Number(sk.GetConstrainedStatus(), integer: true));
     var points = SwCom.Objs(sk.GetSketchPoints());
-    o.Add("sketch_point_count", new JsonValue.Number(points.Length, integral: true));
+    o.Add("sketch_point_count", new JsonValue.Number(points.Length, integer: true));
     // Distinct collapses points with identical coordinate strings, so this array can be shorter
     // than sketch_point_count.
     var pts = new JsonValue.Array(); foreach (var s in SketchPointModelCoords(sk).Distinct()) pts.Add(new JsonValue.String(s));
     o.Add("sketch_points_model_mm", pts);
-    o.Add("segment_count", new JsonValue.Number(SwCom.Objs(sk.GetSketchSegments()).Length, integral: true));
-    ReadField(o, "block_instance_count", () => new JsonValue.Number(sk.GetSketchBlockInstanceCount(), integral: true));
-    ReadField(o, "text_segment_count", () => new JsonValue.Number(SwCom.Objs(sk.GetSketchTextSegments()).Length, integral: true));
-    ReadField(o, "picture_count", () => new JsonValue.Number(sk.GetSketchPictureCount(), integral: true));
+    o.Add("segment_count", new JsonValue.Number(SwCom.Objs(sk.GetSketchSegments()).Length, integer: true));
+    ReadField(o, "block_instance_count", () => new JsonValue.Number(sk.GetSketchBlockInstanceCount(), integer: true));
+    ReadField(o, "text_segment_count", () => new JsonValue.Number(SwCom.Objs(sk.GetSketchTextSegments()).Length, integer: true));
+    ReadField(o, "picture_count", () => new JsonValue.Number(sk.GetSketchPictureCount(), integer: true));
     ReadField(o, "geometry", () => SketchGeometry(sk));
     ReadField(o, "native_host", () => SketchNativeHost(doc, sk, null));
     var rm = sk.RelationManager;
@@ -67,7 +67,7 @@ public sealed partial class SwInspector
     foreach (var r in SwCom.Objs(rm.GetRelations(0)).Cast<ISketchRelation>())
     {
       var rel = new JsonValue.Object();
-      rel.Add("type", new JsonValue.Number(r.GetRelationType(), integral: true));
+      rel.Add("type", new JsonValue.Number(r.GetRelationType(), integer: true));
       rel.Add("suppressed", new JsonValue.Bool(r.Suppressed));
       ReadField(
         rel, "entities", () => EntityReferences(r.GetEntities(), sk, doc, ownerFeature));
@@ -85,7 +85,7 @@ public sealed partial class SwInspector
           () => RelationDefinitionEvidence(doc, sk, r, ownerFeature));
       relations.Add(rel);
     }
-    o.Add("relation_count", new JsonValue.Number(rc, integral: true));
+    o.Add("relation_count", new JsonValue.Number(rc, integer: true));
     o.Add("relations", relations);
     return o;
   }
@@ -123,8 +123,8 @@ public sealed partial class SwInspector
       matches[local, definitionIndex] || persistentMatches[local, definitionIndex];
     for (int i = 0; i < 2; i++) for (int d = 0; d < 2; d++)
         if (_sw.IsSame(instances[i], definitions[d]) == 1)
-        { matches[i, d] = true; objectPairs.Add(new JsonValue.Array(
-            new JsonValue.Number(i, integral: true), new JsonValue.Number(d, integral: true))); }
+        { matches[i, d] = true; objectPairs.Add(new JsonValue.Array {
+            new JsonValue.Number(i, integer: true), new JsonValue.Number(d, integer: true) }); }
     // Persistent identity is tried only where object identity failed, so one pair never sits in
     // both lists.
     for (int i = 0; i < 2; i++) for (int d = 0; d < 2; d++)
@@ -132,8 +132,8 @@ public sealed partial class SwInspector
           SamePersistentEntity(doc, instances[i], definitions[d]))
         {
           persistentMatches[i, d] = true;
-          persistentPairs.Add(new JsonValue.Array(
-            new JsonValue.Number(i, integral: true), new JsonValue.Number(d, integral: true)));
+          persistentPairs.Add(new JsonValue.Array {
+            new JsonValue.Number(i, integer: true), new JsonValue.Number(d, integer: true) });
         }
     if (relation.GetRelationType() == MidpointRelationType)
       for (int local = 0; local < 2; local++)
@@ -158,8 +158,8 @@ public sealed partial class SwInspector
               !agrees(local, 1 - d) && !agrees(1 - local, d);
             if (!objectCompanion && !objectOffPair && !persistentCompanion && !persistentOffPair) continue;
             externalLinks.Add(new JsonValue.Object {
-              { "local_index", new JsonValue.Number(local, integral: true) },
-              { "definition_index", new JsonValue.Number(d, integral: true) },
+              { "local_index", new JsonValue.Number(local, integer: true) },
+              { "definition_index", new JsonValue.Number(d, integer: true) },
               { "basis", new JsonValue.String(objectCompanion ? "object_identity"
                   : objectOffPair ? "unique_unmatched_pair"
                   : persistentCompanion ? "persistent_reference_identity" : "unique_unmatched_persistent_pair") },
@@ -180,8 +180,8 @@ public sealed partial class SwInspector
               !matches[point, 1 - external] && !matches[1 - point, external];
             if (!unambiguous) continue;
             objectLinks.Add(new JsonValue.Object {
-              { "local_index", new JsonValue.Number(point, integral: true) },
-              { "definition_index", new JsonValue.Number(external, integral: true) },
+              { "local_index", new JsonValue.Number(point, integer: true) },
+              { "definition_index", new JsonValue.Number(external, integer: true) },
               { "basis", new JsonValue.String(matches[point, external] && !matches[point, 1 - external] &&
                 !matches[1 - point, external] ? "object_identity" : "unique_unmatched_pair") },
             });
@@ -222,7 +222,7 @@ public sealed partial class SwInspector
     // referenceType is filled by the call and reported even for non-face hosts.
     int referenceType = 0; var host = sketch.GetReferenceEntity(ref referenceType);
     var result = new JsonValue.Object {
-      { "reference_type", new JsonValue.Number(referenceType, integral: true) },
+      { "reference_type", new JsonValue.Number(referenceType, integer: true) },
       { "state", new JsonValue.String(beforeFeature is null ? "current_document" : "before_feature") },
     };
     if (beforeFeature is not null) result.Add("context_feature", NativeSketchFeatureIdentity(doc, beforeFeature));

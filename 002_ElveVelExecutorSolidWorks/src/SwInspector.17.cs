@@ -172,7 +172,7 @@ namespace ElveVel.Executor.SolidWorks
                     string type = child.GetTypeName2();
                     if (type != "ProfileFeature" && type != "3DProfileFeature") continue;
                     add(child, null);
-                    if (includeExternalDependencies) addDependencies(child, new JsonValue.Array());
+                    if (includeExternalDependencies) addDependencies(child, new List<IFeature>());
                 }
             }
             return result;
@@ -203,7 +203,7 @@ namespace ElveVel.Executor.SolidWorks
                 }
             }
 
-            void addDependencies(IFeature feature, JsonValue.Array ancestors)
+            void addDependencies(IFeature feature, List<IFeature> ancestors)
             {
                 // The ancestor list is the current path. A feature already on it would recurse
                 // forever.
@@ -215,7 +215,7 @@ namespace ElveVel.Executor.SolidWorks
                     if (source == null) continue;
                     // Each branch gets its own copy of the path, so sibling dependencies do not
                     // block each other.
-                    var next = new JsonValue.Array();
+                    var next = new List<IFeature>();
                     foreach (IFeature item in ancestors) next.Add(item);
                     next.Add(feature);
                     if (sketch != null) addDependencies(source, next);

@@ -131,7 +131,7 @@ namespace ElveVel.Executor.SolidWorks
             try { measurement = NativeRemoveThreadGeometry.Measure(definition); }
             catch (Exception exception) when (exception is NotSupportedException || exception is JsonError || exception is InvalidCastException)
             { return null; }
-            JsonValue.Object before = ((JsonValue.Object)definition.Get("owned_shape_profile")).Get("before");
+            JsonValue.Object before = (JsonValue.Object)((JsonValue.Object)definition.Get("owned_shape_profile")).Get("before");
             // The recorded context feature must be the feature being probed. Otherwise dimension
             // values could be read from a different part of the model.
             if (((JsonValue.Object)before.Get("context_feature")).Get("persistent_reference").AsString()

@@ -316,6 +316,7 @@ namespace ElveVel.Executor.SolidWorks
         private sealed class CountersinkProbeObservation
         {
             public string Name;
+            public string Feature, FullName;
             public ElveVel.Executor.Core.JsonValue.Object Record;
             public int ParameterType;
             public double Original, Delta;
@@ -351,6 +352,7 @@ namespace ElveVel.Executor.SolidWorks
             public int ParameterType;
             public int DisplayType;
             public Tuple<string, string> PointIdentity;
+            public int Kind { get => ParameterType; set => ParameterType = value; }
         }
         private sealed class NativeProbeField
         {
@@ -362,6 +364,7 @@ namespace ElveVel.Executor.SolidWorks
             public double Value, ScaleFromSi;
             public int ParameterType;
             public double? CounterboreHeadClearanceSi;
+            public int StorageSign;
         }
 
         private sealed class RemoveThreadProbeState
@@ -488,7 +491,7 @@ namespace ElveVel.Executor.SolidWorks
                 if (point == null || inspector._sw.IsSame(point.GetSketch(), sketch) != 1)
                     throw new System.NotSupportedException("native Advanced Hole shape endpoint belongs to a different sketch");
                 ElveVel.Executor.Core.JsonValue.Object shape = inspector.AdvancedShapeEndpointIdentity(doc, point, sketch);
-                shape.Add("sketch_mm", Array(new[] { point.X * MToMm, point.Y * MToMm, point.Z * MToMm }));
+                shape.Add("sketch_mm", Numbers(new[] { point.X * MToMm, point.Y * MToMm, point.Z * MToMm }));
                 return shape;
             }
         }

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using SolidWorks.Interop.sldworks;
 using ElveVel.Executor.Core;
-using static ElveVel.Executor.SolidWorks.Sw;
+using static ElveVel.Executor.SolidWorks.SwInspector;
 using sw = SolidWorks.Interop.swconst;
 
 namespace ElveVel.Executor.SolidWorks {

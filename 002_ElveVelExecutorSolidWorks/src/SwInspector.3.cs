@@ -330,7 +330,7 @@ namespace ElveVel.Executor.SolidWorks
                 // not selected. -1 is written as JSON null.
                 int selectedIndex = Array.FindIndex(matches, indices => indices[0] == index);
                 var row = new JsonValue.Object { { "selected", new JsonValue.Bool(selectedIndex >= 0) }, { "selected_index", selectedIndex < 0 ? (JsonValue)new JsonValue.Null() : N(selectedIndex) } };
-                ReadField(row, "visible", () => new JsonValue.Bool(body.Visible == 1));
+                ReadField(row, "visible", () => new JsonValue.Bool(body.Visible));
                 ReadField(row, "features", () => BodySourceFeatures(doc, body));
                 array.Add(row);
             }

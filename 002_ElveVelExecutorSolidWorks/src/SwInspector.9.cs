@@ -6,8 +6,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
 using Core;
-using SolidWorks.Interop.sldworks;
-using SolidWorks.Interop.swconst;
+using global::SolidWorks.Interop.sldworks;
+using global::SolidWorks.Interop.swconst;
 using Array = ElveVel.Executor.Core.JsonValue.Array;
 using Object = ElveVel.Executor.Core.JsonValue.Object;
 

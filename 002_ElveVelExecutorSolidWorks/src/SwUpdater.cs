@@ -821,7 +821,7 @@ namespace ElveVel.Executor.SolidWorks
                 throw new SwExportFailure("verify_failed",
                     "the rebuilt document reports " + _report.WhatsWrongCount + " error(s)/warning(s)");
             var measurer = new SwMeasure(_session.Sw, _options.Log);
-            IMeasureResult measured = measurer.Measure(_doc);
+            MeasuredState measured = measurer.Measure(_doc);
             List<CheckpointMismatch> mismatches = CheckpointCompare.Compare(measured, plan.FinalCheckpoint, plan.Tolerances);
             if (mismatches.Count > 0)
                 throw new SwExportFailure("verify_failed",
@@ -918,7 +918,7 @@ namespace ElveVel.Executor.SolidWorks
             root.Add("build_id", new JsonValue.String(plan.Source.BuildId));
             root.Add("run_id", new JsonValue.String(plan.Source.RunId));
             root.Add("structure_digest", new JsonValue.String(plan.StructureDigest));
-            root.Add("lowering_version", new JsonValue.Number(plan.LoweringVersion, isInt: true));
+            root.Add("lowering_version", new JsonValue.Number(plan.LoweringVersion, integer: true));
             // A null digest is written as an empty string, so the key is always present.
             root.Add("parameter_values_digest", new JsonValue.String(plan.Source.ParameterValuesDigest ?? ""));
             root.Add("graph_digest", new JsonValue.String(plan.Source.GraphDigest ?? ""));
@@ -988,7 +988,7 @@ namespace ElveVel.Executor.SolidWorks
             root.Add("bindings", bindings);
             // The feature count is re-read from the document, so the next update's add/delete
             // check compares against this tree.
-            root.Add("feature_count", new JsonValue.Number(SwDefinitionHash.FeatureCountOf(_doc), isInt: true));
+            root.Add("feature_count", new JsonValue.Number(SwDefinitionHash.FeatureCountOf(_doc), integer: true));
             // Carried forward verbatim from the prior stamp.
             root.Add("baked_assets", ProvenanceStamp.BakedAssetsJson(prior.BakedAssets));
             // The prior projection digest is bound to the ORIGINAL exported plan,
@@ -996,7 +996,7 @@ namespace ElveVel.Executor.SolidWorks
             // stays comparable); the projection rule version was already proven
             // equal to this executor's own rules in Admit.
             root.Add("update_projection_digest", new JsonValue.String(prior.UpdateProjectionDigest));
-            root.Add("update_projection_version", new JsonValue.Number(prior.UpdateProjectionVersion, isInt: true));
+            root.Add("update_projection_version", new JsonValue.Number(prior.UpdateProjectionVersion, integer: true));
             if (changedHashes > 0)
                 _options.Log("WARNING: " + changedHashes + " definition hash(es) changed across the update rebuild; the new stamp records the live state");
             SwExporter.WriteStampProperty(_doc, root);
@@ -1055,7 +1055,7 @@ namespace ElveVel.Executor.SolidWorks
                     throw new SwExportFailure("verify_failed",
                         "the reopened updated file reports whatsWrong " + whatsWrong);
                 var measurer = new SwMeasure(_session.Sw, _options.Log);
-                IMeasureResult measured = measurer.Measure(doc);
+                MeasuredState measured = measurer.Measure(doc);
                 List<CheckpointMismatch> mismatches = CheckpointCompare.Compare(measured, plan.FinalCheckpoint, plan.Tolerances);
                 if (mismatches.Count > 0)
                     throw new SwExportFailure("verify_failed",

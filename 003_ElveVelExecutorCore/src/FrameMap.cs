@@ -41,7 +41,7 @@ namespace ElveVel.Executor.Core
         // Derive the similarity carrying plan-frame coordinates onto the
         // realized sketch: requires parallel normals (|dot| at least
         // 1 - parallelTolerance) and coplanar hosts.
-        public static FrameMap Between(Frame plan, Frame actual, double parallelTolerance)
+        public static FrameMap Between(Frame plan, Frame actual, double parallelTolerance = 1e-6)
         {
             // Only the magnitude is tested, so antiparallel normals (dot near -1) pass and produce
             // a mirrored map.

@@ -170,6 +170,9 @@ namespace ElveVel.Executor.Core
         {
             public readonly List<JsonValue> Items = new List<JsonValue>();
 
+            public Array() { }
+            public Array(IEnumerable<JsonValue> items) { Items.AddRange(items); }
+
             public void Add(JsonValue v)
             {
                 Items.Add(v);

@@ -94,6 +94,11 @@ namespace ElveVel.Executor.Core
         /// </summary>
         public bool IsV2 { get { return Schema == SchemaNameV2; } }
 
+        /// <summary>The name a stamped variable carries among the document's equations: its
+        /// recorded rename, or the variable name itself when it was never renamed.</summary>
+        public string VariableOriginalName(string variable)
+            => VariableRenames.TryGetValue(variable, out string renamed) ? renamed : variable;
+
         /// <summary>The stamp's identity fields; <c>graph_digest</c> is null when absent.</summary>
         public JsonValue.Object IdentityJson() => new JsonValue.Object
         {

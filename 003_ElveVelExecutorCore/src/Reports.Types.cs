@@ -178,13 +178,13 @@ namespace ElveVel.Executor.Core
 
         // The checkpoint fields by name, in report order; the names are the report's JSON keys,
         // with _x/_y/_z for the vector components.
-        private static Dictionary<string, double> Fields(MeasuredState m)
+        internal static Dictionary<string, double> Fields(MeasuredState m)
         {
             return Fields(m.VolumeMm3, m.BboxMin, m.BboxMax, m.Centroid, m.SolidCount, m.SurfaceBodyCount,
                 m.SurfaceAreaMm2);
         }
 
-        private static Dictionary<string, double> Fields(Checkpoint c)
+        internal static Dictionary<string, double> Fields(Checkpoint c)
         {
             return Fields(c.VolumeMm3, c.BboxMin, c.BboxMax, c.Centroid, c.SolidCount, c.SurfaceBodyCount,
                 c.SurfaceAreaMm2);
@@ -214,7 +214,7 @@ namespace ElveVel.Executor.Core
         // Volume and area are relative to the expected value (never below a 1 mm3 / 1 mm2
         // floor); lengths take the larger of the absolute tolerance and the relative one over the
         // expected box diagonal; the counts must match exactly.
-        private static double Tolerance(string field, Checkpoint expected, PlanTolerances tolerances)
+        internal static double Tolerance(string field, Checkpoint expected, PlanTolerances tolerances)
         {
             if (field == "volume_mm3")
                 return tolerances.VolumeRelative * Math.Max(1.0, Math.Abs(expected.VolumeMm3));

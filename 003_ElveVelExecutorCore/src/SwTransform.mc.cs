@@ -78,6 +78,26 @@ namespace ElveVel.Executor.Core
             return new[] { PositiveAngle(a), PositiveAngle(b), PositiveAngle(c) };
         }
 
+        /// <summary>
+        /// Applies a MathTransform.ArrayData (rotation rows 0-8, translation in metres at 9-11,
+        /// scale at 12) to a model point in millimetres; a direction (rel true) skips the
+        /// translation. The result is in millimetres.
+        /// </summary>
+        public static Vec3 Map(double[] arrayData, Vec3 point, bool rel)
+        {
+            if (arrayData == null || arrayData.Length < 13)
+                throw new ArgumentException("a transform array holds at least 13 numbers");
+            double[] p = { point.X, point.Y, point.Z };
+            var o = new double[3];
+            for (int j = 0; j < 3; j++)
+            {
+                double s = 0;
+                for (int i = 0; i < 3; i++) s += p[i] * arrayData[i * 3 + j];
+                o[j] = s * arrayData[12] + (rel ? 0 : arrayData[9 + j] * 1000.0);
+            }
+            return new Vec3(o[0], o[1], o[2]);
+        }
+
         private static double PositiveAngle(double radians)
         {
             double tau = Math.PI * 2;

@@ -101,17 +101,17 @@ namespace SolidWorks.Interop.sldworks
         double AdvancedHoleType { get; }
         bool CustomizeCallout { get; }
         double FarSideElementsCount { get; }
-        object FastenerCallout { get; }
-        object FastenerFinish { get; }
-        object FastenerID { get; }
+        string FastenerCallout { get; }
+        string FastenerFinish { get; }
+        string FastenerID { get; }
         bool FastenerIsStandard { get; }
         double FastenerLength { get; }
         bool FastenerLengthFeature { get; }
         bool FastenerLengthPart { get; }
         bool FastenerLengthUntilDistance { get; }
-        object FastenerNormStandard { get; }
+        string FastenerNormStandard { get; }
         double FastenerStandard { get; }
-        object FastenerType { get; }
+        string FastenerType { get; }
         object GetFarSideElements();
         object GetNearSideElements();
         bool HoleAdd8 { get; }
@@ -119,7 +119,7 @@ namespace SolidWorks.Interop.sldworks
         void ReleaseSelectionAccess();
         double SelectedThreadIndex { get; }
         object Selection { get; }
-        object ThreadClass { get; }
+        string ThreadClass { get; }
         string ThreadCustomCallout { get; }
         double ThreadCustomCalloutType { get; }
         double ThreadFromListCount { get; }
@@ -142,6 +142,7 @@ namespace SolidWorks.Interop.sldworks
     }
     public partial interface IAnnotation
     {
+        new int GetType();
         int Color { get; set; }
         object GetAttachedEntities3();
         int GetAttachedEntityCount3();
@@ -159,8 +160,8 @@ namespace SolidWorks.Interop.sldworks
     }
     public partial interface IAssemblyDoc
     {
-        object AddComponent5(string arg0, int arg1, string arg2, bool arg3, string arg4, double arg5, int arg6, double arg7);
-        object AddMate5(int arg0, int arg1, bool arg2, int arg3, int arg4, int arg5, int arg6, int arg7, int arg8, int arg9, int arg10, bool arg11, bool arg12, int arg13, out int arg14);
+        Component2 AddComponent5(string arg0, int arg1, string arg2, bool arg3, string arg4, double arg5, int arg6, double arg7);
+        object AddMate5(int arg0, int arg1, bool arg2, double arg3, double arg4, double arg5, double arg6, double arg7, double arg8, double arg9, double arg10, bool arg11, bool arg12, int arg13, out int arg14);
         object CreateMate(object arg0);
         object CreateMateData(int arg0);
         void FixComponent();
@@ -168,7 +169,7 @@ namespace SolidWorks.Interop.sldworks
         object GetComponents(bool arg0);
         int GetLightWeightComponentCount();
         object GetUnloadedComponentNames(out object arg0, out object arg1, out object arg2, out object arg3);
-        object HasUnloadedComponents();
+        bool HasUnloadedComponents();
         int ResolveAllLightWeightComponents(bool arg0);
         object UnfixComponent();
     }
@@ -176,13 +177,14 @@ namespace SolidWorks.Interop.sldworks
     public partial interface IBaseFlangeFeatureData
     {
         bool AccessSelections(IModelDoc2 arg0, object arg1);
-        double BendRadius { get; }
+        double BendRadius { get; set; }
         object GetCustomBendAllowance();
         double KFactor { get; }
         void ReleaseSelectionAccess();
-        bool ReverseThickness { get; }
-        double Thickness { get; }
+        bool ReverseThickness { get; set; }
+        double Thickness { get; set; }
         bool UseGaugeTable { get; }
+        void SetCustomBendAllowance(object arg0);
     }
     public partial interface IBCurveParams
     {
@@ -195,6 +197,7 @@ namespace SolidWorks.Interop.sldworks
     }
     public partial interface IBody2
     {
+        int GetType();
         bool ApplyTransform(object arg0);
         object Copy2(bool arg0);
         object GetBodyBox();
@@ -209,6 +212,7 @@ namespace SolidWorks.Interop.sldworks
         void HideBody(bool arg0);
         bool IsSheetMetal();
         string Name { get; }
+        bool Select(bool arg0, int arg1);
         bool Select2(bool arg0, object arg1);
         bool Visible { get; }
     }
@@ -216,7 +220,7 @@ namespace SolidWorks.Interop.sldworks
     {
         IAnnotation GetAnnotation();
         object GetPosition(int arg0);
-        sbyte GroupCount { get; }
+        int GroupCount { get; }
     }
     public partial interface IChamferFeatureData2
     {
@@ -235,13 +239,13 @@ namespace SolidWorks.Interop.sldworks
     {
         bool AccessSelections(object arg0, object arg1);
         object Axis { get; }
-        bool EqualSpacing { get; }
+        bool EqualSpacing { get; set; }
         object PatternFeatureArray { get; }
         void ReleaseSelectionAccess();
         bool ReverseDirection { get; }
-        object SkippedItemArray { get; }
-        double Spacing { get; }
-        double TotalInstances { get; }
+        object SkippedItemArray { get; set; }
+        double Spacing { get; set; }
+        double TotalInstances { get; set; }
     }
     public partial interface ICoincidentMateFeatureData
     {
@@ -255,11 +259,11 @@ namespace SolidWorks.Interop.sldworks
         object GetBodies3(int arg0, out object arg1);
         object GetChildren();
         double GetConstrainedStatus();
-        object GetCorresponding(IFace2 arg0);
+        object GetCorresponding(object arg0);
         object GetModelDoc2();
         string GetPathName();
         int GetSuppression();
-        object GetSuppression2();
+        int GetSuppression2();
         bool IsFixed();
         bool IsPatternInstance();
         bool IsRoot();
@@ -267,7 +271,7 @@ namespace SolidWorks.Interop.sldworks
         string Name2 { get; }
         string ReferencedConfiguration { get; }
         bool Select4(bool arg0, object arg1, bool arg2);
-        object SetSuppression2(int arg0);
+        int SetSuppression2(int arg0);
         double Solving { get; }
         MathTransform Transform2 { get; set; }
     }
@@ -284,7 +288,7 @@ namespace SolidWorks.Interop.sldworks
     }
     public partial interface IConfigurationManager
     {
-        IConfiguration ActiveConfiguration { get; }
+        Configuration ActiveConfiguration { get; }
     }
     public partial interface ICoordinateSystemElement
     {
@@ -312,11 +316,11 @@ namespace SolidWorks.Interop.sldworks
     {
         bool AccessSelections(object arg0, object arg1);
         double ApplyThread { get; set; }
-        double BlindDepth { get; }
+        double BlindDepth { get; set; }
         object ConfigurationNames { get; }
         int ConfigurationOption { get; }
         double Diameter { get; set; }
-        double DiameterType { get; }
+        double DiameterType { get; set; }
         IEdge Edge { get; }
         double EndCondition { get; set; }
         void ReleaseSelectionAccess();
@@ -386,6 +390,7 @@ namespace SolidWorks.Interop.sldworks
 
     public partial interface IDeleteBodyFeatureData
     {
+        void ReleaseSelectionAccess();
         bool AccessSelections(ModelDoc2 arg0, object arg1);
         object Bodies { get; }
         int GetBodiesCount();
@@ -400,10 +405,13 @@ namespace SolidWorks.Interop.sldworks
     }
     public partial interface IDimension
     {
+        int GetType();
+        bool ReadOnly { get; }
+        bool IsDesignTableDimension();
         int DrivenState { get; set; }
         string FullName { get; }
         IFeature GetFeatureOwner();
-        object GetSketch();
+        ISketch GetSketch();
         object GetSystemValue3(int arg0, object arg1);
         string Name { get; set; }
         object ReferencePoints { get; }
@@ -422,6 +430,7 @@ namespace SolidWorks.Interop.sldworks
     }
     public partial interface IDisplayDimension
     {
+        new int GetType();
         IAnnotation GetAnnotation();
         Dimension GetDimension2(int arg0);
         string GetNameForSelection();
@@ -447,7 +456,7 @@ namespace SolidWorks.Interop.sldworks
         bool ActivateSheet(string arg0);
         void ActivateView(object arg0);
         object ActiveDrawingView { get; }
-        object CreateDrawViewFromModelView3(string arg0, string arg1, double arg2, double arg3, int arg4);
+        View CreateDrawViewFromModelView3(string arg0, string arg1, double arg2, double arg3, int arg4);
         void CreateLayer2(string arg0, string arg1, int arg2, int arg3, int arg4, bool arg5, bool arg6);
         View CreateSectionViewAt5(double arg0, double arg1, int arg2, string arg3, int arg4, object arg5, int arg6);
         void EditSheet2();
@@ -458,9 +467,9 @@ namespace SolidWorks.Interop.sldworks
         object GetSheetNames();
         object InsertCenterMark3(int arg0, bool arg1, bool arg2);
         ITableAnnotation InsertTableAnnotation2(bool arg0, double arg1, double arg2, int arg3, string arg4, int arg5, int arg6);
-        object NewSheet4(string arg0, int arg1, int arg2, int arg3, int arg4, bool arg5, string arg6, double arg7, double arg8, string arg9, int arg10, int arg11, int arg12, int arg13, int arg14, int arg15);
+        bool NewSheet4(string arg0, int arg1, int arg2, int arg3, int arg4, bool arg5, string arg6, double arg7, double arg8, string arg9, int arg10, int arg11, int arg12, int arg13, int arg14, int arg15);
         void SetCurrentLayer(string arg0);
-        object SetupSheet6(string arg0, int arg1, int arg2, int arg3, int arg4, bool arg5, string arg6, double arg7, double arg8, string arg9, bool arg10, int arg11, int arg12, int arg13, int arg14, int arg15, int arg16);
+        bool SetupSheet6(string arg0, int arg1, int arg2, int arg3, int arg4, bool arg5, string arg6, double arg7, double arg8, string arg9, bool arg10, int arg11, int arg12, int arg13, int arg14, int arg15, int arg16);
     }
 
     public partial interface IDrSection
@@ -484,13 +493,14 @@ namespace SolidWorks.Interop.sldworks
 
     public partial interface IEdgeFlangeFeatureData
     {
+        void ReleaseSelectionAccess();
         bool AccessSelections(object arg0, object arg1);
         double AutoReliefType { get; }
         double BendAngle { get; }
         double BendRadius { get; }
         object Edges { get; }
         double GapDistance { get; }
-        object GetCustomBendAllowance();
+        ICustomBendAllowance GetCustomBendAllowance();
         double OffsetDimType { get; }
         double OffsetDistance { get; }
         double OffsetType { get; }
@@ -505,6 +515,7 @@ namespace SolidWorks.Interop.sldworks
     }
     public partial interface IEntity
     {
+        object GetComponent();
         bool Select4(bool arg0, object arg1);
     }
 
@@ -589,7 +600,7 @@ namespace SolidWorks.Interop.sldworks
     public partial interface IFeature
     {
         object GetDefinition();
-        double GetErrorCode2(out object arg0);
+        int GetErrorCode2(out bool arg0);
         char GetFaceCount();
         object GetFaces();
         object GetFirstDisplayDimension();
@@ -621,14 +632,15 @@ namespace SolidWorks.Interop.sldworks
 
     public partial interface IFeatureManager
     {
+        Feature InsertSewRefSurface(bool arg0, bool arg1, bool arg2, double arg3, double arg4);
         IFeature AdvancedHole2(object arg0, object arg1, bool arg2, bool arg3, bool arg4, ref object arg5);
-        object CreateCoordinateSystemUsingNumericalValues(bool arg0, double arg1, double arg2, double arg3, bool arg4, double arg5, double arg6, double arg7);
-        object CreateCustomBendAllowance();
+        Feature CreateCoordinateSystemUsingNumericalValues(bool arg0, double arg1, double arg2, double arg3, bool arg4, double arg5, double arg6, double arg7);
+        CustomBendAllowance CreateCustomBendAllowance();
         object CreateDefinition(int arg0);
         Feature CreateFeature(object arg0);
         IStructuralMemberGroup CreateStructuralMemberGroup();
-        object EditRollback(int arg0, string arg1);
-        object FeatureCut4(bool arg0, bool arg1, bool arg2, int arg3, int arg4, double arg5, double arg6, bool arg7, bool arg8, bool arg9, bool arg10, double arg11, double arg12, bool arg13, bool arg14, bool arg15, bool arg16, bool arg17, bool arg18, bool arg19, bool arg20, bool arg21, bool arg22, int arg23, double arg24, bool arg25, bool arg26);
+        bool EditRollback(int arg0, string arg1);
+        Feature FeatureCut4(bool arg0, bool arg1, bool arg2, int arg3, int arg4, double arg5, double arg6, bool arg7, bool arg8, bool arg9, bool arg10, double arg11, double arg12, bool arg13, bool arg14, bool arg15, bool arg16, bool arg17, bool arg18, bool arg19, bool arg20, bool arg21, bool arg22, int arg23, double arg24, bool arg25, bool arg26);
         Feature FeatureExtrusion3(bool arg0, bool arg1, bool arg2, int arg3, int arg4, double arg5, double arg6, bool arg7, bool arg8, bool arg9, bool arg10, double arg11, double arg12, bool arg13, bool arg14, bool arg15, bool arg16, bool arg17, bool arg18, bool arg19, int arg20, double arg21, bool arg22);
         object FeatureRevolve2(bool arg0, bool arg1, bool arg2, bool arg3, bool arg4, bool arg5, int arg6, int arg7, double arg8, double arg9, bool arg10, bool arg11, int arg12, int arg13, int arg14, double arg15, double arg16, bool arg17, bool arg18, bool arg19);
         object GetFeatures(bool arg0);
@@ -638,7 +650,7 @@ namespace SolidWorks.Interop.sldworks
         Feature InsertDeleteBody2(bool arg0);
         Feature InsertFeatureChamfer(int arg0, int arg1, double arg2, double arg3, double arg4, int arg5, int arg6, int arg7);
         Feature InsertFeatureTreeFolder2(int arg0);
-        IFeature InsertMoveCopyBody2(double arg0, double arg1, double arg2, int arg3, int arg4, int arg5, int arg6, int arg7, int arg8, double arg9, bool arg10, int arg11);
+        Feature InsertMoveCopyBody2(double arg0, double arg1, double arg2, int arg3, int arg4, int arg5, int arg6, int arg7, int arg8, double arg9, bool arg10, int arg11);
         object InsertProtrusionBlend2(bool arg0, bool arg1, bool arg2, int arg3, int arg4, int arg5, int arg6, int arg7, bool arg8, bool arg9, bool arg10, int arg11, int arg12, int arg13, bool arg14, bool arg15, bool arg16, int arg17);
         object InsertReferencePoint(int arg0, int arg1, double arg2, int arg3);
         object InsertRefPlane(object arg0, double arg1, int arg2, double arg3, int arg4, double arg5);
@@ -646,9 +658,9 @@ namespace SolidWorks.Interop.sldworks
         object InsertSheetMetalBaseFlange2(double arg0, bool arg1, double arg2, double arg3, double arg4, bool arg5, int arg6, int arg7, int arg8, CustomBendAllowance arg9, bool arg10, int arg11, double arg12, double arg13, double arg14, bool arg15, bool arg16, bool arg17, bool arg18);
         Feature InsertStructuralWeldment5(string arg0, int arg1, bool arg2, System.Runtime.InteropServices.DispatchWrapper[] arg3, string arg4);
         object InsertWeldmentFeature();
-        IFeature InsertWeldmentTrimFeature2(int arg0, int arg1, double arg2, System.Runtime.InteropServices.DispatchWrapper[] arg3, System.Runtime.InteropServices.DispatchWrapper[] arg4);
+        Feature InsertWeldmentTrimFeature2(int arg0, int arg1, double arg2, System.Runtime.InteropServices.DispatchWrapper[] arg3, System.Runtime.InteropServices.DispatchWrapper[] arg4);
         bool IsNameUsed(int arg0, string arg1);
-        Feature SimpleHole2(double arg0, bool arg1, bool arg2, bool arg3, int arg4, int arg5, double arg6, int arg7, bool arg8, bool arg9, bool arg10, bool arg11, double arg12, int arg13, bool arg14, bool arg15, bool arg16, bool arg17, bool arg18, bool arg19, bool arg20, bool arg21, bool arg22);
+        Feature SimpleHole2(double arg0, bool arg1, bool arg2, bool arg3, int arg4, int arg5, double arg6, double arg7, bool arg8, bool arg9, bool arg10, bool arg11, double arg12, double arg13, bool arg14, bool arg15, bool arg16, bool arg17, bool arg18, bool arg19, bool arg20, bool arg21, bool arg22);
     }
 
     public partial interface IFrame
@@ -692,7 +704,7 @@ namespace SolidWorks.Interop.sldworks
         int FastenerID { get; }
         bool GetCellData(string arg0, int arg1, out string arg2);
         bool GetColumnNames(out object arg0);
-        bool GetRowCount(out object arg0);
+        bool GetRowCount(out int arg0);
         string StandardName { get; }
         int TableTypeID { get; }
     }
@@ -726,7 +738,7 @@ namespace SolidWorks.Interop.sldworks
         bool IsDirection2Specified();
         object PatternFeatureArray { get; }
         void ReleaseSelectionAccess();
-        object SkippedItemArray { get; }
+        object SkippedItemArray { get; set; }
     }
     public partial interface ILocalCircularPatternFeatureData
     {
@@ -757,6 +769,7 @@ namespace SolidWorks.Interop.sldworks
     }
     public partial interface ILoftFeatureData
     {
+        void ReleaseSelectionAccess();
         bool AccessSelections(IModelDoc2 arg0, object arg1);
         int GetProfileCount();
         object PickPoints { get; }
@@ -777,12 +790,15 @@ namespace SolidWorks.Interop.sldworks
     }
     public partial interface IMate2
     {
+        int Alignment { get; }
+        int Type { get; }
         int GetMateEntityCount();
         IMateEntity2 MateEntity(int arg0);
     }
 
     public partial interface IMateEntity2
     {
+        int ReferenceType2 { get; }
         object EntityParams { get; }
         object Reference { get; }
         IComponent2 ReferenceComponent { get; }
@@ -801,6 +817,7 @@ namespace SolidWorks.Interop.sldworks
     {
         object ArrayData { get; }
         object Inverse();
+        object Multiply(object arg0);
     }
 
     public partial interface IMathUtility
@@ -845,6 +862,8 @@ namespace SolidWorks.Interop.sldworks
 
     public partial interface IModelDoc2
     {
+        double ClosestDistance(object arg0, object arg1, out object arg2, out object arg3);
+        int GetType();
         object ActiveView { get; }
         object AddDiameterDimension2(double arg0, double arg1, int arg2);
         object AddDimension2(object arg0, object arg1, double arg2);
@@ -874,7 +893,7 @@ namespace SolidWorks.Interop.sldworks
         string GetTitle();
         object GetUnits();
         bool GetUserPreferenceToggle(int arg0);
-        object InsertAxis2(bool arg0);
+        bool InsertAxis2(bool arg0);
         object InsertDatumTag2();
         object InsertGtol();
         object InsertNote(string arg0);
@@ -885,10 +904,10 @@ namespace SolidWorks.Interop.sldworks
         object Parameter(object arg0);
         double ParameterValue(object arg0);
         bool Save3(int arg0, ref int arg1, ref int arg2);
-        object SaveBMP(string arg0, int arg1, int arg2);
+        bool SaveBMP(string arg0, int arg1, int arg2);
         ISelectionMgr SelectionManager { get; }
         void SetUserPreferenceToggle(int arg0, bool arg1);
-        object ShowConfiguration2(string arg0);
+        bool ShowConfiguration2(string arg0);
         bool ShowFeatureErrorDialog { get; set; }
         object ShowNamedView2(string arg0, int arg1);
         void SketchAddConstraints(string arg0);
@@ -906,12 +925,12 @@ namespace SolidWorks.Interop.sldworks
         string GetActivePropertyManagerPage();
         Feature GetLastFeatureAdded();
         object GetMotionStudyManager();
-        object GetObjectByPersistReference3(byte[] arg0, out object arg1);
+        object GetObjectByPersistReference3(object arg0, out int arg1);
         byte[] GetPersistReference3(object arg0);
         int GetUserPreferenceInteger(int arg0, int arg1);
         bool GetUserPreferenceToggle(int arg0, int arg1);
         int GetWhatsWrongCount();
-        int IsSamePersistentID(byte[] arg0, byte[] arg1);
+        int IsSamePersistentID(object arg0, object arg1);
         object Rebuild(int arg0);
         bool SaveAs3(string arg0, int arg1, object arg2, object arg3, object arg4, ref int arg5, ref int arg6);
         bool SelectByID2(object arg0, string arg1, object arg2, object arg3, object arg4, bool arg5, object arg6, object arg7, int arg8);
@@ -964,9 +983,10 @@ namespace SolidWorks.Interop.sldworks
     }
     public partial interface IPartDoc
     {
+        object CreateFeatureFromBody3(object arg0, bool arg1, int arg2);
         object FeatureByName(string arg0);
         object GetBodies2(int arg0, bool arg1);
-        IFeature InsertPart3(string arg0, int arg1, string arg2);
+        Feature InsertPart3(string arg0, int arg1, string arg2);
         bool IsWeldment();
     }
 
@@ -1003,6 +1023,7 @@ namespace SolidWorks.Interop.sldworks
     }
     public partial interface IRefPlaneFeatureData
     {
+        void ReleaseSelectionAccess();
         bool AccessSelections(IModelDoc2 arg0, object arg1);
         double Angle { get; }
         double Distance { get; }
@@ -1069,15 +1090,20 @@ namespace SolidWorks.Interop.sldworks
     public partial interface ISilhouetteEdge
     {
         bool Select2(bool arg0, SelectData arg1);
+        object GetCurve();
+        object GetEndPoint();
+        object GetStartPoint();
     }
 
     public partial interface ISimpleFilletFeatureData2
     {
-        object AccessSelections(IModelDoc2 arg0, object arg1);
+        bool AccessSelections(IModelDoc2 arg0, object arg1);
         int ConicTypeForCrossSectionProfile { get; }
         object Edges { get; }
         bool Initialize(int arg0);
-        object ReleaseSelectionAccess();
+        void ReleaseSelectionAccess();
+        double DefaultRadius { get; set; }
+        bool PropagateToTangentFaces { get; set; }
     }
 
     public partial interface ISimpleHoleFeatureData
@@ -1156,7 +1182,7 @@ namespace SolidWorks.Interop.sldworks
         object GetSketchTextSegments();
         bool Is3D();
         MathTransform ModelToSketchTransform { get; }
-        ISketchPoint RelationManager { get; }
+        ISketchRelationManager RelationManager { get; }
         void SetAutomaticSolve(bool arg0);
     }
 
@@ -1173,7 +1199,7 @@ namespace SolidWorks.Interop.sldworks
 
     public partial interface ISketchBlockDefinition
     {
-        object GetSketch();
+        ISketch GetSketch();
     }
 
     public partial interface ISketchBlockInstance
@@ -1193,7 +1219,7 @@ namespace SolidWorks.Interop.sldworks
         bool AccessSelections(object arg0, object arg1);
         double BendAngle { get; }
         double BendRadius { get; }
-        object GetCustomBendAllowance();
+        ICustomBendAllowance GetCustomBendAllowance();
         object GetFixedFace(out double arg0, out double arg1, out double arg2);
         double PositionType { get; }
         void ReleaseSelectionAccess();
@@ -1222,14 +1248,14 @@ namespace SolidWorks.Interop.sldworks
         ISketch ActiveSketch { get; }
         bool AddToDB { get; set; }
         SketchSegment Create3PointArc(double arg0, double arg1, double arg2, double arg3, double arg4, double arg5, double arg6, double arg7, double arg8);
-        object CreateArc(double arg0, double arg1, int arg2, double arg3, double arg4, int arg5, double arg6, double arg7, int arg8, object arg9);
+        SketchSegment CreateArc(double arg0, double arg1, int arg2, double arg3, double arg4, int arg5, double arg6, double arg7, int arg8, object arg9);
         object CreateBoundaryHatch(int arg0, int arg1, int arg2, string arg3, string arg4);
-        object CreateCircleByRadius(double arg0, double arg1, int arg2, double arg3);
+        object CreateCircleByRadius(double arg0, double arg1, double arg2, double arg3);
         object CreateCornerRectangle(double arg0, double arg1, int arg2, double arg3, double arg4, int arg5);
         SketchSpline CreateEquationSpline2(string arg0, string arg1, string arg2, string arg3, string arg4, bool arg5, double arg6, double arg7, double arg8, bool arg9, bool arg10);
         SketchSegment CreateLine(double arg0, double arg1, double arg2, double arg3, double arg4, double arg5);
         SketchPoint CreatePoint(double arg0, double arg1, double arg2);
-        object CreateSpline(double[] arg0);
+        SketchSegment CreateSpline(double[] arg0);
         bool DisplayWhenAdded { get; set; }
         void Insert3DSketch(bool arg0);
         void InsertSketch(bool arg0);
@@ -1239,7 +1265,7 @@ namespace SolidWorks.Interop.sldworks
     {
         void AddRelation(System.Runtime.InteropServices.DispatchWrapper[] arg0, int arg1);
         bool DeleteAllRelations();
-        object DeleteRelation(SketchRelation arg0);
+        bool DeleteRelation(SketchRelation arg0);
         object GetID();
         object GetRelations();
         double GetRelationsCount();
@@ -1267,11 +1293,16 @@ namespace SolidWorks.Interop.sldworks
     }
     public partial interface ISketchRelationManager
     {
+        bool DeleteRelation(SketchRelation arg0);
         object GetRelations(int arg0);
+        int GetRelationsCount(int arg0);
+        void AddRelation(System.Runtime.InteropServices.DispatchWrapper[] arg0, int arg1);
+        bool DeleteAllRelations();
     }
 
     public partial interface ISketchSegment
     {
+        int GetType();
         bool ConstructionGeometry { get; set; }
         object CreateWireBody();
         object GetCurve();
@@ -1304,7 +1335,7 @@ namespace SolidWorks.Interop.sldworks
     {
         object ActivateDoc3(object arg0, bool arg1, int arg2, ref int arg3);
         object ActiveDoc { get; }
-        object CloseAllDocuments(bool arg0);
+        bool CloseAllDocuments(bool arg0);
         void CloseDoc(object arg0);
         bool CommandInProgress { get; set; }
         object DocumentVisible(bool arg0, int arg1);
@@ -1326,15 +1357,15 @@ namespace SolidWorks.Interop.sldworks
         IFrame IFrameObject();
         bool IsCommandEnabled(int arg0);
         int IsSame(object arg0, object arg1);
-        object LoadFile4(string arg0, string arg1, object arg2, ref int arg3);
+        ModelDoc2 LoadFile4(string arg0, string arg1, object arg2, ref int arg3);
         object NewDocument(object arg0, int arg1, double arg2, double arg3);
         ModelDoc2 OpenDoc6(string arg0, int arg1, object arg2, string arg3, ref int arg4, ref int arg5);
         string RevisionNumber();
         bool RunCommand(int arg0, string arg1);
-        object SetCurrentWorkingDirectory(string arg0);
+        bool SetCurrentWorkingDirectory(string arg0);
         bool SetUserPreferenceIntegerValue(int arg0, int arg1);
         void SetUserPreferenceToggle(int arg0, bool arg1);
-        object StartupProcessCompleted { get; }
+        bool StartupProcessCompleted { get; }
         bool UserControl { get; set; }
         bool Visible { get; set; }
     }
@@ -1376,6 +1407,8 @@ namespace SolidWorks.Interop.sldworks
 
     public partial interface IStructuralMemberGroup
     {
+        SketchPoint LocateProfilePoint { get; set; }
+        object AlignmentVector { get; }
         int AlignAxis { get; set; }
         double Angle { get; set; }
         bool ApplyCornerTreatment { get; set; }
@@ -1521,6 +1554,8 @@ namespace SolidWorks.Interop.sldworks
         int Crop2(bool arg0, bool arg1, int arg2);
         object GetAnnotations();
         object GetCorrespondingEntity(object arg0);
+        object GetVisibleComponents();
+        object GetVisibleEntities2(object arg0, int arg1);
         string GetName2();
         object GetNextView();
         object GetOutline();
@@ -1532,7 +1567,7 @@ namespace SolidWorks.Interop.sldworks
         double[] Position { get; set; }
         string ReferencedConfiguration { get; set; }
         double ScaleDecimal { get; set; }
-        object SetDisplayMode4(bool arg0, int arg1, bool arg2, bool arg3, bool arg4);
+        bool SetDisplayMode4(bool arg0, int arg1, bool arg2, bool arg3, bool arg4);
         void SetDisplayTangentEdges2(int arg0);
         void SetName2(string arg0);
         void SetVisible(bool arg0, bool arg1);
@@ -1595,7 +1630,7 @@ namespace SolidWorks.Interop.sldworks
         string FastenerType { get; }
         int FastenerType2 { get; }
         bool FeatureScope { get; set; }
-        System.Runtime.InteropServices.DispatchWrapper[] FeatureScopeBodies { get; set; }
+        object FeatureScopeBodies { get; set; }
         object GetEndConditionReference(out int arg0);
         int GetFeatureScopeBodiesCount();
         double GetSketchPointCount();
@@ -1653,6 +1688,10 @@ namespace SolidWorks.Interop.sldworks
     }
 
     public partial interface MathUtility : IMathUtility
+    {
+    }
+
+    public partial interface Mate2 : IMate2
     {
     }
 
@@ -1749,6 +1788,14 @@ namespace SolidWorks.Interop.sldworks
     }
 
     public partial interface WizardHoleFeatureData2 : IWizardHoleFeatureData2
+    {
+    }
+
+    public partial interface IWizardHole
+    {
+    }
+
+    public partial interface WizardHole : IWizardHole
     {
     }
 }

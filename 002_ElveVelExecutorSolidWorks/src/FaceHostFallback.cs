@@ -1,0 +1,52 @@
+// The sketch-host fallback for a datum plane: among the planar model faces, the ones lying in the
+// plane's XY plane (normal along the frame Z, the face on the plane), nearest first to the point
+// of interest and then the largest.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using ElveVel.Executor.Core;
+
+namespace ElveVel.Executor.SolidWorks
+{
+    public static class FaceHostFallback
+    {
+        /// <summary>Coplanar means within 0.001 mm of the plane at the face's point nearest the
+        /// point of interest.</summary>
+        private const double PlaneToleranceMm = 0.001;
+
+        /// <summary>The index of the chosen candidate, or -1 when no face lies in the plane;
+        /// <paramref name="reason"/> says what was chosen or why none was.</summary>
+        public static int Choose(List<FaceCandidate> candidates, Frame frame, Vec3 point, out string reason)
+        {
+            int chosen = -1;
+            double chosenDistance = double.PositiveInfinity, chosenArea = 0d;
+            int coplanar = 0;
+            Vec3 normal = frame.Z;
+            for (int i = 0; i < (candidates?.Count ?? 0); i++)
+            {
+                FaceCandidate candidate = candidates[i];
+                Vec3 on = candidate.ClosestPoint(point);
+                Vec3 faceNormal = candidate.NormalAt(on);
+                bool parallel = ProbeMatcher.SameDirection(faceNormal, normal) || ProbeMatcher.SameDirection(faceNormal, -1d * normal);
+                if (!parallel || normal.Length <= 0d) continue;
+                double offPlane = Math.Abs((on - frame.Origin).Dot(normal)) / normal.Length;
+                if (!(offPlane <= PlaneToleranceMm)) continue;
+                coplanar++;
+                double distance = point.DistanceTo(on);
+                // Nearest face first; between equally near faces the larger wins.
+                if (distance < chosenDistance - PlaneToleranceMm
+                    || (Math.Abs(distance - chosenDistance) <= PlaneToleranceMm && candidate.AreaMm2 > chosenArea))
+                {
+                    chosen = i;
+                    chosenDistance = distance;
+                    chosenArea = candidate.AreaMm2;
+                }
+            }
+            reason = chosen < 0
+                ? "no planar face lies in the datum plane"
+                : candidates[chosen].Name + " of " + coplanar + " coplanar face(s), "
+                    + chosenDistance.ToString("0.######", CultureInfo.InvariantCulture) + " mm from the point";
+            return chosen;
+        }
+    }
+}

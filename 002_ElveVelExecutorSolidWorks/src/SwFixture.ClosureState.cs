@@ -1,0 +1,25 @@
+// Members of two fixture closure classes that their files use and do not declare: the Wizard
+// end-condition evidence closure (aar, SwFixture.25.cs; the state WriteWizardEndDiagnostic in
+// SwFixture.8.cs works on) and the display-probe accessor context (SwFixture.25.cs/.26.cs).
+using System;
+using ElveVel.Executor.Core;
+using SolidWorks.Interop.sldworks;
+
+namespace ElveVel.Executor.SolidWorks;
+
+public static partial class SwFixture
+{
+    private sealed partial class aar
+    {
+        public IModelDoc2 doc;
+        public Feature feature;
+        public IWizardHoleFeatureData2 data;
+        public byte[] expectedReference;
+    }
+
+    private sealed partial class DisplayProbeContext
+    {
+        // One isolated read into the row; COM, unsupported and cast failures become an error entry.
+        internal void Probe(JsonValue.Object row, string name, Func<JsonValue> getter) => Read(name, getter, row);
+    }
+}

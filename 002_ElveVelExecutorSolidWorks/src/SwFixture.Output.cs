@@ -1,0 +1,26 @@
+// The output folder of the 3D Wizard discovery probe (swFixture-m.cs): its executor log and its
+// JSON evidence files.
+using System;
+using System.IO;
+using ElveVel.Executor.Core;
+
+namespace ElveVel.Executor.SolidWorks
+{
+    public static partial class SwFixture
+    {
+        sealed class Output
+        {
+            public string output;
+
+            internal void Log(string text)
+            {
+                File.AppendAllText(Path.Combine(output, "executor.log"), DateTime.UtcNow.ToString("o") + " " + text + Environment.NewLine);
+            }
+
+            internal void Write(string name, JsonValue value)
+            {
+                SimpleProbeWrite(output, name, value);
+            }
+        }
+    }
+}

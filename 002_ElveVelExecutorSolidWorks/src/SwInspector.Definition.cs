@@ -1,0 +1,311 @@
+// The feature rows of an inspection (Write) and the native definition of one feature
+// (FeatureDefinition), read through the per-kind readers and reader scopes of SwInspector.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using ElveVel.Executor.Core;
+using SolidWorks.Interop.sldworks;
+
+namespace ElveVel.Executor.SolidWorks
+{
+    public sealed partial class SwInspector
+    {
+        /// <summary>
+        /// Writes the feature's row, then the rows of its sub-features (each naming its parent),
+        /// into features, and returns the feature's own row. A feature with no persistent
+        /// reference has no public identity and gets no row (null).
+        /// </summary>
+        private JsonValue.Object Write(IModelDoc2 doc, Feature feature, string parentName, JsonValue.Array features)
+        {
+            SwWatchdog.BeatCurrent("inspect feature " + feature.Name);
+            var row = new JsonValue.Object();
+            JsonValue id;
+            try { id = InspectionEvidence.PersistentReference(doc.Extension.GetPersistReference3(feature)); }
+            catch (NotSupportedException) { return null; }
+            row.Add("id", id);
+            row.Add("name", S(feature.Name));
+            row.Add("type", S(feature.GetTypeName2()));
+            row.Add("parent_name", parentName == null ? (JsonValue)new JsonValue.Null() : S(parentName));
+            row.Add("persistent_reference", id);
+            ReadField(row, "suppressed", () => new JsonValue.Bool(feature.IsSuppressed()));
+            ReadField(row, "error_code", () => N(feature.GetErrorCode2(out bool _)));
+            ReadField(row, "definition", () => FeatureDefinition(doc, feature));
+            ReadField(row, "dimensions", () => FeatureDimensions(feature));
+            if (feature.GetSpecificFeature2() is ISketch sketch)
+                ReadField(row, "sketch", () => SketchInfo(doc, sketch));
+            features.Add(row);
+            // Sub-feature names are checked for repeats, so a cyclic sub-feature chain stops.
+            var children = new HashSet<string>(StringComparer.Ordinal);
+            for (var sub = feature.GetFirstSubFeature() as Feature; sub != null; sub = sub.GetNextSubFeature() as Feature)
+            {
+                if (!children.Add(sub.Name)) throw new NotSupportedException("duplicate or cyclic native sub-feature identity under " + feature.Name);
+                Write(doc, sub, feature.Name, features);
+            }
+            return row;
+        }
+
+        /// <summary>
+        /// The feature's native definition. Holes, threads and linked parts use their own
+        /// readers; the other kinds read each setting through a reader scope, one field at a time,
+        /// so an unreadable setting is recorded on the row and the rest are still read.
+        /// </summary>
+        private JsonValue FeatureDefinition(IModelDoc2 doc, IFeature feature)
+        {
+            var row = new JsonValue.Object();
+            object data = feature.GetDefinition();
+            switch (data)
+            {
+                case IAdvancedHoleFeatureData advanced:
+                    AdvancedHoleDefinition(doc, feature, advanced, row);
+                    return row;
+                case ISimpleHoleFeatureData2 simple:
+                    SimpleHoleDefinition(doc, feature, simple, row);
+                    return row;
+                case IWizardHoleFeatureData2 wizard:
+                    row.Add("definition_kind", S("hole_wizard"));
+                    row.Add("native_properties", WizardHoleNativeProperties(wizard));
+                    ReadField(row, "native_catalog_identity", () => WizardCatalogIdentity(wizard));
+                    ReadField(row, "native_selections", () => WizardHoleNativeSelections(doc, wizard));
+                    ReadField(row, "positions", () => WizardHolePositions(doc, feature, wizard, row));
+                    return row;
+                case IThreadFeatureData thread:
+                    row.Add("definition_kind", S("thread"));
+                    row.Add("native_properties", ThreadNativeProperties(thread));
+                    ReadField(row, "native_selections", () => ThreadNativeSelections(doc, thread));
+                    return row;
+                case IDerivedPartFeatureData linked:
+                    return LinkedPartDefinition(doc, (Feature)feature, linked);
+            }
+            // The reader scopes are linked inner to outer as the readers expect; every reader
+            // reaches the document, the feature and this row through the outermost one.
+            var root = new fk { bjm = this, doc = doc, f = feature, data = data, row = row };
+            var outer = new fm { bky = root };
+            var baseFlange = new BaseFlangeScope { outer = outer };
+            var sketchedBend = new SketchedBendScope { baseFlange = baseFlange };
+            var oneBend = new OneBendScope { sketchedBend = sketchedBend };
+            var edgeFlange = new EdgeFlangeScope { oneBend = oneBend };
+            var cosmeticThread = new ThreadScope { bpr = new go { boj = new gp { bno = new gq { bnb = new gr { bmd = new gs { blu = new gu { blh = new gx { bwf = edgeFlange } } } } } } } };
+            var wizardHole = new WizardHoleScope { cosmeticThread = cosmeticThread };
+            var sweep = new SweepScope { wizardHole = wizardHole };
+            var circular = new CircularPatternScope { sweepFeature = sweep };
+            var linear = new LinearPatternScope { circularPattern = circular };
+            var mirrorPattern = new MirrorPatternScope { linearPattern = linear };
+            var mirrorSolid = new MirrorSolidScope { mirrorPatternScope = mirrorPattern };
+            switch (data)
+            {
+                case ICosmeticThreadFeatureData thread:
+                    row.Add("definition_kind", S("cosmetic_thread"));
+                    cosmeticThread.thread = thread;
+                    ReadField(row, "edge", cosmeticThread.ThreadEdge);
+                    break;
+                case IBaseFlangeFeatureData flange:
+                    row.Add("definition_kind", S("base_flange"));
+                    baseFlange.flange = flange;
+                    ReadField(row, "thickness_mm", baseFlange.Thickness);
+                    ReadField(row, "bend_radius_mm", baseFlange.BendRadius);
+                    ReadField(row, "reverse_thickness", baseFlange.ReverseThickness);
+                    ReadField(row, "k_factor", baseFlange.KFactor);
+                    ReadField(row, "use_gauge_table", baseFlange.UseGaugeTable);
+                    ReadField(row, "custom_bend_allowance", baseFlange.CustomBendAllowance);
+                    ReadField(row, "sheet_tab", baseFlange.SheetTab);
+                    break;
+                case ISketchedBendFeatureData bend:
+                    row.Add("definition_kind", S("sketched_bend"));
+                    sketchedBend.bend = bend;
+                    ReadField(row, "bend_angle", sketchedBend.BendAngle);
+                    ReadField(row, "bend_radius_mm", sketchedBend.BendRadius);
+                    ReadField(row, "position_type", sketchedBend.PositionType);
+                    ReadField(row, "reverse_direction", sketchedBend.ReverseDirection);
+                    ReadField(row, "use_default_bend_radius", sketchedBend.UseDefaultBendRadius);
+                    ReadField(row, "use_default_bend_allowance", sketchedBend.UseDefaultBendAllowance);
+                    ReadField(row, "custom_bend_allowance", sketchedBend.CustomBendAllowance);
+                    ReadField(row, "fixed_face", sketchedBend.FixedFace);
+                    ReadField(row, "created_faces", () => BendCreatedFaces(doc, feature));
+                    break;
+                case IOneBendFeatureData bendComponent:
+                    row.Add("definition_kind", S("one_bend"));
+                    oneBend.bendComponent = bendComponent;
+                    ReadField(row, "bend_angle", oneBend.BendAngle);
+                    ReadField(row, "bend_radius_mm", oneBend.BendRadius);
+                    ReadField(row, "bend_allowance_type", oneBend.BendAllowanceType);
+                    ReadField(row, "k_factor", oneBend.KFactor);
+                    ReadField(row, "bend_down", oneBend.BendDown);
+                    break;
+                case IEdgeFlangeFeatureData wall:
+                    row.Add("definition_kind", S("edge_flange"));
+                    edgeFlange.wall = wall;
+                    ReadField(row, "use_default_bend_allowance", edgeFlange.UseDefaultBendAllowance);
+                    ReadField(row, "custom_bend_allowance", edgeFlange.CustomBendAllowance);
+                    ReadField(row, "offset_dim_type", edgeFlange.OffsetDimType);
+                    ReadField(row, "use_default_bend_relief", edgeFlange.UseDefaultBendRelief);
+                    ReadField(row, "auto_relief_type", edgeFlange.AutoReliefType);
+                    ReadField(row, "use_relief_ratio", edgeFlange.UseReliefRatio);
+                    ReadField(row, "relief_ratio", edgeFlange.ReliefRatio);
+                    ReadField(row, "gap_distance_mm", edgeFlange.GapDistance);
+                    ReadField(row, "bend_radius_mm", edgeFlange.BendRadius);
+                    ReadField(row, "bend_angle", edgeFlange.BendAngle);
+                    ReadField(row, "use_default_bend_radius", edgeFlange.UseDefaultBendRadius);
+                    ReadField(row, "offset_distance_mm", edgeFlange.OffsetDistance);
+                    ReadField(row, "offset_type", edgeFlange.OffsetType);
+                    ReadField(row, "position_type", edgeFlange.PositionType);
+                    ReadField(row, "relief_width_mm", edgeFlange.ReliefWidth);
+                    ReadField(row, "relief_depth_mm", edgeFlange.ReliefDepth);
+                    ReadField(row, "edges", () => WithSelectionAccess(edgeFlange.AccessSelections, wall.ReleaseSelectionAccess, () =>
+                    {
+                        var edges = new JsonValue.Array();
+                        foreach (object selected in SwCom.Objs(edgeFlange.Edges()))
+                        {
+                            var edge = selected as IEdge ?? throw new NotSupportedException("edge flange selection is not an edge");
+                            var item = EntityGeometry(doc, edge);
+                            ReadField(item, "sheet_body_context", new gi { bwd = root, edge = edge }.bwe);
+                            edges.Add(item);
+                        }
+                        return edges;
+                    }));
+                    break;
+                case ISweepFeatureData sweepData:
+                    row.Add("definition_kind", S("sweep"));
+                    sweep.sweep = sweepData;
+                    ReadField(row, "profile_sketch", sweep.ProfileSketch);
+                    ReadField(row, "path_sketch", sweep.PathSketch);
+                    ReadField(row, "path_type", sweep.PathType);
+                    ReadField(row, "circular_profile", sweep.CircularProfile);
+                    ReadField(row, "tangent_propagation", sweep.TangentPropagation);
+                    ReadField(row, "merge_smooth_faces", sweep.MergeSmoothFaces);
+                    ReadField(row, "is_thin_feature", sweep.IsThinFeature);
+                    ReadField(row, "twist_control_type", sweep.TwistControlType);
+                    ReadField(row, "twist_angle", sweep.TwistAngle);
+                    ReadField(row, "reverse_twist_direction", sweep.ReverseTwistDirection);
+                    ReadField(row, "direction", sweep.Direction);
+                    ReadField(row, "path_alignment_type", sweep.PathAlignmentType);
+                    ReadField(row, "start_tangency_type", sweep.StartTangencyType);
+                    ReadField(row, "end_tangency_type", sweep.EndTangencyType);
+                    ReadField(row, "align_with_end_faces", sweep.AlignWithEndFaces);
+                    ReadField(row, "feature_scope", sweep.FeatureScope);
+                    ReadField(row, "auto_select", sweep.AutoSelect);
+                    ReadField(row, "merge", sweep.Merge);
+                    ReadField(row, "guide_curve_count", sweep.GuideCurveCount);
+                    ReadScopeCoverage(row, doc, feature, sweep.AccessSelections, sweepData.ReleaseSelectionAccess, sweep.FeatureScopeBodies);
+                    break;
+                case ICircularPatternFeatureData circ:
+                    row.Add("definition_kind", S("circular_pattern"));
+                    circular.circ = circ;
+                    ReadField(row, "total_instances", circular.TotalInstances);
+                    ReadField(row, "equal_spacing", circular.EqualSpacing);
+                    ReadField(row, "spacing_si", circular.Spacing);
+                    ReadField(row, "reverse_direction", circular.ReverseDirection);
+                    ReadField(row, "pattern_features", circular.PatternFeatures);
+                    ReadField(row, "skipped_items", circular.SkippedItems);
+                    ReadField(row, "axis", circular.Axis);
+                    ReadField(row, "transforms", circular.Transforms);
+                    break;
+                case ILinearPatternFeatureData lin:
+                    row.Add("definition_kind", S("linear_pattern"));
+                    linear.lin = lin;
+                    ReadField(row, "d1_total_instances", linear.D1TotalInstances);
+                    ReadField(row, "d1_spacing_si", linear.D1Spacing);
+                    ReadField(row, "d1_reverse_direction", linear.D1ReverseDirection);
+                    ReadField(row, "d1_axis_type", linear.D1AxisType);
+                    ReadField(row, "d2_total_instances", linear.D2TotalInstances);
+                    ReadField(row, "d2_spacing_si", linear.D2Spacing);
+                    ReadField(row, "d2_reverse_direction", linear.D2ReverseDirection);
+                    ReadField(row, "direction2_specified", linear.Direction2Specified);
+                    ReadField(row, "pattern_features", linear.PatternFeatures);
+                    ReadField(row, "skipped_items", linear.SkippedItems);
+                    ReadField(row, "d1_axis", linear.D1Axis);
+                    ReadField(row, "transforms", linear.Transforms);
+                    break;
+                case IMirrorPatternFeatureData mirror:
+                    row.Add("definition_kind", S("mirror_pattern"));
+                    mirrorPattern.mirrorPattern = mirror;
+                    ReadField(row, "pattern_features", mirrorPattern.PatternFeatures);
+                    ReadField(row, "geometry_pattern", mirrorPattern.GeometryPattern);
+                    ReadField(row, "mirror_plane", mirrorPattern.MirrorPlane);
+                    break;
+                case IMirrorSolidFeatureData mirrorBody:
+                    row.Add("definition_kind", S("mirror_body"));
+                    mirrorSolid.mirrorSolid = mirrorBody;
+                    ReadField(row, "merge", mirrorSolid.Merge);
+                    ReadField(row, "knit_surface", mirrorSolid.KnitSurface);
+                    ReadField(row, "mirror_face", mirrorSolid.MirrorFace);
+                    break;
+                case IExtrudeFeatureData2 extrude:
+                    ExtrudeDefinition(doc, feature, extrude, outer, row);
+                    break;
+                case ILoftFeatureData loft:
+                    row.Add("definition_kind", S("loft"));
+                    var profiles = new gm { loft = loft, doc = doc };
+                    var pickPoints = new gn { loft = loft, doc = doc };
+                    ReadField(row, "profiles", () => WithSelectionAccess(profiles.bxo, loft.ReleaseSelectionAccess, profiles.bxp));
+                    ReadField(row, "pick_points_mm", () => WithSelectionAccess(pickPoints.bxq, loft.ReleaseSelectionAccess, pickPoints.bxr));
+                    break;
+                case IRefPlaneFeatureData _:
+                    row.Add("definition_kind", S("reference_plane"));
+                    var plane = new hs { feature = feature, doc = doc, cfk = this };
+                    ReadField(row, "transform", plane.cfl);
+                    ReadField(row, "plane_params", plane.cfm);
+                    // cfn sets the definition every later reader uses.
+                    ReadField(row, "definition_available", plane.cfn);
+                    if (plane.data == null) break;
+                    ReadField(row, "type2", plane.cfo);
+                    ReadField(row, "type", plane.cfp);
+                    ReadField(row, "angle", plane.cfq);
+                    ReadField(row, "distance", plane.cfr);
+                    ReadField(row, "reverse_direction", plane.cfs);
+                    ReadField(row, "references", () => WithSelectionAccess(plane.cft, plane.data.ReleaseSelectionAccess, plane.cfu));
+                    ReadField(row, "dimensions", plane.cfv);
+                    break;
+                case IDeleteBodyFeatureData deleteBody:
+                    row.Add("definition_kind", S("delete_body"));
+                    var bodies = new DeleteBodyScope { data = deleteBody, doc = doc, inspector = this, owner = feature };
+                    ReadField(row, "keep_bodies", bodies.KeepBodies);
+                    ReadField(row, "selected_bodies", () => WithSelectionAccess(bodies.AccessSelections, deleteBody.ReleaseSelectionAccess, bodies.SelectedBodies));
+                    ReadField(row, "body_partition", () => WithSelectionAccess(bodies.AccessSelections, deleteBody.ReleaseSelectionAccess, bodies.BodyPartition));
+                    break;
+                default:
+                    // Kinds without a reader are named, not guessed at.
+                    row.Add("definition_kind", S("unmapped"));
+                    row.Add("feature_type", S(feature.GetTypeName2()));
+                    row.Add("definition_available", new JsonValue.Bool(data != null));
+                    break;
+            }
+            return row;
+        }
+
+        /// <summary>Extrude settings, both sides' end conditions and references, and drafts.</summary>
+        private void ExtrudeDefinition(IModelDoc2 doc, IFeature feature, IExtrudeFeatureData2 data, fm outer, JsonValue.Object row)
+        {
+            row.Add("definition_kind", S("extrude"));
+            var extrude = new gj { extrude = data, bwf = new gh { bvh = new gy { bvb = new gz { bur = new ha { bqg = outer } } } } };
+            ReadField(row, "is_thin_feature", extrude.bwg);
+            ReadField(row, "from_type", extrude.bwj);
+            ReadField(row, "feature_scope", extrude.bwk);
+            ReadField(row, "auto_select", extrude.bwl);
+            ReadField(row, "merge", extrude.bwo);
+            ReadField(row, "flip_side_to_cut", extrude.bwp);
+            ReadField(row, "contours", extrude.bwq);
+            ReadField(row, "depth_forward_mm", extrude.bwr);
+            ReadField(row, "depth_reverse_mm", extrude.bws);
+            ReadField(row, "end_condition_forward", extrude.bwt);
+            ReadField(row, "end_condition_reverse", extrude.bwu);
+            ReadField(row, "reverse_direction", extrude.bwv);
+            ReadField(row, "both_directions", extrude.bww);
+            ReadField(row, "end_reference_forward", extrude.bwx);
+            ReadField(row, "end_reference_reverse", extrude.bwy);
+            ReadField(row, "direction_reference", extrude.bwz);
+            ReadField(row, "link_to_thickness", extrude.bxa);
+            ReadField(row, "normal_cut", extrude.bxb);
+            foreach (var side in new[] { Tuple.Create(true, "forward"), Tuple.Create(false, "reverse") })
+            {
+                var draftRow = new JsonValue.Object();
+                ReadField(draftRow, "draft_while_extruding", side.Item1 ? (Func<JsonValue>)extrude.bwh : extrude.bwi);
+                // An unreadable draft flag counts as undrafted, so no angle is asked for.
+                var draft = new gk { side = side, drafted = FlagTrue(draftRow, "draft_while_extruding"), bxc = extrude };
+                ReadField(draftRow, "draft_angle", draft.bxd);
+                ReadField(draftRow, "draft_outward", draft.bxe);
+                row.Add("draft_" + side.Item2, draftRow);
+            }
+            ReadScopeCoverage(row, doc, feature, extrude.bwm, data.ReleaseSelectionAccess, extrude.bwn);
+        }
+    }
+}

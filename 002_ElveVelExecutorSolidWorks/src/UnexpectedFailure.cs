@@ -1,0 +1,15 @@
+// The error kind a failure gets when it is neither an SwExportFailure nor attributed to a
+// watchdog kill: a defect, reported as such.
+namespace ElveVel.Executor.SolidWorks
+{
+    public static class UnexpectedFailure
+    {
+        public const string Kind = "unexpected_failure";
+
+        /// <summary>The kind, qualified by the stage it happened in when one is named.</summary>
+        public static string ErrorKind(string stage)
+        {
+            return string.IsNullOrEmpty(stage) ? Kind : Kind + "_" + stage;
+        }
+    }
+}
