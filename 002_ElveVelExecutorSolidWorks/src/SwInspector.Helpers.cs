@@ -68,7 +68,7 @@ namespace ElveVel.Executor.SolidWorks
         private static JsonValue MoveValue(JsonValue.Object row, string key)
         {
             JsonValue value = row.Get(key);
-            row.Items.RemoveAll(item => item.Key == key);
+            row.Remove(key);
             return value;
         }
 

@@ -139,6 +139,13 @@ namespace ElveVel.Executor.Core
                 return value;
             }
 
+            /// <summary>Takes a key out, keeping Items and the duplicate check in step.</summary>
+            public bool Remove(string key)
+            {
+                _seen.Remove(key);
+                return Items.RemoveAll(item => item.Key == key) > 0;
+            }
+
             public JsonValue this[string key]
             {
                 get { return Get(key); }
