@@ -7,10 +7,10 @@ namespace ElveVel.Executor.Tests
 {
     public class PlanLoaderTests
     {
-        private const string Digest = "\"sha256:0000000000000000000000000000000000000000000000000000000000000000\"";
+        internal const string Digest = "\"sha256:0000000000000000000000000000000000000000000000000000000000000000\"";
 
         // The smallest part plan the loader accepts: no steps, no assets, every required field.
-        private const string MinimalPart = "{" +
+        internal const string MinimalPart = "{" +
             "\"schema\":\"solidworks_build_plan.v0\",\"plan_id\":\"swp-0123456789abcdef\",\"lowering_version\":13," +
             "\"source\":{\"build_id\":\"b\",\"run_id\":\"r\",\"source_attempt_id\":\"a\",\"graph_digest\":" + Digest +
             ",\"reviewed_geometry_digest\":" + Digest + ",\"parameter_values_digest\":" + Digest +

@@ -12,20 +12,9 @@ namespace ElveVel.Executor.Tests
     /// </summary>
     public class SolidWorksJobTests
     {
-        private const string Digest = "\"sha256:0000000000000000000000000000000000000000000000000000000000000000\"";
+        private const string Digest = PlanLoaderTests.Digest;
 
-        // The minimal part plan of PlanLoaderTests.
-        private const string MinimalPart = "{" +
-            "\"schema\":\"solidworks_build_plan.v0\",\"plan_id\":\"swp-0123456789abcdef\",\"lowering_version\":13," +
-            "\"source\":{\"build_id\":\"b\",\"run_id\":\"r\",\"source_attempt_id\":\"a\",\"graph_digest\":" + Digest +
-            ",\"reviewed_geometry_digest\":" + Digest + ",\"parameter_values_digest\":" + Digest +
-            ",\"compiler_version\":\"c1\",\"imported_asset_hashes\":{}}," +
-            "\"structure_digest\":" + Digest + "," +
-            "\"document\":{\"kind\":\"part\",\"name\":\"Block\",\"units\":{\"length\":\"mm\",\"angle\":\"deg\",\"mass\":\"g\"},\"angular_equation_units\":\"degrees\"}," +
-            "\"variables\":[],\"steps\":[],\"assets\":[]," +
-            "\"final_checkpoint\":{\"volume_mm3\":1000,\"bbox_min\":[0,0,0],\"bbox_max\":[10,10,10],\"centroid\":[5,5,5],\"solid_count\":1,\"surface_body_count\":0,\"surface_area_mm2\":600}," +
-            "\"report_hints\":{\"history_status\":\"full\"}," +
-            "\"tolerances\":{\"volume_relative\":0.001,\"linear_absolute_mm\":0.01,\"angular_absolute_deg\":0.1,\"linear_relative\":0}}";
+        private const string MinimalPart = PlanLoaderTests.MinimalPart;
 
         /// <summary>
         /// b: part plan bundle; ev: evaluated plan; as: plan whose asset is missing; bad: wrong schema;
