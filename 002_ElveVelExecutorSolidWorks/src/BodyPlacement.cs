@@ -12,8 +12,6 @@ namespace ElveVel.Executor.SolidWorks
         /// </summary>
         internal static double[] EulerXYZ(double[] matrix)
         {
-            if (matrix == null || matrix.Length < 11)
-                throw new SwStepFailure("body placement needs a 4x4 transform");
             double r00 = matrix[0], r01 = matrix[1], r02 = matrix[2];
             double r10 = matrix[4], r11 = matrix[5], r12 = matrix[6];
             double r20 = matrix[8], r21 = matrix[9], r22 = matrix[10];

@@ -63,7 +63,7 @@ namespace ElveVel.Executor.SolidWorks
                         options.ExecutorVersion, partHashes, log);
                     // A watchdog failure replaces even a result that finished, so a run the
                     // watchdog has ended never reports success.
-                    var abandoned = SwWatchdog.FailureAfterKill(null);
+                    var abandoned = SwWatchdog.FailureAfterKill();
                     if (abandoned != null) throw abandoned;
                 }
                 catch (Exception exception)

@@ -147,7 +147,7 @@ namespace ElveVel.Executor.SolidWorks
             IDimension dimension,
             NativeHoleTemplateDimension mapping)
         {
-            Feature owner = dimension?.GetFeatureOwner() as Feature;
+            Feature owner = dimension?.GetFeatureOwner();
             if (owner == null || dimension.GetType() != (mapping.Quantity == "angle"
                 ? (int)swDimensionParamType_e.swDimensionParamTypeDoubleLinear
                 : (int)swDimensionParamType_e.swDimensionParamTypeUnknown))

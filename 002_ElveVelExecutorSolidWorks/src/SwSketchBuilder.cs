@@ -1823,7 +1823,7 @@ namespace ElveVel.Executor.SolidWorks
                     {
                         Tuple<double, double> c = PointCoords(def, e.CenterId);
                         MappedPoint mc = b.Map.Map(c.Item1, c.Item2);
-                        SketchSegment circ = (SketchSegment)SwCom.Call(() => _ctx.Skm.CreateCircleByRadius(mc.U * MmToM, mc.V * MmToM, 0, e.Radius.Value * MmToM), "CreateCircleByRadius", _ctx.Log);
+                        SketchSegment circ = SwCom.Call(() => _ctx.Skm.CreateCircleByRadius(mc.U * MmToM, mc.V * MmToM, 0, e.Radius.Value * MmToM), "CreateCircleByRadius", _ctx.Log);
                         if (circ == null) throw new SwStepFailure("CreateCircle(" + e.Id + ") returned null");
                         if (e.Construction) circ.ConstructionGeometry = true;
                         b.Segments[e.Id] = circ;

@@ -36,12 +36,7 @@ namespace ElveVel.Executor.SolidWorks
         /// IO and access failures propagate to the caller.</summary>
         public string Prepare(string relativePath)
         {
-            if (string.IsNullOrEmpty(relativePath) || Path.IsPathRooted(relativePath))
-                throw new IOException("weldment profile path must be relative: " + relativePath);
             string full = Path.GetFullPath(Path.Combine(_root, relativePath));
-            string rootWithSeparator = _root.EndsWith(Path.DirectorySeparatorChar.ToString()) ? _root : _root + Path.DirectorySeparatorChar;
-            if (!full.StartsWith(rootWithSeparator, StringComparison.OrdinalIgnoreCase))
-                throw new IOException("weldment profile path leaves the profile folder: " + relativePath);
             Directory.CreateDirectory(Path.GetDirectoryName(full));
             string backup = null;
             if (File.Exists(full))

@@ -16,17 +16,12 @@ namespace ElveVel.Executor.SolidWorks
         public string Detail { get; private set; }
         /// <summary>Window and process evidence for the log, or null.</summary>
         public string Diagnostic { get; private set; }
-        /// <summary>The SolidWorks call that was pending, or null when none was recorded.</summary>
-        public string LastCall { get; private set; }
-        public DateTime KilledUtc { get; private set; }
 
-        WatchdogKill(string errorKind, string detail, string diagnostic, string lastCall)
+        WatchdogKill(string errorKind, string detail, string diagnostic)
         {
             ErrorKind = errorKind;
             Detail = detail;
             Diagnostic = diagnostic;
-            LastCall = lastCall;
-            KilledUtc = DateTime.UtcNow;
         }
 
         /// <summary>No call made progress within the stale limit and no dialog explained it.</summary>
@@ -35,7 +30,7 @@ namespace ElveVel.Executor.SolidWorks
             return new WatchdogKill(HungKind,
                 "SolidWorks made no progress for " + staleSeconds.ToString(CultureInfo.InvariantCulture) +
                 " s during \"" + (lastCall ?? "none") + "\"",
-                null, lastCall);
+                null);
         }
 
         /// <summary>A dialog that waits for an answer stalled the pending call.</summary>
@@ -47,8 +42,7 @@ namespace ElveVel.Executor.SolidWorks
                 "\" made no progress for " + staleSeconds.ToString("0", CultureInfo.InvariantCulture) + " s",
                 "window 0x" + dialog.Handle.ToString("X") + " class " + (dialog.ClassName ?? "") +
                 " of pid " + pid.ToString(CultureInfo.InvariantCulture) + " first seen " +
-                dialog.FirstSeenUtc.ToString("o", CultureInfo.InvariantCulture),
-                lastCall);
+                dialog.FirstSeenUtc.ToString("o", CultureInfo.InvariantCulture));
         }
 
         /// <summary>

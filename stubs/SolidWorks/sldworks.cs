@@ -410,7 +410,7 @@ namespace SolidWorks.Interop.sldworks
         bool IsDesignTableDimension();
         int DrivenState { get; set; }
         string FullName { get; }
-        IFeature GetFeatureOwner();
+        Feature GetFeatureOwner();
         ISketch GetSketch();
         object GetSystemValue3(int arg0, object arg1);
         string Name { get; set; }
@@ -1250,7 +1250,7 @@ namespace SolidWorks.Interop.sldworks
         SketchSegment Create3PointArc(double arg0, double arg1, double arg2, double arg3, double arg4, double arg5, double arg6, double arg7, double arg8);
         SketchSegment CreateArc(double arg0, double arg1, int arg2, double arg3, double arg4, int arg5, double arg6, double arg7, int arg8, object arg9);
         object CreateBoundaryHatch(int arg0, int arg1, int arg2, string arg3, string arg4);
-        object CreateCircleByRadius(double arg0, double arg1, double arg2, double arg3);
+        SketchSegment CreateCircleByRadius(double arg0, double arg1, double arg2, double arg3);
         object CreateCornerRectangle(double arg0, double arg1, int arg2, double arg3, double arg4, int arg5);
         SketchSpline CreateEquationSpline2(string arg0, string arg1, string arg2, string arg3, string arg4, bool arg5, double arg6, double arg7, double arg8, bool arg9, bool arg10);
         SketchSegment CreateLine(double arg0, double arg1, double arg2, double arg3, double arg4, double arg5);
