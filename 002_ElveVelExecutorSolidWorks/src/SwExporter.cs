@@ -1858,7 +1858,7 @@ namespace ElveVel.Executor.SolidWorks
                     throw new SwExportFailure("sw_generic_hole_requires_native_api", "Use part.sw_hole_wizard for SolidWorks holes");
                 case "sw_advanced_hole":
                 {
-                    var hole = _features.BuildSwAdvancedHole(step, (SwAdvancedHoleDefinition)step.Definition);
+                    var hole = _features.BuildSwAdvancedHole(step, (SwAdvancedHoleDefinition)step.Definition, _currentPlan);
                     state.CreatedFeatures.Add(hole);
                     _features.RegisterStepFeature(step.Index, hole);
                     state.IsBodyFeature = true;

@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.InteropServices;
 using ElveVel.Executor.Core;
 using SolidWorks.Interop.sldworks;
 
@@ -14,7 +15,7 @@ namespace ElveVel.Executor.SolidWorks
         /// <summary>Selection marks AdvancedHole2 reads its near and far faces from.</summary>
         private const int AdvancedHoleNearMark = 256, AdvancedHoleFarMark = 512;
 
-        public Feature BuildSwAdvancedHole(PlanStep step, SwAdvancedHoleDefinition definition)
+        public Feature BuildSwAdvancedHole(PlanStep step, SwAdvancedHoleDefinition definition, BuildPlan plan)
         {
             var owned = definition.OwnedPositions;
             var near = definition.Near ?? new SwAdvancedHoleElement[0];
@@ -43,27 +44,45 @@ namespace ElveVel.Executor.SolidWorks
                 NativeOwnedHoleFrames.FaceRay(frame, position, SwCom.Dbls(nearFace.Normal),
                     SwCom.Dbls(nearFace.GetClosestPointOn(position.X * MmToM, position.Y * MmToM, position.Z * MmToM)));
             }
-            object[] nearNative = near.Select(elements.CreateNativeElement).ToArray();
-            object[] farNative = far.Select(elements.CreateNativeElement).ToArray();
-
-            _ctx.Doc.ClearSelection2(true);
-            var nearData = ((ISelectionMgr)_ctx.Doc.SelectionManager).CreateSelectData();
-            nearData.Mark = AdvancedHoleNearMark;
-            nearData.X = world[0].X * MmToM; nearData.Y = world[0].Y * MmToM; nearData.Z = world[0].Z * MmToM;
-            if (!((IEntity)nearFace).Select4(false, nearData))
-                throw new SwStepFailure("sw_advanced_hole_near_face_selection_failed");
-            if (farFace != null)
-            {
-                var farData = ((ISelectionMgr)_ctx.Doc.SelectionManager).CreateSelectData();
-                farData.Mark = AdvancedHoleFarMark;
-                if (!((IEntity)farFace).Select4(true, farData))
-                    throw new SwStepFailure("sw_advanced_hole_far_face_selection_failed");
-            }
-            object nearInput = nearNative.Select(CachedLambdas.Instance.WrapDispatch).ToArray();
-            object farInput = farNative.Select(CachedLambdas.Instance.WrapDispatch).ToArray();
+            IFeature hole;
             object status = null;
-            IFeature hole = SwCom.Call(() => _ctx.Fm.AdvancedHole2(nearInput, farInput,
-                definition.UseBaselineDimensions, definition.CustomizeCallout, depthToTip, ref status), "AdvancedHole2", _ctx.Log);
+            try
+            {
+                object[] nearNative = near.Select(elements.CreateNativeElement).ToArray();
+                object[] farNative = far.Select(elements.CreateNativeElement).ToArray();
+                // An offset-from-surface or up-to-selection end takes its selection entity.
+                foreach (var pair in near.Concat(far).Zip(nearNative.Concat(farNative), Tuple.Create))
+                    if (pair.Item1.SelectionEntity is SwAdvancedHoleReference reference)
+                        ((IAdvancedHoleElementData)pair.Item2).SelectionEntity = ResolveSwThreadReference(new SwThreadReference
+                        {
+                            Kind = reference.Kind == "surface" ? "face" : reference.Kind,
+                            NodeId = reference.NodeId, Edges = reference.Edges, Face = reference.Face, PointMm = reference.PointMm,
+                        }, plan);
+
+                _ctx.Doc.ClearSelection2(true);
+                var nearData = ((ISelectionMgr)_ctx.Doc.SelectionManager).CreateSelectData();
+                nearData.Mark = AdvancedHoleNearMark;
+                nearData.X = world[0].X * MmToM; nearData.Y = world[0].Y * MmToM; nearData.Z = world[0].Z * MmToM;
+                if (!((IEntity)nearFace).Select4(false, nearData))
+                    throw new SwStepFailure("sw_advanced_hole_near_face_selection_failed");
+                if (farFace != null)
+                {
+                    var farData = ((ISelectionMgr)_ctx.Doc.SelectionManager).CreateSelectData();
+                    farData.Mark = AdvancedHoleFarMark;
+                    if (!((IEntity)farFace).Select4(true, farData))
+                        throw new SwStepFailure("sw_advanced_hole_far_face_selection_failed");
+                }
+                object nearInput = nearNative.Select(CachedLambdas.Instance.WrapDispatch).ToArray();
+                object farInput = farNative.Select(CachedLambdas.Instance.WrapDispatch).ToArray();
+                hole = SwCom.Call(() => _ctx.Fm.AdvancedHole2(nearInput, farInput,
+                    definition.UseBaselineDimensions, definition.CustomizeCallout, depthToTip, ref status), "AdvancedHole2", _ctx.Log);
+            }
+            finally
+            {
+                // The element objects are released once AdvancedHole2 has taken them, also when
+                // configuring one threw.
+                foreach (object element in elements.natives) if (Marshal.IsComObject(element)) Marshal.ReleaseComObject(element);
+            }
             object[] codes = SwCom.Objs(status);
             if (hole == null)
                 throw new SwStepFailure("sw_advanced_hole_native_creator_refused: element codes ["

@@ -79,7 +79,7 @@ namespace ElveVel.Executor.SolidWorks
             var feat = extrude.CreateFeature() as Feature;
             if (feat == null)
                 throw new SwStepFailure("extrude " + step.Name + " creation returned null: " + ReadErrorMessages());
-            extrude.Rebuild();
+            if (!extrude.Rebuild()) throw new SwStepFailure("extrude " + step.Name + " rebuild failed");
             CheckFeatureHealthy(feat);
             _sketches.SafeRename(feat, step.Name);
             if (scoped.Count > 0)
@@ -276,7 +276,8 @@ namespace ElveVel.Executor.SolidWorks
 
         /// <summary>
         /// A mirror of the target feature about the probed face, or else about the plan's mirror
-        /// plane (a remembered plane in that position, or a new helper plane).
+        /// plane (a remembered plane in that position, or a new helper plane); skipped instances
+        /// stay out.
         /// </summary>
         public Feature BuildMirror(PlanStep step, MirrorPatternDefinition def)
         {
@@ -293,6 +294,7 @@ namespace ElveVel.Executor.SolidWorks
             var data = SwCom.Call(() => _ctx.Fm.CreateDefinition((int)swFeatureNameID_e.swFmMirrorPattern),
                 "CreateDefinition(mirror)", _ctx.Log) as IMirrorPatternFeatureData;
             if (data == null) throw new SwStepFailure("CreateDefinition(mirror) returned null");
+            if (def.SkippedInstances != null && def.SkippedInstances.Length > 0) data.SkippedItemArray = def.SkippedInstances;
             _ctx.Doc.ClearSelection2(true);
             SelectMarked(plane, MirrorPlaneSelectionMark);
             SelectMarked(seed, PatternSeedSelectionMark);
@@ -446,7 +448,12 @@ namespace ElveVel.Executor.SolidWorks
                 object[] solids = SwCom.Objs(bodies.dsr());
                 if (solids.Length == 0 && SwCom.Objs(bodies.dss()).Length > 0)
                 {
-                    // Surfaces only: they are sewn into a solid in the asset document first.
+                    // Surfaces only: their faces are selected and sewn into a solid in the asset
+                    // document first.
+                    import.importDoc.ClearSelection2(true);
+                    foreach (IBody2 sheet in SwCom.Objs(bodies.dss()))
+                        foreach (object face in SwCom.Objs(sheet.GetFaces()))
+                            ((IEntity)face).Select4(true, null);
                     if (SwCom.Call(() => import.dso(), "InsertSewRefSurface(baked asset)", _ctx.Log) == null)
                         _ctx.Log("baked asset surfaces could not be sewn; importing them as sheet bodies");
                     solids = SwCom.Objs(bodies.dsr());

@@ -141,7 +141,8 @@ namespace ElveVel.Executor.SolidWorks
         // ---- advanced hole elements
 
         /// <summary>The fields every non-tap advanced hole element shares: catalog, orientation,
-        /// diameter, end condition, depth and offset; the kind-specific settings follow.</summary>
+        /// diameter, end condition, depth and offset; the kind-specific settings come with
+        /// them.</summary>
         private static void ApplyAdvancedBlindCommon(SwAdvancedHoleElement wanted, IAdvancedHoleElementData common)
         {
             common.Orientation = NativeHoleContracts.AdvancedCode("orientations", wanted.Orientation);
@@ -153,7 +154,29 @@ namespace ElveVel.Executor.SolidWorks
             }
             common.DiameterOverride = wanted.DiameterOverride;
             if (wanted.Diameter != null) common.Diameter = wanted.Diameter.Value * MmToM;
-            common.EndCondition = NativeHoleContracts.AdvancedCode("ends", wanted.EndCondition);
+            // Override flags are set before the values they govern.
+            if (wanted is SwAdvancedCounterboreElement counterbore && common is ICounterboreElementData counterboreData)
+            {
+                if (counterbore.EndConditionOverride.HasValue) counterboreData.EndConditionOverride = counterbore.EndConditionOverride.Value;
+                if (counterbore.UseStandardDepth.HasValue) counterboreData.UseStandardDepth = counterbore.UseStandardDepth.Value;
+            }
+            else if (wanted is SwAdvancedCountersinkElement countersink && common is ICountersinkElementData countersinkData)
+            {
+                countersinkData.EndConditionOverride = countersink.EndConditionOverride ?? false;
+                if (countersink.UseStandardDepth.HasValue) countersinkData.UseStandardDepth = countersink.UseStandardDepth.Value;
+                countersinkData.AngleOverride = countersink.AngleOverride;
+                if (countersink.AngleOverride && countersink.Angle != null)
+                    countersinkData.Angle = countersink.Angle.Value * Math.PI / 180;
+            }
+            else if (wanted is SwAdvancedTaperedTapElement taper && common is ITaperedTapElementData taperData)
+            {
+                if (taper.EndConditionOverride.HasValue) taperData.EndConditionOverride = taper.EndConditionOverride.Value;
+                if (taper.UseStandardDepth.HasValue) taperData.UseStandardDepth = taper.UseStandardDepth.Value;
+                taperData.ThreadClassOverride = taper.ThreadClassOverride;
+                if (taper.ThreadClass != null) taperData.ThreadClass = NativeHoleContracts.AdvancedCode("straight_tap_classes", taper.ThreadClass);
+                if (taper.CustomSizing != null) taperData.CustomSizing = NativeHoleContracts.AdvancedCode("straight_tap_sizing", taper.CustomSizing);
+            }
+            if (wanted.EndCondition != null) common.EndCondition = NativeHoleContracts.AdvancedCode("ends", wanted.EndCondition);
             if (wanted.BlindDepth != null) common.BlindDepth = wanted.BlindDepth.Value * MmToM;
             if (wanted.OffsetDistance != null) common.OffsetDistance = wanted.OffsetDistance.Value * MmToM;
             common.OffsetReverseDirection = wanted.OffsetReverseDirection;
@@ -166,13 +189,6 @@ namespace ElveVel.Executor.SolidWorks
                 if (straight.Filter != null) straightData.Filter = NativeHoleContracts.AdvancedCode("filters", straight.Filter);
                 if (straight.HoleFit != null) straightData.HoleFit = straight.HoleFit;
                 if (straight.ShaftFit != null) straightData.ShaftFit = straight.ShaftFit;
-            }
-            else if (wanted is SwAdvancedCountersinkElement countersink && common is ICountersinkElementData countersinkData)
-            {
-                countersinkData.EndConditionOverride = countersink.EndConditionOverride ?? false;
-                countersinkData.AngleOverride = countersink.AngleOverride;
-                if (countersink.AngleOverride && countersink.Angle != null)
-                    countersinkData.Angle = countersink.Angle.Value * Math.PI / 180;
             }
         }
     }

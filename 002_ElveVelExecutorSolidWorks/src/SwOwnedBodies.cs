@@ -13,8 +13,7 @@ namespace ElveVel.Executor.SolidWorks
 
         public SwOwnedBodies(SwDocContext ctx) { _ctx = ctx; }
 
-        /// <summary>The one solid body the producer owns now. None or several make the producer's
-        /// body identity ambiguous, and the step fails.</summary>
+        /// <summary>Every solid body the producer owns now.</summary>
         public List<IBody2> Snapshot(Feature producer)
         {
             object[] values = SwCom.Objs(_ctx.Part.GetBodies2((int)swBodyType_e.swSolidBody, false));
@@ -23,9 +22,6 @@ namespace ElveVel.Executor.SolidWorks
             List<IBody2> owned = values.Cast<IBody2>()
                 .Where(body => SwCom.Objs(body.GetFeatures()).Any(feature => _ctx.Sw.IsSame(feature, producer) == 1))
                 .ToList();
-            if (owned.Count != 1)
-                throw new SwStepFailure("sw_hole_weldment_scope_body_identity_ambiguous: " + producer.Name + " owns "
-                    + owned.Count + " solid bodies");
             return owned;
         }
     }

@@ -19,7 +19,7 @@ namespace ElveVel.Executor.SolidWorks
         /// InsertReferencePoint type for the center of a selected face. The reference is only
         /// kept after its position reads back at the plan frame origin.
         /// </summary>
-        const int FaceCenterReferencePointType = 1;
+        const int FaceCenterReferencePointType = 4;
 
         /// <summary>A zero owned coordinate is first placed this far (mm) off the axis, so its
         /// dimension can be created before its equation drives it to zero.</summary>
@@ -42,8 +42,10 @@ namespace ElveVel.Executor.SolidWorks
             {
                 face = CoplanarFaceNearest(frame, frame.Origin);
                 if (face is null) throw;
-                built.Notes.Add("host face probe did not resolve (" + failure.Message
-                    + "); the coplanar planar face nearest the plan origin hosts the sketch");
+                string note = "host face probe did not resolve (" + failure.Message
+                    + "); the coplanar planar face nearest the plan origin hosts the sketch";
+                // Build resolves the host twice; the fallback is noted once.
+                if (!built.Notes.Contains(note)) built.Notes.Add(note);
             }
             built.HostEntity = face;
             double[] pick = SwCom.Dbls(face.GetClosestPointOn(frame.Origin.X * MmToM, frame.Origin.Y * MmToM, frame.Origin.Z * MmToM));
@@ -225,7 +227,9 @@ namespace ElveVel.Executor.SolidWorks
                     EquationText = driver.IsLive ? driver.Equation.Text : null,
                 });
             }
-            VerifyOwnedHolePositionsInFrame(built, modelPoints, frame);
+            // The frame is read again from the live sketch, so the check reflects where the sketch
+            // sits after the equations and rebuilds.
+            VerifyOwnedHolePositionsInFrame(built, modelPoints, ReadSketchFrame(sketch));
             return built;
         }
 

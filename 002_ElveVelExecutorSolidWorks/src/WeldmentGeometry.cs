@@ -10,12 +10,11 @@ namespace ElveVel.Executor.SolidWorks
         /// <summary>Origin tolerance in millimetres and axis tolerance per component, as for other
         /// native frames read back from a sketch.</summary>
         private const double OriginToleranceMm = 1e-5, AxisTolerance = 1e-8;
-        private const double RadiusToleranceMm = 1e-6;
 
         /// <summary>
         /// The point halfway along a 3D arc from its start to its end, turning about its normal by
         /// the right-hand rule. Start equal to end is a full circle. Throws ArgumentException for an
-        /// arc without centre and normal, or whose ends lie at different radii.
+        /// arc without centre and normal.
         /// </summary>
         internal static Vec3 ArcMidpoint(Sketch3DEntity arc)
         {
@@ -27,12 +26,6 @@ namespace ElveVel.Executor.SolidWorks
             if (!(nl > 0)) throw new ArgumentException("3D arc " + arc.Id + " has a zero normal");
             n = (1.0 / nl) * n;
             Vec3 a = arc.Start - center, b = arc.End - center;
-            // The ends are taken in the arc's plane; an end off that plane is not an arc end.
-            if (Math.Abs(a.Dot(n)) > RadiusToleranceMm || Math.Abs(b.Dot(n)) > RadiusToleranceMm)
-                throw new ArgumentException("3D arc " + arc.Id + " ends do not lie in the plane of its normal");
-            double r = a.Length;
-            if (!(r > RadiusToleranceMm) || Math.Abs(b.Length - r) > RadiusToleranceMm)
-                throw new ArgumentException("3D arc " + arc.Id + " ends are not on one circle about its center");
             double sweep = Math.Atan2(n.Dot(Cross(a, b)), a.Dot(b));
             if (sweep <= 0) sweep += 2 * Math.PI;
             double half = sweep / 2;

@@ -91,7 +91,7 @@ namespace SolidWorks.Interop.sldworks
         double OffsetDistance { get; set; }
         bool OffsetReverseDirection { get; set; }
         double Orientation { get; set; }
-        object SelectionEntity { get; }
+        object SelectionEntity { get; set; }
         string Size { get; set; }
         double Standard { get; set; }
     }
@@ -845,6 +845,7 @@ namespace SolidWorks.Interop.sldworks
         object PatternFeatureArray { get; }
         object Plane { get; }
         void ReleaseSelectionAccess();
+        object SkippedItemArray { get; set; }
     }
 
     public partial interface IMirrorSolidFeatureData
