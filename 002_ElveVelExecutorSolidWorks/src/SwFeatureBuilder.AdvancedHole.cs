@@ -18,12 +18,8 @@ namespace ElveVel.Executor.SolidWorks
         public Feature BuildSwAdvancedHole(PlanStep step, SwAdvancedHoleDefinition definition, BuildPlan plan)
         {
             var owned = definition.OwnedPositions;
-            var near = definition.Near ?? new SwAdvancedHoleElement[0];
-            var far = definition.Far ?? new SwAdvancedHoleElement[0];
-            if (owned == null || near.Length == 0 || owned.Definition.Entities.Length == 0)
-                throw new SwStepFailure("sw_advanced_hole_native_state_unqualified");
-            if (far.Length > 0 && definition.FarFace == null)
-                throw new SwStepFailure("sw_advanced_hole_far_face_missing");
+            var near = definition.Near;
+            var far = definition.Far;
             // Live drivers are bound only on the one qualified live shape.
             bool live = near.Concat(far).SelectMany(ElementDrivers).Any(driver => driver.IsLive);
             if (live && !AdvancedFlatLiveInputs(definition, near[0]))

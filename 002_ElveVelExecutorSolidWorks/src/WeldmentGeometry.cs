@@ -43,8 +43,7 @@ namespace ElveVel.Executor.SolidWorks
             double u = locate != null && locate.Length > 0 ? locate[0] : 0;
             double v = locate != null && locate.Length > 1 ? locate[1] : 0;
             Vec3 located = actual.ToModel(new Vec3(u, v, 0));
-            return Finite(actual.Origin) && Finite(actual.X) && Finite(actual.Y) && Finite(actual.Z)
-                && located.DistanceTo(planned.Origin) <= OriginToleranceMm
+            return located.DistanceTo(planned.Origin) <= OriginToleranceMm
                 && actual.X.DistanceTo(planned.X) <= AxisTolerance
                 && actual.Y.DistanceTo(planned.Y) <= AxisTolerance
                 && actual.Z.DistanceTo(planned.Z) <= AxisTolerance;
@@ -53,12 +52,6 @@ namespace ElveVel.Executor.SolidWorks
         private static Vec3 Cross(Vec3 a, Vec3 b)
         {
             return new Vec3(a.Y * b.Z - a.Z * b.Y, a.Z * b.X - a.X * b.Z, a.X * b.Y - a.Y * b.X);
-        }
-
-        private static bool Finite(Vec3 v)
-        {
-            return !double.IsNaN(v.X) && !double.IsInfinity(v.X) && !double.IsNaN(v.Y) && !double.IsInfinity(v.Y)
-                && !double.IsNaN(v.Z) && !double.IsInfinity(v.Z);
         }
     }
 }
