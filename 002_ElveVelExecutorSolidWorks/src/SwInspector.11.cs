@@ -385,6 +385,7 @@ namespace ElveVel.Executor.SolidWorks {
                 JsonValue.Array nativeFeatures = new JsonValue.Array();
                 JsonValue.Object row = new JsonValue.Object();
                 row.Add("name", S(nativeFeature.Name));
+                row.Add("native_name", S(nativeFeature.Name));
                 row.Add("type", S(nativeFeature.GetTypeName2()));
                 row.Add(
                     "persistent_reference",

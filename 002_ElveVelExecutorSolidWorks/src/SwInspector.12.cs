@@ -18,7 +18,7 @@ public sealed partial class SwInspector
     var seen = new Dictionary<string, Feature>(StringComparer.Ordinal);
     JsonValue.Object? Visit(Feature feature)
     {
-      var jsonFeature = Write(doc, feature, null, features);
+      var jsonFeature = Write(doc, feature, null, features, ref complete);
       if (jsonFeature is null) return null;
       string publicId = jsonFeature.String("id");
       // A repeated public id is fatal. The message tells apart one native object reached twice

@@ -13,17 +13,19 @@ namespace ElveVel.Executor.SolidWorks
         /// <summary>
         /// Writes the feature's row, then the rows of its sub-features (each naming its parent),
         /// into features, and returns the feature's own row. A feature with no persistent
-        /// reference has no public identity and gets no row (null).
+        /// reference has no public identity and gets no row (null); it clears complete, since the
+        /// census then lacks it.
         /// </summary>
-        private JsonValue.Object Write(IModelDoc2 doc, Feature feature, string parentName, JsonValue.Array features)
+        private JsonValue.Object Write(IModelDoc2 doc, Feature feature, string parentName, JsonValue.Array features, ref bool complete)
         {
             SwWatchdog.BeatCurrent("inspect feature " + feature.Name);
             var row = new JsonValue.Object();
             JsonValue id;
             try { id = InspectionEvidence.PersistentReference(doc.Extension.GetPersistReference3(feature)); }
-            catch (NotSupportedException) { return null; }
+            catch (NotSupportedException) { complete = false; return null; }
             row.Add("id", id);
             row.Add("name", S(feature.Name));
+            row.Add("native_name", S(feature.Name));
             row.Add("type", S(feature.GetTypeName2()));
             row.Add("parent_name", parentName == null ? (JsonValue)new JsonValue.Null() : S(parentName));
             row.Add("persistent_reference", id);
@@ -39,15 +41,16 @@ namespace ElveVel.Executor.SolidWorks
             for (var sub = feature.GetFirstSubFeature() as Feature; sub != null; sub = sub.GetNextSubFeature() as Feature)
             {
                 if (!children.Add(sub.Name)) throw new NotSupportedException("duplicate or cyclic native sub-feature identity under " + feature.Name);
-                Write(doc, sub, feature.Name, features);
+                Write(doc, sub, feature.Name, features, ref complete);
             }
             return row;
         }
 
         /// <summary>
-        /// The feature's native definition. Holes, threads and linked parts use their own
-        /// readers; the other kinds read each setting through a reader scope, one field at a time,
-        /// so an unreadable setting is recorded on the row and the rest are still read.
+        /// The feature's native definition. Holes, threads, linked parts, weld beads, reference
+        /// axes and helixes use their own readers; the other kinds read each setting through a
+        /// reader scope, one field at a time, so an unreadable setting is recorded on the row and
+        /// the rest are still read. A kind with no reader is marked not_supported.
         /// </summary>
         private JsonValue FeatureDefinition(IModelDoc2 doc, IFeature feature)
         {
@@ -75,6 +78,22 @@ namespace ElveVel.Executor.SolidWorks
                     return row;
                 case IDerivedPartFeatureData linked:
                     return LinkedPartDefinition(doc, (Feature)feature, linked);
+            }
+            // These kinds are known by their type; their readers take the feature itself.
+            switch (feature.GetTypeName2())
+            {
+                case "WeldBeadFeat":
+                    WeldBeadDefinition(doc, feature, row);
+                    return row;
+                case "RefAxis":
+                    row.Add("definition_kind", S("reference_axis"));
+                    ReadField(row, "axis", () => RefAxisGeometry(doc, (Feature)feature));
+                    return row;
+                case "Helix":
+                    row.Add("definition_kind", S("helix"));
+                    ReadField(row, "sketch", () => SubFeatureRow(FirstSubFeature(feature, "ProfileFeature"), false));
+                    ReadField(row, "segments", () => ReferenceCurveEvidence(feature));
+                    return row;
             }
             // The reader scopes are linked inner to outer as the readers expect; every reader
             // reaches the document, the feature and this row through the outermost one.
@@ -185,6 +204,7 @@ namespace ElveVel.Executor.SolidWorks
                     ReadField(row, "auto_select", sweep.AutoSelect);
                     ReadField(row, "merge", sweep.Merge);
                     ReadField(row, "guide_curve_count", sweep.GuideCurveCount);
+                    ReadField(row, "operation", () => S(FeatureOperation(feature)));
                     ReadScopeCoverage(row, doc, feature, sweep.AccessSelections, sweepData.ReleaseSelectionAccess, sweep.FeatureScopeBodies);
                     break;
                 case ICircularPatternFeatureData circ:
@@ -238,6 +258,7 @@ namespace ElveVel.Executor.SolidWorks
                     var pickPoints = new gn { loft = loft, doc = doc };
                     ReadField(row, "profiles", () => WithSelectionAccess(profiles.bxo, loft.ReleaseSelectionAccess, profiles.bxp));
                     ReadField(row, "pick_points_mm", () => WithSelectionAccess(pickPoints.bxq, loft.ReleaseSelectionAccess, pickPoints.bxr));
+                    ReadField(row, "operation", () => S(FeatureOperation(feature)));
                     break;
                 case IRefPlaneFeatureData _:
                     row.Add("definition_kind", S("reference_plane"));
@@ -262,9 +283,59 @@ namespace ElveVel.Executor.SolidWorks
                     ReadField(row, "selected_bodies", () => WithSelectionAccess(bodies.AccessSelections, deleteBody.ReleaseSelectionAccess, bodies.SelectedBodies));
                     ReadField(row, "body_partition", () => WithSelectionAccess(bodies.AccessSelections, deleteBody.ReleaseSelectionAccess, bodies.BodyPartition));
                     break;
+                case IStructuralMemberFeatureData member:
+                    row.Add("definition_kind", S("structural_member"));
+                    ReadSelectionFields(row, "structural member " + feature.Name, () => member.AccessSelections((ModelDoc2)doc, null), member.ReleaseSelectionAccess,
+                        ("groups", () => MemberGroups(doc, member.Groups)),
+                        ("connection_points", () => ConnectionPoints(member)));
+                    // The member's bodies are the solid bodies whose feature list includes it.
+                    ReadField(row, "bodies", () => BodyRefRows(doc, AllSolidBodies(doc).Where(body =>
+                        SwCom.Objs(((IBody2)body).GetFeatures()).Any(item => item is IFeature source && _sw.IsSame(source, feature) == 1)).ToArray()));
+                    break;
+                case IWeldmentTrimExtendFeatureData trim:
+                    row.Add("definition_kind", S("member_trim"));
+                    ReadField(row, "corner_type", () => N(trim.CornerType));
+                    // The boundary's persistent references are taken while it is accessed, so the
+                    // weld gap is measured to the same entities in the finished part.
+                    List<object> boundary = null;
+                    ReadSelectionFields(row, "member trim " + feature.Name, () => trim.AccessSelections(doc, null), trim.ReleaseSelectionAccess,
+                        ("trimming_boundary", () =>
+                        {
+                            var items = new JsonValue.Array();
+                            var references = new List<object>();
+                            foreach (object item in SwCom.Objs(trim.TrimmingBoundary))
+                            {
+                                items.Add(TrimBoundaryItem(doc, item, BoundaryPlane(item)));
+                                references.Add(doc.Extension.GetPersistReference3(item));
+                            }
+                            boundary = references;
+                            return items;
+                        }));
+                    ReadField(row, "created_faces", () => CreatedFaceRows(feature));
+                    ReadField(row, "weld_gap_mm", () => WeldGap(doc, feature, boundary));
+                    break;
+                case IChamferFeatureData2 chamfer:
+                    row.Add("definition_kind", S("chamfer"));
+                    ReadField(row, "chamfer_type", () => N(chamfer.Type));
+                    // An edge's flip is the one its selected entities share: the edge itself, or
+                    // the selected faces and loops it bounds.
+                    Action<IEdge, object[], JsonValue.Object> chamferEdge = (edge, entities, item) =>
+                    {
+                        bool flipped = ChamferFlip(chamfer, entities);
+                        item.Add("flipped", new JsonValue.Bool(flipped));
+                        ReadField(item, "distance_face_point_mm", () => ChamferDistanceFacePoint(chamfer, edge, flipped));
+                        ReadField(item, "sides", () => ChamferSides(chamfer, edge, flipped));
+                    };
+                    ReadField(row, "edges", () => SelectedEdges(doc, () => chamfer.AccessSelections(doc, null), chamfer.ReleaseSelectionAccess,
+                        () => chamfer.Edges, (edge, item) => chamferEdge(edge, new object[] { edge }, item)));
+                    ReadField(row, "face_edges", () => SelectedFaceEdges(doc, () => chamfer.AccessSelections(doc, null), chamfer.ReleaseSelectionAccess,
+                        () => SwCom.Objs(chamfer.Faces), () => chamfer.Loops, chamferEdge));
+                    break;
                 default:
-                    // Kinds without a reader are named, not guessed at.
+                    // Kinds without a reader are named, not guessed at, and marked not_supported,
+                    // which Core's checkpoint selection takes as undescribed.
                     row.Add("definition_kind", S("unmapped"));
+                    row.Add("status", S("not_supported"));
                     row.Add("feature_type", S(feature.GetTypeName2()));
                     row.Add("definition_available", new JsonValue.Bool(data != null));
                     break;
@@ -272,10 +343,25 @@ namespace ElveVel.Executor.SolidWorks
             return row;
         }
 
+        /// <summary>
+        /// The native property each bound dimension drives, as its role, with the dimension's
+        /// native name: one row per property binding.
+        /// </summary>
+        private static JsonValue.Array EthContext(JsonValue.Object definition)
+        {
+            var context = new JsonValue.Array();
+            foreach (JsonValue.Object binding in ((JsonValue.Array)definition.Get("native_dimension_bindings")).Items.Cast<JsonValue.Object>())
+                if (binding.Get("target_kind").AsString() == "property")
+                    context.Add(new JsonValue.Object { { "role", binding.Get("property") }, { "dimension_name", binding.Get("dimension_name") } });
+            return context;
+        }
+
         /// <summary>Extrude settings, both sides' end conditions and references, and drafts.</summary>
         private void ExtrudeDefinition(IModelDoc2 doc, IFeature feature, IExtrudeFeatureData2 data, fm outer, JsonValue.Object row)
         {
             row.Add("definition_kind", S("extrude"));
+            ReadField(row, "operation", () => S(FeatureOperation(feature)));
+            ReadField(row, "profile_sketch", () => AbsorbedSketch(feature));
             var extrude = new gj { extrude = data, bwf = new gh { bvh = new gy { bvb = new gz { bur = new ha { bqg = outer } } } } };
             ReadField(row, "is_thin_feature", extrude.bwg);
             ReadField(row, "from_type", extrude.bwj);

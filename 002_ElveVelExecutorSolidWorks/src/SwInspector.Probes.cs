@@ -159,6 +159,7 @@ namespace ElveVel.Executor.SolidWorks
                 if (flatObservations.Count != 0) AddAdvancedFlatBindings(definition, identities, flatObservations);
                 if (removeObservations.Count != 0) AddRemoveThreadBindings(doc, feature, definition, identities, dimensions, removeObservations);
                 if (countersinkObservations.Count != 0) AddCoupledCountersinkBindings(row, definition, identities, countersinkObservations);
+                definition.Set("eth_context", EthContext(definition));
             }
             return probes;
         }

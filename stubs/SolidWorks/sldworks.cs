@@ -228,8 +228,10 @@ namespace SolidWorks.Interop.sldworks
         double EdgeChamferAngle { get; set; }
         object Edges { get; }
         bool EqualDistance { get; }
+        object Faces { get; }
         double GetEdgeChamferDistance(int arg0);
         bool GetIsFlipped(object arg0);
+        object Loops { get; }
         void ReleaseSelectionAccess();
         void SetEdgeChamferDistance(int arg0, double arg1);
         object SetIsFlipped(IEdge arg0, bool arg1);
@@ -745,6 +747,8 @@ namespace SolidWorks.Interop.sldworks
         object AccessSelections(IModelDoc2 arg0, object arg1);
         SketchSegment Axis { get; set; }
         bool EqualSpacing { get; set; }
+        object GetTransform(int arg0);
+        void ReleaseSelectionAccess();
         bool ReverseDirection { get; set; }
         object SeedComponentArray { get; set; }
         double Spacing { get; set; }
@@ -761,6 +765,8 @@ namespace SolidWorks.Interop.sldworks
         bool D2ReverseDirection { get; set; }
         double D2Spacing { get; set; }
         int D2TotalInstances { get; set; }
+        object GetTransform(int arg0);
+        void ReleaseSelectionAccess();
         object SeedComponentArray { get; set; }
     }
     public partial interface ILockMateFeatureData
@@ -1401,6 +1407,7 @@ namespace SolidWorks.Interop.sldworks
         object GetConnectionPoints();
         double GetConnectionPointType(ISketchPoint arg0);
         object GetSketchSegments(Body2 arg0);
+        object Groups { get; }
         SketchPoint LocateProfilePoint { get; set; }
         void ReleaseSelectionAccess();
     }
@@ -1576,6 +1583,10 @@ namespace SolidWorks.Interop.sldworks
     }
     public partial interface IWeldmentTrimExtendFeatureData
     {
+        bool AccessSelections(IModelDoc2 arg0, object arg1);
+        int CornerType { get; }
+        void ReleaseSelectionAccess();
+        object TrimmingBoundary { get; }
     }
 
     public partial interface IWeldSymbol
