@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
-using System.Threading;
 using ElveVel.Executor.Core;
 
 namespace ElveVel.Executor.Cli.NX
@@ -24,7 +23,7 @@ namespace ElveVel.Executor.Cli.NX
     /// <summary>
     /// Runs the engine under NX's run_journal: writes the request, launches run_journal with the
     /// engine script and request, follows progress.jsonl under the watchdog (killing a hung run)
-    /// and reads the outcome. The rules are Core's (NxEngine, NxWatchdog, LaunchEnvironment).
+    /// and reads the outcome. The rules are Core's (NxEngine, NxWatchdog).
     /// </summary>
     internal static class NxRun
     {
@@ -80,85 +79,72 @@ namespace ElveVel.Executor.Cli.NX
                 NxProgress progress = new NxProgress();
                 NxFailure kill = null;
                 int delivered = 0;
-                for (int attempt = 1; ; attempt++)
+                Process process;
+                try
                 {
-                    Process process;
-                    try
+                    string script = NxEngine.LaunchPath(Path.Combine(options.EngineDir, NxEngine.MainScript));
+                    string request = NxEngine.LaunchPath(requestPath);
+                    ProcessStartInfo psi = new ProcessStartInfo
                     {
-                        string script = NxEngine.LaunchPath(Path.Combine(options.EngineDir, NxEngine.MainScript));
-                        string request = NxEngine.LaunchPath(requestPath);
-                        ProcessStartInfo psi = new ProcessStartInfo
-                        {
-                            FileName = options.Install.RunJournal,
-                            Arguments = NxEngine.Arguments(script, request),
-                            WorkingDirectory = runDir,
-                            UseShellExecute = false,
-                            CreateNoWindow = true,
-                            RedirectStandardOutput = true,
-                            RedirectStandardError = true
-                        };
-                        foreach (string dropped in NxEngine.PrepareEnvironment(psi.EnvironmentVariables, runDir))
-                        {
-                            log("run_journal starts without the inherited " + dropped);
-                        }
-                        log("starting " + psi.FileName + " " + psi.Arguments);
-                        process = Process.Start(psi);
-                        if (process == null)
-                        {
-                            throw new NxFailure(NxErrorKinds.Launch, "run_journal did not start: " + psi.FileName);
-                        }
-                    }
-                    catch (NxFailure f)
+                        FileName = options.Install.RunJournal,
+                        Arguments = NxEngine.Arguments(script, request),
+                        WorkingDirectory = runDir,
+                        UseShellExecute = false,
+                        CreateNoWindow = true,
+                        RedirectStandardOutput = true,
+                        RedirectStandardError = true
+                    };
+                    foreach (string dropped in NxEngine.PrepareEnvironment(psi.EnvironmentVariables, runDir))
                     {
-                        log("nx " + options.Method + ": " + f.ErrorKind + ": " + f.Message);
-                        return Finish(new NxOutcome { Ok = false, ErrorKind = f.ErrorKind, Message = f.Message }, clock);
+                        log("run_journal starts without the inherited " + dropped);
                     }
-                    catch (Win32Exception e)
+                    log("starting " + psi.FileName + " " + psi.Arguments);
+                    process = Process.Start(psi);
+                    if (process == null)
                     {
-                        string message = "NX's run_journal could not be started (" + e.Message + "): " + options.Install.RunJournal;
-                        log("nx " + options.Method + ": " + NxErrorKinds.Launch + ": " + message);
-                        return Finish(new NxOutcome { Ok = false, ErrorKind = NxErrorKinds.Launch, Message = message }, clock);
+                        throw new NxFailure(NxErrorKinds.Launch, "run_journal did not start: " + psi.FileName);
                     }
+                }
+                catch (NxFailure f)
+                {
+                    log("nx " + options.Method + ": " + f.ErrorKind + ": " + f.Message);
+                    return Finish(new NxOutcome { Ok = false, ErrorKind = f.ErrorKind, Message = f.Message }, clock);
+                }
+                catch (Win32Exception e)
+                {
+                    string message = "NX's run_journal could not be started (" + e.Message + "): " + options.Install.RunJournal;
+                    log("nx " + options.Method + ": " + NxErrorKinds.Launch + ": " + message);
+                    return Finish(new NxOutcome { Ok = false, ErrorKind = NxErrorKinds.Launch, Message = message }, clock);
+                }
 
-                    using (process)
-                    {
-                        log("run_journal pid " + process.Id);
-                        process.OutputDataReceived += (sender, e) => { if (e.Data != null) fileLog("run_journal stdout: " + e.Data); };
-                        process.ErrorDataReceived += (sender, e) => { if (e.Data != null) fileLog("run_journal stderr: " + e.Data); };
-                        process.BeginOutputReadLine();
-                        process.BeginErrorReadLine();
+                using (process)
+                {
+                    log("run_journal pid " + process.Id);
+                    process.OutputDataReceived += (sender, e) => { if (e.Data != null) fileLog("run_journal stdout: " + e.Data); };
+                    process.ErrorDataReceived += (sender, e) => { if (e.Data != null) fileLog("run_journal stderr: " + e.Data); };
+                    process.BeginOutputReadLine();
+                    process.BeginErrorReadLine();
 
-                        NxWatchdog watchdog = new NxWatchdog(DateTime.UtcNow);
-                        while (!process.WaitForExit(PollMilliseconds))
-                        {
-                            progress = NxEngine.ReadProgress(runDir);
-                            delivered = Deliver(progress, delivered, options.Progress, fileLog);
-                            kill = watchdog.Check(DateTime.UtcNow, progress);
-                            if (kill != null)
-                            {
-                                log(kill.Message);
-                                Kill(process, progress.EnginePid, log);
-                                break;
-                            }
-                        }
-                        // The argument-less wait also lets the redirected streams drain.
-                        process.WaitForExit();
+                    NxWatchdog watchdog = new NxWatchdog(DateTime.UtcNow);
+                    while (!process.WaitForExit(PollMilliseconds))
+                    {
                         progress = NxEngine.ReadProgress(runDir);
                         delivered = Deliver(progress, delivered, options.Progress, fileLog);
-                        int exitCode = process.ExitCode;
-                        log("run_journal exited with code " + exitCode + " (0x" + unchecked((uint)exitCode).ToString("X8") + ")");
-
-                        // A run_journal that dies while starting with one of Crashpad's own exit
-                        // codes is launched once more after the pause.
-                        if (kill == null && !progress.Started && LaunchEnvironment.RelaunchAfter(attempt, true, exitCode))
+                        kill = watchdog.Check(DateTime.UtcNow, progress);
+                        if (kill != null)
                         {
-                            log("run_journal exited while starting with a Crashpad exit code; relaunching once in "
-                                + LaunchEnvironment.RelaunchDelay.TotalSeconds + " s");
-                            Thread.Sleep(LaunchEnvironment.RelaunchDelay);
-                            continue;
+                            log(kill.Message);
+                            Kill(process, progress.EnginePid, log);
+                            break;
                         }
                     }
-                    break;
+                    // Bounded: an argument-less wait would also wait for the redirected streams to
+                    // close, which a child left behind by run_journal keeps open.
+                    process.WaitForExit(PollMilliseconds);
+                    progress = NxEngine.ReadProgress(runDir);
+                    delivered = Deliver(progress, delivered, options.Progress, fileLog);
+                    int exitCode = process.ExitCode;
+                    log("run_journal exited with code " + exitCode + " (0x" + unchecked((uint)exitCode).ToString("X8") + ")");
                 }
 
                 NxOutcome outcome = NxEngine.ReadOutcome(runDir, options.Method, progress, kill);
