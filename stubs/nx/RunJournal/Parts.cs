@@ -25,8 +25,8 @@ namespace NxStandIn
             File.WriteAllText(path, text, new UTF8Encoding(false));
         }
 
-        /// <summary>Opens a .prt. A file without NX's header is refused; an NX header whose body
-        /// the stand-in did not write opens as an empty part named after the file.</summary>
+        /// <summary>Opens a .prt. A file without NX's header is refused, and so is an NX header
+        /// whose body the stand-in did not write.</summary>
         public static J Read(string path)
         {
             if (!File.Exists(path)) throw new EngineError("precondition", "The part does not exist: " + path);
@@ -43,13 +43,7 @@ namespace NxStandIn
                 catch (InvalidOperationException) { part = null; }
             }
             if (part == null || Json.Str(part, "schema") != Schema)
-            {
-                part = new J
-                {
-                    ["schema"] = Schema, ["kind"] = "part", ["name"] = Path.GetFileNameWithoutExtension(path), ["units"] = null,
-                    ["features"] = new List<object>(), ["expressions"] = new List<object>(), ["components"] = new List<object>(),
-                };
-            }
+                throw new EngineError("nx_engine_error", "The stand-in opens only the parts it wrote: " + path);
             return part;
         }
 
