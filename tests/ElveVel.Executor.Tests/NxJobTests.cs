@@ -78,6 +78,40 @@ namespace ElveVel.Executor.Tests
         }
 
         [Fact]
+        public void NxMethodsAnswerOverTheRpcLoop()
+        {
+            Bundle("b", PartPlan("plate", "10"));
+            Bundle("b2", PartPlan("plate", "12"));
+            string part = Path("out", "plate.prt");
+            string[] calls =
+            {
+                "nx.session.check", "{'runDir':'" + Path("check") + "'}",
+                "nx.export.start", "{'bundleDir':'" + Path("b") + "','savePath':'" + part + "','runDir':'" + Path("r1") + "'}",
+                "nx.document.updateParameters", "{'bundleDir':'" + Path("b2") + "','targetPath':'" + part + "','runDir':'" + Path("r2") + "'}",
+                "nx.document.perturb", "{'path':'" + part + "','expression':'w','value':7.5,'runDir':'" + Path("r3") + "'}",
+                "nx.intake.read", "{'sourcePath':'" + part + "','stepPath':'" + Path("plate.step") + "','runDir':'" + Path("r4") + "'}",
+                "nx.inspect.step", "{'stepPath':'" + Path("plate.step") + "','outputPath':'" + Path("inspection.json") + "','runDir':'" + Path("r5") + "'}",
+                "nx.capture.native", "{'path':'" + part + "','outputDir':'" + Path("capture") + "','runDir':'" + Path("r6") + "'}",
+                "nx.batch", "{'schema':'nx_batch_request.v1','sessionsDir':'" + Path("r7") + "','items':[{'id':'p1','kind':'perturb','path':'" + part +
+                    "','expression':'w','value':3,'runDir':'" + Path("r7", "p1") + "'}]}",
+                "nx.export.start", "{'bundleDir':'" + Path("b") + "','savePath':'" + part + "','saveDir':'" + Path("out") + "'}",
+            };
+            string stdin = string.Concat(Enumerable.Range(0, calls.Length / 2).Select(i =>
+                ("{'jsonrpc':'2.0','id':" + i + ",'method':'" + calls[2 * i] + "','params':" + calls[2 * i + 1] + "}\n").Replace('\'', '"')));
+            var replies = Cli.Run(stdin, nx.Env).Replies.Where(r => r.ContainsKey("id")).ToList();
+            Assert.Equal(Enumerable.Range(0, 9), replies.Select(r => (int)r["id"].AsNumber()));
+            Assert.Equal("2606.0.0.0", At(replies[0], "result.nx_release").AsString());
+            Assert.Equal(part, At(replies[1], "result.document.path").AsString());
+            Assert.Equal(12, At(replies[2], "result.changes.0.value").AsNumber());
+            Assert.Equal(12, At(replies[3], "result.old_value").AsNumber());
+            Assert.Equal(Path("plate.step"), At(replies[4], "result.step_path").AsString());
+            Assert.Equal("plate", At(replies[5], "result.products.0").AsString());
+            Assert.Equal("nx_native_capture.v1", At(replies[6], "result.schema").AsString());
+            Assert.Equal(7.5, At(replies[7], "result.items.0.report.old_value").AsNumber());
+            Assert.Equal("nx.export.start needs bundleDir and exactly one of savePath or saveDir", At(replies[8], "error.message").AsString());
+        }
+
+        [Fact]
         public void NxCheckRunsASessionInTheGivenRunDirectory()
         {
             var r = Run("nx-check", Path("check"));

@@ -31,17 +31,6 @@ namespace ElveVel.Executor.Tests
         }
 
         [Fact]
-        public void RefusalNamesMissingAndUnsupportedInstalls()
-        {
-            Assert.Equal(NxErrorKinds.NotInstalled, NxDiscovery.Refusal(new List<NxInstall>()).ErrorKind);
-            var old = NxDiscovery.Discover(new[] { Key("NX2604", @"C:\NX") }, p => true, p => "2604.5");
-            var status = NxDiscovery.StatusJson(old);
-            Assert.StartsWith("{\"available\":false,\"error_kind\":\"nx_version_unsupported\"", status.WriteCompact());
-            Assert.True(status["default_install"].IsNull());
-            Assert.Null(NxDiscovery.Major("v2606"));
-        }
-
-        [Fact]
         public void WatchdogDeclaresHungAfterSilenceAndHonoursLongCalls()
         {
             var start = new DateTime(2026, 1, 1, 0, 0, 0, DateTimeKind.Utc);

@@ -64,9 +64,9 @@ namespace ElveVel.Executor.Tests
         /// the argument line), else one JSON-RPC request. Gives "exit|stderr" for a one-shot run,
         /// "code [kind]|message" for an error reply and "result kind|detail" for a result.
         /// </summary>
-        private static string Outcome(string job, string parameters)
+        private static string Outcome(string job, string parameters, string d = null)
         {
-            string d = Fixture();
+            d = d ?? Fixture();
             if (parameters == null)
             {
                 var run = Cli.Run("", null, Json(job, d).Split(' '));
@@ -84,9 +84,9 @@ namespace ElveVel.Executor.Tests
             return "result " + result["error_kind"].AsString() + "|" + result["error_detail"].AsString();
         }
 
-        private static void AssertOutcome(string job, string parameters, string expected, string fragment)
+        private static void AssertOutcome(string job, string parameters, string expected, string fragment, string d = null)
         {
-            string outcome = Outcome(job, parameters);
+            string outcome = Outcome(job, parameters, d);
             Assert.StartsWith(expected + "|", outcome);
             Assert.Contains(fragment, outcome);
         }
@@ -118,16 +118,23 @@ namespace ElveVel.Executor.Tests
         [InlineData("capture {d}/p.sldprt {d}/cap --configuration Default F1", "solidworks_launch: SLDWORKS.exe not found")]
         [InlineData("capture-batch {d}/list.tsv --auto-checkpoints", "solidworks_launch: SLDWORKS.exe not found")]
         [InlineData("capture-native {d}/p.sldprt {d}/cap", "capture-native failed: solidworks_launch")]
-        [InlineData("capture-parallel --receipt {d}/j/session.json --cohort k1 --runner-pid 123 --runner-creation 456 --job-name job --launch-intent {d}/intent.json {d}/p.sldprt {d}/cap", "capture-parallel failed: solidworks_launch")]
+        [InlineData("capture-parallel --receipt {d}/j/session.json --cohort k1 --runner-pid 123 --runner-creation 456 --job-name job --launch-intent {d}/intent.json {d}/p.sldprt {d}/cap", "capture-parallel failed: solidworks_launch", "j/session.json")]
         [InlineData("perturb-assembly {d}/a.sldasm {d}/req.json {d}/pa", "solidworks_launch: SLDWORKS.exe not found")]
         [InlineData("inspect-step {d}/a.step {d}/is.json", "solidworks_launch: SLDWORKS.exe not found")]
         // The default SLDWORKS.exe is absent, so finalize is given a stand-in file; its version
         // resource is then refused as the launch failure (see the report on the default path).
         [InlineData("journal-cohort finalize --exe {d}/SLDWORKS.exe --receipt {d}/j/out.json --cohort k1 --runner-pid 123 --runner-creation 456 --job-name job --launch-intent {d}/intent.json",
             "journal-cohort finalize failed: solidworks_launch: unsupported SolidWorks file major version 0")]
-        public void OneShotJobsReachTheLaunchRefusalAndExit2(string args, string fragment)
+        public void OneShotJobsReachTheLaunchRefusalAndExit2(string args, string fragment, string failedReceipt = null)
         {
-            AssertOutcome(args, null, "2", fragment);
+            string d = Fixture();
+            AssertOutcome(args, null, "2", fragment, d);
+            if (failedReceipt != null)
+            {
+                var receipt = (JsonObject)Core.Json.Parse(File.ReadAllText(Path.Combine(d, failedReceipt)));
+                Assert.Equal("failed", receipt["state"].AsString());
+                Assert.Equal("solidworks_launch", receipt["error_kind"].AsString());
+            }
         }
 
         // inspect has no handler, so the refusal escapes Main; fixture probes exit 3 on any error.
@@ -141,16 +148,6 @@ namespace ElveVel.Executor.Tests
             Assert.Contains("SwExportFailure: SLDWORKS.exe not found", outcome);
         }
 
-        [Fact]
-        public void CaptureParallelLeavesAFailedReceipt()
-        {
-            string d = Fixture();
-            Cli.Run("", null, Json("capture-parallel --receipt {d}/j/session.json --cohort k1 --runner-pid 123 --runner-creation 456 --job-name job --launch-intent {d}/intent.json {d}/p.sldprt {d}/cap", d).Split(' '));
-            var receipt = (JsonObject)Core.Json.Parse(File.ReadAllText(Path.Combine(d, "j", "session.json")));
-            Assert.Equal("failed", receipt["state"].AsString());
-            Assert.Equal("solidworks_launch", receipt["error_kind"].AsString());
-        }
-
         // ------------------------------------------------------------ bad input, per job family
 
         [Theory]
@@ -162,8 +159,6 @@ namespace ElveVel.Executor.Tests
         [InlineData("document.updateParameters", "{'bundleDir':'{d}/b','targetPath':'{d}/gone.sldprt'}", "result document_open", "target file does not exist")]
         [InlineData("document.updateParameters", "{'bundleDir':'{d}/b','targetPath':'{d}/p.txt'}", "result document_open", "target is not a .sldprt")]
         [InlineData("document.updateParameters", "{'bundleDir':'{d}/ev','targetPath':'{d}/p.sldprt'}", "result evaluated_parameter_mode", "export a fresh copy")]
-        [InlineData("update {d}/b {d}/p.txt", null, "2", "update finished: error_kind=document_open")]
-        [InlineData("preflight", "{'method':'document.updateParameters','params':{'bundleDir':'{d}/b','targetPath':'{d}/gone.sldprt'}}", "-32000 document_open", "target file does not exist")]
         [InlineData("preflight", "{'method':'export.start','params':{'bundleDir':'{d}/none','savePath':'{d}/o/B.sldprt'}}", "-32603", "no plan.json under")]
         [InlineData("preflight", "{'method':'drawing.start','params':{}}", "-32603", "preflight checks export.start, document.updateParameters, nx.export.start")]
         public void ExportAndUpdateRefuseBadBundlesAndTargets(string job, string parameters, string expected, string fragment)

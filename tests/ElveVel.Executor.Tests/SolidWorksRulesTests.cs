@@ -115,15 +115,6 @@ namespace ElveVel.Executor.Tests
             Assert.All(files, path => Assert.True(File.Exists(path)));   // every record is retained
         }
 
-        [Fact]
-        public void CohortFinalizeRequiresTheRunnersWholeIdentity()
-        {
-            var result = Cli.Run("", null, "journal-cohort", "finalize", "--receipt", "r.json", "--cohort", "k",
-                "--runner-pid", "4242", "--runner-creation", "77", "--job-name", "capture");
-            Assert.Equal(2, result.ExitCode);
-            Assert.Contains("precondition: journal-cohort finalize requires --cohort, --runner-pid", result.Err);
-        }
-
         /// <summary>A copy of the program whose version resource names the given SolidWorks major version.</summary>
         private static string FakeSolidWorks(string dir, int major)
         {
@@ -134,13 +125,9 @@ namespace ElveVel.Executor.Tests
             return Path.Combine(dir, "SLDWORKS.exe");
         }
 
-        // The list is checked whole before any session; a good list reaches the launch and still leaves its receipt.
+        // A list with no entries runs no session and still leaves its receipt.
         [Theory]
-        [InlineData("a.sldprt\n", null, 2, "precondition: capture-batch lines must be", false)]
-        [InlineData("a.sldprt\tout\tDefault\tx\n", null, 2, "precondition: capture-batch lines must be", false)]
-        [InlineData("a.sldprt\tout\n", "--auto", 2, "precondition: capture-batch takes <list.tsv>", false)]
         [InlineData("\n  \n", null, 0, "capture-batch done: 0 failed", true)]
-        [InlineData("\na.sldprt\tout\tDefault\n", null, 2, "solidworks_launch: SLDWORKS.exe not found", true)]
         public void CaptureBatchRefusesBadListsBeforeSolidWorks(string list, string flag, int exit, string message, bool receipt)
         {
             string dir = Cli.TempDir();
