@@ -126,17 +126,16 @@ namespace ElveVel.Executor.Tests
         }
 
         // A list with no entries runs no session and still leaves its receipt.
-        [Theory]
-        [InlineData("\n  \n", null, 0, "capture-batch done: 0 failed", true)]
-        public void CaptureBatchRefusesBadListsBeforeSolidWorks(string list, string flag, int exit, string message, bool receipt)
+        [Fact]
+        public void CaptureBatchOfAnEmptyListLeavesItsReceipt()
         {
             string dir = Cli.TempDir();
             string path = Path.Combine(dir, "list.tsv");
-            File.WriteAllText(path, list);
-            var result = flag == null ? Cli.Run("", null, "capture-batch", path) : Cli.Run("", null, "capture-batch", path, flag);
-            Assert.Equal(exit, result.ExitCode);
-            Assert.Contains(message, result.Err);
-            Assert.Equal(receipt, File.Exists(Path.Combine(dir, "capture_batch.json")));
+            File.WriteAllText(path, "\n  \n");
+            var result = Cli.Run("", null, "capture-batch", path);
+            Assert.Equal(0, result.ExitCode);
+            Assert.Contains("capture-batch done: 0 failed", result.Err);
+            Assert.True(File.Exists(Path.Combine(dir, "capture_batch.json")));
         }
     }
 
