@@ -300,7 +300,7 @@ namespace ElveVel.Executor.SolidWorks
                 var draftRow = new JsonValue.Object();
                 ReadField(draftRow, "draft_while_extruding", side.Item1 ? (Func<JsonValue>)extrude.bwh : extrude.bwi);
                 // An unreadable draft flag counts as undrafted, so no angle is asked for.
-                var draft = new gk { side = side, drafted = FlagTrue(draftRow, "draft_while_extruding"), bxc = extrude };
+                var draft = new gk { side = side, drafted = ReadBool(draftRow, "draft_while_extruding"), bxc = extrude };
                 ReadField(draftRow, "draft_angle", draft.bxd);
                 ReadField(draftRow, "draft_outward", draft.bxe);
                 row.Add("draft_" + side.Item2, draftRow);

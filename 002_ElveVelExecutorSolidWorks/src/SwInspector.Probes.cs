@@ -19,13 +19,16 @@ namespace ElveVel.Executor.SolidWorks
         /// dimension. Each probed feature's definition gains "native_dimensions" (the identity of
         /// every dimension found) and "native_dimension_bindings" (the fields bound to a
         /// dimension). With nativeOnly, only Wizard, Thread and Advanced Hole features are probed.
-        /// Every dimension is restored to its source value; a dimension that does not come back
-        /// stops the capture.
+        /// The inspection's root "dimension_identities" lists every identity. Every dimension is
+        /// restored to its source value; a dimension that does not come back stops the capture,
+        /// and with an output folder the records reached so far are left there first.
         /// </summary>
         public JsonValue.Array CaptureDimensionBindings(IModelDoc2 doc, JsonValue.Object inspection, string output,
             bool includeOwnedSketches, bool nativeOnly, bool includeExternalDependencies, bool proveSharedWizardThreadDepth)
         {
             var probes = new JsonValue.Array();
+            var dimensionIdentities = new JsonValue.Array();
+            inspection.Set("dimension_identities", dimensionIdentities);
             IEquationMgr manager = doc.GetEquationMgr();
             // Equations linked to a file are not this part's own, so they are never edited here
             // and dimensions they drive are not probed.
@@ -46,11 +49,13 @@ namespace ElveVel.Executor.SolidWorks
                 foreach (ProbeDimension item in dimensions)
                 {
                     item.NativeName = item.NativeName ?? item.Dimension.FullName;
-                    item.OwnerReference = item.OwnerReference ?? doc.Extension.GetPersistReference3(item.Owner) as byte[];
+                    item.OwnerReference = item.OwnerReference ?? doc.Extension.GetPersistReference3(item.Dimension.GetFeatureOwner() ?? item.Owner) as byte[];
                     item.DisplayType = item.Display.Type2;
+                    item.PointReference = AdvancedProbePointReference(doc, feature, item);
                     identities.Add(ProbeIdentity(row, featureReference, item));
                 }
                 definition.Set("native_dimensions", identities);
+                dimensionIdentities.Items.AddRange(identities.Items);
                 if (!definition.TryGet("native_dimension_bindings", out _)) definition.Add("native_dimension_bindings", new JsonValue.Array());
                 Dictionary<string, NativeProbeField> sourceFields = native ? NativeProbeFields(definition) : new Dictionary<string, NativeProbeField>(StringComparer.Ordinal);
                 bool wizard = kind == "hole_wizard";
@@ -79,6 +84,12 @@ namespace ElveVel.Executor.SolidWorks
                     equations.TryGetValue(DimensionReference(item.NativeName), out List<EquationProbeSource> sources);
                     List<EquationProbeSource> enabled = sources?.Where(source => !source.Disabled).ToList();
                     EquationProbeSource equation = localEquations && enabled != null && enabled.Count == 1 ? enabled[0] : null;
+                    // The identity row names the equation that drives the dimension (null when
+                    // none does) and tells whether more than one enabled equation targets it.
+                    var identity = (JsonValue.Object)identities.Items[dimensions.IndexOf(item)];
+                    identity.Add("equation_identity_ambiguous", new JsonValue.Bool(enabled?.Count > 1));
+                    identity.Add("source_equation", equation == null ? (JsonValue)new JsonValue.Null() : S(equation.Text));
+                    identity.Add("source_equation_disabled", equation == null ? (JsonValue)new JsonValue.Null() : new JsonValue.Bool(equation.Disabled));
                     if (!NativeProbeDimensionIsDriving(item.Dimension.DrivenState, native, equation != null))
                     {
                         record.Set("status", S("not_driving"));
@@ -95,6 +106,18 @@ namespace ElveVel.Executor.SolidWorks
                     double delta = NativeDimensionProbeDelta(original, item.ParameterType, wizard, geometryDimension, special);
                     record.Add("source_value_si", NativeHoleNumber(original));
                     record.Add("delta_si", NativeHoleNumber(delta));
+                    // A coordinate at zero is probed below zero too and reads back as the magnitude
+                    // of its signed value; one driven through a zero helper is probed through the
+                    // helper. An Advanced Hole dimension is read again from its owner after each
+                    // rebuild.
+                    bool signedCoordinate = original == 0, derived = signedCoordinate && equation?.RestorationHelper != null;
+                    Func<IDimension> refresh = kind == "advanced_hole" ? () => RefreshAdvancedProbeDimension(doc, feature, item) : (Func<IDimension>)null;
+                    void SetProbe(double value, bool restore)
+                    {
+                        if (derived) SetDerivedCoordinateProbe(doc, item.Dimension, value, equation, restore);
+                        else SetProbeDimensionValue(doc, item.Dimension, value, equation, restore, signedCoordinate, refresh);
+                        refresh?.Invoke();
+                    }
 
                     var readings = new List<JsonValue.Object>();
                     var flatReadings = new List<AdvancedFlatProbeState>();
@@ -106,8 +129,8 @@ namespace ElveVel.Executor.SolidWorks
                         foreach (double sign in new[] { 1.0, -1.0 })
                         {
                             double requested = original + sign * delta;
-                            SetProbeDimension(doc, item.Dimension, requested, equation);
-                            if (!ProbeDimensionReadbackAgrees(item.Dimension.SystemValue, requested, false))
+                            SetProbe(requested, false);
+                            if (!ProbeDimensionReadbackAgrees(item.Dimension.SystemValue, requested, signedCoordinate))
                                 throw new NotSupportedException("dimension did not adopt the probe value");
                             JsonValue.Object reading = ProbeDefinition(doc, feature);
                             readings.Add(reading);
@@ -125,11 +148,21 @@ namespace ElveVel.Executor.SolidWorks
                     }
                     finally
                     {
-                        SetProbeDimension(doc, item.Dimension, original, equation, true);
+                        try
+                        {
+                            SetProbe(original, true);
+                            if (!Near(item.Dimension.SystemValue, original))
+                                throw new SwExportFailure("source_restore_failed", "dimension probe did not restore " + item.NativeName);
+                        }
+                        catch (Exception error)
+                        {
+                            record.Add("restoration_error", S(error.Message));
+                            if (output != null) WriteFrameProbeJson(output, "dimension-probes.json", probes);
+                            throw;
+                        }
                     }
-                    if (!Near(item.Dimension.SystemValue, original))
-                        throw new SwExportFailure("source_restore_failed", "dimension probe did not restore " + item.NativeName);
                     record.Add("restored_value_si", NativeHoleNumber(item.Dimension.SystemValue));
+                    if (derived) record.Add("intervention", DerivedProbeIntervention(equation));
                     restoredDefinition = ProbeDefinition(doc, feature);
                     if (readings.Count != 2) continue;
                     record.Set("status", S("unbound"));
@@ -140,7 +173,7 @@ namespace ElveVel.Executor.SolidWorks
                             Name = item.NativeName, Original = original, Delta = delta, Record = record, Equation = equation,
                             Source = flatSource, Restored = ReadAdvancedFlatProbeState(doc, feature, restoredDefinition, dimensions), Readings = flatReadings
                         });
-                    if (removeThread && removeSource != null && removeReadings.All(state => state != null))
+                    if (removeThread && removeSource != null && removeReadings.All(state => RemoveFixedAgree(removeSource, state)))
                         removeObservations.Add(new RemoveThreadProbeObservation
                         {
                             Name = item.NativeName, Original = original, Delta = delta, Record = record, Equation = equation,
@@ -182,24 +215,30 @@ namespace ElveVel.Executor.SolidWorks
             return ObjectValue(row, "definition") ?? throw new NotSupportedException("probed feature definition unreadable");
         }
 
-        /// <summary>Identity of one probed dimension: its name, owner and types.</summary>
+        /// <summary>
+        /// Identity of one probed dimension: its name, owner, types and the path to an owner the
+        /// feature depends on (empty for a dimension the feature owns). The probe adds the
+        /// dimension's equation.
+        /// </summary>
         private static JsonValue.Object ProbeIdentity(JsonValue.Object row, string featureReference, ProbeDimension item)
         {
             var identity = new JsonValue.Object
             {
                 { "dimension_name", S(item.NativeName) },
                 { "owner_feature", row.Get("name") },
+                { "owner_feature_native_name", row.Get("name") },
                 { "owner_feature_persistent_reference", S(featureReference) },
                 { "owner_name", S(item.Owner.Name) },
                 { "owner_type", S(item.Owner.GetTypeName2()) },
                 { "parameter_type", N(item.ParameterType) },
                 { "display_type", N(item.DisplayType) },
                 { "driven_state", N(item.Dimension.DrivenState) },
-                { "value_si", N(item.Dimension.SystemValue) }
+                { "value_si", N(item.Dimension.SystemValue) },
+                { "scale_from_si", N(1) },
+                { "owner_dependency_path", item.DependencyPath ?? new JsonValue.Array() }
             };
             if (item.OwnerReference != null && item.OwnerReference.Length != 0)
                 identity.Add("owner_profile_reference", S(Convert.ToBase64String(item.OwnerReference)));
-            if (item.DependencyPath != null) identity.Add("dependency_path", item.DependencyPath);
             if (item.PointIdentity != null)
                 identity.Add("owned_point", new JsonValue.Object { { "sketch_feature_name", S(item.PointIdentity.Item1) }, { "id", S(item.PointIdentity.Item2) } });
             return identity;
@@ -208,7 +247,10 @@ namespace ElveVel.Executor.SolidWorks
         /// <summary>
         /// Binds the dimension to the single native field that followed it: the field moves by
         /// exactly ±delta (times its scale) in the two readings and is back at its source value
-        /// after restoration. No field, or more than one, leaves the dimension unbound.
+        /// after restoration. No field, or more than one, leaves the dimension unbound. A
+        /// counterbore depth that reads the dimension less the head clearance is bound with that
+        /// clearance as its transform, and only while a blind (type 10) or through far-countersink
+        /// (type 15) hole keeps its other fields in every state.
         /// </summary>
         private void BindRespondingField(IModelDoc2 doc, JsonValue.Object definition, ProbeDimension item,
             JsonValue.Object record, EquationProbeSource equation, double original, double delta,
@@ -216,6 +258,10 @@ namespace ElveVel.Executor.SolidWorks
             Dictionary<string, NativeProbeField> restored)
         {
             var matches = new List<KeyValuePair<string, NativeProbeField>>();
+            Dictionary<string, double> sourceValues = source.ToDictionary(entry => entry.Key, entry => entry.Value.Value);
+            List<Dictionary<string, double>> stateValues = readings.Concat(new[] { restored }).Select(state => state.ToDictionary(entry => entry.Key, entry => entry.Value.Value)).ToList();
+            sourceValues.TryGetValue("qualifier.Type", out double holeType);
+            bool coupled = holeType == 10 ? BlindCouplingStatesAgree(sourceValues, stateValues) : holeType != 15 || ThroughCounterboreCouplingStatesAgree(sourceValues, stateValues);
             foreach (KeyValuePair<string, NativeProbeField> field in source)
             {
                 // Qualifier entries (type -1) describe the hole and are never bound.
@@ -228,7 +274,7 @@ namespace ElveVel.Executor.SolidWorks
                         PositionProbeResponseAgrees(original, delta, field.Value.Value, positive.Value, negative.Value, -MToMm);
                 else if (field.Value.CounterboreHeadClearanceSi.HasValue)
                     agrees = CounterboreDepthProbeAgrees(original, delta, field.Value.Value, positive.Value, negative.Value,
-                        field.Value.CounterboreHeadClearanceSi.Value, positive.CounterboreHeadClearanceSi ?? double.NaN, negative.CounterboreHeadClearanceSi ?? double.NaN) ||
+                        field.Value.CounterboreHeadClearanceSi.Value, positive.CounterboreHeadClearanceSi ?? double.NaN, negative.CounterboreHeadClearanceSi ?? double.NaN) && coupled ||
                         ProbeResponseAgrees(original, delta, field.Value.Value, positive.Value, negative.Value, 1);
                 else
                     agrees = ProbeResponseAgrees(original, delta, field.Value.Value, positive.Value, negative.Value, field.Value.ScaleFromSi == 0 ? 1 : field.Value.ScaleFromSi);
@@ -250,13 +296,24 @@ namespace ElveVel.Executor.SolidWorks
             NativeProbeField bound = matches[0].Value;
             const string propertyPrefix = "native_properties.";
             string property = bound.Property ?? (key.StartsWith(propertyPrefix, StringComparison.Ordinal) ? key.Substring(propertyPrefix.Length) : bound.Role ?? key);
+            // A counterbore depth that followed the dimension one to one needs no transform.
+            bool counterbore = bound.CounterboreHeadClearanceSi.HasValue && !ProbeResponseAgrees(original, delta, bound.Value, readings[0][key].Value, readings[1][key].Value, 1);
             var samples = new JsonValue.Array();
             for (int index = 0; index < 2; index++)
-                samples.Add(new JsonValue.Object
+            {
+                var sample = new JsonValue.Object
                 {
                     { "value_si", NativeHoleNumber(original + (index == 0 ? delta : -delta)) },
                     { "field_value", NativeHoleNumber(readings[index][key].Value) }
-                });
+                };
+                if (counterbore)
+                {
+                    sample.Add("head_clearance_si", N(readings[index][key].CounterboreHeadClearanceSi ?? double.NaN));
+                    if (holeType == 10) AddBlindCouplingSample(sample, stateValues[index]);
+                    if (holeType == 15) AddThroughCounterboreSample(sample, stateValues[index]);
+                }
+                samples.Add(sample);
+            }
             var evidence = new JsonValue.Object
             {
                 { "kind", S("causal_probe") },
@@ -266,6 +323,13 @@ namespace ElveVel.Executor.SolidWorks
                 { "restored_field_value", NativeHoleNumber(restored[key].Value) },
                 { "samples", samples }
             };
+            if (counterbore)
+            {
+                evidence.Add("source_head_clearance_si", N(bound.CounterboreHeadClearanceSi.Value));
+                evidence.Add("restored_head_clearance_si", N(restored[key].CounterboreHeadClearanceSi ?? double.NaN));
+                if (holeType == 10) AddBlindCouplingEvidence(evidence, sourceValues, stateValues[2]);
+                if (holeType == 15) AddThroughCounterboreEvidence(evidence, sourceValues, stateValues[2]);
+            }
             var binding = new JsonValue.Object
             {
                 { "field", S(key) },
@@ -275,12 +339,15 @@ namespace ElveVel.Executor.SolidWorks
                 { "scale_from_si", N(bound.ScaleFromSi == 0 ? 1 : bound.ScaleFromSi) },
                 { "dimension_name", S(item.NativeName) }
             };
+            if (bound.Role != null) binding.Add("role", S(bound.Role));
             if (bound.PointId != null) binding.Add("point_id", S(bound.PointId));
             if (bound.SketchFeatureName != null) binding.Add("sketch_feature_name", S(bound.SketchFeatureName));
             if (bound.Axis != null) binding.Add("axis", S(bound.Axis));
             if (bound.StorageSign != 0) binding.Add("storage_sign", N(bound.StorageSign));
             if (item.OwnerReference != null && item.OwnerReference.Length != 0)
                 binding.Add("owner_profile_reference", S(Convert.ToBase64String(item.OwnerReference)));
+            if (counterbore)
+                binding.Add("dimension_transform", new JsonValue.Object { { "kind", S("counterbore_depth_plus_head_clearance") }, { "head_clearance_si", N(bound.CounterboreHeadClearanceSi.Value) } });
             binding.Add("evidence", evidence);
             if (equation != null)
             {
