@@ -275,8 +275,8 @@ namespace ElveVel.Executor.SolidWorks
 
     public static class SwCom
     {
-        // The fixture probes' short forms (SwFixture.2.cs, .3.cs, .11.cs): a retried call whose busy
-        // retries go to stderr, a string read, a variant as text, and a late-bound Parameter lookup.
+        // The fixture probes' short forms: a retried call whose busy retries go to stderr, a string
+        // read, a variant as text, and a late-bound Parameter lookup.
         public static T Call<T>(Func<T> f, string what) => Call(f, what, Console.Error.WriteLine);
         public static void Call(Action f, string what) => Call(f, what, Console.Error.WriteLine);
         public static string Str(string what, Func<string> f) => Call(f, what, Console.Error.WriteLine);

@@ -1,6 +1,3 @@
-// Records a baked (imported) body span in the export report: the step that imported the asset
-// becomes Baked, and every earlier body step whose native content the import replaced becomes
-// Baked with it, since its geometry now comes from the asset.
 using System.Collections.Generic;
 using ElveVel.Executor.Core;
 

@@ -1,4 +1,3 @@
-// When a dialog of the owned SolidWorks is taken to be what stalls the executor's call.
 using System;
 using System.Text;
 

@@ -1,5 +1,3 @@
-// The rotation of a placed body as the three Euler angles a Move/Copy Body feature takes, read
-// from the plan's row-major 4x4 transform (rotation in the upper-left 3x3).
 using System;
 
 namespace ElveVel.Executor.SolidWorks

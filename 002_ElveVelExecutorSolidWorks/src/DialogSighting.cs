@@ -1,5 +1,3 @@
-// One visible dialog-class window of the owned SolidWorks process, as the watchdog sees it
-// (filled by SwDialogs.Visible and SwDialogs.ReadText).
 using System;
 
 namespace ElveVel.Executor.SolidWorks

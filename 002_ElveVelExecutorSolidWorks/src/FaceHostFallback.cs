@@ -1,6 +1,3 @@
-// The sketch-host fallback for a datum plane: among the planar model faces, the ones lying in the
-// plane's XY plane (normal along the frame Z, the face on the plane), nearest first to the point
-// of interest and then the largest.
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -1,5 +1,3 @@
-// Describes a native object returned by a hole definition getter (SwFixture.8.cs): what kind of
-// entity it is, or "null" when the getter gave nothing.
 using SolidWorks.Interop.sldworks;
 
 namespace ElveVel.Executor.SolidWorks

@@ -1,6 +1,3 @@
-// How a native hole template library feature is placed when its seed carries its own locator:
-// the library feature is created with no host selection, and a seed that still asks for
-// references cannot be placed that way.
 using SolidWorks.Interop.sldworks;
 
 namespace ElveVel.Executor.SolidWorks

@@ -1,7 +1,3 @@
-// Matches the plan's geometric probes (edge and planar-face samples in model millimetres) against
-// the live model's candidates. A candidate is reached only through its closest-point (and, for
-// faces, normal) query, so the matcher itself holds no SolidWorks objects; the exporter, the
-// sketch builder and the drawing exporter hand it their edges and faces.
 using System;
 using System.Collections.Generic;
 using System.Globalization;

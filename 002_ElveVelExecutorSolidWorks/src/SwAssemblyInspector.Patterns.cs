@@ -1,4 +1,3 @@
-// Component pattern rows of the assembly inspection (InspectOpen's component_patterns).
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,6 +1,3 @@
-// The native Advanced Hole: its near (and far) element stacks created through the extension's
-// element factory (AdvancedHoleElementClosure), AdvancedHole2 on the selected near/far faces, the
-// owned locations written into its location sketch, and the element readback against the plan.
 using System;
 using System.Collections.Generic;
 using System.Linq;

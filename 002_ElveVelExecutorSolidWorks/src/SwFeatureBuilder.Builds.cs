@@ -1,7 +1,3 @@
-// The SwFeatureBuilder entry points SwExporter (and the linear-pattern replay) call for extrudes,
-// fillets, chamfers, patterns, mirrors, cosmetic threads, sheet-metal base flanges and folds, and
-// baked body imports. Each joins the closures in SwFeatureBuilder.18/.19 (the native creator
-// calls) with the helpers of the other parts (scope, binding, verification).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -16,7 +12,7 @@ namespace ElveVel.Executor.SolidWorks
         /// <summary>Selection marks the pattern and mirror definitions read their inputs from.</summary>
         private const int EdgeSelectionMark = 1, DirectionSelectionMark = 1, PatternSeedSelectionMark = 4, MirrorPlaneSelectionMark = 2;
 
-        // ===================== extrude ========================
+        // ---- extrude ----------------------------------------------------------
 
         /// <summary>
         /// A boss or cut extrusion of a profile sketch. The native direction one is the plan's
@@ -111,7 +107,7 @@ namespace ElveVel.Executor.SolidWorks
             finally { data.ReleaseSelectionAccess(); }
         }
 
-        // ===================== fillet and chamfer ========================
+        // ---- fillet and chamfer -----------------------------------------------
 
         /// <summary>A constant-radius fillet on the probed edges; without tangent propagation only
         /// the plan's edges are filleted.</summary>
@@ -193,7 +189,7 @@ namespace ElveVel.Executor.SolidWorks
                     throw new SwStepFailure(what + ": edge selection failed");
         }
 
-        // ===================== patterns and mirror ========================
+        // ---- patterns and mirror ----------------------------------------------
 
         /// <summary>The feature a pattern repeats: the one registered for its target step.</summary>
         private Feature PatternSeed(TargetRef target, PlanStep step)
@@ -306,7 +302,7 @@ namespace ElveVel.Executor.SolidWorks
             return feat;
         }
 
-        // ===================== cosmetic thread ========================
+        // ---- cosmetic thread --------------------------------------------------
 
         /// <summary>
         /// A cosmetic thread on the one probed entry edge, with the plan's catalog, end condition,
@@ -348,7 +344,7 @@ namespace ElveVel.Executor.SolidWorks
             return feat;
         }
 
-        // ===================== sheet metal ========================
+        // ---- sheet metal ------------------------------------------------------
 
         /// <summary>
         /// A sheet-metal base flange from a profile sketch: thickness, bend radius and K-factor
@@ -425,7 +421,7 @@ namespace ElveVel.Executor.SolidWorks
             return feat;
         }
 
-        // ===================== baked bodies ========================
+        // ---- baked bodies -----------------------------------------------------
 
         /// <summary>
         /// Imports the bodies of a baked asset as body features of this document: the asset is

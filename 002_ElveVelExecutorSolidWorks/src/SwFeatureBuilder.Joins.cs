@@ -1,6 +1,3 @@
-// Small shared members of SwFeatureBuilder that its other parts call: the document's error
-// summary for a refused creator, the captured-evidence readers of the native remove-thread map,
-// the closeness tests, profile and entity selection, and the feature-tree walk.
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,5 +1,3 @@
-// The feature rows of an inspection (Write) and the native definition of one feature
-// (FeatureDefinition), read through the per-kind readers and reader scopes of SwInspector.
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,6 +1,3 @@
-// SwInspector's small readers and row tests that its other parts call: row field tests, native
-// value conversions, identity checks of owned Advanced Hole shapes and positions, and the probe
-// field signs.
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,6 +1,3 @@
-// Causal dimension probes: each driving dimension of an inspected feature is nudged by +delta and
-// -delta and restored, the feature's native definition is read in every state, and a dimension is
-// bound to the one native field that follows it exactly.
 using System;
 using System.Collections.Generic;
 using System.Linq;

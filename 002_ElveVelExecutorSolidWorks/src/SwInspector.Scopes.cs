@@ -1,5 +1,3 @@
-// Scope records of SwInspector's nested readers (SwInspector.19-21.cs): the state that a reader
-// shares with the method that runs it, and the links from an inner scope to its enclosing one.
 using System;
 using System.Collections.Generic;
 using System.Linq;

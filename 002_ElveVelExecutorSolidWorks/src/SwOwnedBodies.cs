@@ -1,5 +1,3 @@
-// The solid bodies a producing feature owns in the current document: every solid body (hidden
-// ones included) whose feature list holds that feature, matched by native identity.
 using System.Collections.Generic;
 using System.Linq;
 using SolidWorks.Interop.sldworks;

@@ -1,4 +1,3 @@
-// How an owned SolidWorks session is started (SwSession.Start).
 namespace ElveVel.Executor.SolidWorks
 {
     public enum SwSessionPolicy

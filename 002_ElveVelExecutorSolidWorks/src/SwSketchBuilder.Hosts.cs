@@ -1,7 +1,3 @@
-// SwSketchBuilder members its Build and hole paths call: resolving and selecting a face host (with
-// the coplanar-face fallback), the optional face-center reference point of a fragile face host,
-// tying a face-anchor point to a native vertex, and writing a native hole wizard's owned
-// locations as equation-driven sketch points.
 using System;
 using System.Collections.Generic;
 using System.Globalization;

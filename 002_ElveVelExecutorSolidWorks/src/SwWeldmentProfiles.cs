@@ -1,6 +1,3 @@
-// The weldment library-profile files an export writes beside its save path. Each Prepare hands
-// out a path under the profile folder and remembers it (backing up a file already there), so a
-// failed step or a failed run can take back exactly the files it wrote.
 using System;
 using System.Collections.Generic;
 using System.IO;

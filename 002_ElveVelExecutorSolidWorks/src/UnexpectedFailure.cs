@@ -1,5 +1,3 @@
-// The error kind a failure gets when it is neither an SwExportFailure nor attributed to a
-// watchdog kill: a defect, reported as such.
 namespace ElveVel.Executor.SolidWorks
 {
     public static class UnexpectedFailure

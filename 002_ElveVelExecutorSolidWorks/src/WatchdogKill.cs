@@ -1,5 +1,3 @@
-// The kill SwWatchdog performed on the owned SolidWorks: why, and how a later failure is reported
-// under it.
 using System;
 using System.Globalization;
 

@@ -1,5 +1,3 @@
-// Geometry of weldment members: the three-point arc midpoint a 3D path arc is drawn through, and
-// whether a structural member's native profile sketch sits where the plan's profile frame puts it.
 using System;
 using ElveVel.Executor.Core;
 

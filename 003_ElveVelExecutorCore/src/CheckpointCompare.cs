@@ -1,6 +1,3 @@
-// Compares one measured body state with a plan checkpoint, field by field, with the same field
-// names and tolerance rules as CheckpointDiagnostic (the report explains the mismatches this
-// returns).
 using System;
 using System.Collections.Generic;
 

@@ -1,5 +1,3 @@
-// The note recorded when SolidWorks refuses to add a binding equation, keyed on the role and on
-// the length of the whole equation text against the plan's equation length limit.
 using System.Globalization;
 
 namespace ElveVel.Executor.Core

@@ -1,5 +1,3 @@
-// Finds the equations that drive one target, so a faulted or superseded binding can be rolled
-// back (deleted) and the count of what is left can be read again.
 using System;
 using System.Collections.Generic;
 

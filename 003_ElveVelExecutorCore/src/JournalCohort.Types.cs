@@ -1,8 +1,6 @@
 using System;
 using System.Globalization;
 
-// The journal cohort record shapes that JournalCohort.Records.cs parses and
-// writes, the liveness a process probe reports, and the cohort refusal type.
 namespace ElveVel.Executor.Core
 {
     /// <summary>A process identity: the pid pinned by its creation filetime,

@@ -2,7 +2,6 @@ using System;
 
 namespace ElveVel.Executor.Core
 {
-    // The optional-field readers and native frame checks that PlanLoader.cs and PlanLoader.8.cs call.
     public static partial class PlanLoader
     {
         /// <summary>Absent or null yields null; otherwise a non-empty string of at most MaxString characters.</summary>

@@ -1,6 +1,3 @@
-// The small report types the export report and its callers share: step outcome kinds, one
-// measured body state, one checkpoint field that disagreed, the diagnostic written for a
-// checkpoint mismatch, and how a generated sketch pin was removed.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
