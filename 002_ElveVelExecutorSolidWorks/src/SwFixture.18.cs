@@ -206,14 +206,19 @@ namespace ElveVel.Executor.SolidWorks
                 }
             }
             // The closure the calls above name: each call builds the multi-thread run over this
-            // probe's own locals (SwFixture.23.cs, SwFixture.MultiThreadDepth.Execution.cs).
+            // probe's own locals; a restore hands its restored state back.
             MultiThreadProbe MultiThreadRun() => new MultiThreadProbe { output = output, result = result, doc = doc, parentReference = parentReference, log = log, sw = previous, phases = phases, baseline = baseline, targets = targets, allRestored = allRestored };
             void MultiThreadLog(string text) => new MultiThreadProbe { output = output }.Log(text);
             Object CapturePhase(string label) => MultiThreadRun().Snapshot(label);
             List<IFeature> DirectCosmeticChildren() => MultiThreadRun().CosmeticChildren();
             string FeatureReference(IFeature feature) => MultiThreadRun().PersistentIdentity(feature);
             void SetChildDepth(MultiThreadDepthTarget target, double value, string stage) => MultiThreadRun().SetDepth(target, value, stage);
-            void RestoreChildDepth(string stage) => MultiThreadRun().Restore(stage);
+            void RestoreChildDepth(string stage)
+            {
+                MultiThreadProbe run = MultiThreadRun();
+                run.Restore(stage);
+                allRestored = run.allRestored;
+            }
             void WriteResult() => MultiThreadRun().WriteResult();
         }
 

@@ -31,7 +31,7 @@ namespace ElveVel.Executor.SolidWorks
                 throw new SwExportFailure("precondition", "existing-instance update needs a generated source and a fresh output directory");
             BuildPlan plan = PlanLoader.LoadDocument(File.ReadAllText(Path.Combine(bundle, "plan.json")));
             // As for the existing-instance export, only new-part plans are accepted.
-            if (plan.Document.Kind != "part" || Array.Exists(plan.Steps, step => step.Op == "existing_document"))
+            if (plan.Document.Kind != "part" || Array.Exists(plan.Steps, IsExistingDocument))
                 throw new SwExportFailure("precondition", "existing-instance update accepts only a new part plan");
             string sourceSha = SwIntake.Sha256OfFile(source);
             long sourceTicks = File.GetLastWriteTimeUtc(source).Ticks;
@@ -205,6 +205,8 @@ namespace ElveVel.Executor.SolidWorks
                 var replayed = model.Extension.GetObjectByPersistReference3(pointReference, out int state) as Sw.ISketchPoint;
                 if (state != 0 || replayed == null) throw new SwExportFailure("native_step", "Wizard location point identity did not replay");
                 result.Add("after", OwnedZeroPointState(app, replayed));
+                bool atZero = IsPoint(replayed);
+                result.Add("after_at_sketch_zero", new JsonValue.Bool(atZero));
                 foreach (JsonValue.Object row in dimensions.Items.Cast<JsonValue.Object>())
                 {
                     var dimension = model.Parameter(row.Get("full_name").AsString()) as Sw.IDimension;
@@ -219,7 +221,7 @@ namespace ElveVel.Executor.SolidWorks
                 JsonValue.Object inspection = new SwInspector(app, log).Inspect(saved);
                 File.WriteAllText(Path.Combine(output, "inspection.json"), Json.Write(inspection), new UTF8Encoding(false));
                 result.Add("saved_path", new JsonValue.String(saved));
-                result.Add("completed", new JsonValue.Bool(true));
+                result.Add("completed", new JsonValue.Bool(atZero));
                 return result;
             }
             finally
@@ -286,6 +288,7 @@ namespace ElveVel.Executor.SolidWorks
             session.SetPhase("before_start");
             try
             {
+                string status;
                 using (var sw = new SwSession(runDir, exe, session.Log))
                 {
                     var first = sw.Start(300);
@@ -302,20 +305,12 @@ namespace ElveVel.Executor.SolidWorks
                         var measure = new SwMeasure(sw.Sw, session.Log);
                         result.Add("before_volume_mm3", new JsonValue.Number(measure.Measure(doc).VolumeMm3));
                         session.SetPhase("prefix_observed");
-                        // The fixed face is the one planar face holding the fold's fixed point.
-                        var fixedPoint = new[] { fold.FixedPoint.X / 1000.0, fold.FixedPoint.Y / 1000.0, fold.FixedPoint.Z / 1000.0 };
-                        Sw.IFace2 fixedFace = null;
-                        foreach (object body in measure.SolidBodies(doc))
-                            foreach (Sw.IFace2 face in SwCom.Objs(((Sw.IBody2)body).GetFaces()))
-                            {
-                                if (!((Sw.ISurface)face.GetSurface()).IsPlane()) continue;
-                                double[] closest = SwCom.Dbls(face.GetClosestPointOn(fixedPoint[0], fixedPoint[1], fixedPoint[2]));
-                                if (closest.Length < 3 || Math.Abs(closest[0] - fixedPoint[0]) > 1e-9 || Math.Abs(closest[1] - fixedPoint[1]) > 1e-9
-                                    || Math.Abs(closest[2] - fixedPoint[2]) > 1e-9) continue;
-                                if (fixedFace != null) throw new InvalidOperationException("fold fixed face is ambiguous");
-                                fixedFace = face;
-                            }
-                        if (fixedFace == null) throw new InvalidOperationException("fold fixed face is absent");
+                        // The fold sketch is confirmed against the plan in its actual frame, and the
+                        // fixed face is the one the plan's fixed-face probe matches, as in the build.
+                        var builder = new SwSketchBuilder(new SwDocContext { Sw = sw.Sw, Doc = doc, Measure = measure, Exporter = new SwExporter(new SwExportOptions()), Log = session.Log });
+                        var foldSketch = (Sw.ISketch)((Sw.IFeature)sketchFeatures[0]).GetSpecificFeature2();
+                        result.Add("fold_sketch_match", ConfirmReplaySketch((SketchDefinition)session.sketchStep.Definition, foldSketch, builder.ReadSketchFrame(foldSketch)));
+                        Sw.IFace2 fixedFace = builder.MatchPlanarFace(fold.FixedFace, "sheet fold fixed face");
                         double[] normal = SwCom.Dbls(fixedFace.Normal);
                         if (normal.Length != 3) throw new InvalidOperationException("fold fixed face normal is unavailable");
                         bool flip = SheetMetalPolicy.FoldFlip(fold.Toward - fold.FixedPoint, new Vec3(normal[0], normal[1], normal[2]));
@@ -338,8 +333,10 @@ namespace ElveVel.Executor.SolidWorks
                         if (inserted == null) throw new InvalidOperationException("InsertSheetMetal3dBend returned null");
                         ((Sw.IFeature)inserted).Name = step.Name;
                         result.Add("inserted_type", new JsonValue.String(((Sw.IFeature)inserted).GetTypeName2()));
-                        result.Add("rebuild", new JsonValue.Bool(doc.ForceRebuild3(false)));
+                        bool rebuilt = doc.ForceRebuild3(false);
+                        result.Add("rebuild", new JsonValue.Bool(rebuilt));
                         int code = ((Sw.IFeature)inserted).GetErrorCode2(out bool warning);
+                        status = !rebuilt ? "rebuild_failed" : code != 0 ? "feature_error" : "replay_complete";
                         result.Add("feature_error", new JsonValue.Number(code, true, false));
                         result.Add("feature_warning", new JsonValue.Bool(warning));
                         result.Add("after_volume_mm3", new JsonValue.Number(measure.Measure(doc).VolumeMm3));
@@ -350,7 +347,7 @@ namespace ElveVel.Executor.SolidWorks
                     }
                     finally { sw.Sw.CloseDoc(doc.GetTitle()); }
                 }
-                result.Add("status", new JsonValue.String("replay_complete"));
+                result.Add("status", new JsonValue.String(status));
                 session.SetPhase("owned_session_disposed");
                 return result;
             }

@@ -90,7 +90,7 @@ namespace ElveVel.Executor.SolidWorks
                 {
                     double value = current.get_Value(i);
                     row.Add("value", NumberOf(value));
-                    row.Add("value_roundtrip", new JsonValue.String(value.ToString("R", CultureInfo.InvariantCulture)));
+                    row.Add("value_roundtrip", new JsonValue.String(Round(value)));
                     row.Add("global", new JsonValue.Bool(current.get_GlobalVariable(i)));
                     row.Add("disabled", new JsonValue.Bool(disabled[i]));
                 }

@@ -1,7 +1,5 @@
 // The output folder of the 3D Wizard discovery probe (swFixture-m.cs): its executor log and its
 // JSON evidence files.
-using System;
-using System.IO;
 using ElveVel.Executor.Core;
 
 namespace ElveVel.Executor.SolidWorks
@@ -14,7 +12,7 @@ namespace ElveVel.Executor.SolidWorks
 
             internal void Log(string text)
             {
-                File.AppendAllText(Path.Combine(output, "executor.log"), DateTime.UtcNow.ToString("o") + " " + text + Environment.NewLine);
+                AppendExecutorLog(output, text);
             }
 
             internal void Write(string name, JsonValue value)

@@ -55,6 +55,9 @@ namespace ElveVel.Executor.SolidWorks
             {
                 if (frame == IntPtr.Zero || pid <= 0 || string.IsNullOrEmpty(token))
                     throw new SwExportFailure("precondition", "native window observer needs the owned frame, PID and GUID");
+                // The scroll-view qualification must come from the CAD thread that builds this probe.
+                if (scrollViewQualification != null && scrollViewQualification.CadThreadId != Environment.CurrentManagedThreadId)
+                    throw new SwExportFailure("precondition", "Wizard scroll-view qualification was built on another thread");
                 _frame = frame;
                 _pid = pid;
                 _token = token;
@@ -70,7 +73,11 @@ namespace ElveVel.Executor.SolidWorks
             {
                 if (_observer != null) throw new InvalidOperationException("native window observer is already prepared");
                 if (_assertOnPrepare) AssertOwnedWindow();
-                _baseline = Windows();
+                // The baseline is read in the DPI context the observer switches to, so its bounds
+                // compare with the observed ones.
+                var contextRestore = _scrollViewQualification != null ? SetThreadDpiAwarenessContext(new IntPtr(-4)) : IntPtr.Zero;
+                try { _baseline = Windows(); }
+                finally { if (contextRestore != IntPtr.Zero) SetThreadDpiAwarenessContext(contextRestore); }
                 _observer = new Thread(Observe) { IsBackground = true, Name = "simple-pmp-window-probe" };
                 _observer.SetApartmentState(ApartmentState.STA);
                 _observer.Start();
@@ -208,6 +215,7 @@ namespace ElveVel.Executor.SolidWorks
                 var qualification = new JsonValue.Object();
                 qualification.Add("command_id", new JsonValue.Number(_scrollViewQualification.CommandId, true));
                 qualification.Add("page_name", new JsonValue.String(_scrollViewQualification.PageName));
+                qualification.Add("cad_thread_id", new JsonValue.Number(_scrollViewQualification.CadThreadId, true));
                 qualification.Add("selected_feature_reference", _scrollViewQualification.SelectedFeatureReference == null
                     ? (JsonValue)new JsonValue.Null() : new JsonValue.String(_scrollViewQualification.SelectedFeatureReference));
                 evidence.Add("qualification", qualification);
