@@ -173,8 +173,8 @@ namespace ElveVel.Executor.SolidWorks
 			 }
 			}
 			}
-			// The thread-depth closure over this probe's own locals: the harness (SwFixture.23.cs)
-			// opens, snapshots and saves the owned copy; the intervention probe (SwFixture.24.cs) edits
+			// The thread-depth closure over this probe's own locals: the harness
+			// opens, snapshots and saves the owned copy; the intervention probe edits
 			// the parent depth and the owned child's linear dimension and restores them.
 			void Log(string text) => new MultiThreadDepthHarness { output = output }.Log(text);
 			MultiThreadDepthHarness Harness()

@@ -477,7 +477,7 @@ public static partial class SwFixture
                 // The whole output tree is removed after each axis. The next axis recreates its
                 // folder, because CreateDirectory also makes missing parents.
                 DeleteProbeTree(output);
-                // The save-matrix cell closure (BudgetCell, SwFixture.24.cs) over this axis' own locals.
+                // The save-matrix cell closure (BudgetCell) over this axis' own locals.
                 void RecordEquation(SW.IModelDoc2 current, SW.IEquationMgr equations, JsonValue.Object target, string stage) =>
                     new BudgetCell { events = events, copy = copy, manager = equations, prefix = prefix, cell = target, dimension = dimension, fullName = fullName,
                         probe = new BudgetProbe { output = output, result = result, total = total, pid = pid, sw = sw, errors = errors, warnings = warnings, doc = current } }.Record(stage);

@@ -322,7 +322,7 @@ namespace ElveVel.Executor.SolidWorks
                 }
             }
             }
-            // The global-chain closure (GlobalChainProbe, SwFixture.24.cs) over this probe's own locals.
+            // The global-chain closure (GlobalChainProbe) over this probe's own locals.
             GlobalChainProbe Chain() => new GlobalChainProbe { definition = definition, output = output, result = result, sw = sw, working = working,
                 errors = errors, warnings = warnings, doc = doc, ownerRef = ownerRef, log = log, phases = phases,
                 boreName = boreName, boreIdentity = boreIdentity, farName = farName, farIdentity = farIdentity };

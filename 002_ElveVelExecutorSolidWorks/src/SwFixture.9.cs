@@ -456,7 +456,7 @@ namespace ElveVel.Executor.SolidWorks
             if (failure != null) ExceptionDispatchInfo.Capture(failure).Throw();
             return result;
 
-            // The default-carrier closure (WizardCarrierSession, SwFixture.25.cs) over this probe's
+            // The default-carrier closure (WizardCarrierSession) over this probe's
             // own locals; each call sees their current values.
             WizardCarrierSession Session() => new WizardCarrierSession { recipe = recipe, output = output, result = result, clock = clock,
                 access = access, stages = stages, doc = doc, heldOwner = heldOwner, original = original, sw = sw,

@@ -1,6 +1,3 @@
-// Members of two fixture closure classes that their files use and do not declare: the Wizard
-// end-condition evidence closure (aar, SwFixture.25.cs; the state WriteWizardEndDiagnostic in
-// SwFixture.8.cs works on) and the display-probe accessor context (SwFixture.25.cs/.26.cs).
 using System;
 using ElveVel.Executor.Core;
 using SolidWorks.Interop.sldworks;

@@ -1,7 +1,3 @@
-// Three fixture probes the CLI names (fixture holes-update-existing, holes-owned-zero-existing,
-// sheet-fold-replay), written after their sibling probes: the generated-part update in an explicit
-// running instance, the owned Wizard location point driven to the origin, and the replay of a
-// plan's final sheet fold on an owned copy of the part built up to it.
 using System;
 using System.IO;
 using System.Linq;

@@ -1,5 +1,3 @@
-// Small shared helpers the fixture probes name: equation-name reads, JSON number forms, the
-// coordinate-matrix minimal state, the equation evaluator's records and output-tree cleanup.
 using System;
 using System.Globalization;
 using System.IO;

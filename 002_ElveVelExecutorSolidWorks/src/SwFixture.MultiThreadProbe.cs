@@ -1,5 +1,3 @@
-// Joins the two halves of the multi-thread depth closure: the stage logic in SwFixture.23.cs
-// names its helpers as the run in SwFixture.MultiThreadDepth.Execution.cs provides them.
 using System.Collections.Generic;
 using ElveVel.Executor.Core;
 using SolidWorks.Interop.sldworks;
@@ -18,7 +16,7 @@ namespace ElveVel.Executor.SolidWorks
         }
 
         // A census dimension belongs to a child when its second '@' part names it, and its owner is
-        // proven when the observed actual owner is the enumerated child (SwFixture.20.cs).
+        // proven when the observed actual owner is the enumerated child.
         static bool Exact(string dimensionName, IFeature child) => Qualifies(dimensionName, child);
         static bool DimensionBelongsToFeature(string dimensionName, IFeature child) => Qualifies(dimensionName, child);
         static bool OwnershipObserved(JsonValue.Object row) => DirectNames(row);

@@ -1,5 +1,3 @@
-// The output folder of the 3D Wizard discovery probe (swFixture-m.cs): its executor log and its
-// JSON evidence files.
 using ElveVel.Executor.Core;
 
 namespace ElveVel.Executor.SolidWorks

@@ -1,6 +1,3 @@
-// The by-ref scopes that the fixture closure classes (SwFixture.24.cs, SwFixture.25.cs) share with
-// their probe: the equation manager and name prefix of a global-name or global-chain run, the
-// authored point of a coordinate dimensioning run, and the owner of a Simple interface run.
 using ElveVel.Executor.Core;
 using SolidWorks.Interop.sldworks;
 

@@ -1,6 +1,3 @@
-// The other half of SimplePmpWindowProbe (SwFixture.21.cs): its state, its life cycle (Prepare,
-// Start, SetPageName, WaitForObservation, Stop), the owned-context checks, the native window census
-// and the user32 calls it makes. The observer thread runs Observe() in SwFixture.21.cs.
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,6 +1,3 @@
-// The state of the thread-depth intervention closure (ThreadDepthProbe, SwFixture.24.cs): it works
-// on the thread-depth harness (SwFixture.23.cs), which holds the owned copy, the pinned parent and
-// its owned cosmetic child.
 using System;
 using ElveVel.Executor.Core;
 using SolidWorks.Interop.sldworks;

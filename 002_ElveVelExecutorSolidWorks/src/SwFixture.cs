@@ -188,7 +188,7 @@ namespace ElveVel.Executor.SolidWorks
                 if (SwIntake.Sha256OfFile(source) != before)
                     throw new SwExportFailure("source_mismatch", "Advanced Hole probe changed source bytes");
             }
-            // The native element factory (AdvancedElements, SwFixture.22.cs) over this probe's open
+            // The native element factory (AdvancedElements) over this probe's open
             // document and its list of created elements.
             object[] AdvancedFixtureElements(JsonValue.Object rows, string name, int orientation) => AdvancedElements(doc, rows, created, name, orientation);
         }
