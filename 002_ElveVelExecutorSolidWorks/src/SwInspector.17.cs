@@ -177,7 +177,7 @@ namespace ElveVel.Executor.SolidWorks
             }
             return result;
 
-            void add(IFeature feature, IFeature dependent)
+            void add(IFeature feature, List<IFeature> dependencyPath)
             {
                 if (feature == null) return;
                 for (IDisplayDimension display = feature.GetFirstDisplayDimension() as IDisplayDimension; display != null; display = feature.GetNextDisplayDimension(display) as IDisplayDimension)
@@ -194,7 +194,7 @@ namespace ElveVel.Executor.SolidWorks
                     if (!Finite(value)) continue;
                     // The first occurrence of a full name wins, so a dimension reached through
                     // both a child sketch and a dependency is listed once.
-                    if (seen.Add(dimension.FullName)) result.Add(new ProbeDimension { Owner = feature, Dimension = dimension, Display = display, Kind = parameterType == (int)swParameterType_e.swParamTypeAngle ? (int)swParameterType_e.swParamTypeAngle : (int)swParameterType_e.swParamTypeLength });
+                    if (seen.Add(dimension.FullName)) result.Add(new ProbeDimension { Owner = feature, Dimension = dimension, Display = display, Kind = parameterType == (int)swParameterType_e.swParamTypeAngle ? (int)swParameterType_e.swParamTypeAngle : (int)swParameterType_e.swParamTypeLength, DependencyPath = dependencyPath == null ? null : new JsonValue.Array(dependencyPath.Select(item => (JsonValue)InspectionFeatureReference(doc, item))) });
                     var point = feature.GetTypeName2() == "CavityMetricGeneralHoleWzd" ? feature.GetSpecificFeature2() as WizardHole : null;
                     // Native name, display type and point identity are recorded only when the
                     // owned point resolves uniquely. RefreshAdvancedProbeDimension later re-checks
@@ -219,7 +219,7 @@ namespace ElveVel.Executor.SolidWorks
                     foreach (IFeature item in ancestors) next.Add(item);
                     next.Add(feature);
                     if (sketch != null) addDependencies(source, next);
-                    add(source, feature);
+                    add(source, next);
                     // Reference planes are expanded into the features they reference, following
                     // the same path guard.
                     if ((sketch == null || sketch.GetSelectByIDString() == source.Name) && source.GetTypeName2() == "Reference") foreach (var selected in SwCom.Objs((source.GetSpecificFeature2() as RefPlane)?.GetReferences()).OfType<IFeature>()) addDependencies(selected, next);
