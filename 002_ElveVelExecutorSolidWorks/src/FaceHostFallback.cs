@@ -7,10 +7,6 @@ namespace ElveVel.Executor.SolidWorks
 {
     public static class FaceHostFallback
     {
-        /// <summary>Coplanar means within 0.001 mm of the plane at the face's point nearest the
-        /// point of interest.</summary>
-        private const double PlaneToleranceMm = 0.001;
-
         /// <summary>The index of the chosen candidate, or -1 when no face lies in the plane;
         /// <paramref name="reason"/> says what was chosen or why none was.</summary>
         public static int Choose(List<FaceCandidate> candidates, Frame frame, Vec3 point, out string reason)
@@ -23,16 +19,13 @@ namespace ElveVel.Executor.SolidWorks
             {
                 FaceCandidate candidate = candidates[i];
                 Vec3 on = candidate.ClosestPoint(point);
-                Vec3 faceNormal = candidate.NormalAt(on);
-                bool parallel = ProbeMatcher.SameDirection(faceNormal, normal) || ProbeMatcher.SameDirection(faceNormal, -1d * normal);
-                if (!parallel || normal.Length <= 0d) continue;
-                double offPlane = Math.Abs((on - frame.Origin).Dot(normal)) / normal.Length;
-                if (!(offPlane <= PlaneToleranceMm)) continue;
+                // The face hosts the plane at its point nearest the point of interest.
+                if (!PlaneFrames.FaceHostsPlane(candidate.NormalAt(on), normal, (on - frame.Origin).Dot(normal) / normal.Length)) continue;
                 coplanar++;
                 double distance = point.DistanceTo(on);
                 // Nearest face first; between equally near faces the larger wins.
-                if (distance < chosenDistance - PlaneToleranceMm
-                    || (Math.Abs(distance - chosenDistance) <= PlaneToleranceMm && candidate.AreaMm2 > chosenArea))
+                if (distance < chosenDistance - PlaneFrames.HoleHostFaceToleranceMm
+                    || (Math.Abs(distance - chosenDistance) <= PlaneFrames.HoleHostFaceToleranceMm && candidate.AreaMm2 > chosenArea))
                 {
                     chosen = i;
                     chosenDistance = distance;

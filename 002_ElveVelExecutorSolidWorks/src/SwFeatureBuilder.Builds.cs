@@ -25,7 +25,7 @@ namespace ElveVel.Executor.SolidWorks
         {
             var sketch = SketchFor(def.Profile.SketchNodeId);
             var end = def.End;
-            bool frameFlipped = sketch.Definition != null && sketch.ActualFrame.Z.Dot(sketch.Definition.Frame.Z) < 0;
+            bool frameFlipped = sketch.Definition != null && SketchFrameDirection.Flipped(sketch.Definition.Frame, sketch.ActualFrame);
             var scoped = ResolveExtrudeScopeBodies(def, step, tolerances);
             var extrude = new ExtrudeClosure { def = def, owner = this, useMerge = merge && def.MergeResult, scopedBodies = scoped };
             bool nativeOneIsForward = !(frameFlipped && end.Kind == "two_sided");
@@ -35,7 +35,7 @@ namespace ElveVel.Executor.SolidWorks
                     extrude.sd = true;
                     extrude.t1 = (int)swEndConditions_e.swEndCondBlind;
                     extrude.d1 = end.Depth.Value * MmToM;
-                    extrude.dir = frameFlipped ^ end.Direction == "backward";
+                    extrude.dir = SketchFrameDirection.ReverseFlag(end.Direction, frameFlipped);
                     break;
                 case "mid_plane":
                     extrude.sd = true;
@@ -52,7 +52,7 @@ namespace ElveVel.Executor.SolidWorks
                     extrude.sd = end.Direction != "both";
                     extrude.t1 = (int)swEndConditions_e.swEndCondThroughAll;
                     extrude.t2 = end.Direction == "both" ? (int)swEndConditions_e.swEndCondThroughAll : 0;
-                    extrude.dir = end.Direction != "both" && (frameFlipped ^ end.Direction == "backward");
+                    extrude.dir = end.Direction != "both" && SketchFrameDirection.ReverseFlag(end.Direction, frameFlipped);
                     break;
                 default:
                     throw new SwStepFailure("extrude " + step.Name + ": end kind " + end.Kind + " has no native extrusion");
@@ -217,7 +217,7 @@ namespace ElveVel.Executor.SolidWorks
             pattern.pd = SwCom.Call(() => pattern.CreateDefinition(), "CreateDefinition(linear pattern)", _ctx.Log) as LinearPatternFeatureData;
             if (pattern.pd == null) throw new SwStepFailure("CreateDefinition(linear pattern) returned null");
             pattern.ApplySpacing(pattern.pd);
-            if (def.SkippedInstances != null && def.SkippedInstances.Length > 0) pattern.pd.SkippedItemArray = def.SkippedInstances;
+            if (def.SkippedInstances != null && def.SkippedInstances.Length > 0) pattern.pd.SkippedItemArray = PatternSkipPolicy.SolidWorksInstanceNumbers(def.SkippedInstances);
             _ctx.Doc.ClearSelection2(true);
             SelectMarked(direction, DirectionSelectionMark);
             SelectMarked(seed, PatternSeedSelectionMark);
@@ -255,7 +255,7 @@ namespace ElveVel.Executor.SolidWorks
                 data.EqualSpacing = true;
                 data.Spacing = def.FullRing || def.AngleTotal == null ? 2 * Math.PI : def.AngleTotal.Value * Math.PI / 180;
             }
-            if (def.SkippedInstances != null && def.SkippedInstances.Length > 0) data.SkippedItemArray = def.SkippedInstances;
+            if (def.SkippedInstances != null && def.SkippedInstances.Length > 0) data.SkippedItemArray = PatternSkipPolicy.SolidWorksInstanceNumbers(def.SkippedInstances);
             _ctx.Doc.ClearSelection2(true);
             SelectMarked(axis, DirectionSelectionMark);
             SelectMarked(seed, PatternSeedSelectionMark);
@@ -290,7 +290,7 @@ namespace ElveVel.Executor.SolidWorks
             var data = SwCom.Call(() => _ctx.Fm.CreateDefinition((int)swFeatureNameID_e.swFmMirrorPattern),
                 "CreateDefinition(mirror)", _ctx.Log) as IMirrorPatternFeatureData;
             if (data == null) throw new SwStepFailure("CreateDefinition(mirror) returned null");
-            if (def.SkippedInstances != null && def.SkippedInstances.Length > 0) data.SkippedItemArray = def.SkippedInstances;
+            if (def.SkippedInstances != null && def.SkippedInstances.Length > 0) data.SkippedItemArray = PatternSkipPolicy.SolidWorksInstanceNumbers(def.SkippedInstances);
             _ctx.Doc.ClearSelection2(true);
             SelectMarked(plane, MirrorPlaneSelectionMark);
             SelectMarked(seed, PatternSeedSelectionMark);
@@ -357,7 +357,7 @@ namespace ElveVel.Executor.SolidWorks
             _stepSheetFeatures.Clear();
             var before = TopLevelFeatureNames();
             var sketch = SketchFor(def.Profile.SketchNodeId);
-            bool frameFlipped = sketch.Definition != null && sketch.ActualFrame.Z.Dot(sketch.Definition.Frame.Z) < 0;
+            bool frameFlipped = sketch.Definition != null && SketchFrameDirection.Flipped(sketch.Definition.Frame, sketch.ActualFrame);
             bool grows = SheetMetalPolicy.GrowsAlongSketchNormal(def.Reverse, frameFlipped);
             var flange = new BaseFlangeClosure { owner = this };
             flange.data = SwCom.Call(() => flange.CreateDefinition(), "CreateDefinition(base flange)", _ctx.Log) as BaseFlangeFeatureData;

@@ -209,9 +209,9 @@ namespace ElveVel.Executor.SolidWorks
             public string ChildReference;
             public string DimensionName;
             public double OriginalValue;
-            // The owning child is named by the dimension's second '@' part (see Qualifies), and its
+            // The owning child is named by the dimension's owner part (see Qualifies), and its
             // persistent reference is the child reference.
-            public string FeatureName { get { var parts = DimensionName.Split('@'); return parts.Length >= 2 ? parts[1] : null; } }
+            public string FeatureName => Core.DimensionName.OwnerFeature(DimensionName);
             public string FeatureReferenceBase64 => ChildReference;
         }
     }

@@ -1,7 +1,6 @@
 using System;
 using System.Globalization;
 using System.IO;
-using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
 using ElveVel.Executor.Core;
@@ -38,19 +37,8 @@ namespace ElveVel.Executor.SolidWorks
         /// Reads a named property through late binding and returns it as text, or null when the
         /// object has no such readable property.
         /// </summary>
-        static string TryPropertyString(object value, string name)
-        {
-            try
-            {
-                object read = value.GetType().InvokeMember(name, BindingFlags.GetProperty, null, value, null);
-                return read == null ? null : Convert.ToString(read, CultureInfo.InvariantCulture);
-            }
-            catch (Exception error) when (error is COMException || error is MissingMemberException
-                || error is TargetInvocationException || error is NotSupportedException)
-            {
-                return null;
-            }
-        }
+        static string TryPropertyString(object value, string name) =>
+            SwLateBound.TryGet(value, name, out object read, out _) && read != null ? Convert.ToString(read, CultureInfo.InvariantCulture) : null;
 
         /// <summary>
         /// The live identity and state of the coordinate-matrix variant: the owned locating point

@@ -62,13 +62,6 @@ namespace ElveVel.Executor.SolidWorks
                 case ISimpleHoleFeatureData2 simple:
                     SimpleHoleDefinition(doc, feature, simple, row);
                     return row;
-                case IWizardHoleFeatureData2 wizard:
-                    row.Add("definition_kind", S("hole_wizard"));
-                    row.Add("native_properties", WizardHoleNativeProperties(wizard));
-                    ReadField(row, "native_catalog_identity", () => WizardCatalogIdentity(wizard));
-                    ReadField(row, "native_selections", () => WizardHoleNativeSelections(doc, wizard));
-                    ReadField(row, "positions", () => WizardHolePositions(doc, feature, wizard, row));
-                    return row;
                 case IThreadFeatureData thread:
                     row.Add("definition_kind", S("thread"));
                     row.Add("native_properties", ThreadNativeProperties(thread));
@@ -110,6 +103,14 @@ namespace ElveVel.Executor.SolidWorks
             var mirrorSolid = new MirrorSolidScope { mirrorPatternScope = mirrorPattern };
             switch (data)
             {
+                case IWizardHoleFeatureData2 wizard:
+                    row.Add("definition_kind", S("hole_wizard"));
+                    row.Add("native_properties", WizardHoleNativeProperties(wizard));
+                    wizardHole.hole = wizard;
+                    ReadField(row, "native_catalog_identity", wizardHole.CatalogIdentity);
+                    ReadField(row, "native_selections", () => WizardHoleNativeSelections(doc, wizard));
+                    ReadField(row, "positions", wizardHole.HolePositions);
+                    break;
                 case ICosmeticThreadFeatureData thread:
                     row.Add("definition_kind", S("cosmetic_thread"));
                     cosmeticThread.thread = thread;

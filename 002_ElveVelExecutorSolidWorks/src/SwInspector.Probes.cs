@@ -63,6 +63,7 @@ namespace ElveVel.Executor.SolidWorks
                 AdvancedFlatProbeState flatSource = advancedFlat ? ReadAdvancedFlatProbeState(doc, feature, definition, dimensions) : null;
                 RemoveThreadProbeState removeSource = removeThread ? ReadRemoveThreadState(doc, feature, definition, dimensions) : null;
                 Dictionary<string, double> countersinkSource = countersink ? CountersinkProbeVector(definition, dimensions) : null;
+                JsonValue.Object sharedSource = proveSharedWizardThreadDepth ? NativeWizardSharedThreadDepth.Read(doc, feature) : null;
                 var flatObservations = new List<AdvancedFlatProbeObservation>();
                 var removeObservations = new List<RemoveThreadProbeObservation>();
                 var countersinkObservations = new List<CountersinkProbeObservation>();
@@ -111,7 +112,7 @@ namespace ElveVel.Executor.SolidWorks
                     Func<IDimension> refresh = kind == "advanced_hole" ? () => RefreshAdvancedProbeDimension(doc, feature, item) : (Func<IDimension>)null;
                     void SetProbe(double value, bool restore)
                     {
-                        if (derived) SetDerivedCoordinateProbe(doc, item.Dimension, value, equation, restore);
+                        if (derived) SetDerivedCoordinateProbeValue(doc, item.Dimension, value, equation, restore, refresh);
                         else SetProbeDimensionValue(doc, item.Dimension, value, equation, restore, signedCoordinate, refresh);
                         refresh?.Invoke();
                     }
@@ -120,6 +121,7 @@ namespace ElveVel.Executor.SolidWorks
                     var flatReadings = new List<AdvancedFlatProbeState>();
                     var removeReadings = new List<RemoveThreadProbeState>();
                     var countersinkReadings = new List<Dictionary<string, double>>();
+                    var sharedReadings = new List<JsonValue.Object>();
                     JsonValue.Object restoredDefinition;
                     try
                     {
@@ -136,6 +138,7 @@ namespace ElveVel.Executor.SolidWorks
                             if (advancedFlat) flatReadings.Add(ReadAdvancedFlatProbeState(doc, feature, reading, dimensions));
                             if (removeThread) removeReadings.Add(ReadRemoveThreadState(doc, feature, reading, dimensions));
                             if (countersink) countersinkReadings.Add(CountersinkProbeVector(reading, dimensions));
+                            if (sharedSource != null) sharedReadings.Add(NativeWizardSharedThreadDepth.Read(doc, feature));
                         }
                     }
                     catch (Exception error) when (error is NotSupportedException || error is COMException || error is InvalidCastException || error is JsonError)
@@ -184,7 +187,8 @@ namespace ElveVel.Executor.SolidWorks
                             Source = countersinkSource, Restored = CountersinkProbeVector(restoredDefinition, dimensions), Readings = countersinkReadings
                         });
                     BindRespondingField(doc, definition, item, record, equation, original, delta, sourceFields,
-                        readings.Select(NativeProbeFields).ToList(), NativeProbeFields(restoredDefinition));
+                        readings.Select(NativeProbeFields).ToList(), NativeProbeFields(restoredDefinition),
+                        sharedSource == null ? null : NativeWizardSharedThreadDepth.Proof(sharedSource, sharedReadings, NativeWizardSharedThreadDepth.Read(doc, feature), original, delta));
                 }
                 if (flatObservations.Count != 0) AddAdvancedFlatBindings(definition, identities, flatObservations);
                 if (removeObservations.Count != 0) AddRemoveThreadBindings(doc, feature, definition, identities, dimensions, removeObservations);
@@ -248,12 +252,13 @@ namespace ElveVel.Executor.SolidWorks
         /// after restoration. No field, or more than one, leaves the dimension unbound. A
         /// counterbore depth that reads the dimension less the head clearance is bound with that
         /// clearance as its transform, and only while a blind (type 10) or through far-countersink
-        /// (type 15) hole keeps its other fields in every state.
+        /// (type 15) hole keeps its other fields in every state. ThreadDepth carries the shared
+        /// depth's proof.
         /// </summary>
         private void BindRespondingField(IModelDoc2 doc, JsonValue.Object definition, ProbeDimension item,
             JsonValue.Object record, EquationProbeSource equation, double original, double delta,
             Dictionary<string, NativeProbeField> source, List<Dictionary<string, NativeProbeField>> readings,
-            Dictionary<string, NativeProbeField> restored)
+            Dictionary<string, NativeProbeField> restored, JsonValue.Object sharedProof)
         {
             var matches = new List<KeyValuePair<string, NativeProbeField>>();
             Dictionary<string, double> sourceValues = source.ToDictionary(entry => entry.Key, entry => entry.Value.Value);
@@ -321,6 +326,7 @@ namespace ElveVel.Executor.SolidWorks
                 { "restored_field_value", NativeHoleNumber(restored[key].Value) },
                 { "samples", samples }
             };
+            if (sharedProof != null && property == "ThreadDepth") evidence.Add("shared_thread_depth", sharedProof);
             if (counterbore)
             {
                 evidence.Add("source_head_clearance_si", N(bound.CounterboreHeadClearanceSi.Value));

@@ -223,9 +223,7 @@ namespace ElveVel.Executor.SolidWorks
                     EquationText = driver.IsLive ? driver.Equation.Text : null,
                 });
             }
-            // The frame is read again from the live sketch, so the check reflects where the sketch
-            // sits after the equations and rebuilds.
-            VerifyOwnedHolePositionsInFrame(built, modelPoints, ReadSketchFrame(sketch));
+            VerifyOwnedHolePositions(built, modelPoints);
             return built;
         }
 
