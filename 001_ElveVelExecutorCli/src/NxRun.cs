@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
+using System.Threading;
 using ElveVel.Executor.Core;
 
 namespace ElveVel.Executor.Cli.NX
@@ -120,8 +121,10 @@ namespace ElveVel.Executor.Cli.NX
                 using (process)
                 {
                     log("run_journal pid " + process.Id);
-                    process.OutputDataReceived += (sender, e) => { if (e.Data != null) fileLog("run_journal stdout: " + e.Data); };
-                    process.ErrorDataReceived += (sender, e) => { if (e.Data != null) fileLog("run_journal stderr: " + e.Data); };
+                    // Each stream signals once, with null data, when it has ended.
+                    CountdownEvent streamsEnded = new CountdownEvent(2);
+                    process.OutputDataReceived += (sender, e) => { if (e.Data != null) fileLog("run_journal stdout: " + e.Data); else streamsEnded.Signal(); };
+                    process.ErrorDataReceived += (sender, e) => { if (e.Data != null) fileLog("run_journal stderr: " + e.Data); else streamsEnded.Signal(); };
                     process.BeginOutputReadLine();
                     process.BeginErrorReadLine();
 
@@ -138,13 +141,15 @@ namespace ElveVel.Executor.Cli.NX
                             break;
                         }
                     }
-                    // Bounded: an argument-less wait would also wait for the redirected streams to
-                    // close, which a child left behind by run_journal keeps open.
-                    process.WaitForExit(PollMilliseconds);
+                    // Bounded, and so is the wait for the redirected streams' last lines: a child
+                    // left behind by run_journal keeps them open.
+                    bool exited = process.WaitForExit(PollMilliseconds);
+                    streamsEnded.Wait(PollMilliseconds);
                     progress = NxEngine.ReadProgress(runDir);
                     delivered = Deliver(progress, delivered, options.Progress, fileLog);
-                    int exitCode = process.ExitCode;
-                    log("run_journal exited with code " + exitCode + " (0x" + unchecked((uint)exitCode).ToString("X8") + ")");
+                    // A run_journal that outlived its kill has no exit code yet.
+                    if (!exited) log("run_journal pid " + process.Id + " has not exited");
+                    else log("run_journal exited with code " + process.ExitCode + " (0x" + unchecked((uint)process.ExitCode).ToString("X8") + ")");
                 }
 
                 NxOutcome outcome = NxEngine.ReadOutcome(runDir, options.Method, progress, kill);

@@ -76,6 +76,7 @@ namespace ElveVel.Executor.Tests
 
         [Theory]
         [InlineData(1000.0, 1000.0 + 5e-7, true)]  // above one unit the tolerance is relative
+        [InlineData(1000.0, 1000.0 + 2e-6, false)]
         public void RestoredValueComparesWithinTolerance(double expected, double actual, bool same)
         {
             Assert.Equal(same, AssemblyPerturbRestore.SameValue(expected, actual));
