@@ -20,7 +20,7 @@ namespace ElveVel.Executor.SolidWorks
             // The API takes metres while Vec3 holds millimetres, hence the 1e-3 factors here and
             // in Closest.
             var surface = face.GetSurface() as sw.ISurface; if (surface == null || !surface.IsCylinder()) throw new SwStepFailure("sw_hole_3d_surface_unqualified");
-            return OrientedNormal(SwCom.Dbls(surface.EvaluateAtPoint(point.X * 1e-3, point.Y * 1e-3, point.Z * 1e-3)), face.FaceInSurfaceSense());
+            return OrientedNormal(SwCom.Dbls(surface.EvaluateAtPoint(point.X * 1e-3, point.Y * 1e-3, point.Z * 1e-3)), !face.FaceInSurfaceSense());
         }
         internal static Vec3 OrientedNormal(double[] evaluated, bool opposite)
         {
