@@ -134,9 +134,9 @@ namespace ElveVel.Executor.SolidWorks
             // and R are radii.
             Func<string, double> D = key => Number(props, key) * 500; double hole = D(THRU ? "ThruHoleDiameter" : "HoleDiameter"); double R = D("CounterSinkDiameter");
             var angle = Number(props, "CounterSinkAngle"); Require(hole > 0 && R > hole && angle > 0 && angle < Math.PI);
-            // Exactly two vertices sit at the countersink radius: the top at depth 0 and the
-            // bottom at the head clearance.
-            var axis = points.Values.Where(p => Math.Abs(p.Item1 - R) < 1e-7).OrderBy(p => p.Item2).ToArray(); Require(axis.Length == 2 && Math.Abs(axis[0].Item2) < 1e-7);
+            // Two vertices sit at the countersink radius: the top at depth 0 and the bottom at the
+            // head clearance. On the far-side type a third, deeper one may share it at the far end.
+            var axis = points.Values.Where(p => Math.Abs(p.Item1 - R) < 1e-7).OrderBy(p => p.Item2).ToArray(); Require((axis.Length == 2 || THRU && axis.Length == 3) && Math.Abs(axis[0].Item2) < 1e-7);
             double headDepth = axis[1].Item2; Require(headDepth > 0);
             // A count of one also fails when two profile points coincide.
             Func<Tuple<double, double>, bool> Matches = p => points.Values.Count(q => Math.Abs(p.Item1 - q.Item1) < 1e-7 && Math.Abs(p.Item2 - q.Item2) < 1e-7) == 1;
