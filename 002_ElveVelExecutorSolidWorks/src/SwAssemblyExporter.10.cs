@@ -80,7 +80,7 @@ namespace ElveVel.Executor.SolidWorks
         }
 
         // The outward-pointing unit normal of a part face at a point, from the face's native surface
-        // NORMAL. When the sense flag is set the stored normal points toward the part and the true
+        // NORMAL. When the sense flag is clear the stored normal points toward the part and the true
         // outward normal is its negation.
         internal static double[]? OutwardFaceNormalAt(IFace2 face, ISurface surface, double[] pointMm)
         {
@@ -97,7 +97,7 @@ namespace ElveVel.Executor.SolidWorks
             {
                 return null;
             }
-            return face.FaceInSurfaceSense() ? Scale3(-1.0, normal) : normal;
+            return face.FaceInSurfaceSense() ? normal : Scale3(-1.0, normal);
         }
 
         // Residual of a tangent mate, measured from the written placement alone: null when the
