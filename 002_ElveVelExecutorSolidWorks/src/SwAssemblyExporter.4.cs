@@ -385,6 +385,7 @@ public sealed partial class SwAssemblyExporter
                 $"CreateLine(assembly datum {ent.Interface})", _log, tries: 6);
             skm.AddToDB = false;
             if (line is null) {
+                SwCom.Call(() => skm.Insert3DSketch(true), $"close 3D sketch(assembly datum {ent.Interface})", _log, tries: 6);
                 failure = $"assembly datum {ent.Interface}: the axis line was not created";
                 return null;
             }
@@ -440,6 +441,7 @@ public sealed partial class SwAssemblyExporter
                 $"CreatePoint(assembly datum {ent.Interface})", _log, tries: 6);
             skm.AddToDB = false;
             if (point is null) {
+                SwCom.Call(() => skm.Insert3DSketch(true), $"close 3D sketch(assembly datum {ent.Interface})", _log, tries: 6);
                 failure = $"assembly datum {ent.Interface}: the point was not created";
                 return null;
             }
