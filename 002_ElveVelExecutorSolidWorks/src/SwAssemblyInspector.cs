@@ -103,6 +103,7 @@ namespace ElveVel.Executor.SolidWorks
             J.Array before = null;
             try
             {
+                try { title = doc.GetTitle(); } catch { }
                 // Captured before any edit, for comparison with components_after, which is read
                 // from the reopened file.
                 before = ComponentSnapshot(doc);
