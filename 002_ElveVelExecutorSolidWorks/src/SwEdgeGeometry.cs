@@ -217,7 +217,7 @@ namespace ElveVel.Executor.SolidWorks
         }
 
         /// <summary>The unit surface normal of a face at a point, from its surface's EvaluateAtPoint, negated when the face
-        /// is in surface sense. Null when the face has no surface, the evaluation is unusable, or the normal is degenerate.</summary>
+        /// is not in surface sense. Null when the face has no surface, the evaluation is unusable, or the normal is degenerate.</summary>
         internal static double[] OutwardNormal(IFace2 face, double[] at)
         {
             var surface = face.GetSurface() as Surface;
@@ -225,11 +225,11 @@ namespace ElveVel.Executor.SolidWorks
             var sample = SwCom.Dbls(surface.EvaluateAtPoint(at[0], at[1], at[2]));
             if (sample == null || sample.Length < 3) return null;
             var normal = new[] { sample[0], sample[1], sample[2] };
-            bool inSurfaceSense = false;
+            bool inSurfaceSense = true;
             // If the sense query throws, the normal keeps the surface's own direction.
             try { inSurfaceSense = face.FaceInSurfaceSense(); }
             catch { }
-            if (inSurfaceSense) for (int i = 0; i < 3; i++) normal[i] = -normal[i];
+            if (!inSurfaceSense) for (int i = 0; i < 3; i++) normal[i] = -normal[i];
             double length = Math.Sqrt(Dot(normal, normal));
             // Normalising happens after the flip; a near-zero normal gives null.
             if (length < 1e-12) return null;
