@@ -464,9 +464,9 @@ namespace ElveVel.Executor.SolidWorks
         private void ConfirmRevolveBodyOptions(Feature feat, RevolveDefinition def, bool useMerge,
             PlanStep step, PlanTolerances tolerances, List<IBody2> retainedBodies)
         {
-            // Skipped when the plan asks for a merged, unscoped result. There is nothing to verify
+            // Skipped when the build used a merged, unscoped result. There is nothing to verify
             // in that case.
-            if (def.MergeResult && retainedBodies.Count == 0) return;
+            if (useMerge && retainedBodies.Count == 0) return;
             var data = ((IFeature)feat).GetDefinition() as IRevolveFeatureData2;
             if (data == null)
                 throw new SwStepFailure("revolve " + step.Name + ": created revolve carries no readable revolve definition to verify its body options");
