@@ -165,7 +165,7 @@ namespace ElveVel.Executor.SolidWorks
                 var y = P(0, 1, 0, true);
                 var z = P(0, 0, 1, true);
                 _ctx.Log("csys verify: origin=(" + o.X + "," + o.Y + "," + o.Z + ") x=(" + x.X + "," + x.Y + "," + x.Z + ") expect origin=(" + frame.Origin.X + "," + frame.Origin.Y + "," + frame.Origin.Z + ")");
-                return o.DistanceTo(frame.Origin) < 1e-6 &&
+                return o.DistanceTo(new Vec3(frame.Origin.X * MmToM, frame.Origin.Y * MmToM, frame.Origin.Z * MmToM)) < 1e-6 &&
                     x.DistanceTo(frame.X) < 1e-6 &&
                     y.DistanceTo(frame.Y) < 1e-6 &&
                     z.DistanceTo(frame.Z) < 1e-6;
