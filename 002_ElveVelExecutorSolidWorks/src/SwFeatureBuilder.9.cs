@@ -162,7 +162,7 @@ namespace ElveVel.Executor.SolidWorks
             var indices = EquationRollback.IndicesFor(EquationTexts(), EquationText.DimensionTarget(parameterNames[0]));
             if (indices.Count != 1 || SwEquationStates.ReadDisabled(_ctx.Eq)[indices[0]]) throw new SwStepFailure("sw_hole_driver_equation_inactive: " + item.Item1);
           }
-          RecordBinding(step, role, desired.IsLive ? "bound" : "literal", parameterNames[0], desired.Equation != null ? desired.Equation.Text : null); continue;
+          RecordBinding(step, role, mappedCountersinkDriver.Equation != null ? "bound" : "literal", parameterNames[0], desired.Equation != null ? desired.Equation.Text : mappedCountersinkDriver.Equation); continue;
         }
         // Counterbore rows with a transform must carry proof consistent with the depth, angle and
         // far-side state read earlier.
