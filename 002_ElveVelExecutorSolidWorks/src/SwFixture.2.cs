@@ -97,7 +97,7 @@ namespace ElveVel.Executor.SolidWorks
                         if (eq.get_Value(index) != 0d || SwEquationStates.ReadDisabled(eq)[index]) throw new SwExportFailure("precondition", "matrix helper source must be active zero");
                         // Non-global equations carrying the helper name are the consumers, and
                         // exactly one is required.
-                        var consumers = Enumerable.Range(0, eq.GetCount()).Where(i => !eq.EquationIsGlobalVariable[i] && (SwCom.String(eq.GlobalVariableName[i]) == helperName || SwCom.String(eq.GlobalVariableName[i]) == "\"" + helperName + "\"")).ToArray();
+                        var consumers = Enumerable.Range(0, eq.GetCount()).Where(i => !eq.EquationIsGlobalVariable[i] && (eq.get_Equation(i) ?? "").Contains("\"" + helperName + "\"")).ToArray();
                         if (consumers.Length != 1) throw new SwExportFailure("precondition", "requires one exact direct dimension consumer");
                         originalDimension = eq.get_Equation(consumers[0]);
                         dimension = doc.Parameter(LengthExpression(originalDimension)) as IDimension;
