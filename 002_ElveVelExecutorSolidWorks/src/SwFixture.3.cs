@@ -455,9 +455,9 @@ public static partial class SwFixture
             if (name != docName)
             {
                 outcome = 1;
-                // The second write uses the name SolidWorks read back, not docName, yet success is
-                // still judged by whether the row now defines docName.
-                SwCom.Call(() => eqMgr.set_Equation(found, Compose(name)), "re-set (two-step)");
+                // The second write repeats the text for docName, and success is judged by whether
+                // the row now defines docName.
+                SwCom.Call(() => eqMgr.set_Equation(found, text), "re-set (two-step)");
                 now = SwCom.Str("equation read after re-set", () => eqMgr.get_Equation(found));
                 if (SwInspector.DefinedName(now) == docName)
                 {
