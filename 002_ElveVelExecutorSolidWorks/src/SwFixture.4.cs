@@ -284,6 +284,7 @@ public static partial class SwFixture
             // the reopen throws.
             doc = null;
             doc = OpenWorking();
+            manager = doc.GetEquationMgr();
             ProbeEquationRecord(doc, manager, result, "reopened");
             result.Add("completed", new JsonValue.Bool(true));
             return result;
