@@ -314,7 +314,6 @@ namespace ElveVel.Executor.SolidWorks
                     if (initialTitle != null) { try { sw.ActivateDoc3(initialTitle, false, (int)swRebuildOnActivation_e.swDontRebuildActiveDoc, ref errors); } catch (COMException exception) { log("previous active restore: " + exception.ErrorCode); } }
                     bool preserved = true; if (baselineDocuments >= 0) { int finalDocuments = sw.GetDocumentCount(); result.Add("final_document_count", new JsonValue.Number(finalDocuments, true, false));
                         preserved = finalDocuments == baselineDocuments; result.Add("document_count_preserved", new JsonValue.Bool(preserved)); }
-                    Rebuild("rebuild_baseline_derived", result, phases);
                     // These throws run inside finally, so either one replaces any exception
                     // already leaving the try block. The source check is reported first.
                     if (!unchanged) throw new SwExportFailure("source_mismatch", "global chain changed original source");
