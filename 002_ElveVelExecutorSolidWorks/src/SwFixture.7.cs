@@ -1761,7 +1761,7 @@ namespace ElveVel.Executor.SolidWorks
                                 StringComparer.Ordinal);
                             for (int index = 0; index < manager.GetCount(); index++)
                             {
-                                if (!manager.GlobalVariable[index])
+                                if (manager.GlobalVariable[index])
                                 {
                                     continue;
                                 }
@@ -1775,18 +1775,16 @@ namespace ElveVel.Executor.SolidWorks
                                     && sides[1].Trim().StartsWith("\"",
                                         StringComparison.Ordinal)
                                     && sides[1].Trim().EndsWith("\"", StringComparison.Ordinal);
-                                string name = sides[0].Trim().Trim('"');
-                                if (seedOwner != globalOwner
-                                    || (globalOwner
-                                        && (sides[1].Trim().Trim('"') != name
-                                            || found.ContainsKey(name))))
+                                string name = globalOwner ? sides[1].Trim().Trim('"') : null;
+                                if (seedOwner
+                                    && (!globalOwner || found.ContainsKey(target)))
                                 {
                                     throw new SwExportFailure("native_step",
                                         "seed global equation ownership is not exact");
                                 }
-                                if (globalOwner)
+                                if (seedOwner)
                                 {
-                                    found.Add(name, target);
+                                    found.Add(target, name);
                                 }
                             }
                             if (!expectedGlobals.OrderBy(pair => pair.Key, StringComparer.Ordinal).SequenceEqual(
