@@ -222,9 +222,9 @@ namespace ElveVel.Executor.SolidWorks
             var taps = bindingArray.Items.Cast<JsonValue.Object>().Where(row => row.TryGet("property", out JsonValue property) && property.AsString() == "TapDrillDepth" && !row.TryGet("dimension_transform", out _)).ToArray();
             if (taps.Length != 1) return;
             string total = taps[0].Get("dimension_name").AsString();
-            // The total-depth probe is the one whose name ends in "_h" plus ThreadDepth rounded to
-            // an integer. It must be unique.
-            var exact = observations.Where(probe => probe.Source.Dimensions.TryGet(total, out _) && probe.Name.EndsWith("_h" + Convert.ToInt64(RemoveNumber(probe.Source.Properties, "ThreadDepth")).ToString(CultureInfo.InvariantCulture))).ToArray();
+            // The total-depth probe is the one named after the total-depth dimension. It must be
+            // unique.
+            var exact = observations.Where(probe => probe.Source.Dimensions.TryGet(total, out _) && probe.Name == total).ToArray();
             if (exact.Length != 1) return;
             var supported = new List<RemoveThreadProbeObservation>();
             foreach (RemoveThreadProbeObservation probe in observations.Where(probe => probe.Source.Dimensions.TryGet(total, out _)))
