@@ -415,11 +415,11 @@ namespace ElveVel.Executor.SolidWorks
             var properties = SheetTabNativeDoubles(
                 temporary.GetMassProperties(1.0),
                 "support mass properties");
-            // At least six finite values are required, and index 3 must be positive. Only the
+            // At least six finite values are required, and index 4 must be positive. Only the
             // first three are later used as the centroid.
             if (properties.Length < 6
                 || properties.Any(value => !SheetTabFinite(value))
-                || properties[3] <= 0)
+                || properties[4] <= 0)
                 throw new NotSupportedException(
                     "temporary support sheet centroid/area is unavailable");
             // Bounds/point are positions (m) and are converted to mm below.
