@@ -231,7 +231,6 @@ public sealed partial class SwInspector
         row.Add("creator_state_evidence", S("depth_up_to_tip_state_unavailable_in_native_interface"));
         byte[]? retainedPositions = null, shapeOwnerReference = null, shapeReference = null;
         var shapeEvidence = new Object();
-        row.Add("owned_shape_profile", shapeEvidence);
         ReadField(row, "native_elements", () =>
         {
             var native = new Object {
@@ -266,6 +265,7 @@ public sealed partial class SwInspector
             native.Add("generated_sketch_feature", MoveValue(shape, "sketch_feature"));
             return native;
         });
+        row.Add("owned_shape_profile", shapeEvidence);
         // These references are set inside the native_elements reader; if it stopped before the
         // owned shape was found they stay null and the solved read fails.
         ReadField(shapeEvidence, "solved", () => AdvancedHoleSolvedShape(doc, shapeOwnerReference, shapeReference));
