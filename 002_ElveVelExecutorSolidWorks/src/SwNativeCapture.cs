@@ -136,6 +136,9 @@ public static class SwNativeCapture
             var partResults = CaptureParts(ref session, partPairs, output, SwReverseCapture.CaptureInto, start,
                 LaunchEnvironment.RelaunchDelay, log, progress, ref restarts, ref capturedInSession);
             // Sources linked from captured Parts get their own part_NNNN directories after every parent capture.
+            // A session lost on the last part is left unreplaced by the part loop, so it is started again here.
+            if (session == null && partResults.Any(r => r.Ok))
+                session = StartReplacement(start, LaunchEnvironment.RelaunchDelay, log, ref restarts, out _);
             CaptureLinkedSources(session, partResults, output, log);
             return Finish(source, output, "assembly", sourceFilename, sourceSha, "root.json", rootInspectSha,
                 revision, options.ExecutorVersion, partResults, log);
