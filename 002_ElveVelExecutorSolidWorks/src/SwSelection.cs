@@ -196,11 +196,11 @@ namespace ElveVel.Executor.SolidWorks
                 if (n.Length >= 3)
                 {
                     normal = new[] { n[0], n[1], n[2] };
-                    bool sense = false;
+                    bool sense = true;
                     try { sense = face.FaceInSurfaceSense(); } catch { /* sense unknown: raw normal */ }
                     // A face whose sense is reversed against its surface has its normal flipped,
                     // so it points the way the face does.
-                    if (sense)
+                    if (!sense)
                     {
                         for (int k = 0; k < 3; k++) { normal[k] = -normal[k]; }
                     }
