@@ -36,7 +36,8 @@ namespace ElveVel.Executor.Core
             string actual = ActualAxis(du, dv);
             // An oblique line (no axis) is not blocked here. Only a stated relation naming the
             // other axis is.
-            if (actual != null && actual != relationType)
+            if (actual != null && (relationType == "horizontal" || relationType == "vertical")
+                && actual != relationType)
                 return "the line is " + actual + " in the plan frame, so the relation "
                     + "contradicts its coordinates";
             return null;
