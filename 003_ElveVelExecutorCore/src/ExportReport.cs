@@ -351,7 +351,10 @@ namespace ElveVel.Executor.Core
             List<string> renameOldNames = new List<string>();
             foreach (KeyValuePair<string, string> pair in this.VariableRenames)
             {
-                renameOldNames.Add(pair.Key);
+                if (!renameOldNames.Contains(pair.Key))
+                {
+                    renameOldNames.Add(pair.Key);
+                }
             }
             // Ordinal byte order, not culture collation.
             renameOldNames.Sort(System.StringComparer.Ordinal);
