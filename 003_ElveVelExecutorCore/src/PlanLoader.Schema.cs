@@ -368,7 +368,7 @@ public static partial class PlanLoader
                     }
                     // A pattern step never inserts, so a seed's insert index cannot equal the
                     // pattern's index. The seed must come strictly earlier.
-                    if (insertIndex[seed] > step.Index)
+                    if (!insertIndex.TryGetValue(seed, out var seedIndex) || seedIndex > step.Index)
                     {
                         throw new PlanSchemaError(where + ".steps[" + step.Index + "]: component pattern seed '" + seed + "' must be inserted by an earlier step");
                     }

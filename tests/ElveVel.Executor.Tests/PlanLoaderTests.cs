@@ -115,6 +115,26 @@ namespace ElveVel.Executor.Tests
             Assert.Throws<PlanSchemaError>(() => PlanLoader.LoadPlan(plan, "plan"));
         }
 
+        private const string Identity = "[1,0,0,0,0,1,0,0,0,0,1,0,0,0,0,1]";
+
+        private static string PatternStep(int index, string seed) => "{\"index\":" + index + ",\"node_id\":\"p" + index + "\",\"name\":\"Row" + index +
+            "\",\"op\":\"component_pattern\",\"covered_node_ids\":[],\"definition\":{\"kind\":\"linear\",\"seeds\":[\"" + seed +
+            "\"],\"count\":2,\"direction\":[1,0,0],\"spacing_mm\":10,\"instances\":[{\"name\":\"" + seed + "__1\",\"transform\":" + Identity + "}]}}";
+
+        [Fact]
+        public void PatternSeedsMustBeInsertedNotPatterned()
+        {
+            var plan = (JsonValue.Object)Json.Parse(MinimalPart);
+            Edit(plan, "document.kind", "\"assembly\"");
+            Edit(plan, "components", "[{\"name\":\"m6\",\"kind\":\"part\",\"path\":\"parts/m6\",\"interfaces\":[]}]");
+            Edit(plan, "final_checkpoint", "{\"occurrences\":[{\"name\":\"bolt\",\"transform\":" + Identity + ",\"suppressed\":false},{\"name\":\"bolt__1\",\"transform\":" + Identity + ",\"suppressed\":false}]}");
+            Edit(plan, "steps", "[{\"index\":0,\"node_id\":\"i0\",\"name\":\"bolt\",\"op\":\"insert_component\",\"covered_node_ids\":[]," +
+                "\"definition\":{\"definition\":\"m6\",\"transform\":" + Identity + ",\"grounded\":true,\"suppressed\":false}}," + PatternStep(1, "bolt") + "]");
+            Assert.Equal(2, PlanLoader.LoadPlan(plan, "plan").Steps.Length);
+            ((JsonValue.Array)plan["steps"]).Add(Json.Parse(PatternStep(2, "bolt__1")));
+            Assert.Contains("must be inserted by an earlier step", Assert.Throws<PlanSchemaError>(() => PlanLoader.LoadPlan(plan, "plan")).Message);
+        }
+
         [Fact]
         public void MalformedDocumentTextIsASchemaError()
         {
