@@ -70,7 +70,7 @@ namespace ElveVel.Executor.Core
                 return;
             }
             // Only public fields are walked; properties are not inspected.
-            foreach (FieldInfo field in type.GetFields())
+            foreach (FieldInfo field in type.GetFields(BindingFlags.Public | BindingFlags.Instance))
                 RejectEquations(field.GetValue(value), depth + 1);
         }
 
