@@ -189,8 +189,8 @@ namespace ElveVel.Executor.Core {
         /// (projected into the shared plane).
         /// </summary>
         public static double InPlaneRotationDeg(Frame plan, Frame actual) {
-            Vec3 normal = Unit(plan.X);
-            return Math.Atan2(normal.Dot(Unit(actual.Y)), normal.Dot(Unit(actual.X))) * 180.0 / Math.PI;
+            Vec3 normal = Unit(plan.Z);
+            return Math.Atan2(normal.Dot(Cross(Unit(plan.X), Unit(actual.X))), Unit(plan.X).Dot(Unit(actual.X))) * 180.0 / Math.PI;
         }
 
         /// <summary>
