@@ -17,9 +17,9 @@ namespace ElveVel.Executor.Core
 
         public static bool ReverseFlangeFlags(bool growsAlongSketchNormal)
         {
-            // Passes straight through: the reverse flag requested equals the growth direction
-            // itself.
-            return growsAlongSketchNormal;
+            // Inverts: growth along the sketch normal asks for an unreversed flange, and growth
+            // against it asks for a reversed one.
+            return !growsAlongSketchNormal;
         }
 
         /// <summary>Whether folding the single member against the lying leaf raises the far

@@ -46,6 +46,14 @@ namespace ElveVel.Executor.Tests
             Assert.Empty(EquationRollback.IndicesFor(equations, "D3@Sketch1"));
         }
 
+        [Theory]
+        [InlineData(false, false, false)]
+        [InlineData(false, true, true)]
+        public void SheetFlangeReversesOnlyAgainstItsSketchNormal(bool reverse, bool frameFlipped, bool reverseThickness)
+        {
+            Assert.Equal(reverseThickness, SheetMetalPolicy.ReverseFlangeFlags(SheetMetalPolicy.GrowsAlongSketchNormal(reverse, frameFlipped)));
+        }
+
         private static MatchCandidate Segment(int index, Vec3 a, Vec3 b) => new MatchCandidate
         {
             Index = index, Name = "edge" + index, LengthMm = a.DistanceTo(b),
