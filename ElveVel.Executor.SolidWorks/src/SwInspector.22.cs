@@ -1,6 +1,0 @@
-namespace ElveVel.Executor.SolidWorks
-{
-	public sealed partial class SwInspector
-	{
-	}
-}
