@@ -383,10 +383,9 @@ namespace ElveVel.Executor.SolidWorks
                 return Call(() => datum.Select2(true, mark),
                     "Select2(assembly datum " + ent.Interface + ")", _log, 6);
             }
-            // a component nested inside a sub-assembly occurrence (#15): the component
+            // a component nested inside a sub-assembly occurrence: the component
             // and its reference feature are selected through the occurrence's own
-            // components dictionary - path-qualified selection of nested entities is a
-            // follow-up slice.
+            // components dictionary.
             if (ent.NestedOccurrences != null && ent.Face == null && ent.Edge == null && ent.Vertex == null && ent.Sketch == null)
             {
                 // This path is taken only when no face, edge, vertex or sketch probe is present.
@@ -522,7 +521,7 @@ namespace ElveVel.Executor.SolidWorks
                     case "parallel": ((IParallelMateFeatureData)data).EntitiesToMate = entities; return true;
                     case "distance": ((IDistanceMateFeatureData)data).EntitiesToMate = entities; return true;
                     case "angle":
-                        // #13: reference exactly like the SelectByID2 path - each
+                        // Referenced exactly like the SelectByID2 path - each
                         // entity carries its own part root, and a directed reference
                         // contributes its single-element array as the IDispatch pair.
                         ((IAngleMateFeatureData)data).EntitiesToMate = feature.Reference != null

@@ -6,7 +6,7 @@ namespace ElveVel.Executor.SolidWorks;
 
 public static partial class SwFixture
 {
-    private sealed partial class aar
+    private sealed partial class WizardHoleProbeContext
     {
         public IModelDoc2 doc;
         public Feature feature;

@@ -5,7 +5,7 @@ namespace ElveVel.Executor.SolidWorks;
 
 public static partial class SwFixture
 {
-    private sealed partial class aar
+    private sealed partial class WizardHoleProbeContext
     {
         internal JsonValue DescribeEntity(object entity)
         {

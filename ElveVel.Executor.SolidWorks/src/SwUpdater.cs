@@ -481,7 +481,7 @@ namespace ElveVel.Executor.SolidWorks
             // does not read plan.json.
             if (changes.Count == 0) return false;
 
-            // Baked geometry reshaping is never admissible in place (step 8).
+            // Baked geometry reshaping is never admissible in place.
             List<PlanDependencyScan.BakedAssetChange> moved =
                 PlanDependencyScan.ChangedBakedAssets(plan, stamp.BakedAssets);
             Check("baked_geometry", moved.Count == 0,
@@ -677,8 +677,7 @@ namespace ElveVel.Executor.SolidWorks
                 if (finding != null) findings.Add(finding);
                 else rows.Add(b.Name + " " + DegreesList(after) + " deg");
             }
-            // The verify pass and the save that follows see a resolved tree
-            // (the lesson probe M5-P0-L recorded for migration).
+            // The verify pass and the save that follows see a resolved tree.
             SwCom.Call(() => _doc.EditRebuild3(), "EditRebuild3(chamfer check)", _options.Log);
             if (findings.Count > 0)
                 RefuseChamfers(baselines, findings);
