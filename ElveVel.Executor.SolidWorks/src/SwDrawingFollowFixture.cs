@@ -62,7 +62,7 @@ namespace ElveVel.Executor.SolidWorks
                             row.Add("feature_type", new JsonValue.String(feat.GetTypeName2() ?? ""));
                             row.Add("name", new JsonValue.String(d.FullName ?? ""));
                             row.Add("value", new JsonValue.Number(
-                                Json.R6(d.SystemValue * (dim.GetType() == 3 /* swAngularDimension */ ? kRadToDeg : 1000.0)),
+                                Json.R6(d.SystemValue * (dim.GetType() == (int)swDimensionType_e.swAngularDimension ? kRadToDeg : 1000.0)),
                                 false, false));
                             row.Add("driven", new JsonValue.Bool(d.DrivenState == 1));
                             dims.Add(row);
