@@ -115,14 +115,14 @@ namespace ElveVel.Executor.SolidWorks
         {
             var edges = _ctx.Exporter.MatchEdges(def.Edges);
             if (edges.Length == 0) throw new SwStepFailure("fillet " + step.Name + ": no edges matched");
-            var fillet = new sy { dsv = this };
-            fillet.fd = SwCom.Call(() => fillet.dsw(), "CreateDefinition(fillet)", _ctx.Log) as SimpleFilletFeatureData2;
-            if (fillet.fd == null) throw new SwStepFailure("CreateDefinition(fillet) returned null");
-            if (!fillet.dsx()) throw new SwStepFailure("fillet definition could not be initialized as a constant-radius fillet");
-            fillet.fd.DefaultRadius = def.Radius.Value * MmToM;
-            fillet.fd.PropagateToTangentFaces = tangentPropagation;
+            var fillet = new FilletClosure { owner = this };
+            fillet.data = SwCom.Call(() => fillet.CreateDefinition(), "CreateDefinition(fillet)", _ctx.Log) as SimpleFilletFeatureData2;
+            if (fillet.data == null) throw new SwStepFailure("CreateDefinition(fillet) returned null");
+            if (!fillet.InitializeConstantRadius()) throw new SwStepFailure("fillet definition could not be initialized as a constant-radius fillet");
+            fillet.data.DefaultRadius = def.Radius.Value * MmToM;
+            fillet.data.PropagateToTangentFaces = tangentPropagation;
             SelectEdges(edges, "fillet " + step.Name);
-            var feat = SwCom.Call(() => fillet.dsy(), "CreateFeature(fillet)", _ctx.Log);
+            var feat = SwCom.Call(() => fillet.CreateFeature(), "CreateFeature(fillet)", _ctx.Log);
             if (feat == null) throw new SwStepFailure("fillet " + step.Name + " creation returned null: " + ReadErrorMessages());
             CheckFeatureHealthy(feat);
             _sketches.SafeRename(feat, step.Name);
@@ -144,15 +144,15 @@ namespace ElveVel.Executor.SolidWorks
                     throw new SwStepFailure("chamfer " + step.Name + ": an asymmetric chamfer needs a distance face point for every edge probe");
                 var claims = ChamferFaceClaims(def);
                 SelectEdges(claims.Select(CachedLambdas.Instance.ClaimEdge).ToArray(), "chamfer " + step.Name);
-                var chamfer = new tb
+                var chamfer = new AsymmetricChamferClosure
                 {
-                    dtd = this,
+                    owner = this,
                     def = def,
                     chamferType = def.Distance2 != null ? 2 : 1,
                     angleRad = def.Angle != null ? def.Angle.Value * Math.PI / 180 : 0,
                     secondM = def.Distance2 != null ? def.Distance2.Value * MmToM : 0,
                 };
-                feat = SwCom.Call(() => chamfer.dte(), "InsertFeatureChamfer(asymmetric)", _ctx.Log);
+                feat = SwCom.Call(() => chamfer.InsertChamfer(), "InsertFeatureChamfer(asymmetric)", _ctx.Log);
                 if (feat == null) throw new SwStepFailure("chamfer " + step.Name + " creation returned null: " + ReadErrorMessages());
                 CheckFeatureHealthy(feat);
                 _sketches.SafeRename(feat, step.Name);
@@ -167,8 +167,8 @@ namespace ElveVel.Executor.SolidWorks
                 var edges = _ctx.Exporter.MatchEdges(def.Edges);
                 if (edges.Length == 0) throw new SwStepFailure("chamfer " + step.Name + ": no edges matched");
                 SelectEdges(edges, "chamfer " + step.Name);
-                var chamfer = new sz { dsz = this, distance = def.Distance.Value * MmToM };
-                feat = SwCom.Call(() => chamfer.dta(), "InsertFeatureChamfer", _ctx.Log);
+                var chamfer = new EqualChamferClosure { owner = this, distance = def.Distance.Value * MmToM };
+                feat = SwCom.Call(() => chamfer.InsertChamfer(), "InsertFeatureChamfer", _ctx.Log);
                 if (feat == null) throw new SwStepFailure("chamfer " + step.Name + " creation returned null: " + ReadErrorMessages());
                 CheckFeatureHealthy(feat);
                 _sketches.SafeRename(feat, step.Name);
@@ -431,30 +431,30 @@ namespace ElveVel.Executor.SolidWorks
         /// </summary>
         public List<Feature> ImportBodies(string assetPath, PlanStep step)
         {
-            var import = new su { dsl = this, assetPath = assetPath };
+            var import = new AssetImportClosure { owner = this, assetPath = assetPath };
             _loadErrors = 0;
-            import.importDoc = SwCom.Call(() => import.dsm(), "LoadFile4(" + assetPath + ")", _ctx.Log);
+            import.importDoc = SwCom.Call(() => import.LoadAsset(), "LoadFile4(" + assetPath + ")", _ctx.Log);
             if (import.importDoc == null)
                 throw new SwStepFailure("baked asset could not be loaded (errors " + _loadErrors + "): " + assetPath);
             import.importTitle = import.importDoc.GetTitle();
             var copies = new List<IBody2>();
             try
             {
-                var bodies = new sv { part = (IPartDoc)import.importDoc };
-                object[] solids = SwCom.Objs(bodies.dsr());
-                if (solids.Length == 0 && SwCom.Objs(bodies.dss()).Length > 0)
+                var bodies = new PartBodiesClosure { part = (IPartDoc)import.importDoc };
+                object[] solids = SwCom.Objs(bodies.VisibleSolidBodies());
+                if (solids.Length == 0 && SwCom.Objs(bodies.VisibleSheetBodies()).Length > 0)
                 {
                     // Surfaces only: their faces are selected and sewn into a solid in the asset
                     // document first.
                     import.importDoc.ClearSelection2(true);
-                    foreach (IBody2 sheet in SwCom.Objs(bodies.dss()))
+                    foreach (IBody2 sheet in SwCom.Objs(bodies.VisibleSheetBodies()))
                         foreach (object face in SwCom.Objs(sheet.GetFaces()))
                             ((IEntity)face).Select4(true, null);
-                    if (SwCom.Call(() => import.dso(), "InsertSewRefSurface(baked asset)", _ctx.Log) == null)
+                    if (SwCom.Call(() => import.SewSurfaces(), "InsertSewRefSurface(baked asset)", _ctx.Log) == null)
                         _ctx.Log("baked asset surfaces could not be sewn; importing them as sheet bodies");
-                    solids = SwCom.Objs(bodies.dsr());
+                    solids = SwCom.Objs(bodies.VisibleSolidBodies());
                 }
-                object[] source = solids.Length > 0 ? solids : SwCom.Objs(bodies.dss());
+                object[] source = solids.Length > 0 ? solids : SwCom.Objs(bodies.VisibleSheetBodies());
                 if (source.Length == 0) throw new SwStepFailure("baked asset holds no visible bodies: " + assetPath);
                 foreach (IBody2 body in source)
                 {
@@ -465,16 +465,16 @@ namespace ElveVel.Executor.SolidWorks
             }
             finally
             {
-                import.dsp();
-                import.dsq();
+                import.CloseAsset();
+                import.ReactivateDocument();
             }
             if (import.actErr != 0)
                 throw new SwStepFailure("the part document could not be reactivated after the asset import (error " + import.actErr + ")");
             var features = new List<Feature>();
             for (int i = 0; i < copies.Count; i++)
             {
-                var body = new sx { body = copies[i], dst = import };
-                var feat = SwCom.Call(() => body.dsu(), "CreateFeatureFromBody3", _ctx.Log) as Feature;
+                var body = new BodyFeatureClosure { body = copies[i], import = import };
+                var feat = SwCom.Call(() => body.CreateBodyFeature(), "CreateFeatureFromBody3", _ctx.Log) as Feature;
                 if (feat == null) throw new SwStepFailure("baked body " + i + " could not be created: " + ReadErrorMessages());
                 _sketches.SafeRename(feat, copies.Count == 1 ? step.Name : step.Name + "_body" + (i + 1));
                 features.Add(feat);

@@ -8,191 +8,191 @@ namespace ElveVel.Executor.SolidWorks
 {
     public sealed partial class SwFeatureBuilder
     {
-        private sealed partial class su
+        private sealed partial class AssetImportClosure
         {
-            internal ModelDoc2 dsm()
+            internal ModelDoc2 LoadAsset()
             {
                 // LoadFile4 writes its error code into _loadErrors. A failed load returns null
                 // instead of throwing.
-                return dsl._ctx.Sw.LoadFile4(assetPath, "r", (object)null, ref dsl._loadErrors);
+                return owner._ctx.Sw.LoadFile4(assetPath, "r", (object)null, ref owner._loadErrors);
             }
-            internal void dsn()
+            internal void CloseAssetByDocTitle()
             {
-                dsl._ctx.Sw.CloseDoc((importDoc.GetTitle()));
+                owner._ctx.Sw.CloseDoc((importDoc.GetTitle()));
             }
-            internal Feature dso()
+            internal Feature SewSurfaces()
             {
                 // The two 1e-6 values are the sewing tolerances passed to the API.
                 return ((IFeatureManager)importDoc.FeatureManager).InsertSewRefSurface((true), (false), (false), (1e-6), (1e-6));
             }
-            internal void dsp()
+            internal void CloseAsset()
             {
-                dsl._ctx.Sw.CloseDoc((importTitle));
+                owner._ctx.Sw.CloseDoc((importTitle));
             }
-            internal void dsq()
+            internal void ReactivateDocument()
             {
                 // Reactivating the original document must not start a rebuild. The result code is
                 // written to actErr.
-                dsl._ctx.Sw.ActivateDoc3(((string)dsl._ctx.DocTitle), (false), ((int)swRebuildOnActivation_e.swDontRebuildActiveDoc), ref actErr);
+                owner._ctx.Sw.ActivateDoc3(((string)owner._ctx.DocTitle), (false), ((int)swRebuildOnActivation_e.swDontRebuildActiveDoc), ref actErr);
             }
         }
 
-        private sealed class sv
+        private sealed class PartBodiesClosure
         {
             public IPartDoc part;
-            internal object dsr()
+            internal object VisibleSolidBodies()
             {
                 // true limits the result to visible solid bodies.
                 return (part.GetBodies2(((int)swBodyType_e.swSolidBody), (true)));
             }
-            internal object dss()
+            internal object VisibleSheetBodies()
             {
                 // true limits the result to visible sheet bodies.
                 return (part.GetBodies2(((int)swBodyType_e.swSheetBody), (true)));
             }
-            public sv()
+            public PartBodiesClosure()
             {
             }
         }
 
-        private sealed class sx
+        private sealed class BodyFeatureClosure
         {
             public IBody2 body;
-            public su dst;
-            internal object dsu()
+            public AssetImportClosure import;
+            internal object CreateBodyFeature()
             {
-                return ((IPartDoc)dst.dsl._ctx.Doc).CreateFeatureFromBody3((object)body, (false), 0);
+                return ((IPartDoc)import.owner._ctx.Doc).CreateFeatureFromBody3((object)body, (false), 0);
             }
         }
 
-        private sealed class sy
+        private sealed class FilletClosure
         {
-            public SwFeatureBuilder dsv;
-            public SimpleFilletFeatureData2 fd;
-            internal object dsw()
+            public SwFeatureBuilder owner;
+            public SimpleFilletFeatureData2 data;
+            internal object CreateDefinition()
             {
-                return ((IFeatureManager)dsv._ctx.Fm).CreateDefinition(((int)swFeatureNameID_e.swFmFillet));
+                return ((IFeatureManager)owner._ctx.Fm).CreateDefinition(((int)swFeatureNameID_e.swFmFillet));
             }
-            internal bool dsx()
+            internal bool InitializeConstantRadius()
             {
                 // The data must be initialized as a constant-radius fillet before CreateFeature
                 // can use it.
-                return ((ISimpleFilletFeatureData2)fd).Initialize(((int)swSimpleFilletType_e.swConstRadiusFillet));
+                return ((ISimpleFilletFeatureData2)data).Initialize(((int)swSimpleFilletType_e.swConstRadiusFillet));
             }
-            internal Feature dsy()
+            internal Feature CreateFeature()
             {
-                return ((IFeatureManager)dsv._ctx.Fm).CreateFeature(((object)fd));
+                return ((IFeatureManager)owner._ctx.Fm).CreateFeature(((object)data));
             }
         }
 
-        private sealed class sz
+        private sealed class EqualChamferClosure
         {
-            public SwFeatureBuilder dsz;
+            public SwFeatureBuilder owner;
             public double distance;
-            internal Feature dta()
+            internal Feature InsertChamfer()
             {
                 // The same distance goes in as both the width and the other distance, so both
                 // sides of the chamfer are equal.
-                return ((IFeatureManager)dsz._ctx.Fm).InsertFeatureChamfer(0, 18, distance, 0, distance, 0, 0, 0);
+                return ((IFeatureManager)owner._ctx.Fm).InsertFeatureChamfer(0, 18, distance, 0, distance, 0, 0, 0);
             }
         }
 
-        private sealed class tb
+        private sealed class AsymmetricChamferClosure
         {
-            public SwFeatureBuilder dtd;
+            public SwFeatureBuilder owner;
             public int chamferType;
             public ChamferDefinition def;
             public double angleRad;
             public double secondM;
-            internal Feature dte()
+            internal Feature InsertChamfer()
             {
                 // Distance is given in millimetres and converted here. angleRad and secondM must
                 // already be in radians and metres. Distance.Value throws if no distance was set.
-                return ((IFeatureManager)dtd._ctx.Fm).InsertFeatureChamfer(0, ((int)chamferType), ((def.Distance.Value) * SwFeatureBuilder.MmToM), (angleRad), (secondM), 0, 0, 0);
+                return ((IFeatureManager)owner._ctx.Fm).InsertFeatureChamfer(0, ((int)chamferType), ((def.Distance.Value) * SwFeatureBuilder.MmToM), (angleRad), (secondM), 0, 0, 0);
             }
         }
 
-        private sealed class tl
+        private sealed class ConstantRadiusFilletClosure
         {
-            public SwFeatureBuilder dty;
-            public SimpleFilletFeatureData2 cfd;
-            internal object dtz()
+            public SwFeatureBuilder owner;
+            public SimpleFilletFeatureData2 data;
+            internal object CreateDefinition()
             {
-                return ((IFeatureManager)dty._ctx.Fm).CreateDefinition(((int)swFeatureNameID_e.swFmFillet));
+                return ((IFeatureManager)owner._ctx.Fm).CreateDefinition(((int)swFeatureNameID_e.swFmFillet));
             }
-            internal bool dua()
+            internal bool InitializeConstantRadius()
             {
-                return ((ISimpleFilletFeatureData2)cfd).Initialize(((int)swSimpleFilletType_e.swConstRadiusFillet));
+                return ((ISimpleFilletFeatureData2)data).Initialize(((int)swSimpleFilletType_e.swConstRadiusFillet));
             }
-            internal Feature dub()
+            internal Feature CreateFeature()
             {
-                return ((IFeatureManager)dty._ctx.Fm).CreateFeature(((object)cfd));
+                return ((IFeatureManager)owner._ctx.Fm).CreateFeature(((object)data));
             }
         }
 
-        private sealed class tq
+        private sealed class HoleTemplateClosure
         {
             public Dictionary<string, Driver> drivers;
-            public SwFeatureBuilder dui;
+            public SwFeatureBuilder owner;
             public HashSet<string> priorTargets;
-            internal bool duj(NativeHoleTemplateDimension mapping)
+            internal bool IsLiveAngle(NativeHoleTemplateDimension mapping)
             {
                 // Short-circuiting means drivers is looked up only for angle mappings. An angle
                 // mapping whose Role is missing from drivers throws KeyNotFoundException.
                 return ((mapping.Quantity == "angle") && (drivers[mapping.Role].IsLive));
             }
-            internal bool duk(int i)
+            internal bool IsLocal(int i)
             {
-                return (!dui._ctx.Eq.get_GlobalVariable(((int)i)));
+                return (!owner._ctx.Eq.get_GlobalVariable(((int)i)));
             }
-            internal string dul(int i)
+            internal string TargetOf(int i)
             {
                 // This takes the trimmed text before the first '='. If there is no '=', it is the
                 // whole equation.
-                return (dui._ctx.Eq.get_Equation(((int)i)).Split(new[] { '=' })[0].Trim());
+                return (owner._ctx.Eq.get_Equation(((int)i)).Split(new[] { '=' })[0].Trim());
             }
-            public tq()
+            public HoleTemplateClosure()
             {
             }
         }
 
-        private sealed class tr
+        private sealed class SeedEquationClosure
         {
             public NativeHoleTemplateDimension mapping;
-            public SwFeatureBuilder.tq dum;
-            internal bool dun(int i)
+            public SwFeatureBuilder.HoleTemplateClosure template;
+            internal bool IsNewCopyOf(int i)
             {
                 // An equation matches only if it is not global, its target is not already in
                 // priorTargets, and it has exactly one '='. Its right side must also be exactly
                 // the quoted seed global, with nothing else around it.
-                return ((((!dum.dui._ctx.Eq.get_GlobalVariable(((int)i))) && (!dum.priorTargets.Contains(dum.dui._ctx.Eq.get_Equation(((int)i)).Split(new[] { '=' })[0].Trim()))) && (((((dum.dui._ctx.Eq.get_Equation(((int)i)).Split(new[] { '=' })).Length) == 2) && (((dum.dui._ctx.Eq.get_Equation(((int)i)).Split(new[] { '=' }))[1].Trim()) == ("\"" + this.mapping.SeedGlobal + "\""))))));
+                return ((((!template.owner._ctx.Eq.get_GlobalVariable(((int)i))) && (!template.priorTargets.Contains(template.owner._ctx.Eq.get_Equation(((int)i)).Split(new[] { '=' })[0].Trim()))) && (((((template.owner._ctx.Eq.get_Equation(((int)i)).Split(new[] { '=' })).Length) == 2) && (((template.owner._ctx.Eq.get_Equation(((int)i)).Split(new[] { '=' }))[1].Trim()) == ("\"" + this.mapping.SeedGlobal + "\""))))));
             }
         }
 
-        private sealed class ts
+        private sealed class HelperGlobalClosure
         {
             public string @global;
-            public SwFeatureBuilder.tq duo;
-            internal bool dup(int i)
+            public SwFeatureBuilder.HoleTemplateClosure template;
+            internal bool ReferencesGlobal(int i)
             {
                 // IndexOf returns -1 when there is no '=', and Substring(0) then searches the
                 // whole text. Any non-global equation whose right side mentions the quoted global
                 // matches, even inside a longer expression.
-                return ((!duo.dui._ctx.Eq.get_GlobalVariable(((int)i))) && ((duo.dui._ctx.Eq.get_Equation(((int)i))).Substring((((duo.dui._ctx.Eq.get_Equation(((int)i))).IndexOf('='))) + 1).Contains("\"" + this.@global + "\"")));
+                return ((!template.owner._ctx.Eq.get_GlobalVariable(((int)i))) && ((template.owner._ctx.Eq.get_Equation(((int)i))).Substring((((template.owner._ctx.Eq.get_Equation(((int)i))).IndexOf('='))) + 1).Contains("\"" + this.@global + "\"")));
             }
-            internal bool duq(int i)
+            internal bool DefinesGlobal(int i)
             {
                 // This matches only the global equation that defines this global, by comparing its
                 // trimmed left side with the quoted name.
-                return ((duo.dui._ctx.Eq.get_GlobalVariable(((int)i))) && (((duo.dui._ctx.Eq.get_Equation(((int)i))).Split(new[] { '=' })[0].Trim()) == ("\"" + this.@global + "\"")));
+                return ((template.owner._ctx.Eq.get_GlobalVariable(((int)i))) && (((template.owner._ctx.Eq.get_Equation(((int)i))).Split(new[] { '=' })[0].Trim()) == ("\"" + this.@global + "\"")));
             }
         }
 
-        private sealed class tu
+        private sealed class SeedGlobalCollisionClosure
         {
             public string name;
             public string quoted;
-            internal bool dus(string text)
+            internal bool Collides(string text)
             {
                 // Both tests ignore case. A row matches if it defines the name or refers to the
                 // quoted name after its '='.
@@ -200,17 +200,17 @@ namespace ElveVel.Executor.SolidWorks
             }
         }
 
-        private sealed class tv
+        private sealed class HoleLibraryClosure
         {
-            public SwFeatureBuilder dut;
+            public SwFeatureBuilder owner;
             public BuiltSketch sourceSketch;
             public Vec3 firstPoint;
             public List<Feature> wizards;
-            internal void duu()
+            internal void SelectHost()
             {
-                dut.SelectNativeWizardHost((sourceSketch), firstPoint, (false), (false));
+                owner.SelectNativeWizardHost((sourceSketch), firstPoint, (false), (false));
             }
-            internal void duv(Feature feature)
+            internal void CollectWizards(Feature feature)
             {
                 if ((((IFeature)feature).GetTypeName2()) == "HoleWzd")
                 {
@@ -219,7 +219,7 @@ namespace ElveVel.Executor.SolidWorks
                 // This recurses through every sub-feature level, so hole wizards nested at any
                 // depth are collected, each parent before its children.
                 for (Feature sub = ((IFeature)feature).GetFirstSubFeature() as Feature; sub != null; sub = ((IFeature)sub).GetNextSubFeature() as Feature)
-                    this.duv(sub);
+                    this.CollectWizards(sub);
             }
         }
 
@@ -235,22 +235,22 @@ namespace ElveVel.Executor.SolidWorks
             public double[] A;
         }
 
-        private sealed class uh
+        private sealed class WeldScopeClosure
         {
-            public SwFeatureBuilder dvm;
+            public SwFeatureBuilder owner;
             public ExtrudeDefinition scope;
             public PlanStep step;
             public PlanTolerances tolerances;
             public List<Feature> producers;
             public List<IBody2> preFeature;
-            internal List<IBody2> dvn()
+            internal List<IBody2> ResolveScopeBodies()
             {
-                return dvm.ResolveExtrudeScopeBodies((scope), (step), tolerances);
+                return owner.ResolveExtrudeScopeBodies((scope), (step), tolerances);
             }
-            internal Feature dvo(PlanBodyRef reference)
+            internal Feature RequireProducer(PlanBodyRef reference)
             {
                 Feature producer;
-                dvm._featuresByStep.TryGetValue((reference.SourceStep), out producer);
+                owner._featuresByStep.TryGetValue((reference.SourceStep), out producer);
                 // TryGetValue leaves producer null when the step has no recorded feature, and that
                 // is turned into a step failure.
                 if (producer == null)
@@ -259,83 +259,83 @@ namespace ElveVel.Executor.SolidWorks
                 }
                 return producer;
             }
-            internal List<IBody2> dvp()
+            internal List<IBody2> CurrentWeldBodies()
             {
-                List<IBody2> all = this.dvm.AllMemberSolids();
+                List<IBody2> all = this.owner.AllMemberSolids();
                 List<IBody2> current = new List<IBody2>();
                 foreach (Feature producer in this.producers)
                 {
-                    SwFeatureBuilder.ui env = new SwFeatureBuilder.ui();
-                    env.dvr = this;
-                    env.producer = producer;
-                    SwFeatureBuilder.uj env1 = new SwFeatureBuilder.uj();
-                    env1.dvv = env;
-                    env1.owned = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(all, new Func<IBody2, bool>(env1.dvv.dvt)));
+                    SwFeatureBuilder.ProducerMatchClosure producerMatch = new SwFeatureBuilder.ProducerMatchClosure();
+                    producerMatch.weldScope = this;
+                    producerMatch.producer = producer;
+                    SwFeatureBuilder.OwnedBodyMatchClosure ownedMatch = new SwFeatureBuilder.OwnedBodyMatchClosure();
+                    ownedMatch.producerMatch = producerMatch;
+                    ownedMatch.owned = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(all, new Func<IBody2, bool>(ownedMatch.producerMatch.IsOwnedByProducer)));
                     // Each producer must own exactly one solid. Zero or several bodies would make
                     // the hole scope ambiguous, so the step fails.
-                    if ((env1.owned.Count) != 1)
+                    if ((ownedMatch.owned.Count) != 1)
                     {
-                        throw new SwStepFailure(("sw_hole_weldment_scope_body_identity_ambiguous: " + (env1.dvv.producer.Name) + " owns " + (env1.owned.Count) + " solid bodies"));
+                        throw new SwStepFailure(("sw_hole_weldment_scope_body_identity_ambiguous: " + (ownedMatch.producerMatch.producer.Name) + " owns " + (ownedMatch.owned.Count) + " solid bodies"));
                     }
                     // Two producers can resolve to the same weld body, and it is added only once.
                     // The list keeps the order of the producers.
-                    if (!(System.Linq.Enumerable.Any(current, new Func<IBody2, bool>(env1.dvw))))
+                    if (!(System.Linq.Enumerable.Any(current, new Func<IBody2, bool>(ownedMatch.IsSameAsOwned))))
                     {
-                        current.Add(env1.owned[0]);
+                        current.Add(ownedMatch.owned[0]);
                     }
                 }
                 return current;
             }
-            internal bool dvq(IBody2 body)
+            internal bool IsCreatedByFeature(IBody2 body)
             {
-                SwFeatureBuilder.uk env = new SwFeatureBuilder.uk();
-                env.dvx = this;
-                env.body = body;
+                SwFeatureBuilder.PreFeatureBodyClosure existingMatch = new SwFeatureBuilder.PreFeatureBodyClosure();
+                existingMatch.weldScope = this;
+                existingMatch.body = body;
                 // This is true only for bodies that did not exist before the feature, that is,
                 // bodies the feature created.
-                return !(System.Linq.Enumerable.Any(preFeature, new Func<IBody2, bool>(env.dvy)));
+                return !(System.Linq.Enumerable.Any(preFeature, new Func<IBody2, bool>(existingMatch.IsSameBody)));
             }
         }
 
-        private sealed class ui
+        private sealed class ProducerMatchClosure
         {
             public Feature producer;
-            public SwFeatureBuilder.uh dvr;
-            internal bool dvt(IBody2 body)
+            public SwFeatureBuilder.WeldScopeClosure weldScope;
+            internal bool IsOwnedByProducer(IBody2 body)
             {
-                return System.Linq.Enumerable.Any(SwCom.Objs(body.GetFeatures()), new Func<object, bool>(dvu));
+                return System.Linq.Enumerable.Any(SwCom.Objs(body.GetFeatures()), new Func<object, bool>(IsProducer));
             }
-            internal bool dvu(object f)
+            internal bool IsProducer(object feature)
             {
-                return this.dvr.dvm.SameWeldObject((f), (producer));
+                return this.weldScope.owner.SameWeldObject((feature), (producer));
             }
-            public ui()
+            public ProducerMatchClosure()
             {
             }
         }
 
-        private sealed class uj
+        private sealed class OwnedBodyMatchClosure
         {
             public List<IBody2> owned;
-            public SwFeatureBuilder.ui dvv;
-            internal bool dvw(IBody2 held)
+            public SwFeatureBuilder.ProducerMatchClosure producerMatch;
+            internal bool IsSameAsOwned(IBody2 held)
             {
-                return (dvv.dvr.dvm.SameWeldObject((held), (owned[0])));
+                return (producerMatch.weldScope.owner.SameWeldObject((held), (owned[0])));
             }
-            public uj()
+            public OwnedBodyMatchClosure()
             {
             }
         }
 
-        private sealed class uk
+        private sealed class PreFeatureBodyClosure
         {
             public IBody2 body;
-            public SwFeatureBuilder.uh dvx;
-            internal bool dvy(IBody2 held)
+            public SwFeatureBuilder.WeldScopeClosure weldScope;
+            internal bool IsSameBody(IBody2 held)
             {
-                return (dvx.dvm.SameWeldObject((held), (body)));
+                return (weldScope.owner.SameWeldObject((held), (body)));
             }
-            public uk()
+            public PreFeatureBodyClosure()
             {
             }
         }
@@ -363,7 +363,7 @@ namespace ElveVel.Executor.SolidWorks
 
     public sealed partial class SwFeatureBuilder
     {
-        private sealed class un
+        private sealed class AdvancedHoleProofClosure
         {
             public string property;
             public string name;
@@ -372,11 +372,11 @@ namespace ElveVel.Executor.SolidWorks
             public JsonValue.Object sourceElements;
             public JsonValue.Object proof;
             public JsonValue.Object sourceDimensions;
-            internal SwStepFailure dwa()
+            internal SwStepFailure Unqualified()
             {
                 return new SwStepFailure(("sw_advanced_hole_element_causal_proof_unqualified: " + this.property));
             }
-            internal JsonValue.Object dwb(JsonValue.Object row, string key)
+            internal JsonValue.Object RequireObject(JsonValue.Object row, string key)
             {
                 JsonValue value;
                 JsonValue.Object found;
@@ -384,32 +384,32 @@ namespace ElveVel.Executor.SolidWorks
                     return found;
                 // A missing row, a missing key or a value that is not an object all raise the same
                 // proof failure.
-                throw dwa();
+                throw Unqualified();
             }
-            internal double dwc(JsonValue.Object row, string key)
+            internal double RequireNumber(JsonValue.Object row, string key)
             {
                 JsonValue value;
                 JsonValue.Number number;
                 // NaN and infinities are rejected along with missing or non-numeric values.
                 if ((row != null) && (row.TryGet(key, out value)) && ((number = value as JsonValue.Number) != null) && !double.IsNaN(number.Value) && !double.IsInfinity(number.Value))
                     return number.Value;
-                throw dwa();
+                throw Unqualified();
             }
-            internal string dwd(JsonValue.Object row, string key)
+            internal string RequireString(JsonValue.Object row, string key)
             {
                 JsonValue value;
                 JsonValue.String text;
                 // Empty strings are rejected like missing ones.
                 if ((row != null) && (row.TryGet(key, out value)) && ((text = value as JsonValue.String) != null) && !string.IsNullOrEmpty(text.Value))
                     return text.Value;
-                throw dwa();
+                throw Unqualified();
             }
-            internal bool dwe(JsonValue.Object row)
+            internal bool IsNamedDimension(JsonValue.Object row)
             {
                 // This throws instead of returning false when the row has no dimension_name.
-                return this.dwd(row, "dimension_name") == this.name;
+                return this.RequireString(row, "dimension_name") == this.name;
             }
-            internal void dwf(JsonValue.Object element, JsonValue.Object elements, JsonValue.Object dimensions, JsonValue.Object positions, string reference, double value, double field)
+            internal void ValidateEdit(JsonValue.Object element, JsonValue.Object elements, JsonValue.Object dimensions, JsonValue.Object positions, string reference, double value, double field)
             {
                 JsonValue.Object contract = new JsonValue.Object();
                 JsonValue.Object window = new JsonValue.Object();
@@ -426,11 +426,11 @@ namespace ElveVel.Executor.SolidWorks
                     // A NotSupportedException from the rebuild is reported as the same
                     // unqualified-proof failure, so callers only ever see one error code.
                     if (!SwFeatureBuilder.aiv(NativeAdvancedFlatGeometry.Element(contract), element))
-                        throw this.dwa();
+                        throw this.Unqualified();
                 }
                 catch (NotSupportedException)
                 {
-                    throw this.dwa();
+                    throw this.Unqualified();
                 }
                 // The edit counts as proven only if exactly one thing changed. The profile must
                 // equal the reference, and the element's property must agree with the field, the
@@ -438,18 +438,18 @@ namespace ElveVel.Executor.SolidWorks
                 // also keep the same key count as the source, and every other key must match its
                 // source entry. Native properties, the far side, the positions recorded in the
                 // proof and every other dimension must all be unchanged.
-                if (((this.profile != reference) || (!SwFeatureBuilder.aiu(this.dwc(element, this.property), field)) || (!SwFeatureBuilder.aiu(field, value)) || (!SwFeatureBuilder.aiu(this.dwc(dimensions, this.name), value)) || (element.Items.Count != this.source.Items.Count) || (System.Linq.Enumerable.Any(element.Items, delegate (System.Collections.Generic.KeyValuePair<string, JsonValue> pair) { JsonValue s; return pair.Key != this.property && (!this.source.TryGet(pair.Key, out s) || !SwFeatureBuilder.aiv(pair.Value, s)); })) || (!SwFeatureBuilder.aiv((elements.Get("native_properties")), (this.sourceElements.Get("native_properties")))) || (!SwFeatureBuilder.aiv((elements.Get("far")), (this.sourceElements.Get("far")))) || (!SwFeatureBuilder.aiv(positions, proof.Get("source_positions"))) || (dimensions.Items.Count != this.sourceDimensions.Items.Count) || (System.Linq.Enumerable.Any(dimensions.Items, delegate (System.Collections.Generic.KeyValuePair<string, JsonValue> pair) { JsonValue previous; return pair.Key != this.name && (!this.sourceDimensions.TryGet(pair.Key, out previous) || !SwFeatureBuilder.aiv(pair.Value, previous)); }))))
-                    throw dwa();
+                if (((this.profile != reference) || (!SwFeatureBuilder.aiu(this.RequireNumber(element, this.property), field)) || (!SwFeatureBuilder.aiu(field, value)) || (!SwFeatureBuilder.aiu(this.RequireNumber(dimensions, this.name), value)) || (element.Items.Count != this.source.Items.Count) || (System.Linq.Enumerable.Any(element.Items, delegate (System.Collections.Generic.KeyValuePair<string, JsonValue> pair) { JsonValue sourceValue; return pair.Key != this.property && (!this.source.TryGet(pair.Key, out sourceValue) || !SwFeatureBuilder.aiv(pair.Value, sourceValue)); })) || (!SwFeatureBuilder.aiv((elements.Get("native_properties")), (this.sourceElements.Get("native_properties")))) || (!SwFeatureBuilder.aiv((elements.Get("far")), (this.sourceElements.Get("far")))) || (!SwFeatureBuilder.aiv(positions, proof.Get("source_positions"))) || (dimensions.Items.Count != this.sourceDimensions.Items.Count) || (System.Linq.Enumerable.Any(dimensions.Items, delegate (System.Collections.Generic.KeyValuePair<string, JsonValue> pair) { JsonValue previous; return pair.Key != this.name && (!this.sourceDimensions.TryGet(pair.Key, out previous) || !SwFeatureBuilder.aiv(pair.Value, previous)); }))))
+                    throw Unqualified();
             }
         }
 
-        private sealed class uq
+        private sealed class ProofDimensionRowClosure
         {
             public KeyValuePair<string, JsonValue> pair;
-            public SwFeatureBuilder.un dwj;
-            internal bool dwk(JsonValue.Object row)
+            public SwFeatureBuilder.AdvancedHoleProofClosure check;
+            internal bool Matches(JsonValue.Object row)
             {
-                return dwj.dwd(row, "dimension_name") == pair.Key;
+                return check.RequireString(row, "dimension_name") == pair.Key;
             }
         }
     }

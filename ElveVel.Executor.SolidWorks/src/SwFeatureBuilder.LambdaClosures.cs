@@ -577,9 +577,9 @@ namespace ElveVel.Executor.SolidWorks
             }
         }
 
-        private sealed partial class su
+        private sealed partial class AssetImportClosure
         {
-            public SwFeatureBuilder dsl;
+            public SwFeatureBuilder owner;
             public string assetPath;
             public IModelDoc2 importDoc;
             public string importTitle;
