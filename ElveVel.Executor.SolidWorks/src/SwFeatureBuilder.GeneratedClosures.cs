@@ -143,13 +143,13 @@ namespace ElveVel.Executor.SolidWorks
             }
             internal bool IsLocal(int i)
             {
-                return (!owner._ctx.Eq.get_GlobalVariable(((int)i)));
+                return (!owner._ctx.Eq.get_GlobalVariable(i));
             }
             internal string TargetOf(int i)
             {
                 // This takes the trimmed text before the first '='. If there is no '=', it is the
                 // whole equation.
-                return (owner._ctx.Eq.get_Equation(((int)i)).Split(new[] { '=' })[0].Trim());
+                return (owner._ctx.Eq.get_Equation(i).Split(new[] { '=' })[0].Trim());
             }
             public HoleTemplateClosure()
             {
@@ -165,7 +165,7 @@ namespace ElveVel.Executor.SolidWorks
                 // An equation matches only if it is not global, its target is not already in
                 // priorTargets, and it has exactly one '='. Its right side must also be exactly
                 // the quoted seed global, with nothing else around it.
-                return ((((!template.owner._ctx.Eq.get_GlobalVariable(((int)i))) && (!template.priorTargets.Contains(template.owner._ctx.Eq.get_Equation(((int)i)).Split(new[] { '=' })[0].Trim()))) && (((((template.owner._ctx.Eq.get_Equation(((int)i)).Split(new[] { '=' })).Length) == 2) && (((template.owner._ctx.Eq.get_Equation(((int)i)).Split(new[] { '=' }))[1].Trim()) == ("\"" + this.mapping.SeedGlobal + "\""))))));
+                return ((((!template.owner._ctx.Eq.get_GlobalVariable(i)) && (!template.priorTargets.Contains(template.owner._ctx.Eq.get_Equation(i).Split(new[] { '=' })[0].Trim()))) && (((((template.owner._ctx.Eq.get_Equation(i).Split(new[] { '=' })).Length) == 2) && (((template.owner._ctx.Eq.get_Equation(i).Split(new[] { '=' }))[1].Trim()) == ("\"" + this.mapping.SeedGlobal + "\""))))));
             }
         }
 
@@ -178,13 +178,13 @@ namespace ElveVel.Executor.SolidWorks
                 // IndexOf returns -1 when there is no '=', and Substring(0) then searches the
                 // whole text. Any non-global equation whose right side mentions the quoted global
                 // matches, even inside a longer expression.
-                return ((!template.owner._ctx.Eq.get_GlobalVariable(((int)i))) && ((template.owner._ctx.Eq.get_Equation(((int)i))).Substring((((template.owner._ctx.Eq.get_Equation(((int)i))).IndexOf('='))) + 1).Contains("\"" + this.@global + "\"")));
+                return ((!template.owner._ctx.Eq.get_GlobalVariable(i)) && ((template.owner._ctx.Eq.get_Equation(i)).Substring((((template.owner._ctx.Eq.get_Equation(i)).IndexOf('='))) + 1).Contains("\"" + this.@global + "\"")));
             }
             internal bool DefinesGlobal(int i)
             {
                 // This matches only the global equation that defines this global, by comparing its
                 // trimmed left side with the quoted name.
-                return ((template.owner._ctx.Eq.get_GlobalVariable(((int)i))) && (((template.owner._ctx.Eq.get_Equation(((int)i))).Split(new[] { '=' })[0].Trim()) == ("\"" + this.@global + "\"")));
+                return ((template.owner._ctx.Eq.get_GlobalVariable(i)) && (((template.owner._ctx.Eq.get_Equation(i)).Split(new[] { '=' })[0].Trim()) == ("\"" + this.@global + "\"")));
             }
         }
 
@@ -425,7 +425,7 @@ namespace ElveVel.Executor.SolidWorks
                     // The element rebuilt from the before-feature window must match the given one.
                     // A NotSupportedException from the rebuild is reported as the same
                     // unqualified-proof failure, so callers only ever see one error code.
-                    if (!SwFeatureBuilder.aiv(NativeAdvancedFlatGeometry.Element(contract), element))
+                    if (!SwFeatureBuilder.EquivalentJson(NativeAdvancedFlatGeometry.Element(contract), element))
                         throw this.Unqualified();
                 }
                 catch (NotSupportedException)
@@ -438,7 +438,7 @@ namespace ElveVel.Executor.SolidWorks
                 // also keep the same key count as the source, and every other key must match its
                 // source entry. Native properties, the far side, the positions recorded in the
                 // proof and every other dimension must all be unchanged.
-                if (((this.profile != reference) || (!SwFeatureBuilder.aiu(this.RequireNumber(element, this.property), field)) || (!SwFeatureBuilder.aiu(field, value)) || (!SwFeatureBuilder.aiu(this.RequireNumber(dimensions, this.name), value)) || (element.Items.Count != this.source.Items.Count) || (System.Linq.Enumerable.Any(element.Items, delegate (System.Collections.Generic.KeyValuePair<string, JsonValue> pair) { JsonValue sourceValue; return pair.Key != this.property && (!this.source.TryGet(pair.Key, out sourceValue) || !SwFeatureBuilder.aiv(pair.Value, sourceValue)); })) || (!SwFeatureBuilder.aiv((elements.Get("native_properties")), (this.sourceElements.Get("native_properties")))) || (!SwFeatureBuilder.aiv((elements.Get("far")), (this.sourceElements.Get("far")))) || (!SwFeatureBuilder.aiv(positions, proof.Get("source_positions"))) || (dimensions.Items.Count != this.sourceDimensions.Items.Count) || (System.Linq.Enumerable.Any(dimensions.Items, delegate (System.Collections.Generic.KeyValuePair<string, JsonValue> pair) { JsonValue previous; return pair.Key != this.name && (!this.sourceDimensions.TryGet(pair.Key, out previous) || !SwFeatureBuilder.aiv(pair.Value, previous)); }))))
+                if (((this.profile != reference) || (!SwFeatureBuilder.NumbersClose(this.RequireNumber(element, this.property), field)) || (!SwFeatureBuilder.NumbersClose(field, value)) || (!SwFeatureBuilder.NumbersClose(this.RequireNumber(dimensions, this.name), value)) || (element.Items.Count != this.source.Items.Count) || (System.Linq.Enumerable.Any(element.Items, delegate (System.Collections.Generic.KeyValuePair<string, JsonValue> pair) { JsonValue sourceValue; return pair.Key != this.property && (!this.source.TryGet(pair.Key, out sourceValue) || !SwFeatureBuilder.EquivalentJson(pair.Value, sourceValue)); })) || (!SwFeatureBuilder.EquivalentJson((elements.Get("native_properties")), (this.sourceElements.Get("native_properties")))) || (!SwFeatureBuilder.EquivalentJson((elements.Get("far")), (this.sourceElements.Get("far")))) || (!SwFeatureBuilder.EquivalentJson(positions, proof.Get("source_positions"))) || (dimensions.Items.Count != this.sourceDimensions.Items.Count) || (System.Linq.Enumerable.Any(dimensions.Items, delegate (System.Collections.Generic.KeyValuePair<string, JsonValue> pair) { JsonValue previous; return pair.Key != this.name && (!this.sourceDimensions.TryGet(pair.Key, out previous) || !SwFeatureBuilder.EquivalentJson(pair.Value, previous)); }))))
                     throw Unqualified();
             }
         }

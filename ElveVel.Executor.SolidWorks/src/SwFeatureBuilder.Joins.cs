@@ -75,8 +75,6 @@ namespace ElveVel.Executor.SolidWorks
         private static bool ApproxEqual(double left, double right) => NumbersClose(left, right);
         private static bool SameValue(double left, double right) => Close(left, right);
         private static bool SameLength(double left, double right) => CloseLength(left, right);
-        internal static bool aiu(double left, double right) => NumbersClose(left, right);
-        internal static bool aiv(JsonValue left, JsonValue right) => EquivalentJson(left, right);
 
         /// <summary>A finite number from captured driver evidence; anything else means the evidence
         /// is incomplete.</summary>
