@@ -26,9 +26,7 @@ namespace ElveVel.Executor.SolidWorks
         static JsonValue.Number JsonMetric(double value) => new JsonValue.Number(value, false, true);
         static JsonValue.Number JsonSi(double value) => new JsonValue.Number(value, false, true);
         // Elapsed milliseconds of a carrier stage.
-        static JsonValue ala(double milliseconds) => new JsonValue.Number(milliseconds, false, true);
-        // A Simple hole interface number: nonfinite values refuse as NotSupportedException.
-        static JsonValue ali(double value) => SimpleInterfaceNumber(value);
+        static JsonValue ElapsedMilliseconds(double milliseconds) => new JsonValue.Number(milliseconds, false, true);
 
         // An optional text as JSON: null stays JSON null.
         static JsonValue Snapshot(string text) => text == null ? (JsonValue)new JsonValue.Null() : new JsonValue.String(text);

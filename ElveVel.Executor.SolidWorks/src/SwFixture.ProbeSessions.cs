@@ -77,7 +77,7 @@ public static partial class SwFixture
         {
             var row = new JsonValue.Object();
             row.Add("stage", new JsonValue.String(label));
-            row.Add("elapsed_ms", SwFixture.ala(clock.Elapsed.TotalMilliseconds));
+            row.Add("elapsed_ms", SwFixture.ElapsedMilliseconds(clock.Elapsed.TotalMilliseconds));
             row.Add("access_held", new JsonValue.Bool(access));
             stages.Add(row);
             WriteResult();
@@ -348,29 +348,29 @@ public static partial class SwFixture
         public global::SolidWorks.Interop.sldworks.ISimpleHoleFeatureData2 data;
         public global::SolidWorks.Interop.sldworks.IExtrudeFeatureData2 extrude;
         public SwFixture.PropertyCapture capture;
-        internal JsonValue ReadDiameter() => SwFixture.ali(data.Diameter);
-        internal JsonValue ReadDepth() => SwFixture.ali(data.Depth);
-        internal JsonValue ReadType() => SwFixture.ali(data.Type);
+        internal JsonValue ReadDiameter() => SwFixture.SimpleInterfaceNumber(data.Diameter);
+        internal JsonValue ReadDepth() => SwFixture.SimpleInterfaceNumber(data.Depth);
+        internal JsonValue ReadType() => SwFixture.SimpleInterfaceNumber(data.Type);
         internal JsonValue ReadReverseDirection() => new JsonValue.Bool(data.ReverseDirection);
         internal JsonValue ReadDraftWhileExtruding() => new JsonValue.Bool(data.DraftWhileExtruding);
         internal JsonValue ReadDraftOutward() => new JsonValue.Bool(data.DraftOutward);
-        internal JsonValue ReadDraftAngle() => SwFixture.ali(data.DraftAngle);
+        internal JsonValue ReadDraftAngle() => SwFixture.SimpleInterfaceNumber(data.DraftAngle);
         internal JsonValue ReadReverseOffset() => new JsonValue.Bool(data.ReverseOffset);
-        internal JsonValue ReadSurfaceOffset() => SwFixture.ali(data.SurfaceOffset);
+        internal JsonValue ReadSurfaceOffset() => SwFixture.SimpleInterfaceNumber(data.SurfaceOffset);
         internal JsonValue ReadTranslateSurface() => new JsonValue.Bool(data.TranslateSurface);
         internal JsonValue ReadFeatureScope() => new JsonValue.Bool(data.FeatureScope);
         internal JsonValue ReadAutoSelect() => new JsonValue.Bool(data.AutoSelect);
         internal JsonValue ReadAssemblyFeatureScope() => new JsonValue.Bool(data.AssemblyFeatureScope);
         internal JsonValue ReadAutoSelectComponents() => new JsonValue.Bool(data.AutoSelectComponents);
         internal JsonValue ReadPropagateFeatureToParts() => new JsonValue.Bool(data.PropagateFeatureToParts);
-        internal JsonValue ReadFeatureScopeBodiesCount() => SwFixture.ali(data.GetFeatureScopeBodiesCount());
+        internal JsonValue ReadFeatureScopeBodiesCount() => SwFixture.SimpleInterfaceNumber(data.GetFeatureScopeBodiesCount());
         internal JsonValue ReadFace() => capture.Reference(data.Face);
         internal JsonValue ReadVertex() => capture.Reference(data.Vertex);
-        internal JsonValue ReadEndConditionReference() { object o = data.GetEndConditionReference(out int kind); var r = new JsonValue.Object(); r.Add("reference_type", SwFixture.ali(kind)); r.Add("reference", capture.Reference(o)); return r; }
+        internal JsonValue ReadEndConditionReference() { object o = data.GetEndConditionReference(out int kind); var r = new JsonValue.Object(); r.Add("reference_type", SwFixture.SimpleInterfaceNumber(kind)); r.Add("reference", capture.Reference(o)); return r; }
         /// <summary>
         /// The second direction fields are recorded even when the returned count is below two.
         /// </summary>
-        internal JsonValue ReadDirectionReference() { int n = data.GetDirectionReference(out object o1, out int k1, out object o2, out int k2); var r = new JsonValue.Object(); r.Add("count", SwFixture.ali(n)); r.Add("first_type", SwFixture.ali(k1)); r.Add("first", capture.Reference(o1)); r.Add("second_type", SwFixture.ali(k2)); r.Add("second", capture.Reference(o2)); return r; }
+        internal JsonValue ReadDirectionReference() { int n = data.GetDirectionReference(out object o1, out int k1, out object o2, out int k2); var r = new JsonValue.Object(); r.Add("count", SwFixture.SimpleInterfaceNumber(n)); r.Add("first_type", SwFixture.SimpleInterfaceNumber(k1)); r.Add("first", capture.Reference(o1)); r.Add("second_type", SwFixture.SimpleInterfaceNumber(k2)); r.Add("second", capture.Reference(o2)); return r; }
     }
     private sealed class ExtrudeDirectionProperties
     {
@@ -379,11 +379,11 @@ public static partial class SwFixture
         /// <summary>
         /// The forward flag chooses which of the two extrude directions every getter reads.
         /// </summary>
-        internal JsonValue ReadEndCondition() => SwFixture.ali(hole.extrude.GetEndCondition(forward));
-        internal JsonValue ReadDepth() => SwFixture.ali(hole.extrude.GetDepth(forward));
+        internal JsonValue ReadEndCondition() => SwFixture.SimpleInterfaceNumber(hole.extrude.GetEndCondition(forward));
+        internal JsonValue ReadDepth() => SwFixture.SimpleInterfaceNumber(hole.extrude.GetDepth(forward));
         internal JsonValue ReadDraftWhileExtruding() => new JsonValue.Bool(hole.extrude.GetDraftWhileExtruding(forward));
         internal JsonValue ReadDraftOutward() => new JsonValue.Bool(hole.extrude.GetDraftOutward(forward));
-        internal JsonValue ReadDraftAngle() => SwFixture.ali(hole.extrude.GetDraftAngle(forward));
+        internal JsonValue ReadDraftAngle() => SwFixture.SimpleInterfaceNumber(hole.extrude.GetDraftAngle(forward));
     }
     private sealed partial class DisplayProbeContext
     {

@@ -509,7 +509,7 @@ namespace ElveVel.Executor.SolidWorks
                 session.doc = owned;
                 var row = new JsonValue.Object();
                 row.Add("stage", new JsonValue.String("native_diagnostic"));
-                row.Add("elapsed_ms", ala(watch.Elapsed.TotalMilliseconds));
+                row.Add("elapsed_ms", ElapsedMilliseconds(watch.Elapsed.TotalMilliseconds));
                 row.Add("access_held", new JsonValue.Bool(access));
                 row.Add("carrier_held", new JsonValue.Bool(carrier != null));
                 rows.Add(row);
