@@ -88,13 +88,13 @@ namespace ElveVel.Executor.SolidWorks
             }
             // The reader scopes are linked inner to outer as the readers expect; every reader
             // reaches the document, the feature and this row through the outermost one.
-            var root = new fk { bjm = this, doc = doc, f = feature, data = data, row = row };
-            var outer = new fm { bky = root };
+            var root = new FeatureDefinitionScope { inspector = this, doc = doc, feature = feature, data = data, row = row };
+            var outer = new FeatureDefinitionOuterScope { root = root };
             var baseFlange = new BaseFlangeScope { outer = outer };
             var sketchedBend = new SketchedBendScope { baseFlange = baseFlange };
             var oneBend = new OneBendScope { sketchedBend = sketchedBend };
             var edgeFlange = new EdgeFlangeScope { oneBend = oneBend };
-            var cosmeticThread = new ThreadScope { bpr = new go { boj = new gp { bno = new gq { bnb = new gr { bmd = new gs { blu = new gu { blh = new gx { bwf = edgeFlange } } } } } } } };
+            var cosmeticThread = new ThreadScope { outer = new ThreadToEdgeFlangeLink1 { outer = new ThreadToEdgeFlangeLink2 { outer = new ThreadToEdgeFlangeLink3 { outer = new ThreadToEdgeFlangeLink4 { outer = new ThreadToEdgeFlangeLink5 { outer = new ThreadToEdgeFlangeLink6 { outer = new ThreadToEdgeFlangeLink7 { edgeFlange = edgeFlange } } } } } } } };
             var wizardHole = new WizardHoleScope { cosmeticThread = cosmeticThread };
             var sweep = new SweepScope { wizardHole = wizardHole };
             var circular = new CircularPatternScope { sweepFeature = sweep };
@@ -175,7 +175,7 @@ namespace ElveVel.Executor.SolidWorks
                         {
                             var edge = selected as IEdge ?? throw new NotSupportedException("edge flange selection is not an edge");
                             var item = EntityGeometry(doc, edge);
-                            ReadField(item, "sheet_body_context", new gi { bwd = root, edge = edge }.bwe);
+                            ReadField(item, "sheet_body_context", new EdgeFlangeEdgeScope { root = root, edge = edge }.SheetBodyContext);
                             edges.Add(item);
                         }
                         return edges;
@@ -253,27 +253,27 @@ namespace ElveVel.Executor.SolidWorks
                     break;
                 case ILoftFeatureData loft:
                     row.Add("definition_kind", S("loft"));
-                    var profiles = new gm { loft = loft, doc = doc };
-                    var pickPoints = new gn { loft = loft, doc = doc };
-                    ReadField(row, "profiles", () => WithSelectionAccess(profiles.bxo, loft.ReleaseSelectionAccess, profiles.bxp));
-                    ReadField(row, "pick_points_mm", () => WithSelectionAccess(pickPoints.bxq, loft.ReleaseSelectionAccess, pickPoints.bxr));
+                    var profiles = new LoftProfilesScope { loft = loft, doc = doc };
+                    var pickPoints = new LoftPickPointsScope { loft = loft, doc = doc };
+                    ReadField(row, "profiles", () => WithSelectionAccess(profiles.AccessSelections, loft.ReleaseSelectionAccess, profiles.Profiles));
+                    ReadField(row, "pick_points_mm", () => WithSelectionAccess(pickPoints.AccessSelections, loft.ReleaseSelectionAccess, pickPoints.PickPoints));
                     ReadField(row, "operation", () => S(FeatureOperation(feature)));
                     break;
                 case IRefPlaneFeatureData _:
                     row.Add("definition_kind", S("reference_plane"));
-                    var plane = new hs { feature = feature, doc = doc, cfk = this };
-                    ReadField(row, "transform", plane.cfl);
-                    ReadField(row, "plane_params", plane.cfm);
-                    // cfn sets the definition every later reader uses.
-                    ReadField(row, "definition_available", plane.cfn);
+                    var plane = new RefPlaneScope { feature = feature, doc = doc, inspector = this };
+                    ReadField(row, "transform", plane.Transform);
+                    ReadField(row, "plane_params", plane.PlaneParams);
+                    // DefinitionAvailable sets the definition every later reader uses.
+                    ReadField(row, "definition_available", plane.DefinitionAvailable);
                     if (plane.data == null) break;
-                    ReadField(row, "type2", plane.cfo);
-                    ReadField(row, "type", plane.cfp);
-                    ReadField(row, "angle", plane.cfq);
-                    ReadField(row, "distance", plane.cfr);
-                    ReadField(row, "reverse_direction", plane.cfs);
-                    ReadField(row, "references", () => WithSelectionAccess(plane.cft, plane.data.ReleaseSelectionAccess, plane.cfu));
-                    ReadField(row, "dimensions", plane.cfv);
+                    ReadField(row, "type2", plane.Type2);
+                    ReadField(row, "type", plane.Type);
+                    ReadField(row, "angle", plane.Angle);
+                    ReadField(row, "distance", plane.Distance);
+                    ReadField(row, "reverse_direction", plane.ReverseDirection);
+                    ReadField(row, "references", () => WithSelectionAccess(plane.AccessSelections, plane.data.ReleaseSelectionAccess, plane.References));
+                    ReadField(row, "dimensions", plane.Dimensions);
                     break;
                 case IDeleteBodyFeatureData deleteBody:
                     row.Add("definition_kind", S("delete_body"));
@@ -356,41 +356,41 @@ namespace ElveVel.Executor.SolidWorks
         }
 
         /// <summary>Extrude settings, both sides' end conditions and references, and drafts.</summary>
-        private void ExtrudeDefinition(IModelDoc2 doc, IFeature feature, IExtrudeFeatureData2 data, fm outer, JsonValue.Object row)
+        private void ExtrudeDefinition(IModelDoc2 doc, IFeature feature, IExtrudeFeatureData2 data, FeatureDefinitionOuterScope outer, JsonValue.Object row)
         {
             row.Add("definition_kind", S("extrude"));
             ReadField(row, "operation", () => S(FeatureOperation(feature)));
             ReadField(row, "profile_sketch", () => AbsorbedSketch(feature));
-            var extrude = new gj { extrude = data, bwf = new gh { bvh = new gy { bvb = new gz { bur = new ha { bqg = outer } } } } };
-            ReadField(row, "is_thin_feature", extrude.bwg);
-            ReadField(row, "from_type", extrude.bwj);
-            ReadField(row, "feature_scope", extrude.bwk);
-            ReadField(row, "auto_select", extrude.bwl);
-            ReadField(row, "merge", extrude.bwo);
-            ReadField(row, "flip_side_to_cut", extrude.bwp);
-            ReadField(row, "contours", extrude.bwq);
-            ReadField(row, "depth_forward_mm", extrude.bwr);
-            ReadField(row, "depth_reverse_mm", extrude.bws);
-            ReadField(row, "end_condition_forward", extrude.bwt);
-            ReadField(row, "end_condition_reverse", extrude.bwu);
-            ReadField(row, "reverse_direction", extrude.bwv);
-            ReadField(row, "both_directions", extrude.bww);
-            ReadField(row, "end_reference_forward", extrude.bwx);
-            ReadField(row, "end_reference_reverse", extrude.bwy);
-            ReadField(row, "direction_reference", extrude.bwz);
-            ReadField(row, "link_to_thickness", extrude.bxa);
-            ReadField(row, "normal_cut", extrude.bxb);
+            var extrude = new ExtrudeScope { extrude = data, outer = new ExtrudeToFeatureLink1 { outer = new ExtrudeToFeatureLink2 { outer = new ExtrudeToFeatureLink3 { outer = new ExtrudeToFeatureLink4 { outer = outer } } } } };
+            ReadField(row, "is_thin_feature", extrude.IsThinFeature);
+            ReadField(row, "from_type", extrude.FromType);
+            ReadField(row, "feature_scope", extrude.FeatureScope);
+            ReadField(row, "auto_select", extrude.AutoSelect);
+            ReadField(row, "merge", extrude.Merge);
+            ReadField(row, "flip_side_to_cut", extrude.FlipSideToCut);
+            ReadField(row, "contours", extrude.Contours);
+            ReadField(row, "depth_forward_mm", extrude.DepthForward);
+            ReadField(row, "depth_reverse_mm", extrude.DepthReverse);
+            ReadField(row, "end_condition_forward", extrude.EndConditionForward);
+            ReadField(row, "end_condition_reverse", extrude.EndConditionReverse);
+            ReadField(row, "reverse_direction", extrude.ReverseDirection);
+            ReadField(row, "both_directions", extrude.BothDirections);
+            ReadField(row, "end_reference_forward", extrude.EndReferenceForward);
+            ReadField(row, "end_reference_reverse", extrude.EndReferenceReverse);
+            ReadField(row, "direction_reference", extrude.DirectionReference);
+            ReadField(row, "link_to_thickness", extrude.LinkToThickness);
+            ReadField(row, "normal_cut", extrude.NormalCut);
             foreach (var side in new[] { Tuple.Create(true, "forward"), Tuple.Create(false, "reverse") })
             {
                 var draftRow = new JsonValue.Object();
-                ReadField(draftRow, "draft_while_extruding", side.Item1 ? (Func<JsonValue>)extrude.bwh : extrude.bwi);
+                ReadField(draftRow, "draft_while_extruding", side.Item1 ? (Func<JsonValue>)extrude.DraftWhileExtrudingForward : extrude.DraftWhileExtrudingReverse);
                 // An unreadable draft flag counts as undrafted, so no angle is asked for.
-                var draft = new gk { side = side, drafted = ReadBool(draftRow, "draft_while_extruding"), bxc = extrude };
-                ReadField(draftRow, "draft_angle", draft.bxd);
-                ReadField(draftRow, "draft_outward", draft.bxe);
+                var draft = new ExtrudeDraftScope { side = side, drafted = ReadBool(draftRow, "draft_while_extruding"), parent = extrude };
+                ReadField(draftRow, "draft_angle", draft.DraftAngle);
+                ReadField(draftRow, "draft_outward", draft.DraftOutward);
                 row.Add("draft_" + side.Item2, draftRow);
             }
-            ReadScopeCoverage(row, doc, feature, extrude.bwm, data.ReleaseSelectionAccess, extrude.bwn);
+            ReadScopeCoverage(row, doc, feature, extrude.AccessSelections, data.ReleaseSelectionAccess, extrude.FeatureScopeBodies);
         }
     }
 }

@@ -20,11 +20,11 @@ namespace ElveVel.Executor.SolidWorks {
             {
                 // Throwing before the try means ReleaseSelectionAccess only ever runs after access
                 // was granted. The other scopes follow the same pattern.
-                if (!thread.AccessSelections((object)bpr.boj.bno.bnb.bmd.blu.blh.bwf.oneBend.sketchedBend.baseFlange.outer.bky.doc, null)) { throw new NotSupportedException("AccessSelections returned false"); }
+                if (!thread.AccessSelections((object)outer.outer.outer.outer.outer.outer.outer.edgeFlange.oneBend.sketchedBend.baseFlange.outer.root.doc, null)) { throw new NotSupportedException("AccessSelections returned false"); }
                 try
                 {
                     JsonValue.Object body = new JsonValue.Object();
-                    bpr.boj.bno.bnb.bmd.blu.blh.bwf.oneBend.sketchedBend.baseFlange.outer.bky.bjm.ReadEdgeGeometry(body, bpr.boj.bno.bnb.bmd.blu.blh.bwf.oneBend.sketchedBend.baseFlange.outer.bky.doc, thread.Edge);
+                    outer.outer.outer.outer.outer.outer.outer.edgeFlange.oneBend.sketchedBend.baseFlange.outer.root.inspector.ReadEdgeGeometry(body, outer.outer.outer.outer.outer.outer.outer.edgeFlange.oneBend.sketchedBend.baseFlange.outer.root.doc, thread.Edge);
                     return body;
                 }
                 finally
@@ -42,7 +42,7 @@ namespace ElveVel.Executor.SolidWorks {
         sealed class BaseFlangeScope
         {
             public IBaseFlangeFeatureData flange;
-            public fm outer;
+            public FeatureDefinitionOuterScope outer;
 
             public BaseFlangeScope()
             {
@@ -82,12 +82,12 @@ namespace ElveVel.Executor.SolidWorks {
             /// </summary>
             internal JsonValue CustomBendAllowance()
             {
-                return outer.bky.bjm.BendAllowanceGeometry((ICustomBendAllowance)flange.GetCustomBendAllowance());
+                return outer.root.inspector.BendAllowanceGeometry((ICustomBendAllowance)flange.GetCustomBendAllowance());
             }
 
             internal JsonValue SheetTab()
             {
-                return outer.bky.bjm.SheetTabContext(outer.bky.doc, outer.bky.f, flange);
+                return outer.root.inspector.SheetTabContext(outer.root.doc, outer.root.feature, flange);
             }
 
         }
@@ -115,7 +115,7 @@ namespace ElveVel.Executor.SolidWorks {
 
             internal JsonValue CatalogIdentity()
             {
-                return cosmeticThread.bpr.boj.bno.bnb.bmd.blu.blh.bwf.oneBend.sketchedBend.baseFlange.outer.bky.bjm.WizardCatalogIdentity(hole);
+                return cosmeticThread.outer.outer.outer.outer.outer.outer.outer.edgeFlange.oneBend.sketchedBend.baseFlange.outer.root.inspector.WizardCatalogIdentity(hole);
             }
 
             /// <summary>
@@ -162,7 +162,7 @@ namespace ElveVel.Executor.SolidWorks {
             /// </summary>
             internal bool AccessSelections()
             {
-                return hole.AccessSelections((object)cosmeticThread.bpr.boj.bno.bnb.bmd.blu.blh.bwf.oneBend.sketchedBend.baseFlange.outer.bky.doc, null);
+                return hole.AccessSelections((object)cosmeticThread.outer.outer.outer.outer.outer.outer.outer.edgeFlange.oneBend.sketchedBend.baseFlange.outer.root.doc, null);
             }
 
             internal object FeatureScopeBodies()
@@ -368,7 +368,7 @@ namespace ElveVel.Executor.SolidWorks {
             /// </summary>
             internal JsonValue HolePositions()
             {
-                return cosmeticThread.bpr.boj.bno.bnb.bmd.blu.blh.bwf.oneBend.sketchedBend.baseFlange.outer.bky.bjm.WizardHolePositions(cosmeticThread.bpr.boj.bno.bnb.bmd.blu.blh.bwf.oneBend.sketchedBend.baseFlange.outer.bky.doc, cosmeticThread.bpr.boj.bno.bnb.bmd.blu.blh.bwf.oneBend.sketchedBend.baseFlange.outer.bky.f, hole, cosmeticThread.bpr.boj.bno.bnb.bmd.blu.blh.bwf.oneBend.sketchedBend.baseFlange.outer.bky.row);
+                return cosmeticThread.outer.outer.outer.outer.outer.outer.outer.edgeFlange.oneBend.sketchedBend.baseFlange.outer.root.inspector.WizardHolePositions(cosmeticThread.outer.outer.outer.outer.outer.outer.outer.edgeFlange.oneBend.sketchedBend.baseFlange.outer.root.doc, cosmeticThread.outer.outer.outer.outer.outer.outer.outer.edgeFlange.oneBend.sketchedBend.baseFlange.outer.root.feature, hole, cosmeticThread.outer.outer.outer.outer.outer.outer.outer.edgeFlange.oneBend.sketchedBend.baseFlange.outer.root.row);
             }
         }
         /// <summary>
@@ -391,7 +391,7 @@ namespace ElveVel.Executor.SolidWorks {
             /// </summary>
             internal JsonValue ProfileSketch()
             {
-                return wizardHole.cosmeticThread.bpr.boj.bno.bnb.bmd.blu.blh.bwf.oneBend.sketchedBend.baseFlange.outer.bky.bjm.SweepSketch(wizardHole.cosmeticThread.bpr.boj.bno.bnb.bmd.blu.blh.bwf.oneBend.sketchedBend.baseFlange.outer.bky.doc, sweep, profileGetter ?? (profileGetter = Profile));
+                return wizardHole.cosmeticThread.outer.outer.outer.outer.outer.outer.outer.edgeFlange.oneBend.sketchedBend.baseFlange.outer.root.inspector.SweepSketch(wizardHole.cosmeticThread.outer.outer.outer.outer.outer.outer.outer.edgeFlange.oneBend.sketchedBend.baseFlange.outer.root.doc, sweep, profileGetter ?? (profileGetter = Profile));
             }
 
             internal object Profile()
@@ -404,7 +404,7 @@ namespace ElveVel.Executor.SolidWorks {
             /// </summary>
             internal JsonValue PathSketch()
             {
-                return wizardHole.cosmeticThread.bpr.boj.bno.bnb.bmd.blu.blh.bwf.oneBend.sketchedBend.baseFlange.outer.bky.bjm.SweepSketch(wizardHole.cosmeticThread.bpr.boj.bno.bnb.bmd.blu.blh.bwf.oneBend.sketchedBend.baseFlange.outer.bky.doc, sweep, pathGetter ?? (pathGetter = Path));
+                return wizardHole.cosmeticThread.outer.outer.outer.outer.outer.outer.outer.edgeFlange.oneBend.sketchedBend.baseFlange.outer.root.inspector.SweepSketch(wizardHole.cosmeticThread.outer.outer.outer.outer.outer.outer.outer.edgeFlange.oneBend.sketchedBend.baseFlange.outer.root.doc, sweep, pathGetter ?? (pathGetter = Path));
             }
 
             internal object Path()
@@ -499,7 +499,7 @@ namespace ElveVel.Executor.SolidWorks {
             /// </summary>
             internal bool AccessSelections()
             {
-                return sweep.AccessSelections((object)wizardHole.cosmeticThread.bpr.boj.bno.bnb.bmd.blu.blh.bwf.oneBend.sketchedBend.baseFlange.outer.bky.doc, null);
+                return sweep.AccessSelections((object)wizardHole.cosmeticThread.outer.outer.outer.outer.outer.outer.outer.edgeFlange.oneBend.sketchedBend.baseFlange.outer.root.doc, null);
             }
 
             internal object FeatureScopeBodies()
@@ -518,7 +518,7 @@ namespace ElveVel.Executor.SolidWorks {
             /// </summary>
             internal JsonValue GuideCurveCount()
             {
-                if (!sweep.AccessSelections((object)wizardHole.cosmeticThread.bpr.boj.bno.bnb.bmd.blu.blh.bwf.oneBend.sketchedBend.baseFlange.outer.bky.doc, null)) { throw new NotSupportedException("AccessSelections returned false"); }
+                if (!sweep.AccessSelections((object)wizardHole.cosmeticThread.outer.outer.outer.outer.outer.outer.outer.edgeFlange.oneBend.sketchedBend.baseFlange.outer.root.doc, null)) { throw new NotSupportedException("AccessSelections returned false"); }
                 try
                 {
                     return SwInspector.N(SwCom.Objs(sweep.GuideCurves).Length);
@@ -579,10 +579,10 @@ namespace ElveVel.Executor.SolidWorks {
             /// </summary>
             internal JsonValue Axis()
             {
-                if (!circ.AccessSelections((object)sweepFeature.wizardHole.cosmeticThread.bpr.boj.bno.bnb.bmd.blu.blh.bwf.oneBend.sketchedBend.baseFlange.outer.bky.doc, null)) { throw new NotSupportedException("AccessSelections returned false"); }
+                if (!circ.AccessSelections((object)sweepFeature.wizardHole.cosmeticThread.outer.outer.outer.outer.outer.outer.outer.edgeFlange.oneBend.sketchedBend.baseFlange.outer.root.doc, null)) { throw new NotSupportedException("AccessSelections returned false"); }
                 try
                 {
-                    return sweepFeature.wizardHole.cosmeticThread.bpr.boj.bno.bnb.bmd.blu.blh.bwf.oneBend.sketchedBend.baseFlange.outer.bky.bjm.EntityGeometry(sweepFeature.wizardHole.cosmeticThread.bpr.boj.bno.bnb.bmd.blu.blh.bwf.oneBend.sketchedBend.baseFlange.outer.bky.doc, circ.Axis);
+                    return sweepFeature.wizardHole.cosmeticThread.outer.outer.outer.outer.outer.outer.outer.edgeFlange.oneBend.sketchedBend.baseFlange.outer.root.inspector.EntityGeometry(sweepFeature.wizardHole.cosmeticThread.outer.outer.outer.outer.outer.outer.outer.edgeFlange.oneBend.sketchedBend.baseFlange.outer.root.doc, circ.Axis);
                 }
                 finally
                 {
@@ -596,10 +596,10 @@ namespace ElveVel.Executor.SolidWorks {
             /// </summary>
             internal JsonValue Transforms()
             {
-                if (!circ.AccessSelections((object)sweepFeature.wizardHole.cosmeticThread.bpr.boj.bno.bnb.bmd.blu.blh.bwf.oneBend.sketchedBend.baseFlange.outer.bky.doc, null)) { throw new NotSupportedException("AccessSelections returned false"); }
+                if (!circ.AccessSelections((object)sweepFeature.wizardHole.cosmeticThread.outer.outer.outer.outer.outer.outer.outer.edgeFlange.oneBend.sketchedBend.baseFlange.outer.root.doc, null)) { throw new NotSupportedException("AccessSelections returned false"); }
                 try
                 {
-                    return SwInspector.InstanceTransforms(sweepFeature.wizardHole.cosmeticThread.bpr.boj.bno.bnb.bmd.blu.blh.bwf.oneBend.sketchedBend.baseFlange.outer.bky.data, new int[] { 0, 1, 2 });
+                    return SwInspector.InstanceTransforms(sweepFeature.wizardHole.cosmeticThread.outer.outer.outer.outer.outer.outer.outer.edgeFlange.oneBend.sketchedBend.baseFlange.outer.root.data, new int[] { 0, 1, 2 });
                 }
                 finally
                 {
@@ -679,10 +679,10 @@ namespace ElveVel.Executor.SolidWorks {
             /// </summary>
             internal JsonValue D1Axis()
             {
-                if (!lin.AccessSelections((object)circularPattern.sweepFeature.wizardHole.cosmeticThread.bpr.boj.bno.bnb.bmd.blu.blh.bwf.oneBend.sketchedBend.baseFlange.outer.bky.doc, null)) { throw new NotSupportedException("AccessSelections returned false"); }
+                if (!lin.AccessSelections((object)circularPattern.sweepFeature.wizardHole.cosmeticThread.outer.outer.outer.outer.outer.outer.outer.edgeFlange.oneBend.sketchedBend.baseFlange.outer.root.doc, null)) { throw new NotSupportedException("AccessSelections returned false"); }
                 try
                 {
-                    return circularPattern.sweepFeature.wizardHole.cosmeticThread.bpr.boj.bno.bnb.bmd.blu.blh.bwf.oneBend.sketchedBend.baseFlange.outer.bky.bjm.EntityGeometry(circularPattern.sweepFeature.wizardHole.cosmeticThread.bpr.boj.bno.bnb.bmd.blu.blh.bwf.oneBend.sketchedBend.baseFlange.outer.bky.doc, lin.D1Axis);
+                    return circularPattern.sweepFeature.wizardHole.cosmeticThread.outer.outer.outer.outer.outer.outer.outer.edgeFlange.oneBend.sketchedBend.baseFlange.outer.root.inspector.EntityGeometry(circularPattern.sweepFeature.wizardHole.cosmeticThread.outer.outer.outer.outer.outer.outer.outer.edgeFlange.oneBend.sketchedBend.baseFlange.outer.root.doc, lin.D1Axis);
                 }
                 finally
                 {
@@ -692,10 +692,10 @@ namespace ElveVel.Executor.SolidWorks {
 
             internal JsonValue Transforms()
             {
-                if (!lin.AccessSelections((object)circularPattern.sweepFeature.wizardHole.cosmeticThread.bpr.boj.bno.bnb.bmd.blu.blh.bwf.oneBend.sketchedBend.baseFlange.outer.bky.doc, null)) { throw new NotSupportedException("AccessSelections returned false"); }
+                if (!lin.AccessSelections((object)circularPattern.sweepFeature.wizardHole.cosmeticThread.outer.outer.outer.outer.outer.outer.outer.edgeFlange.oneBend.sketchedBend.baseFlange.outer.root.doc, null)) { throw new NotSupportedException("AccessSelections returned false"); }
                 try
                 {
-                    return SwInspector.InstanceTransforms(circularPattern.sweepFeature.wizardHole.cosmeticThread.bpr.boj.bno.bnb.bmd.blu.blh.bwf.oneBend.sketchedBend.baseFlange.outer.bky.data, new int[] { 0, 1, 2 });
+                    return SwInspector.InstanceTransforms(circularPattern.sweepFeature.wizardHole.cosmeticThread.outer.outer.outer.outer.outer.outer.outer.edgeFlange.oneBend.sketchedBend.baseFlange.outer.root.data, new int[] { 0, 1, 2 });
                 }
                 finally
                 {
@@ -732,10 +732,10 @@ namespace ElveVel.Executor.SolidWorks {
             /// </summary>
             internal JsonValue MirrorPlane()
             {
-                if (!mirrorPattern.AccessSelections((object)linearPattern.circularPattern.sweepFeature.wizardHole.cosmeticThread.bpr.boj.bno.bnb.bmd.blu.blh.bwf.oneBend.sketchedBend.baseFlange.outer.bky.doc, null)) { throw new NotSupportedException("AccessSelections returned false"); }
+                if (!mirrorPattern.AccessSelections((object)linearPattern.circularPattern.sweepFeature.wizardHole.cosmeticThread.outer.outer.outer.outer.outer.outer.outer.edgeFlange.oneBend.sketchedBend.baseFlange.outer.root.doc, null)) { throw new NotSupportedException("AccessSelections returned false"); }
                 try
                 {
-                    return linearPattern.circularPattern.sweepFeature.wizardHole.cosmeticThread.bpr.boj.bno.bnb.bmd.blu.blh.bwf.oneBend.sketchedBend.baseFlange.outer.bky.bjm.EntityGeometry(linearPattern.circularPattern.sweepFeature.wizardHole.cosmeticThread.bpr.boj.bno.bnb.bmd.blu.blh.bwf.oneBend.sketchedBend.baseFlange.outer.bky.doc, mirrorPattern.Plane);
+                    return linearPattern.circularPattern.sweepFeature.wizardHole.cosmeticThread.outer.outer.outer.outer.outer.outer.outer.edgeFlange.oneBend.sketchedBend.baseFlange.outer.root.inspector.EntityGeometry(linearPattern.circularPattern.sweepFeature.wizardHole.cosmeticThread.outer.outer.outer.outer.outer.outer.outer.edgeFlange.oneBend.sketchedBend.baseFlange.outer.root.doc, mirrorPattern.Plane);
                 }
                 finally
                 {
@@ -772,10 +772,10 @@ namespace ElveVel.Executor.SolidWorks {
             /// </summary>
             internal JsonValue MirrorFace()
             {
-                if (!mirrorSolid.AccessSelections((object)mirrorPatternScope.linearPattern.circularPattern.sweepFeature.wizardHole.cosmeticThread.bpr.boj.bno.bnb.bmd.blu.blh.bwf.oneBend.sketchedBend.baseFlange.outer.bky.doc, null)) { throw new NotSupportedException("AccessSelections returned false"); }
+                if (!mirrorSolid.AccessSelections((object)mirrorPatternScope.linearPattern.circularPattern.sweepFeature.wizardHole.cosmeticThread.outer.outer.outer.outer.outer.outer.outer.edgeFlange.oneBend.sketchedBend.baseFlange.outer.root.doc, null)) { throw new NotSupportedException("AccessSelections returned false"); }
                 try
                 {
-                    return mirrorPatternScope.linearPattern.circularPattern.sweepFeature.wizardHole.cosmeticThread.bpr.boj.bno.bnb.bmd.blu.blh.bwf.oneBend.sketchedBend.baseFlange.outer.bky.bjm.EntityGeometry(mirrorPatternScope.linearPattern.circularPattern.sweepFeature.wizardHole.cosmeticThread.bpr.boj.bno.bnb.bmd.blu.blh.bwf.oneBend.sketchedBend.baseFlange.outer.bky.doc, mirrorSolid.Face);
+                    return mirrorPatternScope.linearPattern.circularPattern.sweepFeature.wizardHole.cosmeticThread.outer.outer.outer.outer.outer.outer.outer.edgeFlange.oneBend.sketchedBend.baseFlange.outer.root.inspector.EntityGeometry(mirrorPatternScope.linearPattern.circularPattern.sweepFeature.wizardHole.cosmeticThread.outer.outer.outer.outer.outer.outer.outer.edgeFlange.oneBend.sketchedBend.baseFlange.outer.root.doc, mirrorSolid.Face);
                 }
                 finally
                 {
@@ -829,7 +829,7 @@ namespace ElveVel.Executor.SolidWorks {
 
             internal JsonValue CustomBendAllowance()
             {
-                return baseFlange.outer.bky.bjm.BendAllowanceGeometry(bend.GetCustomBendAllowance());
+                return baseFlange.outer.root.inspector.BendAllowanceGeometry(bend.GetCustomBendAllowance());
             }
 
             /// <summary>
@@ -839,7 +839,7 @@ namespace ElveVel.Executor.SolidWorks {
             /// </summary>
             internal JsonValue FixedFace()
             {
-                if (!bend.AccessSelections((object)baseFlange.outer.bky.doc, null)) { throw new NotSupportedException("AccessSelections returned false"); }
+                if (!bend.AccessSelections((object)baseFlange.outer.root.doc, null)) { throw new NotSupportedException("AccessSelections returned false"); }
                 try
                 {
                     double x;
@@ -847,7 +847,7 @@ namespace ElveVel.Executor.SolidWorks {
                     double z;
                     object selected =
                         bend.GetFixedFace(out x, out y, out z);
-                    JsonValue.Object body = baseFlange.outer.bky.bjm.EntityGeometry(baseFlange.outer.bky.doc, selected);
+                    JsonValue.Object body = baseFlange.outer.root.inspector.EntityGeometry(baseFlange.outer.root.doc, selected);
                     body.Add("stationary_point_mm", SwInspector.Numbers(new double[]
                     {
                         x, y, z
@@ -855,7 +855,7 @@ namespace ElveVel.Executor.SolidWorks {
                     // Only when the feature has an absorbed sketch is the point mapped. The
                     // inverse of ModelToSketchTransform is used, so the mapping runs in the
                     // sketch-to-model direction.
-                    ISketch absorbed = SwInspector.AbsorbedSketchObject(baseFlange.outer.bky.f);
+                    ISketch absorbed = SwInspector.AbsorbedSketchObject(baseFlange.outer.root.feature);
                     if (absorbed !=
                         null)
                     {
@@ -888,7 +888,7 @@ namespace ElveVel.Executor.SolidWorks {
                     }
                     // Throws NotSupportedException when the stationary entity is not a face, or
                     // when fewer than three coordinates come back.
-                    baseFlange.outer.bky.bjm.ReadField(body, "stationary_face_point_mm", (() =>
+                    baseFlange.outer.root.inspector.ReadField(body, "stationary_face_point_mm", (() =>
                     {
                         IFace2 face = selected as IFace2;
                         if (face == null) { throw new NotSupportedException("stationary entity is not a face"); }
@@ -991,7 +991,7 @@ namespace ElveVel.Executor.SolidWorks {
 
             internal JsonValue CustomBendAllowance()
             {
-                return oneBend.sketchedBend.baseFlange.outer.bky.bjm.BendAllowanceGeometry(wall.GetCustomBendAllowance());
+                return oneBend.sketchedBend.baseFlange.outer.root.inspector.BendAllowanceGeometry(wall.GetCustomBendAllowance());
             }
 
             internal JsonValue OffsetDimType()
@@ -1073,7 +1073,7 @@ namespace ElveVel.Executor.SolidWorks {
             /// </summary>
             internal bool AccessSelections()
             {
-                return wall.AccessSelections((object)oneBend.sketchedBend.baseFlange.outer.bky.doc, null);
+                return wall.AccessSelections((object)oneBend.sketchedBend.baseFlange.outer.root.doc, null);
             }
 
             /// <summary>
@@ -1088,7 +1088,7 @@ namespace ElveVel.Executor.SolidWorks {
         sealed partial class EdgeScope
         {
             public IEdge edge;
-            public fl outer;
+            public EdgeReadersScope outer;
 
             public EdgeScope()
             {

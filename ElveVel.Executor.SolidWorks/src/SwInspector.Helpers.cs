@@ -144,9 +144,9 @@ namespace ElveVel.Executor.SolidWorks
         /// </summary>
         private JsonValue EndReference(IModelDoc2 doc, IExtrudeFeatureData2 extrude, bool forward)
         {
-            var scope = new gl { extrude = extrude, doc = doc, forward = forward, code = (int)extrude.GetEndCondition(forward), bxf = this };
+            var scope = new EndReferenceScope { extrude = extrude, doc = doc, forward = forward, code = (int)extrude.GetEndCondition(forward), inspector = this };
             if (!ReferencedEndConditions.Contains(scope.code)) return new JsonValue.Null();
-            return WithSelectionAccess(scope.bxj, extrude.ReleaseSelectionAccess, scope.bxk);
+            return WithSelectionAccess(scope.AccessSelections, extrude.ReleaseSelectionAccess, scope.ReferenceGeometry);
         }
 
         private static readonly HashSet<int> ReferencedEndConditions = new HashSet<int>

@@ -48,56 +48,56 @@ namespace ElveVel.Executor.SolidWorks
         }
 
         /// <summary>The feature being read: document, feature, its definition and its row.</summary>
-        private sealed class fk
+        private sealed class FeatureDefinitionScope
         {
-            public SwInspector bjm;
+            public SwInspector inspector;
             public Sw::IModelDoc2 doc;
-            public Sw::IFeature f;
+            public Sw::IFeature feature;
             public object data;
             public JsonValue.Object row;
         }
         /// <summary>Enclosing scope of the edge readers.</summary>
-        private sealed class fl
+        private sealed class EdgeReadersScope
         {
         }
-        private sealed class fm
+        private sealed class FeatureDefinitionOuterScope
         {
-            public fk bky;
+            public FeatureDefinitionScope root;
         }
 
         // Links from the cosmetic thread scope out to the edge flange scope.
-        private sealed class go { public gp boj; }
-        private sealed class gp { public gq bno; }
-        private sealed class gq { public gr bnb; }
-        private sealed class gr { public gs bmd; }
-        private sealed class gs { public gu blu; }
-        private sealed class gu { public gx blh; }
-        private sealed class gx { public EdgeFlangeScope bwf; }
+        private sealed class ThreadToEdgeFlangeLink1 { public ThreadToEdgeFlangeLink2 outer; }
+        private sealed class ThreadToEdgeFlangeLink2 { public ThreadToEdgeFlangeLink3 outer; }
+        private sealed class ThreadToEdgeFlangeLink3 { public ThreadToEdgeFlangeLink4 outer; }
+        private sealed class ThreadToEdgeFlangeLink4 { public ThreadToEdgeFlangeLink5 outer; }
+        private sealed class ThreadToEdgeFlangeLink5 { public ThreadToEdgeFlangeLink6 outer; }
+        private sealed class ThreadToEdgeFlangeLink6 { public ThreadToEdgeFlangeLink7 outer; }
+        private sealed class ThreadToEdgeFlangeLink7 { public EdgeFlangeScope edgeFlange; }
 
         sealed partial class ThreadScope
         {
             public Sw::ICosmeticThreadFeatureData thread;
-            public go bpr;
+            public ThreadToEdgeFlangeLink1 outer;
         }
 
         // Links from the extrude scope out to the feature scope.
-        private sealed class gh { public gy bvh; }
-        private sealed class gy { public gz bvb; }
-        private sealed class gz { public ha bur; }
-        private sealed class ha { public fm bqg; }
+        private sealed class ExtrudeToFeatureLink1 { public ExtrudeToFeatureLink2 outer; }
+        private sealed class ExtrudeToFeatureLink2 { public ExtrudeToFeatureLink3 outer; }
+        private sealed class ExtrudeToFeatureLink3 { public ExtrudeToFeatureLink4 outer; }
+        private sealed class ExtrudeToFeatureLink4 { public FeatureDefinitionOuterScope outer; }
 
-        private sealed partial class gi
+        private sealed partial class EdgeFlangeEdgeScope
         {
-            public fk bwd;
+            public FeatureDefinitionScope root;
             public Sw::IEdge edge;
         }
 
         /// <summary>Cached face predicate of the end-reference reader.</summary>
-        private sealed class ap
+        private sealed class FacePredicate
         {
-            public static readonly ap aoa = new ap();
-            public static Func<object, bool> aop;
-            internal bool ash(object entity) => entity is Sw::IFace2;
+            public static readonly FacePredicate Instance = new FacePredicate();
+            public static Func<object, bool> CachedIsFace;
+            internal bool IsFace(object entity) => entity is Sw::IFace2;
         }
     }
 }
