@@ -15,7 +15,7 @@ namespace ElveVel.Executor.SolidWorks
         /// </summary>
         internal static string FieldPersistentReference(ElveVel.Executor.Core.JsonValue.Object row, string key)
         {
-            ElveVel.Executor.Core.JsonValue.Object field = ahk(row, key);
+            ElveVel.Executor.Core.JsonValue.Object field = FieldObject(row, key);
             ElveVel.Executor.Core.JsonValue value;
             if (field != null && field.TryGet("persistent_reference", out value) &&
                 value is ElveVel.Executor.Core.JsonValue.String text)
@@ -29,7 +29,7 @@ namespace ElveVel.Executor.SolidWorks
         /// Other objects keep the key. Scalars are returned as is, while objects and arrays are
         /// always new containers.
         /// </summary>
-        private static ElveVel.Executor.Core.JsonValue WithoutVerifiedObjectEquality(ElveVel.Executor.Core.JsonValue value, ref dc scope)
+        private static ElveVel.Executor.Core.JsonValue WithoutVerifiedObjectEquality(ElveVel.Executor.Core.JsonValue value, ref VerifiedEndpointsScope scope)
         {
             if (value is ElveVel.Executor.Core.JsonValue.Object o)
             {
@@ -53,7 +53,7 @@ namespace ElveVel.Executor.SolidWorks
         /// value is assigned inside the Finite call, so on a non-finite number it holds that number
         /// rather than NaN. It stays NaN only when the key is absent or not a number.
         /// </summary>
-        private static bool TryFiniteProperty(string key, out double value, ref di scope)
+        private static bool TryFiniteProperty(string key, out double value, ref FinitePropertyScope scope)
         {
             value = double.NaN;
             ElveVel.Executor.Core.JsonValue native;
@@ -62,16 +62,16 @@ namespace ElveVel.Executor.SolidWorks
         /// <summary>
         /// A missing key leaves value at 0 from TryGetValue, and the method returns false.
         /// </summary>
-        private static bool TryFiniteSource(string key, out double value, ref dj scope) { return scope.source.TryGetValue(key, out value) && Finite(value); }
+        private static bool TryFiniteSource(string key, out double value, ref FiniteSourceScope scope) { return scope.source.TryGetValue(key, out value) && Finite(value); }
 
-        private static bool TryFinitePropertyValue(string key, out double value, ref dk scope)
+        private static bool TryFinitePropertyValue(string key, out double value, ref FinitePropertyValueScope scope)
         {
             value = double.NaN;
             ElveVel.Executor.Core.JsonValue native;
             return scope.properties.TryGet(key, out native) && native is ElveVel.Executor.Core.JsonValue.Number number && Finite(value = number.Value);
         }
-        private static bool TryFiniteSourceValue(string key, out double value, ref dl scope) { return scope.source.TryGetValue(key, out value) && Finite(value); }
-        private static bool TryFiniteValue(string key, out double value, ref dx scope) { return scope.values.TryGetValue(key, out value) && Finite(value); }
+        private static bool TryFiniteSourceValue(string key, out double value, ref FiniteSourceValueScope scope) { return scope.source.TryGetValue(key, out value) && Finite(value); }
+        private static bool TryFiniteValue(string key, out double value, ref FiniteValueScope scope) { return scope.values.TryGetValue(key, out value) && Finite(value); }
 
         /// <summary>
         /// Walks the feature's display-dimension chain and appends each new dimension to
@@ -79,7 +79,7 @@ namespace ElveVel.Executor.SolidWorks
         /// iterating forever.
         /// </summary>
         private void CollectDisplayDimensions(global::SolidWorks.Interop.sldworks.IFeature feature,
-            [Optional, DefaultParameterValue(null)] ElveVel.Executor.Core.JsonValue.Array dependencyPath, ref ec scope)
+            [Optional, DefaultParameterValue(null)] ElveVel.Executor.Core.JsonValue.Array dependencyPath, ref DimensionWalkScope scope)
         {
             scope.log?.Invoke("native role probe: reading display chain of " + feature.Name);
             System.Collections.Generic.HashSet<long> visited =
@@ -129,9 +129,9 @@ namespace ElveVel.Executor.SolidWorks
         /// with tree A, Owner, B and candidate B, the walk stops at Owner with found = 2 and
         /// returns false.
         /// </summary>
-        private bool IsUpstreamFeature(global::SolidWorks.Interop.sldworks.IFeature candidate, ref ec scope)
+        private bool IsUpstreamFeature(global::SolidWorks.Interop.sldworks.IFeature candidate, ref DimensionWalkScope scope)
         {
-            ee state = new ee { candidate = candidate, found = 0, visited = new System.Collections.Generic.HashSet<IntPtr>() };
+            UpstreamSearchState state = new UpstreamSearchState { candidate = candidate, found = 0, visited = new System.Collections.Generic.HashSet<IntPtr>() };
             for (global::SolidWorks.Interop.sldworks.IFeature item = scope.doc.FirstFeature() as global::SolidWorks.Interop.sldworks.IFeature;
                  item != null && state.found == 0; item = item.GetNextFeature() as global::SolidWorks.Interop.sldworks.IFeature)
                 VisitFeature(item, ref scope, ref state);
@@ -142,7 +142,7 @@ namespace ElveVel.Executor.SolidWorks
         /// Sub-features are visited depth first, before the next top-level feature, so a candidate
         /// nested under an earlier feature counts as upstream.
         /// </summary>
-        private void VisitFeature(global::SolidWorks.Interop.sldworks.IFeature item, ref ec scope, ref ee state)
+        private void VisitFeature(global::SolidWorks.Interop.sldworks.IFeature item, ref DimensionWalkScope scope, ref UpstreamSearchState state)
         {
             if (state.found != 0) return;
             IntPtr unknown = Marshal.GetIUnknownForObject(item);
@@ -165,7 +165,7 @@ namespace ElveVel.Executor.SolidWorks
         /// so far.
         /// </summary>
         private void CollectExternalPointDependencies(global::SolidWorks.Interop.sldworks.IFeature consumer, ElveVel.Executor.Core.JsonValue.Array path,
-            ref ec scope, ref ed collected)
+            ref DimensionWalkScope scope, ref ExpandedSources collected)
         {
             // The path grows by one link per recursion. This caps the depth at 32, in addition to
             // the per-source deduplication below.
@@ -180,7 +180,7 @@ namespace ElveVel.Executor.SolidWorks
                 if (relation.Suppressed || relation.GetRelationType() != 9) continue;
                 object[] local = SwCom.Objs(relation.GetEntities());
                 object[] original = SwCom.Objs(relation.GetDefinitionEntities2());
-                ef state = new ef { local = local, original = original };
+                RelationEnds state = new RelationEnds { local = local, original = original };
                 if (local.Length != 2 || original.Length != 2) continue;
                 for (int i = 0; i < 2; i++)
                 {
@@ -247,18 +247,18 @@ namespace ElveVel.Executor.SolidWorks
             }
         }
 
-        private bool SameObject(int localIndex, int originalIndex, ref ec scope, ref ef ends) { return _sw.IsSame(ends.local[localIndex], ends.original[originalIndex]) == 1; }
+        private bool SameObject(int localIndex, int originalIndex, ref DimensionWalkScope scope, ref RelationEnds ends) { return _sw.IsSame(ends.local[localIndex], ends.original[originalIndex]) == 1; }
         /// <summary>
         /// Falls back to persistent-entity comparison only when the two objects are not the same
         /// COM object.
         /// </summary>
-        private bool SameEntity(int localIndex, int originalIndex, ref ec scope, ref ef ends) { return SameObject(localIndex, originalIndex, ref scope, ref ends) || SamePersistentEntity(scope.doc, ends.local[localIndex], ends.original[originalIndex]); }
+        private bool SameEntity(int localIndex, int originalIndex, ref DimensionWalkScope scope, ref RelationEnds ends) { return SameObject(localIndex, originalIndex, ref scope, ref ends) || SamePersistentEntity(scope.doc, ends.local[localIndex], ends.original[originalIndex]); }
 
         /// <summary>
         /// Adds only finite numeric properties, keyed "native_properties." + name. ScaleFromSi
         /// stays 1.0, so values are stored as read without conversion.
         /// </summary>
-        private static void AddNativeProperties(string[] names, int parameterType, ref eh scope)
+        private static void AddNativeProperties(string[] names, int parameterType, ref ProbeFieldScope scope)
         {
             foreach (string name in names)
             {

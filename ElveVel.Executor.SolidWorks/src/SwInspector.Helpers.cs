@@ -20,21 +20,21 @@ namespace ElveVel.Executor.SolidWorks
         /// <summary>The source tree with native_object_equality dropped from the verified endpoints only.</summary>
         private static JsonValue ComparableCatalogState(JsonValue.Object source, HashSet<JsonValue.Object> verified)
         {
-            var scope = new dc { verified = verified };
+            var scope = new VerifiedEndpointsScope { verified = verified };
             return WithoutVerifiedObjectEquality(source, ref scope);
         }
 
         /// <summary>A finite numeric property; false when it is absent, not a number or not finite.</summary>
         private static bool Finite(string key, out double value, JsonValue.Object properties)
         {
-            var scope = new di { properties = properties };
+            var scope = new FinitePropertyScope { properties = properties };
             return TryFiniteProperty(key, out value, ref scope);
         }
 
         /// <summary>A finite numeric property holding a whole number.</summary>
         private static bool Integer(string key, out double value, JsonValue.Object properties)
         {
-            var scope = new dk { properties = properties };
+            var scope = new FinitePropertyValueScope { properties = properties };
             return TryFinitePropertyValue(key, out value, ref scope) && value == Math.Floor(value);
         }
 

@@ -199,7 +199,7 @@ namespace ElveVel.Executor.SolidWorks
                 return value;
             }
         }
-        private struct dc
+        private struct VerifiedEndpointsScope
         {
             public HashSet<JsonValue.Object> verified;
         }
@@ -235,19 +235,19 @@ namespace ElveVel.Executor.SolidWorks
             internal JsonValue Visible() { return new JsonValue.Bool(body.Visible); }
             internal JsonValue SourceFeatures() { return parent.parent.inspector.BodySourceFeatures(parent.parent.doc,body); }
         }
-        private struct di
+        private struct FinitePropertyScope
         {
             public JsonValue.Object properties;
         }
-        private struct dj
+        private struct FiniteSourceScope
         {
             public Dictionary<string,double> source;
         }
-        private struct dk
+        private struct FinitePropertyValueScope
         {
             public JsonValue.Object properties;
         }
-        private struct dl
+        private struct FiniteSourceValueScope
         {
             public Dictionary<string,double> source;
         }
@@ -351,7 +351,7 @@ namespace ElveVel.Executor.SolidWorks
             internal JsonValue OwnedLocator() { return ReadAccessedNativeSelection(accessed,parent.ownedLocator??(parent.ownedLocator=parent.OwnedLocator)); }
             internal JsonValue OwnedShape() { return ReadAccessedNativeSelection(accessed,parent.ownedShape??(parent.ownedShape=parent.OwnedShape)); }
         }
-        private struct dx
+        private struct FiniteValueScope
         {
             public Dictionary<string,double> values;
         }

@@ -9,10 +9,10 @@ namespace ElveVel.Executor.SolidWorks
     public sealed partial class SwInspector
     {
         /// <summary>The named object field of a row, or null (see ObjectValue).</summary>
-        private static JsonValue.Object ahk(JsonValue.Object row, string key) => ObjectValue(row, key);
+        private static JsonValue.Object FieldObject(JsonValue.Object row, string key) => ObjectValue(row, key);
 
         /// <summary>State of one native role probe dimension walk.</summary>
-        private struct ec
+        private struct DimensionWalkScope
         {
             public Sw::IModelDoc2 doc;
             public Sw::IFeature owner;
@@ -23,25 +23,25 @@ namespace ElveVel.Executor.SolidWorks
             public List<ProbeDimension> result;
         }
         /// <summary>Source sketch features already expanded, by persistent reference.</summary>
-        private struct ed
+        private struct ExpandedSources
         {
             public HashSet<string> dependencies;
         }
         /// <summary>Tree-order search for a candidate before the owner (0 searching, 1 candidate first, 2 owner first).</summary>
-        private struct ee
+        private struct UpstreamSearchState
         {
             public Sw::IFeature candidate;
             public int found;
             public HashSet<IntPtr> visited;
         }
         /// <summary>The two local and two definition ends of a cross-sketch relation.</summary>
-        private struct ef
+        private struct RelationEnds
         {
             public object[] local;
             public object[] original;
         }
         /// <summary>Native properties read into probe fields, keyed by field name.</summary>
-        private struct eh
+        private struct ProbeFieldScope
         {
             public JsonValue.Object properties;
             public Dictionary<string, NativeProbeField> result;
