@@ -15,7 +15,7 @@ namespace ElveVel.Executor.SolidWorks
         /// </summary>
         internal static string FieldPersistentReference(ElveVel.Executor.Core.JsonValue.Object row, string key)
         {
-            ElveVel.Executor.Core.JsonValue.Object field = FieldObject(row, key);
+            ElveVel.Executor.Core.JsonValue.Object field = ObjectValue(row, key);
             ElveVel.Executor.Core.JsonValue value;
             if (field != null && field.TryGet("persistent_reference", out value) &&
                 value is ElveVel.Executor.Core.JsonValue.String text)

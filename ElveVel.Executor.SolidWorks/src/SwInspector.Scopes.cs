@@ -8,9 +8,6 @@ namespace ElveVel.Executor.SolidWorks
 {
     public sealed partial class SwInspector
     {
-        /// <summary>The named object field of a row, or null (see ObjectValue).</summary>
-        private static JsonValue.Object FieldObject(JsonValue.Object row, string key) => ObjectValue(row, key);
-
         /// <summary>State of one native role probe dimension walk.</summary>
         private struct DimensionWalkScope
         {
