@@ -179,7 +179,7 @@ namespace ElveVel.Executor.SolidWorks
                 result.Add("origin_dimensions", dimensions);
                 try
                 {
-                    var authored = new aay { point = point };
+                    var authored = new AuthoredPointScope { point = point };
                     foreach (bool xAxis in new[] { true, false })
                     {
                         Sw.IDimension dimension = dimensioning.AddOriginDimension(xAxis, ref authored);

@@ -176,7 +176,7 @@ public static partial class SwFixture
             System.IO.File.AppendAllText(System.IO.Path.Combine(output, "executor.log"), text + System.Environment.NewLine);
         }
 
-        internal global::SolidWorks.Interop.sldworks.IDimension AddOriginDimension(bool xAxis, ref SwFixture.aay a)
+        internal global::SolidWorks.Interop.sldworks.IDimension AddOriginDimension(bool xAxis, ref SwFixture.AuthoredPointScope a)
         {
             // Order matters. The selection is cleared, then the authored point is selected without
             // append, then the origin is selected with append. The dimension is placed between
@@ -287,7 +287,7 @@ public static partial class SwFixture
             return source;
         }
 
-        internal void CapturePhase(string name, bool inside, [System.Runtime.InteropServices.Optional, System.Runtime.InteropServices.DefaultParameterValue(null)] object heldAccess, ref SwFixture.abe a)
+        internal void CapturePhase(string name, bool inside, [System.Runtime.InteropServices.Optional, System.Runtime.InteropServices.DefaultParameterValue(null)] object heldAccess, ref SwFixture.InterfaceOwnerScope a)
         {
             // With late dispatch, the owner is resolved again from its reference in every phase
             // outside access, rather than reusing an earlier wrapper.

@@ -16,12 +16,12 @@ public static partial class SwFixture
         public IEquationMgr manager;
     }
 
-    private struct aay
+    private struct AuthoredPointScope
     {
         public ISketchPoint point;
     }
 
-    private struct abe
+    private struct InterfaceOwnerScope
     {
         public IFeature owner;
         public byte[] ownerReference;
